@@ -1,0 +1,8 @@
+using Chart;
+
+/// <summary>
+/// Coupon chart rows. All display logic is in CouponListItem.
+/// </summary>
+public class CouponList : CustomList<CouponInfo>
+{
+}

@@ -1,0 +1,8 @@
+using Chart;
+
+/// <summary>
+/// Holds no logic of its own; each item is one EventMinigameInfo row.
+/// </summary>
+public class EventMinigameBlockList : CustomList<EventMinigameInfo>
+{
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Declares no members of its own.
+/// </summary>
+public class SkillManager : Singleton<SkillManager>
+{
+
+}

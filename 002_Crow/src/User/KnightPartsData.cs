@@ -1,0 +1,766 @@
+using Chart;
+using LitJson;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+
+namespace User
+{
+  /// <summary>
+  /// Each owned part is stored across HasIds, HasSourceIds, HasLevels, HasBonusSkillValue and
+  /// HasLocks at the same index, so every add, remove or reorder must touch all five together.
+  /// HasPotential is keyed by part id instead, so reordering does not affect it.
+  /// </summary>
+  public class KnightPartsData : UserData
+  {
+    public int[] Ids;
+    public int[] Count;
+    public int HasCountHelmet;
+    public int HasCountArmor;
+    public int HasCountGuntlet;
+    public List<int> HasIds;
+    public List<int> HasSourceIds;
+    public List<int> HasLevels;
+    public List<double> HasBonusSkillValue;
+    public List<bool> HasLocks;
+    public Dictionary<int, OptionData[]> HasPotential;
+    public int[][] Preset;
+    public int PresetNumber;
+    private List<KnightPartsList.Data> datas;
+
+    /// <summary>
+    /// Sets up a new save: Ids lists each distinct table id once, and Count holds the opened total
+    /// for each, at the same index. There are three presets of three empty slots, and preset 1 is
+    /// active.
+    /// </summary>
+    public override UserData Create(string name)
+    {
+      this.tableName = name;
+      Debug.Log((object) ("KnightPartsData.Create   " + name + " | " + (object) Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts")));
+      List<int> intList1 = new List<int>();
+      foreach (int partsId in Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Select<KnightPartsInfo, int>((Func<KnightPartsInfo, int>) (x => x.KnightPartsTable_Id)).Distinct<int>())
+        intList1.Add(partsId);
+      int[] array = intList1.ToArray();
+      this.Ids = ExtensionMethods.CreateInitializedIntArray(array.Length, 0);
+      for (int index = 0; index < array.Length; ++index)
+        ExtensionMethods.SetIntArrayValue(this.Ids, index, array[index]);
+      this.Count = ExtensionMethods.CreateInitializedIntArray(array.Length, 0);
+      this.HasIds = new List<int>();
+      this.HasSourceIds = new List<int>();
+      this.HasLevels = new List<int>();
+      this.HasBonusSkillValue = new List<double>();
+      this.HasLocks = new List<bool>();
+      this.HasPotential = new Dictionary<int, OptionData[]>();
+      this.Preset = new int[3][];
+      this.PresetNumber = 1;
+      for (int index = 0; index < this.Preset.Length; ++index)
+        this.Preset[index] = ExtensionMethods.CreateInitializedIntArray(3, 0);
+      return (UserData) this;
+    }
+
+    public KnightPartsData()
+    {
+    }
+
+    /// <summary>
+    /// Missing fields fall back to empty lists, zero box counts, three empty presets and preset 1.
+    /// Numbers are parsed with the invariant culture so the result does not depend on the device
+    /// locale.
+    /// </summary>
+    public KnightPartsData(JsonData json, string tableName)
+    {
+      this.tableName = tableName;
+      int[] numArray1 = Util.AddJsonData(this.Ids, json, "Ids");
+      if (numArray1 == null)
+        numArray1 = ExtensionMethods.CreateInitializedIntArray(0, 0);
+      this.Ids = numArray1;
+      int[] numArray2 = Util.AddJsonData(this.Count, json, "Count");
+      if (numArray2 == null)
+        numArray2 = ExtensionMethods.CreateInitializedIntArray(0, 0);
+      this.Count = numArray2;
+      JsonData jsonData1 = Util.JField(json, "HasCountHelmet");
+      JsonData jsonData2 = Util.JField(json, "HasCountArmor");
+      JsonData jsonData3 = Util.JField(json, "HasCountGuntlet");
+      this.HasCountHelmet = jsonData1 != null ? int.Parse(Util.JN(jsonData1), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
+      this.HasCountArmor = jsonData2 != null ? int.Parse(Util.JN(jsonData2), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
+      this.HasCountGuntlet = jsonData3 != null ? int.Parse(Util.JN(jsonData3), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
+      List<int> intList1 = Util.AddJsonData(this.HasIds, json, "HasIds");
+      if (intList1 == null)
+        intList1 = new List<int>();
+      this.HasIds = intList1;
+      List<int> intList2 = Util.AddJsonData(this.HasSourceIds, json, "HasSourceIds");
+      if (intList2 == null)
+        intList2 = new List<int>();
+      this.HasSourceIds = intList2;
+      List<int> intList3 = Util.AddJsonData(this.HasLevels, json, "HasLevels");
+      if (intList3 == null)
+        intList3 = new List<int>();
+      this.HasLevels = intList3;
+      List<double> doubleList = Util.AddJsonData(this.HasBonusSkillValue, json, "HasBonusSkillValue");
+      if (doubleList == null)
+        doubleList = new List<double>();
+      this.HasBonusSkillValue = doubleList;
+      List<bool> boolList = Util.AddJsonData(this.HasLocks, json, "HasLocks");
+      if (boolList == null)
+        boolList = new List<bool>();
+      this.HasLocks = boolList;
+      this.HasPotential = new Dictionary<int, OptionData[]>();
+      // Potentials are read only when the per-type keys exist. Without them HasPotential stays
+      // empty, and GetDatas would then fail on the first owned id.
+      if (json.ContainsKey("PotentialIdsHelmet"))
+      {
+        this.HasPotential = ExtensionMethods.AddJsonData(this.HasPotential, "Helmet", json);
+        this.HasPotential = ExtensionMethods.AddJsonData(this.HasPotential, "Armor", json);
+        this.HasPotential = ExtensionMethods.AddJsonData(this.HasPotential, "Guntlet", json);
+      }
+      JsonData jsonData4 = Util.JField(json, "Preset");
+      if (jsonData4 != null)
+      {
+        JsonData jsonData5 = Util.JList(jsonData4);
+        this.Preset = new int[jsonData5.Count][];
+        for (int index1 = 0; index1 < this.Preset.Length; ++index1)
+        {
+          JsonData jsonData6 = Util.JList(jsonData5[index1]);
+          this.Preset[index1] = ExtensionMethods.CreateInitializedIntArray(jsonData6.Count, 0);
+          for (int index2 = 0; index2 < this.Preset[index1].Length; ++index2)
+          {
+            ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, int.Parse(Util.JN(jsonData6[index2]), (IFormatProvider) CultureInfo.InvariantCulture));
+            // A preset slot that points at a part no longer in HasIds is reset to empty, so
+            // presets never load with a dangling id.
+            if (this.Preset[index1][index2] > 0 && !this.HasIds.Contains(this.Preset[index1][index2]))
+              ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, 0);
+          }
+        }
+      }
+      else
+      {
+        this.Preset = new int[3][];
+        for (int index = 0; index < this.Preset.Length; ++index)
+          this.Preset[index] = ExtensionMethods.CreateInitializedIntArray(3, 0);
+      }
+      JsonData jsonData7 = Util.JField(json, "PresetNumber");
+      this.PresetNumber = jsonData7 != null ? int.Parse(Util.JN(jsonData7), (IFormatProvider) CultureInfo.InvariantCulture) : 1;
+      // The loaded values are recorded as the baseline that GetParam compares against.
+      this.RegistData();
+    }
+
+    /// <summary>
+    /// Stores the current values so that later saves can detect which fields changed.
+    /// </summary>
+    public override void RegistData()
+    {
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues((int[]) this.Count));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountHelmet", (object) this.HasCountHelmet);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountArmor", (object) this.HasCountArmor);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountGuntlet", (object) this.HasCountGuntlet);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues((Dictionary<int, OptionData[]>) this.HasPotential));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "PresetNumber", (object) this.PresetNumber);
+    }
+
+    /// <summary>
+    /// Adds only the fields whose plain value differs from the registered baseline. An unchanged
+    /// collection therefore writes nothing.
+    /// </summary>
+    public override Param GetParam()
+    {
+      Param param = new Param();
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids)))
+        param.Add("Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues((int[]) this.Count)))
+        param.Add("Count", ExtensionMethods.ToPlainValues((int[]) this.Count));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountHelmet", (object) this.HasCountHelmet))
+        param.Add("HasCountHelmet", (object) this.HasCountHelmet);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountArmor", (object) this.HasCountArmor))
+        param.Add("HasCountArmor", (object) this.HasCountArmor);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountGuntlet", (object) this.HasCountGuntlet))
+        param.Add("HasCountGuntlet", (object) this.HasCountGuntlet);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds)))
+        param.Add("HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds)))
+        param.Add("HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels)))
+        param.Add("HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks)))
+        param.Add("HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue)))
+        param.Add("HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset)))
+        param.Add("Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "PresetNumber", (object) this.PresetNumber))
+        param.Add("PresetNumber", (object) this.PresetNumber);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues((Dictionary<int, OptionData[]>) this.HasPotential)))
+      {
+        // HasPotential is not sent as one field but split into one group per part type, built from
+        // datas. So datas must already be built by GetDatas before any save that finds a potential
+        // change.
+        KnightPartsList.Data[] array1 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Helmet)).ToArray<KnightPartsList.Data>();
+        param = ExtensionMethods.AddParam(param, "Helmet", array1.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array1.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
+        KnightPartsList.Data[] array2 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Armor)).ToArray<KnightPartsList.Data>();
+        param = ExtensionMethods.AddParam(param, "Armor", array2.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array2.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
+        KnightPartsList.Data[] array3 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Guntlet)).ToArray<KnightPartsList.Data>();
+        param = ExtensionMethods.AddParam(param, "Guntlet", array3.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array3.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
+      }
+      return param;
+    }
+
+    /// <summary>
+    /// The part must be owned. IndexOf returns -1 otherwise, and the list indexer would throw.
+    /// </summary>
+    public void Levelup(KnightPartsList.Data data)
+    {
+      int index = this.HasIds.IndexOf(data.id);
+      this.HasLevels[index] = this.HasLevels[index] + 1;
+      ++data.level;
+      this.SaveData(false, true);
+    }
+
+    private int GetUniqueId(KnightPartsType type)
+    {
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      int num1 = 0;
+      for (int index = 0; index < array.Length; ++index)
+        num1 += this.Count[Array.IndexOf<int>(this.Ids, array[index].KnightPartsTable_Id)];
+      int num2 = int.Parse(array.First<KnightPartsInfo>().KnightPartsTable_Id.ToString().First<char>().ToString());
+      // The part id is the first digit of the first matching table id, times 10,000,000, plus the
+      // number of parts of this type ever opened, plus one. For example, table id 3101 with 4
+      // already opened gives 30000005. Break does not decrease Count, so a new id never reuses the
+      // number of a dismantled part.
+      return num2 * 10000000 + num1 + 1;
+    }
+
+    public int GetBoxUniqueId(KnightPartsType type)
+    {
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      int num1 = 0;
+      switch (type)
+      {
+        case KnightPartsType.Helmet:
+          num1 = this.HasCountHelmet;
+          break;
+        case KnightPartsType.Armor:
+          num1 = this.HasCountArmor;
+          break;
+        case KnightPartsType.Guntlet:
+          num1 = this.HasCountGuntlet;
+          break;
+      }
+      for (int index = 0; index < array.Length; ++index)
+        num1 += this.Count[Array.IndexOf<int>(this.Ids, array[index].KnightPartsTable_Id)];
+      int num2 = int.Parse(array.First<KnightPartsInfo>().KnightPartsTable_Id.ToString().First<char>().ToString());
+      // Unlike GetUniqueId there is no +1, and unopened boxes are counted too. For example, prefix
+      // 3 with 2 boxes held and 5 opened gives 30000007.
+      return num2 * 10000000 + num1;
+    }
+
+    /// <summary>
+    /// The box is used up before the roll. When no box of the type is left, null is returned and
+    /// nothing changes.
+    /// </summary>
+    public KnightPartsList.Data OpenBox(KnightPartsType type)
+    {
+      switch (type)
+      {
+        case KnightPartsType.Helmet:
+          if (this.HasCountHelmet < 1)
+            return (KnightPartsList.Data) null;
+          --this.HasCountHelmet;
+          break;
+        case KnightPartsType.Armor:
+          if (this.HasCountArmor < 1)
+            return (KnightPartsList.Data) null;
+          --this.HasCountArmor;
+          break;
+        case KnightPartsType.Guntlet:
+          if (this.HasCountGuntlet < 1)
+            return (KnightPartsList.Data) null;
+          --this.HasCountGuntlet;
+          break;
+      }
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      int num1 = 0;
+      KnightPartsList.Data data = new KnightPartsList.Data();
+      int num2 = UnityEngine.Random.Range(0, 100000);
+      for (int index1 = 0; index1 < array.Length; ++index1)
+      {
+        // A weight is the percent times 1000, floored, so a full 100% equals the 100000 range of
+        // the roll. For example, percents 60, 30 and 10 give running totals 60000, 90000 and
+        // 100000, and a roll of 75000 picks the second row.
+        num1 += UnityEngine.Mathf.FloorToInt(array[index1].Parts_Percent * 1000f);
+        if (num1 > num2)
+        {
+          data.id = this.GetUniqueId(type);
+          data.level = 1;
+          data.info = array[index1];
+          data.presetEquip = new bool[this.Preset.Length];
+          int num3 = 0;
+          int num4 = UnityEngine.Random.Range(0, 100000);
+          for (int index2 = 0; index2 < array[index1].Bonus_Skill_Percent.Length; ++index2)
+          {
+            num3 += UnityEngine.Mathf.FloorToInt(array[index1].Bonus_Skill_Percent[index2] * 1000f);
+            if (num3 > num4)
+            {
+              PossesionListInfo possesionInfo = Singleton<DataManager>.Instance.GetPossesionInfo(data.info.Bonus_Skill);
+              if (possesionInfo != null)
+                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[index1].Bonus_Skill_Value[index2], array[index1].Bonus_Skill_Value[index2 + 1]), possesionInfo.Data_Round);
+              else
+                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[index1].Bonus_Skill_Value[index2], array[index1].Bonus_Skill_Value[index2 + 1]), 2);
+              break;
+            }
+          }
+          int num5 = 0;
+          int num6 = UnityEngine.Random.Range(0, 100000);
+          for (int index2 = 0; index2 < array[index1].KnightPartsPoten_Slot_Percent.Length; ++index2)
+          {
+            num5 += UnityEngine.Mathf.FloorToInt(array[index1].KnightPartsPoten_Slot_Percent[index2] * 1000f);
+            if (num5 > num6)
+            {
+              // Band index i gives i+1 potential slots, each created empty and then filled by
+              // SetPotential.
+              data.potenDatas = new KnightPartsPotenList.Data[index2 + 1];
+              for (int index3 = 0; index3 < data.potenDatas.Length; ++index3)
+                data.potenDatas[index3] = new KnightPartsPotenList.Data();
+              break;
+            }
+          }
+          this.SetPotential(data);
+          break;
+        }
+      }
+      // The new part is added at the end of every parallel list and to datas. Its table id's
+      // opened total in Count goes up by one, which feeds the next GetUniqueId.
+      this.HasIds.Add(data.id);
+      this.HasSourceIds.Add(data.info.KnightPartsTable_Id);
+      this.HasLevels.Add(data.level);
+      this.HasBonusSkillValue.Add(data.bonusValue);
+      this.HasLocks.Add(false);
+      int index = Array.IndexOf<int>(this.Ids, data.info.KnightPartsTable_Id);
+      this.Count[index] = this.Count[index] + 1;
+      this.datas.Add(data);
+      // The log lists the bonus stat first and then each potential, with types and values
+      // comma-separated in matching order.
+      StringBuilder builder1 = new StringBuilder();
+      StringBuilder builder2 = new StringBuilder();
+      builder1.Append(data.bonusStat.type.ToString());
+      builder2.Append(data.bonusStat.value.ToString());
+      for (int index1 = 0; index1 < data.potenDatas.Length; ++index1)
+      {
+        builder1.Append(", ");
+        builder1.Append(data.potenDatas[index1].stat.ToString());
+        builder2.Append(", ");
+        builder2.Append(data.potenDatas[index1].value.ToString());
+      }
+      Singleton<FirebaseManager>.Instance.Log("log_parts_open", new FirebaseManager.LogParam[5]{ new FirebaseManager.LogParam("idx", data.id.ToString()), new FirebaseManager.LogParam("grade", data.info.Parts_Grade.ToString()), new FirebaseManager.LogParam("slot", data.potenDatas.Length.ToString()), new FirebaseManager.LogParam("after_abil_idx", builder1.ToString()), new FirebaseManager.LogParam("after_abil_val", builder2.ToString()) });
+      this.SaveData(false, true);
+      return data;
+    }
+
+    public bool TryRollPotential(KnightPartsList.Data data, out KnightPartsPotenList.Data[] rolled)
+    {
+      rolled = (KnightPartsPotenList.Data[]) null;
+      if (data == null || data.info == null || data.potenDatas == null)
+        return false;
+      KnightPartsPotenTable chart = Singleton<DataManager>.Instance.GetChart<KnightPartsPotenTable>("KnightPartsPoten");
+      if (chart == null || chart.rows == null)
+        return false;
+      KnightPartsPotenInfo[] array = chart.rows.Where<KnightPartsPotenInfo>((Func<KnightPartsPotenInfo, bool>) (x => x.Parts_Type == data.info.Parts_Type)).ToArray<KnightPartsPotenInfo>();
+      if (array.Length == 0)
+        return false;
+      // The roll works on a copy, so the part keeps its current potentials until ApplyPotential is
+      // called. The copy is shallow, but rolled slots are replaced with new objects rather than
+      // changed in place.
+      KnightPartsPotenList.Data[] potenDatas = (KnightPartsPotenList.Data[]) data.potenDatas.Clone();
+      for (int index1 = 0; index1 < potenDatas.Length; ++index1)
+      {
+        // Locked and null slots are left as they are. Only unlocked slots are rerolled.
+        if (potenDatas[index1] != null && !potenDatas[index1].isLock)
+        {
+          int num1 = 0;
+          int num2 = UnityEngine.Random.Range(0, 100000);
+          for (int index2 = 0; index2 < array.Length; ++index2)
+          {
+            num1 += UnityEngine.Mathf.FloorToInt(array[index2].Possesion_Percent * 1000f);
+            if (num1 > num2)
+            {
+              float[] possesionValuePercent = array[index2].Possesion_Value_Percent;
+              double[] possesionValue = array[index2].Possesion_Value;
+              // Value bands need one more edge than percents. If the row is malformed, the whole
+              // roll is dropped and false is returned, with nothing applied.
+              if (possesionValuePercent == null || possesionValue == null || possesionValue.Length < possesionValuePercent.Length + 1)
+                return false;
+              num1 = 0;
+              num2 = UnityEngine.Random.Range(0, 100000);
+              for (int index3 = 0; index3 < possesionValuePercent.Length; ++index3)
+              {
+                num1 += UnityEngine.Mathf.FloorToInt(possesionValuePercent[index3] * 1000f);
+                if (num1 > num2)
+                {
+                  KnightPartsPotenList.Data[] dataArray1 = potenDatas;
+                  int index4 = index1;
+                  KnightPartsPotenList.Data data1 = new KnightPartsPotenList.Data();
+                  data1.potenId = array[index2].KnightPartsPotenTable_Id;
+                  data1.stat = array[index2].PossesionList;
+                  data1.value = Math.Round((double) UnityEngine.Random.Range((float) possesionValue[index3], (float) possesionValue[index3 + 1]), array[index2].Data_Round);
+                  // Grade is the value band that was hit, counted from 1.
+                  data1.grade = index3 + 1;
+                  KnightPartsPotenList.Data data2 = data1;
+                  dataArray1[index4] = data2;
+                  break;
+                }
+              }
+              break;
+            }
+          }
+        }
+      }
+      rolled = potenDatas;
+      return true;
+    }
+
+    public void SetPotential(KnightPartsList.Data data)
+    {
+      KnightPartsPotenList.Data[] rolled;
+      if (!this.TryRollPotential(data, out rolled))
+        return;
+      this.ApplyPotential(data, rolled);
+    }
+
+    /// <summary>
+    /// The rolled slots replace the part's potentials and are stored as OptionData under the part
+    /// id, adding the key when it is new.
+    /// </summary>
+    public void ApplyPotential(KnightPartsList.Data data, KnightPartsPotenList.Data[] rolled)
+    {
+      data.potenDatas = rolled;
+      if (!this.HasPotential.ContainsKey(data.id))
+        this.HasPotential.Add(data.id, (OptionData[]) null);
+      this.HasPotential[data.id] = new OptionData[data.potenDatas.Length];
+      for (int index = 0; index < this.HasPotential[data.id].Length; ++index)
+        this.HasPotential[data.id][index] = new OptionData(data.potenDatas[index]);
+      this.SaveData(false, true);
+    }
+
+    public void ChangePresetNumber(int num)
+    {
+      this.PresetNumber = num;
+      this.SaveData(false, true);
+    }
+
+    public void Equip(KnightPartsList.Data data)
+    {
+      // Parts_Type minus one is the slot inside a preset, and PresetNumber is 1-based. Each preset
+      // therefore holds at most one part per type.
+      int id = this.Preset[this.PresetNumber - 1][(int) (data.info.Parts_Type - 1)];
+      // Equipping the part that is already in the slot takes it off. The player table then
+      // receives 0, 0 for that type.
+      if (id == data.id)
+      {
+        this.Preset[this.PresetNumber - 1][(int) (data.info.Parts_Type - 1)] = 0;
+        data.presetEquip[this.PresetNumber - 1] = false;
+        Singleton<DataManager>.Instance.GetTable<PlayerData>("PlayerData").EquipKnightParts(0, 0, data.info.Parts_Type);
+      }
+      else
+      {
+        this.Preset[this.PresetNumber - 1][(int) (data.info.Parts_Type - 1)] = data.id;
+        data.presetEquip[this.PresetNumber - 1] = true;
+        // The part it replaces loses its equip flag for this preset only. It stays equipped in any
+        // other preset.
+        if (id > 0 && this.datas.Exists((Predicate<KnightPartsList.Data>) (x => x.id == id)))
+          this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.id == id)).presetEquip[this.PresetNumber - 1] = false;
+        Singleton<DataManager>.Instance.GetTable<PlayerData>("PlayerData").EquipKnightParts(data.info.KnightPartsTable_Id, data.level, data.info.Parts_Type);
+      }
+      this.SaveData(false, true);
+    }
+
+    public bool IsEquip(KnightPartsList.Data data)
+    {
+      return ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(data.id);
+    }
+
+    public int SetEffect(KnightPartsList.Data data)
+    {
+      int num = 0;
+      for (int index = 0; index < this.Preset[this.PresetNumber - 1].Length; ++index)
+      {
+        if (this.Preset[this.PresetNumber - 1][index] > 0)
+        {
+          // Preset slots whose part no longer exists are cleared as a side effect. The count
+          // includes the given part when it is itself equipped.
+          if (!this.datas.Exists((Predicate<KnightPartsList.Data>) (x => x.id == this.Preset[this.PresetNumber - 1][index])))
+            this.Preset[this.PresetNumber - 1][index] = 0;
+          else if (this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.id == this.Preset[this.PresetNumber - 1][index])).info.Set_Group_Id == data.info.Set_Group_Id)
+            ++num;
+        }
+      }
+      return num;
+    }
+
+    /// <summary>
+    /// Built once from the saved lists and cached. Later calls return the same list, which the
+    /// other methods then change in place.
+    /// </summary>
+    public List<KnightPartsList.Data> GetDatas()
+    {
+      if (this.datas != null)
+        return this.datas;
+      this.datas = new List<KnightPartsList.Data>();
+      KnightPartsTable chart = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts");
+      for (int index1 = 0; index1 < this.HasIds.Count; ++index1)
+      {
+        KnightPartsList.Data data = new KnightPartsList.Data();
+        data.id = this.HasIds[index1];
+        data.level = this.HasLevels[index1];
+        data.info = chart.rows.SingleOrDefault<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.KnightPartsTable_Id == this.HasSourceIds[index1]));
+        data.isLock = this.HasLocks[index1];
+        data.bonusValue = this.HasBonusSkillValue[index1];
+        // Every id in HasIds must have an entry in HasPotential, because the dictionary indexer
+        // throws when a key is missing.
+        data.potenDatas = new KnightPartsPotenList.Data[this.HasPotential[data.id].Length];
+        for (int index2 = 0; index2 < data.potenDatas.Length; ++index2)
+          data.potenDatas[index2] = new KnightPartsPotenList.Data(this.HasPotential[data.id][index2], data.info.Parts_Type);
+        data.presetEquip = new bool[this.Preset.Length];
+        for (int index2 = 0; index2 < data.presetEquip.Length; ++index2)
+          data.presetEquip[index2] = ((IEnumerable<int>) this.Preset[index2]).Contains<int>(data.id);
+        this.datas.Add(data);
+      }
+      return this.datas;
+    }
+
+    public CostItem.Data Break(KnightPartsList.Data data)
+    {
+      // Locked parts, and parts equipped in any preset, are not dismantled, and null is returned.
+      // This method does not call SaveData itself.
+      if (data.isLock || ((IEnumerable<bool>) data.presetEquip).Contains<bool>(true))
+        return (CostItem.Data) null;
+      // The same index is removed from every parallel list so they stay aligned.
+      int index = this.HasIds.IndexOf(data.id);
+      this.HasIds.RemoveAt(index);
+      this.HasSourceIds.RemoveAt(index);
+      this.HasLevels.RemoveAt(index);
+      this.HasBonusSkillValue.RemoveAt(index);
+      this.HasLocks.RemoveAt(index);
+      this.HasPotential.Remove(data.id);
+      this.datas.Remove(data);
+      return data.GetBreakReward();
+    }
+
+    public List<CostItem.Data> BreakAll(KnightPartsType type)
+    {
+      // The matching parts are copied to an array first, because Break removes items from datas
+      // while this loop runs.
+      KnightPartsList.Data[] array = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == type)).ToArray<KnightPartsList.Data>();
+      List<CostItem.Data> dataList = new List<CostItem.Data>();
+      for (int index = 0; index < array.Length; ++index)
+      {
+        CostItem.Data data = this.Break(array[index]);
+        if (data != null)
+          dataList.Add(data);
+      }
+      if (dataList.Count <= 0)
+        return (List<CostItem.Data>) null;
+      return ExtensionMethods.Summary(dataList);
+    }
+
+    public void Charge(KnightPartsType type, int amount)
+    {
+      for (int index = 0; index < amount; ++index)
+      {
+        switch (type)
+        {
+          case KnightPartsType.Helmet:
+            ++this.HasCountHelmet;
+            break;
+          case KnightPartsType.Armor:
+            ++this.HasCountArmor;
+            break;
+          case KnightPartsType.Guntlet:
+            ++this.HasCountGuntlet;
+            break;
+        }
+        // Each box is logged after its count goes up, so every box in one charge gets a distinct
+        // box id.
+        Singleton<FirebaseManager>.Instance.Log("log_parts_get", new FirebaseManager.LogParam[1]{ new FirebaseManager.LogParam("idx", this.GetBoxUniqueId(type).ToString()) });
+      }
+      this.SaveData(false, true);
+    }
+
+    /// <summary>
+    /// Toggles the lock, and keeps the part's flag and the saved list the same.
+    /// </summary>
+    public void LockData(KnightPartsList.Data data)
+    {
+      data.isLock = !data.isLock;
+      this.HasLocks[this.HasIds.IndexOf(data.id)] = data.isLock;
+      this.SaveData(false, true);
+    }
+
+    public void UpdatePotential(KnightPartsList.Data data)
+    {
+      this.HasPotential[data.id] = new OptionData[data.potenDatas.Length];
+      for (int index = 0; index < this.HasPotential[data.id].Length; ++index)
+        this.HasPotential[data.id][index] = new OptionData(data.potenDatas[index]);
+      this.SaveData(false, true);
+    }
+
+    public void Sort()
+    {
+      // LINQ ordering is stable, so the last key applied wins. The result is grade descending,
+      // then level descending, then table id, then part id.
+      this.datas = this.datas.OrderBy<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToList<KnightPartsList.Data>();
+      this.datas = this.datas.OrderBy<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.info.KnightPartsTable_Id)).ToList<KnightPartsList.Data>();
+      this.datas = this.datas.OrderByDescending<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.level)).ToList<KnightPartsList.Data>();
+      this.datas = this.datas.OrderByDescending<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.info.Parts_Grade)).ToList<KnightPartsList.Data>();
+      // The parallel lists are rebuilt in the new order of datas. HasPotential needs no change
+      // because it is keyed by id.
+      this.HasIds.Clear();
+      this.HasSourceIds.Clear();
+      this.HasLevels.Clear();
+      this.HasBonusSkillValue.Clear();
+      this.HasLocks.Clear();
+      for (int index = 0; index < this.datas.Count; ++index)
+      {
+        this.HasIds.Add(this.datas[index].id);
+        this.HasSourceIds.Add(this.datas[index].info.KnightPartsTable_Id);
+        this.HasLevels.Add(this.datas[index].level);
+        this.HasBonusSkillValue.Add(this.datas[index].bonusValue);
+        this.HasLocks.Add(this.datas[index].isLock);
+      }
+      this.SaveData(false, true);
+    }
+
+    public double GetStat(Stat stat)
+    {
+      if (this.datas == null)
+        this.GetDatas();
+      int[] preset = this.Preset[this.PresetNumber - 1];
+      bool flag = false;
+      for (int index = 0; index < preset.Length; ++index)
+      {
+        if (preset[index] > 0)
+        {
+          flag = true;
+          break;
+        }
+      }
+      // When no slot in the current preset is filled, every stat is 0 and the loops below are
+      // skipped.
+      if (!flag)
+        return 0.0;
+      double num1 = 0.0;
+      for (int index = 0; index < this.datas.Count; ++index)
+      {
+        KnightPartsList.Data data = this.datas[index];
+        if (KnightPartsData.ContainsKnightPart(preset, data.id))
+        {
+          KnightPartsInfo info = data.info;
+          if (info.Equip_Skill == stat)
+            num1 += info.Equip_Skill_Value * UnityEngine.Mathf.Pow(info.Equip_Skill_Rate_Value, (float) data.level);
+        }
+      }
+      for (int index = 0; index < this.datas.Count; ++index)
+      {
+        KnightPartsList.Data data = this.datas[index];
+        if (KnightPartsData.ContainsKnightPart(preset, data.id) && data.info.Bonus_Skill == stat)
+          num1 += data.bonusValue;
+      }
+      for (int index = 0; index < this.datas.Count; ++index)
+      {
+        KnightPartsList.Data data = this.datas[index];
+        if (KnightPartsData.ContainsKnightPart(preset, data.id) && data.info.Special_Skill == stat)
+          num1 += data.info.Special_Skill_Value;
+      }
+      for (int index1 = 0; index1 < this.datas.Count; ++index1)
+      {
+        KnightPartsList.Data data = this.datas[index1];
+        if (KnightPartsData.ContainsKnightPart(preset, data.id))
+        {
+          KnightPartsInfo info = data.info;
+          int setGroupId = info.Set_Group_Id;
+          // A set group's bonus is added once, by the first equipped member in datas order, even
+          // when several of its members are equipped.
+          if (setGroupId > 0 && !KnightPartsData.HasEarlierEquippedSetGroup(this.datas, preset, index1, setGroupId))
+          {
+            int num2 = 0;
+            for (int index2 = 0; index2 < this.datas.Count; ++index2)
+            {
+              if (this.datas[index2].info.Set_Group_Id == setGroupId && KnightPartsData.ContainsKnightPart(preset, this.datas[index2].id))
+                ++num2;
+            }
+            // With n members of a group equipped, only the first n set entries are unlocked. Only
+            // the first unlocked entry that matches the stat is added.
+            int num3 = Math.Min(num2, info.Set_Skill.Length);
+            for (int index2 = 0; index2 < num3; ++index2)
+            {
+              if (info.Set_Skill[index2] == stat)
+              {
+                num1 += info.Set_Skill_Value[index2];
+                break;
+              }
+            }
+          }
+        }
+      }
+      for (int index1 = 0; index1 < this.datas.Count; ++index1)
+      {
+        KnightPartsList.Data data = this.datas[index1];
+        if (KnightPartsData.ContainsKnightPart(preset, data.id))
+        {
+          for (int index2 = 0; index2 < data.potenDatas.Length; ++index2)
+          {
+            if (data.potenDatas[index2].stat == stat)
+              num1 += data.potenDatas[index2].value;
+          }
+        }
+      }
+      return num1;
+    }
+
+    private static bool ContainsKnightPart(int[] preset, int partId)
+    {
+      for (int index = 0; index < preset.Length; ++index)
+      {
+        if (preset[index] == partId)
+          return true;
+      }
+      return false;
+    }
+
+    /// <summary>
+    /// This is true when an equipped part of the same set group appears before position
+    /// endExclusive. GetStat uses it to add each set bonus only once.
+    /// </summary>
+    private static bool HasEarlierEquippedSetGroup(List<KnightPartsList.Data> parts, int[] preset, int endExclusive, int setGroupId)
+    {
+      for (int index = 0; index < endExclusive; ++index)
+      {
+        if (parts[index].info.Set_Group_Id == setGroupId && KnightPartsData.ContainsKnightPart(preset, parts[index].id))
+          return true;
+      }
+      return false;
+    }
+
+    public KnightPartsList.Data GetEquipParts(KnightPartsType type)
+    {
+      if (this.datas == null)
+        this.GetDatas();
+      // At most one part of a type can match, because the preset holds one slot per type. Returns
+      // null when that slot is empty.
+      return this.datas.Exists((Predicate<KnightPartsList.Data>) (x =>
+      {
+        if (x.info.Parts_Type == type)
+          return ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(x.id);
+        return false;
+      })) ? this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == type && ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(x.id))) : (KnightPartsList.Data) null;
+    }
+  }
+}
