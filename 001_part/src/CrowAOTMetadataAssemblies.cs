@@ -1,4 +1,4 @@
-public static class FennoMexMetadataAssemblies
+public static class CrowAOTMetadataAssemblies
 {
     /// <summary>
     /// Names keep the .dll extension; each must name an ahead-of-time compiled assembly that ships
