@@ -34,6 +34,7 @@ public abstract class Singleton<T> : MonoBehaviour where T : MonoBehaviour
         }
     }
 
+    public static T I => Instance;
 
     // Awake is called automatically after the object is actived.
     protected virtual void Awake()

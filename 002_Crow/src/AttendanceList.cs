@@ -1,4 +1,3 @@
-using CrowAOT.Table;
 
 public class AttendanceList : CustomList<AttendanceList.Data>
 {

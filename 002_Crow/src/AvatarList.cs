@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CrowAOT.Table;
 using UnityEngine;
 
 public class AvatarList : CustomList<AvatarList.Data>

@@ -1244,14 +1244,14 @@ public class BackendChatManagerV2 : Singleton<BackendChatManagerV2>
         }
 
         FirebaseFunctionsManager.Instance.ReportChatMessage(
-            targetMessagePushKey: msgInfo.pushKey,
+            pushKey: msgInfo.pushKey,
             channelId: GlobalChannelInfo?.ChannelId ?? string.Empty,
-            reasonCode: reasonCode,
-            successCallback: () =>
+            reason: reasonCode,
+            onSuccess: () =>
             {
                 Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Popup/Notice/Chat/User_Info/Report/Success"));
             },
-            errorCallback: err =>
+            onFail: err =>
             {
                 if (err == ERROR_MESSAGE.TOO_MANY_REPORT)
                     OnError(ERROR_MESSAGE.TOO_MANY_REPORT, null);

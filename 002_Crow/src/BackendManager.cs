@@ -700,7 +700,7 @@ public class BackendManager : Singleton<BackendManager>
     /// </summary>
     private IEnumerator ReturnToTitleForAccountBan(string reason)
     {
-        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.NONE)
+        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             yield return null;
 
         if (Singleton<CustomSceneManager>.Instance.CurrentScene != CustomSceneManager.Scene.Title)
@@ -837,14 +837,14 @@ public class BackendManager : Singleton<BackendManager>
     {
         var loginTimer = System.Diagnostics.Stopwatch.StartNew();
         Singleton<FirebaseAuthManager>.Instance.CheckAutoLogin(
-            onComplete: () =>
+            onSuccess: () =>
             {
                 BootTrace.Mark("backend.check_auto_login", "ok took=" + loginTimer.ElapsedMilliseconds + "ms");
                 autoLoginTransientRetryCount = 0;
                 isLogin = true;
                 NextStep();
             },
-            onLoginFail: () =>
+            onFail: () =>
             {
                 BootTrace.Mark("backend.check_auto_login", "fail took=" + loginTimer.ElapsedMilliseconds + "ms");
                 autoLoginTransientRetryCount = 0;
@@ -1144,7 +1144,7 @@ public class BackendManager : Singleton<BackendManager>
         }
 
         Singleton<FirebaseAuthManager>.Instance.GoogleLogin(idToken,
-            onComplete: () =>
+            onSuccess: () =>
             {
                 // Only the version is compared here, not the UID: the Firebase sign-in itself
                 // replaces UserId, so the UID captured before the request would no longer match
@@ -1196,7 +1196,7 @@ public class BackendManager : Singleton<BackendManager>
 
         LogLoginTry("apple");
         Singleton<FirebaseAuthManager>.Instance.AppleNativeLogin(
-            onComplete: () =>
+            onSuccess: () =>
             {
                 if (!IsCurrentTitleLoginRequest(requestVersion))
                     return;
@@ -1256,7 +1256,7 @@ public class BackendManager : Singleton<BackendManager>
                 {
                     LogLoginTry("guest");
                     Singleton<FirebaseAuthManager>.Instance.GuestLogin(
-                        onComplete: () =>
+                        onSuccess: () =>
                         {
                             if (!IsCurrentTitleLoginRequest(requestVersion))
                                 return;
@@ -1293,7 +1293,7 @@ public class BackendManager : Singleton<BackendManager>
         LogLoginTry("guest");
         var guestLoginTimer = BootTrace.Begin("backend.silent_guest_login");
         Singleton<FirebaseAuthManager>.Instance.GuestLogin(
-            onComplete: () =>
+            onSuccess: () =>
             {
                 guestLoginTimer.Stop("ok");
                 if (!IsCurrentTitleLoginRequest(requestVersion))
@@ -1452,7 +1452,7 @@ public class BackendManager : Singleton<BackendManager>
         if (Singleton<FirebaseManager>.HasInstance && !string.IsNullOrEmpty(gamerId))
             Singleton<FirebaseManager>.Instance.SetUserId(gamerId);
 
-        Singleton<FirebaseAuthManager>.Instance.PostLoginSetup(onComplete: (ok) =>
+        Singleton<FirebaseAuthManager>.Instance.PostLoginSetup(onDone: (ok) =>
         {
             if (!ok)
             {
@@ -1807,7 +1807,7 @@ public class BackendManager : Singleton<BackendManager>
         Debug.Log("GetChartList");
         Singleton<FirebaseChartManager>.Instance.GetAllCharts(
             onComplete: () => NextStep(),
-            onFail: () =>
+            onError: () =>
             {
                 Singleton<PopupManager>.Instance.Message(
                     TextManager.Get("Popup/SystemMsg/Network_Error/Title"),
@@ -2907,7 +2907,7 @@ public class BackendManager : Singleton<BackendManager>
     /// </summary>
     private IEnumerator ReturnToTitleForRuntimeGate()
     {
-        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.NONE)
+        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             yield return null;
 
         if (Singleton<CustomSceneManager>.Instance.CurrentScene == CustomSceneManager.Scene.Title)
@@ -3019,7 +3019,7 @@ public class BackendManager : Singleton<BackendManager>
             {
                 Singleton<DataManager>.Instance.GetTable<User.RankData>("RankData").UpdateScore(
                     amount,
-                    onSuccess: () => battleScoreSyncQueue.Complete(ticket));
+                    onComplete: () => battleScoreSyncQueue.Complete(ticket));
             }
             catch (Exception exception)
             {
@@ -3575,7 +3575,7 @@ public class BackendManager : Singleton<BackendManager>
         {
             DataManager dataManager = Singleton<DataManager>.Instance;
             Chart.CostType costType = data.type == Chart.GachaType.Costume
-                ? Chart.CostType.CostumeGemCash
+                ? Chart.CostType.CostumeMTL
                 : Chart.CostType.Gold;
             // Costume summons cost costume gems and all others gold; the total is price times
             // count, for example 100 × 10 = 1000.
@@ -3742,7 +3742,7 @@ public class BackendManager : Singleton<BackendManager>
     {
         return Singleton<CustomSceneManager>.HasInstance &&
             Singleton<CustomSceneManager>.Instance.CurrentScene == CustomSceneManager.Scene.Main &&
-            Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.NONE &&
+            Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None &&
             Singleton<PopupManager>.HasInstance &&
             !Singleton<PopupManager>.Instance.isFade;
     }

@@ -95,11 +95,11 @@ public class Background : MonoBehaviour
         }
 
         MapWeatherSetting weather = MapWeatherConfig.Get(mapKey);
-        // Rain is scaled every time, with None intensity when the map is not rainy. Snow is
+        // Rain is scaled every time, with Normal intensity when the map is not rainy. Snow is
         // restored from the baseline when not snowy.
         MapWeatherConfig.ScaleRain(rain, authoredRain,
             weather.Kind == MapWeather.Rain
-                ? weather.Intensity : MapWeatherIntensity.None);
+                ? weather.Intensity : MapWeatherIntensity.Normal);
         if (weather.Kind == MapWeather.Snow)
             MapWeatherConfig.ScaleSnow(snow, authoredSnow, weather.Intensity);
         else

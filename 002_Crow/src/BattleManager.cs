@@ -6,7 +6,6 @@ using Crow.Guild;
 using Firebase.Auth;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Profiling;
 using UniRx;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
@@ -1395,7 +1394,7 @@ public class BattleManager : Singleton<BattleManager>
                     // Warm every reward batch that a terminal reward might spawn.
                     int maximumVisibleBatches = stageInfo == null || stageInfo.Reward_Type == null ? 0 : stageInfo.Reward_Type.Length;
                     int equipmentBatches = stageInfo == null || stageInfo.Equipment_Id == null ? 0 : stageInfo.Equipment_Id.Length;
-                    int eventCoinBatch = Singleton<DataManager>.Instance.eventCoinDropCostType == Chart.CostType.Empty ? 0 : 1;
+                    int eventCoinBatch = Singleton<DataManager>.Instance.eventCoinDropCostType == Chart.CostType.None ? 0 : 1;
                     int warmupBatches = Mathf.Max(4, maximumVisibleBatches + equipmentBatches + eventCoinBatch);
                     yield return Singleton<EffectManager>.Instance.PreLoadAsync("field_coin", warmupBatches);
                     fieldCoinPoolPreloaded = true;
@@ -1834,7 +1833,7 @@ public class BattleManager : Singleton<BattleManager>
 
         for (int i = 0; i < normalStageMissionData.Count; i++)
         {
-            if (normalStageMissionData[i].progress == User.MissionProgressType.Progressing)
+            if (normalStageMissionData[i].progress == User.MissionProgressType.None)
             {
                 if (isFailed == true)
                 {

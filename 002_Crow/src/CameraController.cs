@@ -405,7 +405,7 @@ public class CameraController : MonoBehaviour
 
     public void Shake(float duration, float strength)
     {
-        if (CustomSceneManager.Instance.state != SceneType.BATTLE)
+        if (CustomSceneManager.Instance.state != CustomSceneManager.State.None)
         {
             return;
         }

@@ -177,7 +177,7 @@ public class CharacterEnemy : Character {
         } else {
             // On normal stages, rewards of an expensive type are only logged to analytics and not
             // queued here, while the rest are queued. Other stages charge every reward at once.
-            if(Singleton<BattleManager>.Instance.type == BattleManager.Type.NormalStage) {
+            if(Singleton<BattleManager>.Instance.type == BattleManager.Type.Normal) {
                 Singleton<FirebaseManager>.Instance.CheckFirstGetEquipment(rewards, 6);
                 expensiveRewards.Clear();
                 for(int i = 0; i < rewards.Count; i++) {

@@ -252,7 +252,7 @@ public class CharacterMove : MonoBehaviour
 
     public void Force(float force, float angle)
     {
-        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.SceneState.NONE)
+        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             return;
 
         if (character == null || !character.IsAlive)
@@ -306,7 +306,7 @@ public class CharacterMove : MonoBehaviour
 
     public void Skill(float angle, float distance)
     {
-        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.SceneState.NONE)
+        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             return;
 
         if (character == null || !character.IsAlive)
@@ -404,7 +404,7 @@ public class CharacterMove : MonoBehaviour
             {
                 // Leaving the scene or the battle ends the dash early but still invokes the
                 // callback.
-                if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.SceneState.NONE ||
+                if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None ||
                     Singleton<BattleManager>.HasInstance == false || Singleton<BattleManager>.Instance.isBattle == false)
                 {
                     IsLock = false;

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Chart;
+using static Chart;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
@@ -466,7 +466,7 @@ public class ChartContentsLock : MonoBehaviour
             {
                 Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get(info.ContentsLockTable_Desc));
             }
-            else if(info.Dungeon_Lock && Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.Adventure)
+            else if(info.Dungeon_Lock && Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal)
             {
                 Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Popup/Notice/Menu/Unlcok/Desc/DungeonLock"));
             }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using static Chart;
+using StringInfo = System.Globalization.StringInfo;
 
 /// <summary>
 /// 금칙어 필터 Manager.<br />

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using CustomJalrito;
 using Crow.Guild;
 
 public class ChatItem : MonoBehaviour

@@ -1,5 +1,4 @@
 using System;
-using CCS;
 using LitJson;
 
 public class ChatList : CustomList<ChatList.Data>

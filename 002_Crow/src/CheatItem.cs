@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using BackendCustom;
-using Chart;
+using static Chart;
 using Crow;
 using Crow.Guild;
 using Newtonsoft.Json.Linq;
@@ -429,7 +429,7 @@ public class CheatManager : MonoBehaviour
                 var id = int.Parse(missionId.text, CultureInfo.InvariantCulture);
                 var value = double.Parse(missionValue.text, CultureInfo.InvariantCulture);
 
-                DataManager.Instance.UpdateMissionCount(type, value, id, isOverride: true);
+                DataManager.Instance.UpdateMissionCount(type, value, id, sum: false);
             }
             catch (Exception e)
             {
@@ -590,7 +590,7 @@ public class CheatManager : MonoBehaviour
 
     public void ClickOpenGuild()
     {
-        Crow.Guild.GuildManager.Instance.OpenEntry();
+        GuildManager.Instance.OpenEntry();
     }
 
     /// <summary>
@@ -619,17 +619,17 @@ public class CheatManager : MonoBehaviour
                 }
                 // Local tickets are filled before the message, and the boss view is refreshed
                 // last, so it reads the updated state.
-                if (Crow.Guild.GuildEconomyManager.HasInstance)
+                if (GuildEconomyManager.HasInstance)
                 {
-                    Crow.Guild.GuildEconomyManager.Instance.DevFillTickets();
+                    GuildEconomyManager.Instance.DevFillTickets();
                 }
                 PopupManager.Instance.SimpleMessage(
                     "길드 입장권 " +
                     ((json == null) ? null : json["balance"]) +
                     "장 · 오늘 도전 횟수 초기화");
-                if (Crow.Guild.GuildBossManager.HasInstance)
+                if (GuildBossManager.HasInstance)
                 {
-                    Crow.Guild.GuildBossManager.Instance.Refresh();
+                    GuildBossManager.Instance.Refresh();
                 }
             },
             delegate (GuildTransportError error)

@@ -99,7 +99,7 @@ public class ContentsLockButton : MonoBehaviour
         }
 
         if (isOnlyNormalStageType && Singleton<BattleManager>.HasInstance &&
-            Singleton<BattleManager>.Instance.type != BattleManager.Type.Adventure) // adventure만 입장 가능한 경우.
+            Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal) // adventure만 입장 가능한 경우.
         {
             gameObject.SetActive(true);
             text.text = string.Format("can not enter in dungeon");
@@ -123,7 +123,7 @@ public class ContentsLockButton : MonoBehaviour
     public void Click()
     {
         if (isOnlyNormalStageType && Singleton<BattleManager>.HasInstance &&
-            Singleton<BattleManager>.Instance.type != BattleManager.Type.Adventure) // adventure만 입장 가능한 경우.
+            Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal) // adventure만 입장 가능한 경우.
         {
             Singleton<PopupManager>.Instance.SimpleMessage("can not enter in dungeon");
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq;
-using Chart;
+using static Chart;
 using Crow;
 using Crow.Guild;
 using UniRx;

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using Newtonsoft.Json;
 using System.Collections;
 using System.Collections.Generic;
@@ -448,7 +448,7 @@ public class CostTooltip : MonoBehaviour
                 levelText.text = "Lv." + skillData.level.ToString();
 
                 // The attribute icon is only shown for skills that have an attribute.
-                if (skillData.limitInfo.Skill_Property != Crow.SkillAttribute.None)
+                if (skillData.limitInfo.Skill_Property != SkillAttribute.None)
                 {
                     skillAttributeImage.gameObject.SetActive(true);
                     SkillAttributeInfo skillAttributeInfo = Singleton<GameManager>.Instance.GetSkillAttributeInfo(skillData.limitInfo.Skill_Property);

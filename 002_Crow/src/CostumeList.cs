@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using DG.Tweening;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Broadcasts grade-based focus and disable states to every row. The casts assume every list item

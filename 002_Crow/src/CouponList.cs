@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Coupon chart rows. All display logic is in CouponListItem.

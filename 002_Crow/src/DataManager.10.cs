@@ -120,10 +120,10 @@ public partial class DataManager : Singleton<DataManager>
             if (current < mission.Mission_Value)
                 continue;
 
-            if (!reward && mission.Reward_Type != Chart.ItemType.None && !received)
+            if (!reward && mission.Reward_Type != Chart.CostType.None && !received)
                 reward = true;
 
-            if (!advertise && mission.Reward_Ads_Type != Chart.ItemType.None && !receivedAds)
+            if (!advertise && mission.Reward_Ads_Type != Chart.CostType.None && !receivedAds)
                 advertise = true;
 
             // Both flags only ever turn on, so the scan stops once both are set.
@@ -144,8 +144,8 @@ public partial class DataManager : Singleton<DataManager>
     /// </summary>
     public static bool AreArenaMissionsActive()
     {
-        return Arena.ArenaEntryPolicy.CanUseService() &&
-               Arena.ArenaSeasonClock.Phase == Arena.ArenaSeasonPhase.InProgress;
+        return Crow.Arena.ArenaEntryPolicy.CanUseService() &&
+               Crow.Arena.ArenaSeasonClock.Phase == Crow.Arena.ArenaSeasonPhase.InProgress;
     }
 
     /// <summary>
@@ -160,8 +160,8 @@ public partial class DataManager : Singleton<DataManager>
         if (data.info.Category == Chart.MissionCategory.Repeat)
             return true;
 
-        return (data.info.Reward_Type != Chart.ItemType.None && !data.receive) ||
-               (data.info.Reward_Ads_Type != Chart.ItemType.None && !data.receiveAds);
+        return (data.info.Reward_Type != Chart.CostType.None && !data.receive) ||
+               (data.info.Reward_Ads_Type != Chart.CostType.None && !data.receiveAds);
     }
 
     /// <summary>

@@ -265,11 +265,11 @@ public partial class DataManager : Singleton<DataManager>
         {
             case nameof(User.EventData):
                 return 1;
-            case nameof(User.WhitedayData):
+            case User.TableName.WhiteDay:
                 return 2;
-            case nameof(User.FamilyMonthData):
+            case User.TableName.FamilyMonthData:
                 return 3;
-            case nameof(User.FlowerDayData):
+            case User.TableName.FlowerDayData:
                 return 4;
             case "SummerEvent1":
                 return 5;

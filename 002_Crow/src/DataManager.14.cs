@@ -9,7 +9,7 @@ using UnityEngine.Events;
 using Unity.Profiling;
 
 using static Chart;
-using static User;
+using User;
 
 public partial class DataManager
 {

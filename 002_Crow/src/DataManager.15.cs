@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -87,7 +87,7 @@ public partial class DataManager : Singleton<DataManager>
             foreach (var row in table.rows)
             {
                 // When several coin-drop events are current, the last matching row wins.
-                if (row.Type == EventType.CoinDrop && row.IsCurrentDate())
+                if (row.Type == Chart.EventType.CoinDrop && row.IsCurrentDate())
                 {
                     eventDailyRow = row;
                 }
@@ -682,8 +682,8 @@ public partial class DataManager : Singleton<DataManager>
         };
         if (type == GachaType.Weapon || type == GachaType.Core || type == GachaType.Ring)
         {
-            var equipmentType = type == GachaType.Weapon ? EquipmentList.Type.WEAPON
-                : type == GachaType.Core ? EquipmentList.Type.CORE : EquipmentList.Type.RING;
+            var equipmentType = type == GachaType.Weapon ? EquipmentList.Type.Weapon
+                : type == GachaType.Core ? EquipmentList.Type.Core : EquipmentList.Type.Ring;
             // Falls back to UpdateEquipmentData when nothing is stored yet. The shown grade comes
             // from that data, not the roll.
             var equipment = GetEquipmentData(equipmentType, entry.ItemId)

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
-using BACKEND;
-using Chart;
+using static Chart;
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using DG.Tweening.Core.Easing;
 using Firebase.Analytics;
 
 public partial class DataManager : Singleton<DataManager>

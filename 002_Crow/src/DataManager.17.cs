@@ -5,15 +5,12 @@ using System.Linq;
 using LitJson;
 using Newtonsoft.Json;
 using UnityEngine;
-using UserTable;
-using static NotificationManager;
-using static RewardViewPopup;
-using static User;
+using User;
 
 /// <summary>
 /// Singleton that holds each loaded user record in userDatas, keyed by table name.
 /// </summary>
-public class DataManager : Singleton<DataManager>
+public partial class DataManager : Singleton<DataManager>
 {
     /// <summary>
     /// 로드된 유저 데이터로 파싱후 유니티에서 사용하기 좋은 형태로 변환
@@ -38,7 +35,7 @@ public class DataManager : Singleton<DataManager>
         // cases that use AddUserData receive preDeserialized; the others always parse rawData.
         switch (tableName)
         {
-            case TableName.playerData:
+            case TableName.Player:
                 var playerData = new User.PlayerData();
                 if (string.IsNullOrEmpty(rawData))
                     userDatas.Add(tableName, playerData.Create(tableName));
@@ -64,7 +61,7 @@ public class DataManager : Singleton<DataManager>
                 // This runs for both new and parsed player records.
                 ACManager.Instance.SetTimeZone();
                 break;
-            case TableName.growthData:
+            case TableName.Growth:
                 var growthLevel = AddUserData<User.GrowthLevelData>(tableName, rawData, preDeserialized);
 
                 var growthTable = GetChart<Chart.GrowthLevelTable>("StatGrow");
@@ -113,7 +110,7 @@ public class DataManager : Singleton<DataManager>
 
 
                 break;
-            case TableName.growthHighData:
+            case TableName.GrowthHigh:
                 var growthHighData = AddUserData<User.GrowthHighData>(tableName, rawData, preDeserialized);
 
                 var highGrowthTable = GetChart<Chart.HighLevelTable>("HighStatGrow");
@@ -134,7 +131,7 @@ public class DataManager : Singleton<DataManager>
                     }
                 }
                 break;
-            case TableName.coinData:
+            case TableName.Coin:
                 var coinData = new User.CoinData();
                 if (string.IsNullOrEmpty(rawData))
                     userDatas.Add(tableName, coinData.Create(tableName));
@@ -175,7 +172,7 @@ public class DataManager : Singleton<DataManager>
                     }
                 }
                 break;
-            case TableName.coinUseData:
+            case TableName.CoinUse:
                 var coinUseData = new User.CoinUseData();
                 if (string.IsNullOrEmpty(rawData))
                     userDatas.Add(tableName, coinUseData.Create(tableName));
@@ -186,7 +183,7 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, coinUseData);
                 }
                 break;
-            case TableName.growthLevelData:
+            case TableName.GrowthUpgrade:
                 var growthLevelUpgrade = AddUserData<User.GrowthUpgradeData>(tableName, rawData, preDeserialized);
 
                 var growthLevelTable = GetChart<Chart.GrowthUpgradeTable>("LevelStatGrow");
@@ -208,7 +205,7 @@ public class DataManager : Singleton<DataManager>
                 }
 
                 break;
-            case TableName.treasureData:
+            case TableName.GrowthRune:
                 var gawi = AddUserData<User.GrowthRuneData>(tableName, rawData, preDeserialized);
 
                 var growthRuneTable = GetChart<Chart.GrowthRuneTable>("Treasure");
@@ -237,7 +234,7 @@ public class DataManager : Singleton<DataManager>
                     gawi.SaveData(apply: false, immediately: true);
                 }
                 break;
-            case TableName.jobData: 
+            case TableName.GrowthOption: 
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var job = new User.GrowthOptionData();
@@ -251,22 +248,22 @@ public class DataManager : Singleton<DataManager>
                 }
                 break;
 
-            case TableName.weaponData:
-            case TableName.coreData:
-            case TableName.ringData:
+            case TableName.Weapon:
+            case TableName.Core:
+            case TableName.Ring:
                 //장비 공동 
                 var equip = AddUserData<EquipmentData>(tableName, rawData, preDeserialized);
                 // Only the three equipment tables enter this branch, and each assigns ing below.
                 int[] ing = null;
                 switch (tableName)
                 {
-                    case TableName.weaponData:
+                    case TableName.Weapon:
                         ing = GetChart<Chart.WeaponTable>("Weapon").rows.Select(x => x.WeaponTable_Id).Distinct().ToArray();
                         break;
-                    case TableName.coreData:
+                    case TableName.Core:
                         ing = GetChart<Chart.CoreTable>("Core").rows.Select(x => x.CoreTable_Id).Distinct().ToArray();
                         break;
-                    case TableName.ringData:
+                    case TableName.Ring:
                         ing = GetChart<Chart.RingTable>("Ring").rows.Select(x => x.RingTable_Id).Distinct().ToArray();
                         break;
                 }
@@ -299,7 +296,7 @@ public class DataManager : Singleton<DataManager>
                     equip.SaveData(apply:false, immediately:true);
                 }
                 break;
-            case TableName.costumeData:
+            case TableName.Costume:
                 var costume = AddUserData<User.EquipmentData>(tableName, rawData, preDeserialized);
                 // Chart IDs are de-duplicated before reconciling. The condition below joins the
                 // two calls with a non-short-circuit |, so ClampToChart always runs even when
@@ -315,10 +312,10 @@ public class DataManager : Singleton<DataManager>
                 }
                 break;
 
-            case TableName.stageData:
+            case TableName.Stage:
                 var stageData = AddUserData<User.StageData>(tableName, rawData, preDeserialized);
                 // This reads the record back through the literal key "StageData", which is the
-                // object just added only if TableName.stageData has that value. A record without
+                // object just added only if TableName.Stage has that value. A record without
                 // DungeonClearCount gets an empty dictionary.
                 if (((User.StageData)userDatas["StageData"]).DungeonClearCount == null)
                     ((User.StageData)userDatas["StageData"]).DungeonClearCount = new Dictionary<BattleManager.Type, int>();
@@ -331,7 +328,7 @@ public class DataManager : Singleton<DataManager>
 
                 break;
 
-            case TableName.skillData:
+            case TableName.Skill:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var skillData = new User.SkillData();
@@ -353,7 +350,7 @@ public class DataManager : Singleton<DataManager>
                     }
                 }
                 break;
-            case TableName.periodicData:
+            case TableName.PeriodData:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var periodicData = new User.PeriodData();
@@ -382,7 +379,7 @@ public class DataManager : Singleton<DataManager>
                 // This runs after playTime and monsterKill have been set from the period record.
                 InitOfflineRewardInfo();
                 break;
-            case TableName.stageJudgmentData:
+            case TableName.StageMissionData:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var stageMisson = new User.StageMissionData();
@@ -399,10 +396,10 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, stageMissonData);
                 }
                 break;
-            case TableName.gachaData:
+            case TableName.GachaData:
                 var gachaData = AddUserData<User.GachaData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.flameData:
+            case TableName.Pet:
                 var petData = AddUserData<User.PetData>(tableName, rawData, preDeserialized);
 
                 var petTable = GetChart<Chart.PetTable>("SpiritStat");
@@ -444,7 +441,7 @@ public class DataManager : Singleton<DataManager>
                     petData.SaveData(apply: false, immediately: true);
                 }
                 break;
-            case TableName.passData:
+            case TableName.Pass:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var pass = new User.PassData();
@@ -457,7 +454,7 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, periodicData);
                 }
                 break;
-            case TableName.shopData:
+            case TableName.Shop:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var shopDatasss = new User.ShopData();
@@ -473,10 +470,10 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, periodicData);
                 }
                 break;
-            case TableName.attendanceData:
+            case TableName.Attendance:
                 var attendanceData = AddUserData<User.AttendanceData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.avatarData:
+            case TableName.Avatar:
                 var avatarData = AddUserData<User.AvatarData>(tableName, rawData, preDeserialized);
                 
                 // 차트 ID 목록 가져오기
@@ -505,7 +502,7 @@ public class DataManager : Singleton<DataManager>
                     avatarData.SaveData(apply: false, immediately: true);
                 }
                 break;
-            case TableName.missionData:
+            case TableName.Mission:
                 var missionData = AddUserData<User.MissionData>(tableName, rawData, preDeserialized);
 
                 var missionChartIds = GetChart<Chart.MissionTable>("Mission").rows.Select(x => x.MissionTable_Id).ToArray();
@@ -544,50 +541,50 @@ public class DataManager : Singleton<DataManager>
                     IsContentsUnlockedWithParent(Chart.ContentsCategory.Event, Chart.ContentsSubCategory.NewMission)))
                     missionData.SaveData(apply: false, immediately: true);
                 break;
-            case TableName.mailCouponHistory:
+            case TableName.RewardHistory:
                 var rewardHistoryData = AddUserData<User.RewardHistoryData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.rankData:
+            case TableName.Rank:
                 AddUserData<User.RankData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.eventDailyData:
+            case TableName.EventDaily:
                 AddUserData<User.EventDailyData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.guildLocalData:
+            case TableName.GuildLocal:
                 AddUserData<User.GuildLocalData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.firstScoutData:
+            case TableName.FirstScout:
                 AddUserData<User.FirstScoutData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.arenaLocalData:
+            case TableName.ArenaLocal:
                 AddUserData<User.ArenaLocalData>(tableName, rawData, preDeserialized);
                 break;
             // 이벤트 테이블
-            case TableName.eventData:
-            case TableName.whitedayData:
-            case TableName.familyMonthData:
-            case TableName.flowerDayData:
-            case TableName.summerEvent1Data:
-            case TableName.summerEvent2Data:
-            case TableName.fallEventData:
-            case TableName.halloweenEventData:
-            case TableName.christmasEventData:
-            case TableName.valentineEventData:
-            case TableName.newSemesterEventData:
-            case TableName.weddingEventData:
-            case TableName.weddingEventData2:
-            case TableName.balloonEventData:
-            case TableName.martialArtsEventData:
-            case TableName.martialArtsEventData2:
-            case TableName.fallSemesterEventData:
-            case TableName.fairytaleEventData:
-            case TableName.artEventData:
-            case TableName.fishingEventData:
-            case TableName.newYearEvent2Data:
-            case TableName.dumplingEventData:    
-            case TableName.breadEventData:     
-            case TableName.healthEventData:
-            case TableName.healthEventData2:
+            case TableName.EventData:
+            case TableName.WhiteDay:
+            case TableName.FamilyMonthData:
+            case TableName.FlowerDayData:
+            case TableName.SummerEvent1:
+            case TableName.SummerEvent2:
+            case TableName.FallEvent:
+            case TableName.HalloweenEvent:
+            case TableName.ChristmasEvent:
+            case TableName.ValentineEvent:
+            case TableName.NewSemester:
+            case TableName.WeddingEvent:
+            case TableName.WeddingEvent2:
+            case TableName.BalloonEvent:
+            case TableName.MartialArtsEvent:
+            case TableName.MartialArtsEvent2:
+            case TableName.FallSemesterEvent:
+            case TableName.FairytaleEvent:
+            case TableName.ArtEvent:
+            case TableName.FishingEvent:
+            case TableName.NewYearEvent2:
+            case TableName.DumplingEvent:    
+            case TableName.BreadEvent:     
+            case TableName.HealthEvent:
+            case TableName.HealthEvent2:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var eventData = new User.EventData();
@@ -647,7 +644,7 @@ public class DataManager : Singleton<DataManager>
                         eventData.SaveData(apply: false, immediately: true);
                 }
                 break;
-            case TableName.buffData:
+            case TableName.BuffData:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var buffData = new User.BuffData();
@@ -660,10 +657,10 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, buffData);
                 }
                 break;
-            case TableName.artifactData:
+            case TableName.Artifact:
                 AddUserData<User.ArtifactData>(tableName, rawData, preDeserialized);
                 break;
-            case TableName.friendsData:
+            case TableName.FriendsData:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var friends = new User.FriendsData();
@@ -676,7 +673,7 @@ public class DataManager : Singleton<DataManager>
                     userDatas.Add(tableName, periodicData);
                 }
                 break;
-            case TableName.knightpartsId:
+            case TableName.KnightParts:
                 if (string.IsNullOrEmpty(rawData))
                 {
                     var knightPartsData = new User.KnightPartsData();

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Chart;
+using static Chart;
 using User;
 using Unity.Profiling;
 

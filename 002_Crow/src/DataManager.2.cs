@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using Firebase.Database;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -738,7 +738,7 @@ public partial class DataManager : Singleton<DataManager>
     public bool IsDungeonLockActive(Chart.ContentsLockInfo info)
     {
         // Without a BattleManager instance, no dungeon lock applies.
-        return info != null && info.Dungeon_Lock && Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.None;
+        return info != null && info.Dungeon_Lock && Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal;
     }
 
     public bool IsDungeonLockActive(Chart.ContentsCategory category, Chart.ContentsSubCategory subCategory)
@@ -826,8 +826,8 @@ public partial class DataManager : Singleton<DataManager>
 
     private bool IsSkillSlot(Chart.ContentsCategory category, Chart.ContentsSubCategory subCategory)
     {
-        // This relies on SkillSlot_1 to SkillSlot_6 being contiguous enum values.
-        return category == Chart.ContentsCategory.Skill && subCategory >= Chart.ContentsSubCategory.SkillSlot_1 && subCategory <= Chart.ContentsSubCategory.SkillSlot_6;
+        // This relies on Slot_1 to Slot_6 being contiguous enum values.
+        return category == Chart.ContentsCategory.Skill && subCategory >= Chart.ContentsSubCategory.Slot_1 && subCategory <= Chart.ContentsSubCategory.Slot_6;
     }
 
     /// <summary>

@@ -2,16 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using LitJson;
 using Newtonsoft.Json.Linq;
-using UI;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using User;
-using static GachaRateUpServerData;
 using static Newtonsoft.Json.JsonConvert;
 using TimeZoneInfo = System.TimeZoneInfo;
 
@@ -255,7 +253,7 @@ public partial class DataManager : Singleton<DataManager>
     {
         // The offset is in whole seconds at the game clock's instant; UTC+9 gives 32400.
         int offset = (int)TimeZoneInfo.Local.GetUtcOffset(ACManager.Instance.dateTime.ToUniversalTime()).TotalSeconds;
-        if (chartDatas.ContainsKey(ChartType.TimeZone.ToString()))
+        if (chartDatas.ContainsKey(Chart.TableName.TimeZone))
         {
             // The chart mapping is preferred. Otherwise the first system zone sharing the offset
             // is taken, which may be any of several zones with that offset.
@@ -271,9 +269,9 @@ public partial class DataManager : Singleton<DataManager>
 
     public string GetTimeZoneId()
     {
-        if (userDatas.ContainsKey(UserDataType.PlayerData.ToString()))
+        if (userDatas.ContainsKey(User.TableName.Player))
         {
-            return ((PlayerData)userDatas[UserDataType.PlayerData.ToString()]).TimeZoneId;
+            return ((PlayerData)userDatas[User.TableName.Player]).TimeZoneId;
         }
 
         return "";
@@ -292,7 +290,7 @@ public partial class DataManager : Singleton<DataManager>
         // If the TimeZone chart is not loaded, the offset stays 0 and a custom zone at UTC+0 is
         // built under the given id.
         int offset = 0;
-        if (chartDatas.ContainsKey(ChartType.TimeZone.ToString()))
+        if (chartDatas.ContainsKey(Chart.TableName.TimeZone))
         {
             var timeZoneChart = GetChart<Chart.TimeZoneTable>("TimeZone");
             if (timeZoneChart.rows.Any(x => x.TimeZoneId == timeZoneId))
@@ -327,26 +325,26 @@ public partial class DataManager : Singleton<DataManager>
 		// The coin table is checked first. Treasure rows match when their Res_Image name equals
 		// the CostType name. An empty string means neither table has it, and duplicate matching
 		// rows throw in SingleOrDefault.
-		if (GetChart<Chart.CoinTable>(ChartType.Coin.ToString()).rows.Any(x => x.CoinTable_Title == type))
+		if (GetChart<Chart.CoinTable>(Chart.TableName.Coin).rows.Any(x => x.CoinTable_Title == type))
 		{
-			return TextManager.Get(GetChart<Chart.CoinTable>(ChartType.Coin.ToString()).rows.SingleOrDefault(x => x.CoinTable_Title == type).Coin_Name);
+			return TextManager.Get(GetChart<Chart.CoinTable>(Chart.TableName.Coin).rows.SingleOrDefault(x => x.CoinTable_Title == type).Coin_Name);
 		}
-		else if (GetChart<Chart.GrowthRuneTable>(ChartType.Treasure.ToString()).rows.Any(x => x.Res_Image.ToString() == type.ToString()))
+		else if (GetChart<Chart.GrowthRuneTable>(Chart.TableName.Treasure).rows.Any(x => x.Res_Image.ToString() == type.ToString()))
 		{
-			return TextManager.Get(GetChart<Chart.GrowthRuneTable>(ChartType.Treasure.ToString()).rows.SingleOrDefault(x => x.Res_Image.ToString() == type.ToString()).Treasure_Name);
+			return TextManager.Get(GetChart<Chart.GrowthRuneTable>(Chart.TableName.Treasure).rows.SingleOrDefault(x => x.Res_Image.ToString() == type.ToString()).Treasure_Name);
 		}
 		return string.Empty;
 	}
 
 	public int GetCostIdx(CostType type)
 	{
-		if (GetChart<Chart.CoinTable>(ChartType.Coin.ToString()).rows.Any(x => x.CoinTable_Title == type))
+		if (GetChart<Chart.CoinTable>(Chart.TableName.Coin).rows.Any(x => x.CoinTable_Title == type))
 		{
-			return GetChart<Chart.CoinTable>(ChartType.Coin.ToString()).rows.SingleOrDefault(x => x.CoinTable_Title == type).CoinTable_Id;
+			return GetChart<Chart.CoinTable>(Chart.TableName.Coin).rows.SingleOrDefault(x => x.CoinTable_Title == type).CoinTable_Id;
 		}
-		else if (GetChart<Chart.GrowthRuneTable>(ChartType.Treasure.ToString()).rows.Any(x => x.Res_Image.ToString() == type.ToString()))
+		else if (GetChart<Chart.GrowthRuneTable>(Chart.TableName.Treasure).rows.Any(x => x.Res_Image.ToString() == type.ToString()))
 		{
-			return GetChart<Chart.GrowthRuneTable>(ChartType.Treasure.ToString()).rows.SingleOrDefault(x => x.Res_Image.ToString() == type.ToString()).TreasureTable_Id;
+			return GetChart<Chart.GrowthRuneTable>(Chart.TableName.Treasure).rows.SingleOrDefault(x => x.Res_Image.ToString() == type.ToString()).TreasureTable_Id;
 		}
 
         // 0 means not found. Coin and treasure ids come back the same way, so the caller cannot
@@ -390,35 +388,35 @@ public partial class DataManager : Singleton<DataManager>
 
     public int[] GetGrowthLevelIds()
     {
-        return ((GrowthLevelTable)chartDatas[ChartType.StatGrow.ToString()]).rows.Select(x => x.StatGrow_Id).ToArray();
+        return ((GrowthLevelTable)chartDatas[Chart.TableName.StatGrow]).rows.Select(x => x.StatGrow_Id).ToArray();
     }
 
     public int[] GetGrowthHighIds()
     {
-        return ((HighLevelTable)chartDatas[ChartType.HighStatGrow.ToString()]).rows.Select(x => x.HighStatGrowTable_Id).ToArray();
+        return ((HighLevelTable)chartDatas[Chart.TableName.HighLevel]).rows.Select(x => x.HighStatGrowTable_Id).ToArray();
     }
 
     public int GetGrowthLevelId(Stat stat)
     {
         // Array.Find returns null when no row has this stat, so reading the id throws. Every stat
         // passed here needs a row.
-        return Array.Find(((GrowthLevelTable)chartDatas[ChartType.StatGrow.ToString()]).rows, x => x.Passive_Skill == stat).StatGrow_Id;
+        return Array.Find(((GrowthLevelTable)chartDatas[Chart.TableName.StatGrow]).rows, x => x.Passive_Skill == stat).StatGrow_Id;
     }
 
     public int GetGrowthHighId(Stat stat)
     {
-        return Array.Find(((HighLevelTable)chartDatas[ChartType.HighStatGrow.ToString()]).rows, x => x.Passive_Skill == stat).HighStatGrowTable_Id;
+        return Array.Find(((HighLevelTable)chartDatas[Chart.TableName.HighLevel]).rows, x => x.Passive_Skill == stat).HighStatGrowTable_Id;
     }
 
     public List<GrowthLevelupList.Data> GetGrowthLevelupDatas()
     {
         // Returns null, not an empty list, when the chart is not loaded.
-        if (!chartDatas.ContainsKey(ChartType.StatGrow.ToString()))
+        if (!chartDatas.ContainsKey(Chart.TableName.StatGrow))
         {
             return null;		
         }
 
-        GrowthLevelTable chart = (GrowthLevelTable)chartDatas[ChartType.StatGrow.ToString()];
+        GrowthLevelTable chart = (GrowthLevelTable)chartDatas[Chart.TableName.StatGrow];
         GrowthLevelData user = (GrowthLevelData)userDatas["GrwothData"];
 
         List<GrowthLevelupList.Data> datas = new List<GrowthLevelupList.Data>();
@@ -440,12 +438,12 @@ public partial class DataManager : Singleton<DataManager>
 
     public List<GrowthLevelupHighList.Data> GetGrowthHighDatas()
     {
-        if (!chartDatas.ContainsKey(ChartType.HighStatGrow.ToString()))
+        if (!chartDatas.ContainsKey(Chart.TableName.HighLevel))
         {
             return null;
         }
 
-        HighLevelTable chart = (HighLevelTable)chartDatas[ChartType.HighStatGrow.ToString()];
+        HighLevelTable chart = (HighLevelTable)chartDatas[Chart.TableName.HighLevel];
         GrowthHighData user = (GrowthHighData)userDatas["GrowthHighData"];
 
         List<GrowthLevelupHighList.Data> datas = new List<GrowthLevelupHighList.Data>();
@@ -468,7 +466,7 @@ public partial class DataManager : Singleton<DataManager>
         // The level is raised before the mission update, so the mission sees the new level.
         user.Levelup(stat, count);
 
-        GrowthLevelTable chart = (GrowthLevelTable)chartDatas[ChartType.StatGrow.ToString()];
+        GrowthLevelTable chart = (GrowthLevelTable)chartDatas[Chart.TableName.StatGrow];
         GrowthLevelInfo row = null;
         for (int i = 0; i < chart.rows.Length; i++)
         {
@@ -491,7 +489,7 @@ public partial class DataManager : Singleton<DataManager>
         GrowthHighData user = (GrowthHighData)userDatas["GrowthHighData"];
         user.Levelup(stat, count);
 
-        HighLevelTable chart = (HighLevelTable)chartDatas[ChartType.HighStatGrow.ToString()];
+        HighLevelTable chart = (HighLevelTable)chartDatas[Chart.TableName.HighLevel];
         HighLevelInfo row = null;
         for (int i = 0; i < chart.rows.Length; i++)
         {
@@ -621,7 +619,7 @@ public partial class DataManager : Singleton<DataManager>
 		}
 
 		double ret = 0;
-		JobStageTable chart = GetChart<JobStageTable>(ChartType.JobStage.ToString());
+		JobStageTable chart = GetChart<JobStageTable>(Chart.TableName.JobStage);
 		JobStageInfo row = FindJobStageRowOrMax(chart.rows, idx - 1);
 
 		// Every matching entry adds, so a stat listed twice in a row counts twice.
@@ -633,7 +631,7 @@ public partial class DataManager : Singleton<DataManager>
 			}
 		}
 		// Only the currently selected preset contributes.
-		List<OptionData> datas = GetTable<GrowthOptionData>(TableType.JobData.ToString()).Preset[GetOptionSetNum()];
+		List<OptionData> datas = GetTable<GrowthOptionData>(User.TableName.GrowthOption).Preset[GetOptionSetNum()];
 		for (int i = 0; i < datas.Count; i++)
 		{
 			if (datas[i].id == stat)
@@ -698,7 +696,7 @@ public partial class DataManager : Singleton<DataManager>
 
 	public int[] GetGrowthUpgradeIds()
 	{
-		GrowthUpgradeTable chart = (GrowthUpgradeTable)chartDatas[ChartType.LevelStatGrow.ToString()];
+		GrowthUpgradeTable chart = (GrowthUpgradeTable)chartDatas[Chart.TableName.LevelStatGrow];
 		int[] ret = new int[chart.rows.Length];
 		for (int i = 0; i < chart.rows.Length; i++)
 		{
@@ -709,6 +707,6 @@ public partial class DataManager : Singleton<DataManager>
 
 	public int GetGrowthUpgradeId(Stat stat)
 	{
-		return Array.Find(((GrowthUpgradeTable)chartDatas[ChartType.LevelStatGrow.ToString()]).rows, x => x.Passive_Skill == stat).LevelStatGrow_Id;
+		return Array.Find(((GrowthUpgradeTable)chartDatas[Chart.TableName.LevelStatGrow]).rows, x => x.Passive_Skill == stat).LevelStatGrow_Id;
 	}
 }

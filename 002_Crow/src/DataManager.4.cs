@@ -431,12 +431,12 @@ public partial class DataManager : Singleton<DataManager>
 	/// </summary>
 	static bool IsEventRewardCoin(Chart.CostType costType)
 	{
-		return (costType >= Chart.CostType.BundleWarrant &&
-				costType <= Chart.CostType.BundleHydraPoint) ||
-			   (costType >= Chart.CostType.RaidHonorExchangeTicket &&
-				costType <= Chart.CostType.RaidWeeklyWeaponMaterial2) ||
-			   (costType >= Chart.CostType.FearAsheTheCrimsonTicket &&
-				costType <= Chart.CostType.BlackMirrorCapeSurvivalTicket1);
+		return (costType >= Chart.CostType.EventCoin_1 &&
+				costType <= Chart.CostType.EventCoin_5) ||
+			   (costType >= Chart.CostType.EventCoin_6 &&
+				costType <= Chart.CostType.EventCoin_16) ||
+			   (costType >= Chart.CostType.EventCoin_17 &&
+				costType <= Chart.CostType.EventCoin_50);
 	}
 
 	public void ChargeCost(CostItem.Data data)

@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using System;
 using DG.Tweening;
-using Chart;
+using static Chart;
 using User;
 using Newtonsoft.Json;
-using Library;
 using UnityEngine.SceneManagement;
 using UnityEngine;
 using System.Linq;
-using Library.Play;
-using Library.UI;
 using UniRx;
 
 public partial class DataManager : Singleton<DataManager>

@@ -9,7 +9,6 @@ using UnityEngine.Networking;
 
 using UniRx;
 using UnityEngine.Purchasing;
-using GoogleSignIn;
 using AppleAuth;
 using Firebase;
 using Firebase.Analytics;

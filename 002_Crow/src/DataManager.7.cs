@@ -147,7 +147,7 @@ public partial class DataManager : Singleton<DataManager>
                     UpdateMissionCount(Chart.MissionType.Gacha_Skill_Count, (int)summary[i].amount, 0, true);
                     // Active skills count toward the active mission, and every other skill type
                     // counts toward the passive one.
-                    UpdateMissionCount(GetSkillData(summary[i].typeId).limitInfo.Skill_Type == Chart.SkillType.Active ? Chart.MissionType.Gacha_Skill_Active_Count : Chart.MissionType.Gacha_Skill_Passive_Count, (int)summary[i].amount, summary[i].typeId, true);
+                    UpdateMissionCount(GetSkillData(summary[i].typeId).limitInfo.Skill_Type == Chart.SkillType.Active ? Chart.MissionType.Gacha_Skill_Active_Count : Chart.MissionType.Gacha_Skill_Core_Count, (int)summary[i].amount, summary[i].typeId, true);
                     break;
                 case CostItem.Type.COSTUME:
                     UpdateMissionCount(Chart.MissionType.Gacha_Costume_Count, (int)summary[i].amount, summary[i].typeId, true);

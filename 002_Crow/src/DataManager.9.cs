@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
-using GoogleSignInExample;
-using GoogleSignIn = GoogleSignInExample.GoogleSignIn;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Newtonsoft.Json.Linq;
@@ -20,17 +18,10 @@ using Firebase.Database;
 using Firebase.Auth;
 using Spine.Unity;
 using Spine;
-using TelmeniaLib.GameDesign;
 using static Chart;
 using static EquipmentList;
-using static CardList;
-using static StageList;
-using static MonsterList;
 using static BuffList;
-using static ObservableExtensions;
 using static ExtensionMethods;
-using Moat;
-using CrowAOT;
 
 public partial class DataManager : Singleton<DataManager>
 {

@@ -21,7 +21,7 @@ public class DungeonList : CustomList<DungeonList.Data>
             CostType type = Singleton<DataManager>.Instance.GetDungeonEnterCostType(info.Reference_Data);
             // Returns false when the dungeon has no cost type. Otherwise it is true only while the
             // player holds more than zero of that cost.
-            return type != CostType.NONE && Singleton<DataManager>.Instance.GetCurrentCost(type) > 0;
+            return type != CostType.None && Singleton<DataManager>.Instance.GetCurrentCost(type) > 0;
         }
     }
 }

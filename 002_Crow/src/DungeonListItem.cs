@@ -92,7 +92,7 @@ public class DungeonListItem : ListItem<DungeonList.Data>
 				{
 					// The alert needs three things: the player has reached the unlock level, the
 					// dungeon has an entry currency, and at least one unit of it is held.
-					alert.SetActive(data.info.Unlock_Level <= playerLevel && Singleton<DataManager>.Instance.GetDungeonEnterCostType(data.info.Reference_Data) != DataManager.CurrencyType.NONE && Singleton<DataManager>.Instance.HasCost(Singleton<DataManager>.Instance.GetDungeonEnterCostType(data.info.Reference_Data), 1d));
+					alert.SetActive(data.info.Unlock_Level <= playerLevel && Singleton<DataManager>.Instance.GetDungeonEnterCostType(data.info.Reference_Data) != Chart.CostType.None && Singleton<DataManager>.Instance.HasCost(Singleton<DataManager>.Instance.GetDungeonEnterCostType(data.info.Reference_Data), 1d));
 				}
 			}
 			else if (alert != null)

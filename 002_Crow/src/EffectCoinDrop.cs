@@ -145,7 +145,7 @@ public class EffectCoinDrop : Effect
     public override void Play()
     {
         base.Play();
-        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
         {
             if (flyCoroutine != null)
                 StopCoroutine(flyCoroutine);
@@ -167,11 +167,11 @@ public class EffectCoinDrop : Effect
             {
                 // Each stage checks the scene state again, so leaving Battle mid-jump stops the
                 // chain and Fly never starts.
-                if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+                if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
                 {
                     tweener = jumpTransform.DOLocalMoveY(0, jumpDuration * 0.5f).SetEase(Ease.InCirc).OnComplete(() =>
                     {
-                        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+                        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
                         {
                             // The coroutine is kept so Play can stop it if this instance is reused
                             // before it runs.
@@ -195,7 +195,7 @@ public class EffectCoinDrop : Effect
     IEnumerator Fly()
     {
         yield return Yielders.Get(flyDelay);
-        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+        if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
         {
             Vector3 spriteCenter = spriteRenderer.bounds.center;
             // Subtracts the sprite center's offset from the root, so the sprite center, not the
@@ -205,7 +205,7 @@ public class EffectCoinDrop : Effect
             // together.
             tweener = transform.DOMoveX(start.x, flyDuration).SetEase(flyEaseX).OnComplete(() =>
             {
-                if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+                if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
                 {
                     Complete();
                 }

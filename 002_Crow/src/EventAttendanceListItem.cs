@@ -33,7 +33,7 @@ public class EventAttendanceListItem : ListItem<EventAttendanceList.Data>
 
 		// An ended day that is not rewarded shows the ad reward with its ad markers, falling back
 		// to rewardFree. Once rewarded, it shows the free reward faded and checked.
-		if (data.dateType == AttendanceList.DateType.Ended)
+		if (data.dateType == AttendanceList.DateType.Fast)
         {
             if (data.isReward)
             {

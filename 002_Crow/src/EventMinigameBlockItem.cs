@@ -1,7 +1,7 @@
 #pragma warning disable 0649
 using System.Collections.Generic;
 using System.Text;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Holds no logic of its own; each item is one EventMinigameInfo row.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 using System;
 
 /// <summary>

@@ -3,7 +3,7 @@ using User;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using Chart;
+using static Chart;
 using Crow.Guild;
 
 /// <summary>

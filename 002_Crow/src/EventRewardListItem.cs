@@ -2,7 +2,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using User;
-using Chart;
+using static Chart;
 using System.Text;
 
 /// <summary>

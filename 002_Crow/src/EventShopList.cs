@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Row data for one event shop item: count is how many have been bought toward the limit.

@@ -2,7 +2,7 @@
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 using User;
 
 public class EventShopListItem : ListItem<EventShopList.Data>

@@ -13,9 +13,7 @@ using Debug = UnityEngine.Debug;
 using Firebase;
 using System.Text;
 
-#if UNITY_IOS
 using Firebase.Crashlytics;
-#endif
 
 public class FirebaseManager : Singleton<FirebaseManager>
 {

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
-using UniRx.Operators;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,5 +1,6 @@
 using System;
-using Chart;
+using static Chart;
+using TimeZoneInfo = System.TimeZoneInfo;
 using DG.Tweening;
 using Firebase;
 using Firebase.Auth;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 
 public class GachaRateListItem : ListItem<GachaRateList.Data>
 {

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// One row per gacha level step. A null rewardData means that step gives nothing.

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using Chart;
+using static Chart;
 
 public class GachaRateRewardListItem : ListItem<GachaRateRewardList.Data>
 {

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Data defines no fields, so rows carry no per-item values.

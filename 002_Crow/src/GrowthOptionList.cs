@@ -1,9 +1,9 @@
-using Chart;
+using static Chart;
 using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using static User;
+using User;
 
 public class GrowthOptionList : CustomList<GrowthOptionList.Data>
 {

@@ -1,8 +1,8 @@
-using Chart;
+using static Chart;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using static User;
+using User;
 
 public class GrowthUpgradeList : CustomList<GrowthUpgradeList.Data>
 {

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UniRx;
 using UnityEngine.Events;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// List row for one stat upgrade. While enabled, it keeps the buy button's enabled state in step

@@ -153,8 +153,8 @@ public class GuideMissionItem : MonoBehaviour
         guideData = data;
 
         CostItem.Data rewardData = new CostItem.Data();
-        // A guide reward with no cost type is an ingredient identified by Reward_Stat.
-        rewardData.type = data.info.Reward_Type == Chart.CostType.None ? CostItem.Type.INGREDIENT : CostItem.Type.COST;
+        // A guide reward with no cost type is a stat identified by Reward_Stat.
+        rewardData.type = data.info.Reward_Type == Chart.CostType.None ? CostItem.Type.STAT : CostItem.Type.COST;
         rewardData.costType = data.info.Reward_Type;
         rewardData.typeId = (int)data.info.Reward_Stat;
         rewardData.amount = data.info.Reward_Value;

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using UnityEngine;
 
 public class GuideTooltipManager : Singleton<GuideTooltipManager> {
@@ -136,7 +136,7 @@ public class GuideTooltipManager : Singleton<GuideTooltipManager> {
         
         MissionType missionType = guide.info.Mission_Type;
         // 일반 전투가 아닐 때 몇가지 가이드는 완전히 숨겨야 함.
-        if ((missionType == MissionType.Stat_Level
+        if ((missionType == MissionType.Growth_High_Level
            || missionType == MissionType.Growth_StatGrow_Level
            || missionType == MissionType.Growth_LevelStatGrow_Level
            || missionType == MissionType.Growth_Treasure_Level

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using Crow.Guild;
 using Spine.Unity;
 using System;

@@ -11,7 +11,7 @@ using UniRx;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Chart;
+using static Chart;
 using Crow.Guild;
 
 public sealed class GuildChatManager : Singleton<GuildChatManager>

@@ -372,7 +372,7 @@ public sealed class GuildEconomyManager : Singleton<GuildEconomyManager>
         // stands.
         if (!Singleton<PopupManager>.HasInstance || !Singleton<CustomSceneManager>.HasInstance
             || Singleton<CustomSceneManager>.Instance.CurrentScene != CustomSceneManager.Scene.Main
-            || Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.Idle
+            || Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None
             || Singleton<PopupManager>.Instance.isFade) return;
         Singleton<PopupManager>.Instance.Open<PopupReward>(popup => popup.SetData(new CostItem.Data
         { type = CostItem.Type.COST, costType = type, amount = count }));

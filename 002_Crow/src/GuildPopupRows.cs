@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Chart;
+using static Chart;
 using Crow.Guild;
 using Spine;
 using Spine.Unity;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Chart;
+using static Chart;
 
 public class HottimeList : CustomList<HottimeList.Data>
 {

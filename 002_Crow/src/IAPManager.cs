@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Chart;
+using static Chart;
 using Unity.Services.Core;
 using Unity.Services.Core.Environments;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Rows are the rank reward entries as given, with no extra list data.

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using DG.Tweening;
 using Spine;
 using UnityEngine.Purchasing;
-using TelbeNor;
 
 /// <summary>
 /// Plays the intro slides one per tap. A tap on a slide that is still playing jumps it to its end

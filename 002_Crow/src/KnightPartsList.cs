@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using Chart;
+using static Chart;
 using Crow.Guild;
 using Newtonsoft.Json;
 using UnityEngine;

@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using Chart;
-using Crow.Android;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 using User;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Chart;
+using static Chart;
 using Newtonsoft.Json;
 using UnityEngine;
 using User;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
-using Chart;
-using Crow.Trade;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 

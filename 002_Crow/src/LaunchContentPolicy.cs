@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>First-release content locks.</summary>
 public static class LaunchContentPolicy

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
 using DG.Tweening;
-using Pelvotia.Utility.String;
 
 /// <summary>
 /// Relic screen: Win and Lose tabs, a selected relic's stats, chance-based upgrade and sell entry.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
-using Chart;
+using static Chart;
 using DG.Tweening;
-using DG.Tweening.Core;
 using Newtonsoft.Json;
 using Spine.Unity;
 using System.Collections;

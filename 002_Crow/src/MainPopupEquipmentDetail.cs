@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Chart;
+using static Chart;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using Chart;
+using static Chart;
 using UnityEngine.Events;
 
 public class MainPopupGrowth : MainPopup
@@ -816,7 +816,7 @@ public class MainPopupGrowth : MainPopup
     void GrowthOptionClick(GrowthOptionList.Data data)
     {
         // 스탯 포인트가 0이면 아무것도 없는 슬롯
-        if(data.stat == Possesion_Stat_Type.None)
+        if(data.stat == Stat.None)
         {
             return;
         }

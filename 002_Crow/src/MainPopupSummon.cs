@@ -45,8 +45,6 @@ public class MainPopupSummon : MainPopup
 				case Chart.MissionType.Gacha_Equipment_Ring_Count:
 					FocusGacha(Chart.GachaType.Ring);
 					break;
-				case Chart.MissionType.Cyclopedia_Get_Costume:
-				case Chart.MissionType.Buy_Daily_Shop_Costume:
 				case Chart.MissionType.Gacha_Costume_Count:
 					FocusGacha(Chart.GachaType.Costume);
 					break;

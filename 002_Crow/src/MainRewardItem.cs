@@ -62,7 +62,7 @@ public class MainRewardItem : MonoBehaviour
 		yield return Yielders.Get(this.showDuration);
 		// Fades out only in the main scene. Otherwise the item stays until Complete is called from
 		// elsewhere.
-		if (Singleton<CustomSceneManager>.Instance.state is Scene.StateMain)
+		if (Singleton<CustomSceneManager>.Instance.state is CustomSceneManager.State.None)
 		{
 			if (this.fadeTweener != null)
 			{

@@ -60,7 +60,7 @@ public class MainRewardObj : MonoBehaviour
 
 	public void CompleteRewardFly(CostItem.Data data)
 	{
-		if (!Singleton<UIManager>.HasInstance || Singleton<CustomSceneManager>.Instance.state is not Scene.StateMain)
+		if (!Singleton<UIManager>.HasInstance || Singleton<CustomSceneManager>.Instance.state is not CustomSceneManager.State.None)
 		{
 			return;
 		}

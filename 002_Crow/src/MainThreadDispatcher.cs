@@ -1,5 +1,4 @@
 using System;
-using UnityMainThreadDispatcher = PimDeWitte.UnityMainThreadDispatcher.UnityMainThreadDispatcher;
 
 public class MainThreadDispatcher : Singleton<MainThreadDispatcher>
 {

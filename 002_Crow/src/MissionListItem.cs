@@ -73,7 +73,7 @@ public class MissionListItem : ListItem<MissionList.Data>
                 // A claimed non-repeat mission is done once its ad reward is also taken, or when
                 // it has no ad reward. Otherwise the ad reward and ad button replace the free
                 // ones.
-                if(data.receiveAds || data.info.Reward_Ads_Type == CostType.NONE)
+                if(data.receiveAds || data.info.Reward_Ads_Type == Chart.CostType.None)
                 {//광고 OR 무료
                     completeObj.SetActive(true);
                     rewardButton.gameObject.SetActive(false);
@@ -99,7 +99,7 @@ public class MissionListItem : ListItem<MissionList.Data>
             else
             {//미수령 || 횟수
                 // A mission with no free reward is claimed only through the ad.
-                if(data.info.Reward_Type == CostType.NONE)
+                if(data.info.Reward_Type == Chart.CostType.None)
                 {
                     if(data.receiveAds == false)
                     {//광고

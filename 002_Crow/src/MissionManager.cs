@@ -598,8 +598,8 @@ public class MissionManager : Singleton<MissionManager>
       List<CostItem.Data> rewardDatas = new List<CostItem.Data>();
       var currentMission = Singleton<DataManager>.Instance.GetGuideMission();
       CostItem.Data reward = new CostItem.Data();
-      // A guide with no cost reward is granted as a toy identified by Reward_Stat.
-      reward.type = currentMission.info.Reward_Type != Chart.CostType.Undefined ? CostItem.Type.COST : CostItem.Type.TOY;
+      // A guide with no cost reward is granted as a stat identified by Reward_Stat.
+      reward.type = currentMission.info.Reward_Type != Chart.CostType.None ? CostItem.Type.COST : CostItem.Type.STAT;
       reward.costType = currentMission.info.Reward_Type;
       reward.typeId = (int)currentMission.info.Reward_Stat;
       reward.amount = currentMission.info.Reward_Value;
@@ -614,13 +614,13 @@ public class MissionManager : Singleton<MissionManager>
       {
          CostItem.Data bonus1 = new CostItem.Data();
          bonus1.type = CostItem.Type.STAT;
-         bonus1.typeId = (int)CommonStat.ATTACK_SPEED;
+         bonus1.typeId = (int)Chart.Stat.Attack_Speed_Val;
          bonus1.amount = Singleton<DataManager>.Instance.GetConstValue("RewardBuff_GuideMission_Attack_Speed");
          rewardDatas.Add(bonus1);
 
          CostItem.Data bonus2 = new CostItem.Data();
          bonus2.type = CostItem.Type.STAT;
-         bonus2.typeId = (int)CommonStat.MOVE_SPEED;
+         bonus2.typeId = (int)Chart.Stat.Move_Speed_Val;
          bonus2.amount = Singleton<DataManager>.Instance.GetConstValue("RewardBuff_GuideMission_Move_Speed");
          rewardDatas.Add(bonus2);
       }
@@ -735,7 +735,7 @@ public class MissionManager : Singleton<MissionManager>
          return false;
       }
       StageEntryRule.Block block = StageEntryRule.Evaluate(target, target.chapter);
-      if (block != StageEntryRule.Block.Allow)
+      if (block != StageEntryRule.Block.None)
       {
          Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get(StageEntryRule.MessageKey(block)));
          return false;
@@ -1204,7 +1204,7 @@ public class MissionManager : Singleton<MissionManager>
    {
       // Live means a real cost reward that has not been received yet.
       var liveEntries = missionDatas
-         .Where(x => x.info.Category == category && x.info.Reward_Type != Chart.CostType.Undefined && !x.receive)
+         .Where(x => x.info.Category == category && x.info.Reward_Type != Chart.CostType.None && !x.receive)
          .ToArray();
       if (liveEntries.Length == 0)
       {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BackEnd;
-using CrowUI;
 using UnityEngine;
 
 /// <summary>
@@ -40,10 +38,10 @@ public class PassiveSkillManager : Singleton<PassiveSkillManager>
     {
         // Waits for the scene to reach FINISH. Start runs once, so this loop is never restarted
         // after the scene leaves FINISH.
-        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.ENUM_STATE.FINISH)
+        while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             yield return null;
 
-        while (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.ENUM_STATE.FINISH)
+        while (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
         {
             yield return Yielders.Get(1);
 

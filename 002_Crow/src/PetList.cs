@@ -1,7 +1,6 @@
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
-using VirtualizedScrollList;
 
 public class PetList : CustomList<PetList.Data>
 {

@@ -1,8 +1,7 @@
 using System.Text;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
-using VirtualizedScrollList;
 
 public class PetListItem : ListItem<PetList.Data>
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GameData;
+using static GameData;
 
 /// <summary>
 /// Progress record for one player. Every collection starts empty rather than null, so a new record

@@ -2,9 +2,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
 using System.Linq.Expressions;
-using Chart;
+using static Chart;
 using System.Linq;
-using UnityEngine.UIElements;
 using System;
 using System.Text;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
-using UnityEngine.UIElements;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 using System.Linq;
 using System;
 using System.Text;

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using DG.Tweening;
 using System;
 using System.Collections;

@@ -521,7 +521,7 @@ public class PopupCostumeCompose : Popup
         {
             // The purchase prompt opens only in a normal battle. Everywhere else the tap just
             // ends.
-            if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleManager.Type.NORMAL)
+            if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleManager.Type.Normal)
                 Singleton<PopupManager>.Instance.Open<PopupCostClaim>(x => x.SetData(Chart.CostType.Gem, info.Pay_Count));
             return;
         }
@@ -813,7 +813,7 @@ public class PopupCostumeCompose : Popup
         // Nothing is consumed or logged before this balance check passes.
         if (isRateUpAll && !Singleton<DataManager>.Instance.HasCost(cost.costType, cost.amount))
         {
-            if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleManager.Type.NORMAL)
+            if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleManager.Type.Normal)
                 Singleton<PopupManager>.Instance.Open<PopupCostClaim>(x => x.SetData(cost.costType, cost.amount));
             return;
         }

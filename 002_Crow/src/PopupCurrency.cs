@@ -249,7 +249,7 @@ public class PopupCurrency : Popup
 			return text;
 		}
 
-		switch (Singleton<TextManager>.HasInstance ? Singleton<TextManager>.Instance.locale : Locale.ENG)
+		switch (Singleton<TextManager>.HasInstance ? Singleton<TextManager>.Instance.locale : Locale.EN)
 		{
 		case Locale.KOR: return "보유 재화";
 		case Locale.JP: return "所持通貨";

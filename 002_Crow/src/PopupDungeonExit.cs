@@ -15,7 +15,7 @@ public class PopupDungeonExit : Popup
         // Logged before GoStage so the battle type and currentStage still describe the dungeon
         // being left.
         Singleton<FirebaseManager>.Instance.Log("log_dg_result", new FirebaseManager.LogParam("idx", Singleton<DataManager>.Instance.GetDungeonTableId(Singleton<BattleManager>.Instance.type).ToString()), 
-        new FirebaseManager.LogParam("stage", Singleton<BattleManager>.Instance.currentStage.ToString()), new FirebaseManager.LogParam("result", ((int)BattleManager.ClearResult.Exit).ToString()));
+        new FirebaseManager.LogParam("stage", Singleton<BattleManager>.Instance.currentStage.ToString()), new FirebaseManager.LogParam("result", "4"));
 
         // Leaving always returns to the normal stage at the index DataManager holds.
         Singleton<BattleManager>.Instance.GoStage(BattleManager.Type.Normal, Singleton<DataManager>.Instance.GetNormalStageIdx());

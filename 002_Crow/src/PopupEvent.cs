@@ -2,13 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using Crow.Guild;
 using DG.Tweening;
-using Events;
-using GameBase;
 using Spine.Unity;
-using Story;
 using User;
 using UnityEngine;
 using UnityEngine.Events;
@@ -459,7 +456,7 @@ public class PopupEvent : Popup
                 return;
             }
 
-            var currentPassType = currentPassTab == 0 ? EventType.Season : EventType.Pass;
+            var currentPassType = currentPassTab == 0 ? EventType.Reward : EventType.Mission;
             if (dataManager.IsSeasonEventTabVisible(eventId, currentPassType))
             {
                 return;
@@ -793,9 +790,9 @@ public class PopupEvent : Popup
 
                 break;
             case 1:
-                // Review preview for the pass checks Season or Pass. The countdown uses Reward or
+                // Review preview for the pass checks Reward or Mission. The countdown uses Reward or
                 // Mission for sub-tab 0 or 1.
-                if (!ShowReviewPreviewTime(currentPassTab == 0 ? EventType.Season : EventType.Pass,
+                if (!ShowReviewPreviewTime(currentPassTab == 0 ? EventType.Reward : EventType.Mission,
                         passRemainTimeObj,
                         passRemainTimeText, passClosedObj))
                 {

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Linq;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;

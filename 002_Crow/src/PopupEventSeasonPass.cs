@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -182,7 +182,7 @@ public class PopupEventShopCheckNum : Popup
 			{
 				// PopupCostClaim opens only during an in-game battle. The shortage message shows
 				// in every scene, and a count of 0 never spends anything.
-				if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleSceneType.INGAME)
+				if (Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type == BattleManager.Type.Normal)
 				{
 					Singleton<PopupManager>.Instance.Open<PopupCostClaim>((x) => { x.SetData(costType, data.Price_Value); });
 				}

@@ -910,7 +910,7 @@ public class PopupGuild : Popup
             && Singleton<GuildManager>.Instance.HasFreshState
             && ReferenceEquals(state, Singleton<GuildManager>.Instance.State);
         if (guildCoinItem != null)
-            guildCoinItem.SetExternalBalance(Chart.CostType.MCoin,
+            guildCoinItem.SetExternalBalance(Chart.CostType.GuildMTL,
                 walletFresh ? Singleton<GuildEconomyManager>.Instance.Wallet : default(long?));
         if (dailyExpText != null)
             dailyExpText.text = known && guild.DailyExpCap.HasValue

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-using Chart;
+using static Chart;
 using Crow.Guild;
 
 public class PopupMailbox : Popup

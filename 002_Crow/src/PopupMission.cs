@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

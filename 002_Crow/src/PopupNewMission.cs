@@ -92,8 +92,8 @@ public class PopupNewMission : Popup
                     userData.SaveData();
 
                     var log = Util.GetFBRewardLog(rewardDatas);
-                    FirebaseManager.Instance.Log(nameof(FirebaseManager.LogEvent.log_mission),
-                        new FirebaseManager.LogParam("type", nameof(FirebaseManager.RewardAdType.NewMissionBonus)),
+                    FirebaseManager.Instance.Log("log_mission",
+                        new FirebaseManager.LogParam("type", "NewMissionBonus"),
                         new FirebaseManager.LogParam("idx", x.id.ToString()),
                         new FirebaseManager.LogParam("count", "1"),
                         new FirebaseManager.LogParam("reward_type", log.types),
@@ -142,8 +142,8 @@ public class PopupNewMission : Popup
                     reward
                 });
 
-                FirebaseManager.Instance.Log(nameof(FirebaseManager.LogEvent.log_mission),
-                    new FirebaseManager.LogParam("type", nameof(FirebaseManager.RewardAdType.NewMission)),
+                FirebaseManager.Instance.Log("log_mission",
+                    new FirebaseManager.LogParam("type", "NewMission"),
                     new FirebaseManager.LogParam("idx", x.id.ToString()),
                     new FirebaseManager.LogParam("count", "1"),
                     new FirebaseManager.LogParam("slot", x.info.Date.ToString()),
@@ -325,8 +325,8 @@ public class PopupNewMission : Popup
         });
 
         var log = Util.GetFBRewardLog(rewards);
-        FirebaseManager.Instance.Log(nameof(FirebaseManager.LogEvent.log_mission),
-            new FirebaseManager.LogParam("type", nameof(FirebaseManager.RewardAdType.NewMission)),
+        FirebaseManager.Instance.Log("log_mission",
+            new FirebaseManager.LogParam("type", "NewMission"),
             new FirebaseManager.LogParam("idx", idx),
             new FirebaseManager.LogParam("count", count),
             new FirebaseManager.LogParam("slot", slot),

@@ -67,8 +67,8 @@ public class PopupNickname : Popup
         {
             this.costData = new CostItem.Data();
             // Only type COST is charged in ClickChangeNick. When isNickName is true the type is
-            // COMMODITY and the change goes through without a charge.
-            this.costData.type = BackendManager.Instance.isNickName ? CostItem.Type.COMMODITY : CostItem.Type.COST;
+            // FREE and the change goes through without a charge.
+            this.costData.type = BackendManager.Instance.isNickName ? CostItem.Type.FREE : CostItem.Type.COST;
             this.costData.costType = Chart.CostType.Mileage;
             this.costData.amount = DataManager.Instance.GetConstValue("Nickname_Change_Price");
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;

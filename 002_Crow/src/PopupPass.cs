@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using UniRx;
 using System;
 using System.Globalization;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Shows one pass type at a time. currentPassType comes from the type tabs. currentCategoryTab is a

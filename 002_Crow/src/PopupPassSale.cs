@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Text;
-using Chart;
+using static Chart;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Purchasing;

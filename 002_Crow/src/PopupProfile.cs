@@ -2,10 +2,9 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Spine.Unity;
-using Crow.Android;
 using Crow.Guild;
 using System;
-using Chart;
+using static Chart;
 using UniRx;
 using User;
 
@@ -176,7 +175,7 @@ public class PopupProfile : Popup
 
         var optionDatas = Singleton<DataManager>.Instance.GetOptionDatas(Singleton<DataManager>.Instance.CurrentOptionPreset());
         // Option slots whose stat is None are dropped, so empty slots never appear as rows.
-        optionList.UpdateList(optionDatas.Where(x => x.stat != StatType.None).ToArray());
+        optionList.UpdateList(optionDatas.Where(x => x.stat != Stat.None).ToArray());
 
         var possesions = Singleton<DataManager>.Instance.GetChart<PossesionListTable>("PossesionList");
         var statAbilityList = new System.Collections.Generic.List<StatAbilityList.Data>();

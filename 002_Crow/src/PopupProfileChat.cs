@@ -1,4 +1,3 @@
-using GameData;
 using System.Linq;
 using Spine.Unity;
 using UnityEngine;

@@ -217,7 +217,7 @@ public class PopupShopCheckNum : Popup
 			{
 				if(Singleton<BattleManager>.HasInstance)
 				{
-					if(Singleton<BattleManager>.Instance.type == BattleManager.BattleType.Campaign)
+					if(Singleton<BattleManager>.Instance.type == BattleManager.Type.Normal)
 					{
 						Singleton<PopupManager>.Instance.Open<PopupCostClaim>((x) => x.SetData(costType, data.Price_Value)); 
 					}

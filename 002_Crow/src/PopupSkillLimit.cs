@@ -218,7 +218,7 @@ public class PopupSkillLimit : Popup
                 PopupManager.Instance.SimpleMessage(TextManager.Get("Skill/Limit/Btn/Complete"));
 
                 DataManager.Instance.UpdateMissionCount(Chart.MissionType.Skill_Limit_Level, data.limitInfo.Limit);
-                DataManager.Instance.UpdateMissionCount(data.limitInfo.Skill_Type == Chart.SkillType.Active ? Chart.MissionType.Skill_Active_LimitLevel : Chart.MissionType.Skill_Passive_LimitLevel, data.limitInfo.Limit, data.id);
+                DataManager.Instance.UpdateMissionCount(data.limitInfo.Skill_Type == Chart.SkillType.Active ? Chart.MissionType.Skill_Active_Limit_Level : Chart.MissionType.Skill_Passive_Limit_Level, data.limitInfo.Limit, data.id);
                 // 1 for active skills, 2 for others, as in the level-up popup.
                 DataManager.Instance.UpdateMissionCount(Chart.MissionType.Skill_Limit_Count, 1, data.limitInfo.Skill_Type == Chart.SkillType.Active ? 1 : 2, true);
                 // Unlike the level-up popup, this completes immediately.

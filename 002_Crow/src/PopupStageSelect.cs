@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 using UniRx;
 using System.Linq;
 

@@ -137,7 +137,7 @@ public class PopupSummonRate : Popup
             for (var i = 0; i < currentGacha.rateInfos.Length; i++)
             {
                 GachaRateRewardList.Data data = new GachaRateRewardList.Data();
-                if (currentGacha.rateInfos[i].Gacha_Reward_Type == Chart.Gacha_Reward_Type.None)
+                if (currentGacha.rateInfos[i].Gacha_Reward_Type == Chart.GachaType.None)
                 {
                     // A None reward type leaves rewardData null for the row item to handle.
                     data.rewardData = null;

@@ -1,4 +1,3 @@
-using VirtualizedScrollList;
 
 public class RankingList : CustomList<BackendCustom.RankData>
 {

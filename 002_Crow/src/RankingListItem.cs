@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using BackendCustom;
-using BackendCustom.Extensions;
 using Crow.Arena;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using User;
-using Chart;
+using static Chart;
 
     public class RewardHistoryListItem : ListItem<RewardHistoryInfo>
     {

@@ -1,5 +1,5 @@
 using System;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Single source for schedule-lock and subcategory mapping.

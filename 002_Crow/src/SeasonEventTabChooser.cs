@@ -1,5 +1,5 @@
 using System;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// First selectable tab for the event UI (Attendance, Reward/Mission, Minigame,

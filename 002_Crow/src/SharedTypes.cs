@@ -1,8 +1,3 @@
-public enum ChatChannel {
-    World = 0,
-    Guild = 1,
-}
-
 /// <summary>
 /// Basic is 0 and is the default. The three critical levels are distinct values.
 /// </summary>

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Chart;
+using static Chart;
 
 public class ShopCostList : CustomList<ShopCostList.Data>
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 
 /// <summary>
 /// One shop section. Every title text gets the category name, and the items are split into rows of

@@ -1,5 +1,4 @@
 using Crow;
-using Crow.Tables;
 using Crow.Guild;
 using System;
 using System.Collections;
@@ -10,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 
 public class ShopListItem : ListItem<ShopList.Data>
 {

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Adds nothing to CustomList; it only binds the list to ShopInfo rows.

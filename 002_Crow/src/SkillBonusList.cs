@@ -1,5 +1,5 @@
 using System;
-using Chart;
+using static Chart;
 using UniRx;
 using UnityEngine;
 

@@ -32,7 +32,7 @@ public static class SkillLevelupPreview
             preview.nextValue = skill.GetSkillProcChance(previewLevel);
             SetPercentage(preview, ProcChance);
         }
-        else if (info.Passive_Stat_Type != Chart.StatType.None)
+        else if (info.Passive_Stat_Type != Chart.Stat.None)
         {
             // Passive stat rows keep the coefficient values and the default display settings; only
             // the type is set.
@@ -71,7 +71,7 @@ public static class SkillLevelupPreview
         // With no TextManager instance, English is used.
         var locale = Singleton<TextManager>.HasInstance
             ? Singleton<TextManager>.Instance.locale
-            : Locale.ENG;
+            : Locale.EN;
         return GetFallbackText(key, locale);
     }
 

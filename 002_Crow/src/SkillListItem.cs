@@ -1,5 +1,5 @@
 using System.Text;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 public class SkillProduceList : CustomList<SkillProduceList.Data>
 {

@@ -1,4 +1,3 @@
-using objects;
 
 public class StageMissionList : CustomList<StageMissionList.Data>
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using ZenneTia;
 using Firebase.Functions;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using objects;
 
 public class StageSelectChapterList : CustomList<StageSelectChapterList.Data>
 {

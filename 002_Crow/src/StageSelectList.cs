@@ -1,4 +1,3 @@
-using objects;
 using System.Collections.Generic;
 
 public class StageSelectList : CustomList<StageSelectList.Data>

@@ -1,10 +1,9 @@
-using ACUtil;
 using System;
 using System.Collections.Generic;
 using Unity.Profiling;
 using UnityEngine;
 using UniRx;
-using static User;
+using User;
 
 public class StatusManager : Singleton<StatusManager>
 {
@@ -742,7 +741,7 @@ public class StatusManager : Singleton<StatusManager>
     // 스킬 보너스 능력치
     public double GetSkillPotentialStat(Chart.Stat stat)
     {
-        return Singleton<DataManager>.Instance.GetTable<User.SkillData>(UserData.TableName.SkillData).GetPotentialStat(stat);
+        return Singleton<DataManager>.Instance.GetTable<User.SkillData>(User.TableName.Skill).GetPotentialStat(stat);
     }
 
     #region 초월 보상 버프 적용
@@ -1147,7 +1146,7 @@ public class StatusManager : Singleton<StatusManager>
 
     public double GetKnightPartsStat(Chart.Stat stat)
     {
-        KnightPartsData knightPartsData = Singleton<DataManager>.Instance.GetTable<KnightPartsData>(UserData.TableName.KnightPartsData);
+        KnightPartsData knightPartsData = Singleton<DataManager>.Instance.GetTable<KnightPartsData>(User.TableName.KnightParts);
         return knightPartsData.GetStat(stat);
     }
     #endregion
@@ -1414,24 +1413,24 @@ public class StatusManager : Singleton<StatusManager>
         }
 
         var dataManager = Singleton<DataManager>.Instance;
-        var mission = dataManager.GetTable<MissionData>(UserData.TableName.MissionData);
+        var mission = dataManager.GetTable<MissionData>(User.TableName.Mission);
         if (mission != null)
         {
             lastObservedGuideIdx = mission.GuideIdx;
         }
 
-        var player = dataManager.GetTable<PlayerData>(UserData.TableName.PlayerData);
+        var player = dataManager.GetTable<PlayerData>(User.TableName.Player);
         if (player != null)
         {
             lastObservedStageBonus = player.StageBonus;
         }
 
-        if (dataManager.GetTable<StageData>(UserData.TableName.StageData) != null)
+        if (dataManager.GetTable<StageData>(User.TableName.Stage) != null)
         {
             lastObservedJobStage = dataManager.GetStageIdx(BattleManager.Type.JobStage);
         }
 
-        var period = dataManager.GetTable<PeriodData>(UserData.TableName.PeriodicData);
+        var period = dataManager.GetTable<PeriodData>(User.TableName.PeriodData);
         if (period != null)
         {
             lastObservedPeriodSignature = PeriodStatSignature(period);
@@ -1547,21 +1546,21 @@ public class StatusManager : Singleton<StatusManager>
     {
         switch (tableName)
         {
-            case UserData.TableName.GrwothData:
-            case UserData.TableName.GrowthLevelData:
-            case UserData.TableName.TreasureData:
-            case UserData.TableName.JobData:
-            case UserData.TableName.GrowthHighData:
-            case UserData.TableName.WeaponData:
-            case UserData.TableName.CoreData:
-            case UserData.TableName.RingData:
-            case UserData.TableName.SkillData:
-            case UserData.TableName.FlameData:
-            case UserData.TableName.AvatarData:
-            case UserData.TableName.CostumeData:
-            case UserData.TableName.BuffData:
-            case UserData.TableName.ArtifactData:
-            case UserData.TableName.KnightPartsData:
+            case User.TableName.Growth:
+            case User.TableName.GrowthUpgrade:
+            case User.TableName.GrowthRune:
+            case User.TableName.GrowthOption:
+            case User.TableName.GrowthHigh:
+            case User.TableName.Weapon:
+            case User.TableName.Core:
+            case User.TableName.Ring:
+            case User.TableName.Skill:
+            case User.TableName.Pet:
+            case User.TableName.Avatar:
+            case User.TableName.Costume:
+            case User.TableName.BuffData:
+            case User.TableName.Artifact:
+            case User.TableName.KnightParts:
                 return true;
             default:
                 return false;
@@ -1654,7 +1653,7 @@ public class StatusManager : Singleton<StatusManager>
         }
 
         var dataManager = Singleton<DataManager>.Instance;
-        var buffData = dataManager.GetTable<BuffData>(UserData.TableName.BuffData);
+        var buffData = dataManager.GetTable<BuffData>(User.TableName.BuffData);
         if (buffData != null && buffData.buffList != null)
         {
             for (int i = 0; i < buffData.buffList.Count; i++)
@@ -1671,7 +1670,7 @@ public class StatusManager : Singleton<StatusManager>
             }
         }
 
-        var periodData = dataManager.GetTable<PeriodData>(UserData.TableName.PeriodicData);
+        var periodData = dataManager.GetTable<PeriodData>(User.TableName.PeriodData);
         if (periodData != null && !periodData.IsRemoveAdvertise && periodData.RewardBuff != null)
         {
             for (int i = 0; i < periodData.RewardBuff.Length; i++)

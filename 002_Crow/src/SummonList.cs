@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;

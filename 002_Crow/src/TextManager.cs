@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ChatFilter;
-using Chart;
+using static Chart;
 using UnityEngine;
 
 /// <summary>

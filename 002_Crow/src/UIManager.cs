@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Chart;
+using static Chart;
 using DG.Tweening;
 using Spine.Unity;
 using UniRx;
@@ -1053,7 +1053,7 @@ public class UIManager : Singleton<UIManager>
 
     public void Light()
     {
-        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.Battle)
+        if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
         {
             return;
         }
@@ -1068,7 +1068,7 @@ public class UIManager : Singleton<UIManager>
         
         DOTween.ToAlpha(() => lightImage.color, x => lightImage.color = x, 1, lightDuration).OnComplete(() =>
         {
-            if(Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.Battle)
+            if(Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
             {
                 DOTween.ToAlpha(() => lightImage.color, x => lightImage.color = x, 0, lightDuration).OnComplete(() =>
                 {
@@ -2451,7 +2451,7 @@ public class UIManager : Singleton<UIManager>
             return;
         }
 
-        if(activeDamageEffectCount >= MaxNormalDamageNumbers && cri == CharacterAttack.CRITICAL.NONE)
+        if(activeDamageEffectCount >= MaxNormalDamageNumbers && cri == CharacterAttack.CRITICAL.Normal)
         {
             return;
         }

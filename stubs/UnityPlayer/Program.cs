@@ -1,1 +1,79 @@
-class P { static void Main() { } }
+// Stand-in for the Unity player (Unity engine): runs the boot assembly's hooks and scene, then the frames.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Headless;
+
+namespace UnityPlayer
+{
+    /// <summary>
+    /// Usage: UnityPlayer [--frames N] [--seconds N]. Runs until Application.Quit or the limit.
+    /// Settings (paths, version, hosts) come from unityplayer.json beside the program.
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            int frames = -1;
+            double seconds = double.PositiveInfinity;
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--frames") frames = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--seconds") seconds = double.Parse(args[++i], CultureInfo.InvariantCulture);
+            }
+
+            Console.WriteLine("[UnityPlayer] version " + Application.version + ", persistentDataPath " + Application.persistentDataPath + ", streamingAssetsPath " + Application.streamingAssetsPath);
+            DeclareContent();
+
+            Assembly boot = typeof(HotUpdateBoot).Assembly;
+            RunHooks(boot, RuntimeInitializeLoadType.SubsystemRegistration);
+            RunHooks(boot, RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            RunHooks(boot, RuntimeInitializeLoadType.BeforeSplashScreen);
+            RunHooks(boot, RuntimeInitializeLoadType.BeforeSceneLoad);
+            Engine.LoadScene("Boot");
+            RunHooks(boot, RuntimeInitializeLoadType.AfterSceneLoad);
+
+            Engine.RunUntil(() => frames >= 0 && Time.frameCount >= frames, seconds);
+            Engine.Shutdown();
+            Console.WriteLine("[UnityPlayer] stopped after " + Time.frameCount + " frames" + (Engine.QuitRequested ? " (Application.Quit)" : ""));
+            return 0;
+        }
+
+        /// <summary>The scenes and the GameManager prefab: engine assets that are not in the project, named by their components.</summary>
+        private static void DeclareContent()
+        {
+            Engine.DeclareScene("Boot", typeof(HotUpdateBoot).FullName);
+            Engine.DeclareScene("Title", "TitleManager", "Intro");
+            Engine.DeclareScene("Main", "BattleManager", "UIManager", "CameraController", "JoyStick", "IndicatorManager", "GuideTooltipManager", "ContentLockManager");
+            Engine.DeclareScene("Arena", "Crow.Arena.ArenaBattleScene");
+            Engine.DeclarePrefab("Prefabs/GameManager",
+                "GameManager", "PopupManager", "TextManager", "OptionManager", "BackendChatManagerV2", "FirebaseManager", "BackendManager",
+                "FirebaseAuthManager", "FirebaseUserDataManager", "FirebaseChartManager", "FirebaseFunctionsManager", "FirebaseRankingManager",
+                "FirebaseMailManager", "FirebaseNoticeManager", "FirebaseServerStatusManager", "DataManager", "ACManager", "ADManager",
+                "IAPManager", "CustomSceneManager", "SoundManager", "EffectManager", "LocalNotificationManager", "BackendNotificationManager",
+                "AccountLinkManager", "GuildManager", "StatusManager");
+        }
+
+        /// <summary>Calls the assembly's [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>
+        private static void RunHooks(Assembly assembly, RuntimeInitializeLoadType loadType)
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            var hooks = new List<MethodInfo>();
+            foreach (Type type in assembly.GetTypes())
+            {
+                foreach (MethodInfo method in type.GetMethods(flags))
+                {
+                    var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                    if (attribute != null && attribute.loadType == loadType) hooks.Add(method);
+                }
+            }
+            foreach (MethodInfo hook in hooks)
+            {
+                try { hook.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+        }
+    }
+}

@@ -1,5 +1,5 @@
 using System.Text;
-using static BackendCustom.MailList;
+using static MailList;
 
 namespace BackendCustom
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using static Const;
 using Crow;
-using Crow.CashShop;
 using Newtonsoft.Json;
 
 namespace User

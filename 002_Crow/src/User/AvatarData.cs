@@ -1,7 +1,5 @@
 using System;
-using static Const;
 using Crow;
-using Crow.CashShop;
 using Newtonsoft.Json;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Chart;
+using static Chart;
 using Crow;
 using Crow.Arena;
 using Crow.Guild;

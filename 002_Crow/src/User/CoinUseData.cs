@@ -1,5 +1,5 @@
 using System.Globalization;
-using Chart;
+using static Chart;
 using LitJson;
 using UniRx;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
 using LitJson;
 
 namespace User

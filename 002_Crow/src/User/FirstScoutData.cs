@@ -1,5 +1,5 @@
 using System;
-using Chart;
+using static Chart;
 
 namespace User
 {
@@ -53,7 +53,7 @@ namespace User
     }
     internal bool GetPayout(out CostType currency,out int amount){currency=PayoutType;amount=PayoutAmount;if(!IsRoute(Route))return false;
       // A zero-hour patrol with no stored payout pays a fixed item by route.
-      if(Hours==0&&amount==0&&currency==CostType.None){currency=Route=="moon"?CostType.StageKey:CostType.AdPass;amount=Route=="moon"?1:1000;return true;}
+      if(Hours==0&&amount==0&&currency==CostType.None){currency=Route=="moon"?CostType.AvatarStageTicket:CostType.Gold;amount=Route=="moon"?1:1000;return true;}
       return (Hours==1||Hours==3||Hours==8)&&amount>0&&(currency==CostType.AvatarMTL||currency==CostType.EquipMTL||currency==CostType.CostumeMTL);
     }
     /// <summary>

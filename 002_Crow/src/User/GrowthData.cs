@@ -1,5 +1,5 @@
 using System;
-using Chart;
+using static Chart;
 
 namespace User
 {

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using LitJson;
 using System;
 using System.Collections.Generic;

@@ -1,15 +1,13 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using static Const;
 using Crow;
-using Crow.CashShop;
 
 using Crow.Guild;
 using Crow;
 using static User.MissionData;
 using Firebase.Functions;
-using Chart;
+using static Chart;
 
 
 using Newtonsoft.Json;

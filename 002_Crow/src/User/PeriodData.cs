@@ -1,6 +1,7 @@
 using LitJson;
 using System;
 using System.Linq;
+using DM = DataManager;
 
 namespace User
 {

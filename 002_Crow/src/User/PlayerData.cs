@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -567,7 +567,7 @@ namespace User
 
 				// 착용 Mission ++
 				Singleton<DataManager>.Instance.UpdateMissionCount(MissionType.Costume_Equip, 1, (int)parts, true);
-				MissionType missioneType = (parts == CostumeParts.Head) ? MissionType.Costume_Equip_Head_Specific : (parts == CostumeParts.Body)? MissionType.Costume_Equip_Body_Specific:MissionType.Costume_Equip_Weapon_Specific;
+				MissionType missioneType = (parts == CostumeParts.Head) ? MissionType.Costume_Head_Equip : (parts == CostumeParts.Body)? MissionType.Costume_Body_Equip:MissionType.Costume_Weapon_Equip;
 				Singleton<DataManager>.Instance.UpdateMissionCount(missioneType, 1, id, true);
 			}
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using LitJson;
 using UnityEngine;
-using Chart;
+using static Chart;
 using Newtonsoft.Json;
 
 namespace User

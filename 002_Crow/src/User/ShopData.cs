@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Chart;
+using static Chart;
+using TimeZoneInfo = System.TimeZoneInfo;
 using LitJson;
 using UnityEngine;
 using UnityEngine.Events;

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using Cysharp.Text;
 
-using Chart;
+using static Chart;
 
 namespace User
 {

@@ -3,7 +3,7 @@ namespace Crow.Arena
     using System;
     using System.Collections.Generic;
     using System.Globalization;
-    using Chart;
+    using static Chart;
 
     // Grants Arena-Shop Coin at most once per battle id. The marker lives in
     // the fulfillment list: `arena2credit:<utcDate>:<battleId>`, disjoint from

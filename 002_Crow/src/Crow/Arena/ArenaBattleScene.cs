@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
@@ -682,7 +682,7 @@ namespace Crow.Arena
             if (ArenaSceneFlow.HasPending) { if (completed && ArenaSceneFlow.IsIdentityValid) ArenaSceneFlow.ReturnFromResult(false); else ArenaSceneFlow.Abort(ArenaText.Get("BattleScene/PlaybackClosed")); return; }
             // The title scene is only requested when the scene manager is idle, so a transition
             // already in progress is not interrupted.
-            if (CustomSceneManager.HasInstance && PopupManager.HasInstance && CustomSceneManager.Instance.state == CustomSceneManager.State.Idle) CustomSceneManager.Instance.GoScene(CustomSceneManager.Scene.Title, null, null);
+            if (CustomSceneManager.HasInstance && PopupManager.HasInstance && CustomSceneManager.Instance.state == CustomSceneManager.State.None) CustomSceneManager.Instance.GoScene(CustomSceneManager.Scene.Title, null, null);
         }
 
         void OnEnable()

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
-using Chart;
+using static Chart;
 using Crow.Guild;
 
 namespace Crow.Arena

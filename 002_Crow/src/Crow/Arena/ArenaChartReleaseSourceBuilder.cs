@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using Chart;
+using static Chart;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Chart;
+using static Chart;
 using UnityEngine;
 
 namespace Crow.Arena
@@ -689,7 +689,7 @@ namespace Crow.Arena
             if (outcome == "win" || outcome == "loss")
                 Singleton<DataManager>.Instance.UpdateMissionCountPair(
                     MissionType.Arena_Battle_Count, 1, 0, true,
-                    outcome == "win" ? MissionType.Arena_Victory : MissionType.Arena_Defeat, 1, 0, true);
+                    outcome == "win" ? MissionType.Arena_Win_Count : MissionType.Arena_Loss_Count, 1, 0, true);
             else Singleton<DataManager>.Instance.UpdateMissionCount(
                 MissionType.Arena_Battle_Count, 1, 0, true);
         }

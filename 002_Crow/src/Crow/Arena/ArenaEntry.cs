@@ -1,4 +1,3 @@
-using Crow.Managers;
 namespace Crow.Arena
 {
     /// <summary>Shared Arena entry state: the ranking prefetch and the per-identity local transport.</summary>

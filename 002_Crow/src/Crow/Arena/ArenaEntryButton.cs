@@ -39,9 +39,9 @@ namespace Crow.Arena
             // Re-evaluates on click so the action uses the current state, not the last polled one.
             bool unlocked = RefreshState();
             // Without a popup manager the click does nothing.
-            if (!Managers.PopupManager.HasInstance) return;
-            if (!unlocked) Managers.PopupManager.Instance.SimpleMessage(ArenaEntryPolicy.GetBlockedMessage());
-            else Managers.PopupManager.Instance.OpenUnique<PopupArena>();
+            if (!PopupManager.HasInstance) return;
+            if (!unlocked) PopupManager.Instance.SimpleMessage(ArenaEntryPolicy.GetBlockedMessage());
+            else PopupManager.Instance.OpenUnique<PopupArena>();
         }
     }
 }

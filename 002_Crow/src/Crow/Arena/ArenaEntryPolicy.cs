@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using Crow.Managers;
 using UnityEngine;
-using Chart;
+using static Chart;
 using User;
 
 namespace Crow.Arena

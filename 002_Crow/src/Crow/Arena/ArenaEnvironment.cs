@@ -1,5 +1,4 @@
 using System;
-using Crow.Managers;
 using UnityEngine;
 namespace Crow.Arena
 {

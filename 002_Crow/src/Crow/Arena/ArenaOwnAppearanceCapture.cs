@@ -26,7 +26,7 @@ namespace Crow.Arena
             if (!IsReady(out uid, out generation)
                 || !Singleton<DataManager>.HasInstance || !Singleton<CustomSceneManager>.HasInstance
                 || Singleton<CustomSceneManager>.Instance.CurrentScene != CustomSceneManager.Scene.Main
-                || Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.Idle)
+                || Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
                 return false;
             var data = Singleton<DataManager>.Instance;
             var player = data.GetTable<User.PlayerData>("PlayerData");

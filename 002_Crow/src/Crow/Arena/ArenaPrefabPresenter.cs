@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Crow.Guild;
-using Chart;
+using static Chart;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -92,7 +92,7 @@ namespace Crow.Arena
         {
             ShopInfo product = ArenaDevSession.ResetTicketShopInfo();
             if (product == null) return "";
-            string price = Crow.Singleton<global::IAPManager>.Instance.GetShopPriceString(product);
+            string price = Singleton<global::IAPManager>.Instance.GetShopPriceString(product);
             return string.IsNullOrEmpty(price) ? product.Price_Value.ToString("N0", CultureInfo.InvariantCulture) : price;
         }
 

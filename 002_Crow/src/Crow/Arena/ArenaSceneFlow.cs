@@ -83,7 +83,7 @@ namespace Crow.Arena
             error = null;
             if (ticket != null || host == null || !Singleton<CustomSceneManager>.HasInstance
                 || !Singleton<PopupManager>.HasInstance || Singleton<CustomSceneManager>.Instance.CurrentScene != CustomSceneManager.Scene.Main
-                || Singleton<CustomSceneManager>.Instance.state != CustomSceneBase.SceneState.Ready) { error = ArenaText.Get("SceneFlow/WaitTransition"); return false; }
+                || Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None) { error = ArenaText.Get("SceneFlow/WaitTransition"); return false; }
             if (!DevReady || string.IsNullOrWhiteSpace(CurrentUid)) { error = ArenaText.Get("SceneFlow/CheckDevAccount"); return false; }
             if (!Application.CanStreamedLevelBeLoaded("Arena")) { error = ArenaText.Get("SceneFlow/SceneUnavailable"); return false; }
             // If the constructor throws, the field keeps its earlier null.
@@ -203,7 +203,7 @@ namespace Crow.Arena
             if (!IsIdentityValid) { Abort(ArenaText.Get("SceneFlow/ResultNotRestored")); return; }
             if (!TryPrepareResultReturn(nextCandidate, DevReady, CurrentUid)) return;
             // While the scene manager is busy, the return is queued and run from OnSceneSettled.
-            if (Singleton<CustomSceneManager>.Instance.state == CustomSceneBase.SceneState.Ready)
+            if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
                 ReturnToMain(null);
             else
                 resultReturnQueued = true;
@@ -215,7 +215,7 @@ namespace Crow.Arena
             var value = ticket.Session;
             bool candidate = nextCandidate && value.Remaining > 0 && ArenaGuidePolicy.IsUnlocked(value.GuideIndex);
             // Sets the screen the restored session will open on in Main.
-            value.Go(candidate ? ArenaDevScreen.Candidates : ArenaDevScreen.Lobby);
+            value.Go(candidate ? ArenaDevScreen.Candidates : ArenaDevScreen.Main);
             returning = true;
             return true;
         }
@@ -231,7 +231,7 @@ namespace Crow.Arena
 
         private static void ReturnToMain(string message)
         {
-            if (Singleton<CustomSceneManager>.Instance.state != CustomSceneBase.SceneState.Ready)
+            if (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             {
                 // Queued as an abort with its message; OnSceneSettled replays it once the scene
                 // manager is Ready.

@@ -2,7 +2,7 @@ namespace Crow.Arena
 {
     using System;
     using System.Collections.Generic;
-    using Chart;
+    using static Chart;
 
     // Purchase totals are predefined by account-local C# data. Quantity is
     // 1...daily limit. There is no backend or network use.

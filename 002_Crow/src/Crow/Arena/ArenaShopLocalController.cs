@@ -2,7 +2,7 @@ namespace Crow.Arena
 {
     using System;
     using System.Collections.Generic;
-    using Chart;
+    using static Chart;
 
     /// <summary>
     /// Read-only snapshot for display. Amount is the grant for one purchase, and Remaining never

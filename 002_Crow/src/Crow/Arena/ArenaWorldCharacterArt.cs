@@ -1,6 +1,6 @@
 using System;
 using Crow.Arena;
-using Crow.Chart;
+using static Chart;
 using Spine;
 using Spine.Unity;
 using UnityEngine;

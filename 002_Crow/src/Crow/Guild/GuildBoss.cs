@@ -43,7 +43,7 @@ namespace Crow.Guild
       encounter=null;map=null;error=null;
       try
       {
-        if(!Application.isPlaying||!Crow.Singleton<DataManager>.HasInstance||!Crow.Singleton<StatusManager>.HasInstance||stage==null)
+        if(!Application.isPlaying||!Singleton<DataManager>.HasInstance||!Singleton<StatusManager>.HasInstance||stage==null)
           throw new InvalidOperationException(GuildLocalization.T("전투 준비가 끝난 뒤 다시 시도해 주세요."));
         map=BundleManager.Load<GameObject>(MapResource);
         GuildBossMap mapRefs=map==null?null:map.GetComponent<GuildBossMap>();
@@ -54,14 +54,14 @@ namespace Crow.Guild
         for(int i=0;i<3;i++)
         {
           GuildBossEnemy catalog=stage.Bosses[i];
-          Chart.EnemyInfo info=Crow.Singleton<DataManager>.Instance.GetEnemyInfo(catalog.EnemyId);
+          Chart.EnemyInfo info=Singleton<DataManager>.Instance.GetEnemyInfo(catalog.EnemyId);
           // A name with a slash, backslash or dot is rejected, so only one prefab directly under
           // EnemyResourceRoot can load.
           if(info==null||info.Enemy_Type!=Chart.EnemyType.Boss||string.IsNullOrEmpty(info.Res_Name)||info.Res_Name.IndexOfAny(new[]{'/','\\','.'})>=0)
             throw new InvalidOperationException(GuildLocalization.T("보스 차트를 확인해 주세요."));
           GameObject prefab=BundleManager.Load<GameObject>(EnemyResourceRoot+info.Res_Name);
           if(prefab==null||prefab.GetComponent<CharacterEnemy>()==null)throw new InvalidOperationException(GuildLocalization.T("보스 프리팹이 없습니다."));
-          new GuildBossHpLedger(catalog.BaseHp,double.Parse(catalog.BaseHp,CultureInfo.InvariantCulture)*Crow.Singleton<StatusManager>.Instance.BossHpDownPer);
+          new GuildBossHpLedger(catalog.BaseHp,double.Parse(catalog.BaseHp,CultureInfo.InvariantCulture)*Singleton<StatusManager>.Instance.BossHpDownPer);
           preview[i]=new GuildBossPreviewEnemy(catalog.EnemyId,catalog.BaseHp,catalog.Attack,prefab);
         }
         // The limit of 120 matches the 120000 ms cap on elapsedMs in submit payloads.
@@ -94,8 +94,8 @@ namespace Crow.Guild
       // returned, is submitted.
       bool journalAccepted=journal!=null&&(journal.Session.State=="submitted"||(journal.Terminal!=null&&(bool?)journal.Terminal["ok"]==true&&(!(journal.Terminal["session"] is JObject returnedSession)||(string)returnedSession["state"]=="submitted")));
       // Checks run in order: unfinished, no journal, unsaved, accepted, terminal, recovery-only,
-      // unconfirmed, and ResultReady last.
-      Status=!Finished?GuildBossBattlePresentationStatus.Battle:journal==null?GuildBossBattlePresentationStatus.ResultReady:!ResultSaved?GuildBossBattlePresentationStatus.ResultSaveRequired:journalAccepted?GuildBossBattlePresentationStatus.Accepted:journal.IsTerminal?GuildBossBattlePresentationStatus.Terminal:journal.RecoveryOnly?GuildBossBattlePresentationStatus.RecoveryOnly:unconfirmed?GuildBossBattlePresentationStatus.Confirming:GuildBossBattlePresentationStatus.ResultReady;
+      // unconfirmed, and SubmissionPending last.
+      Status=!Finished?GuildBossBattlePresentationStatus.Active:journal==null?GuildBossBattlePresentationStatus.SubmissionPending:!ResultSaved?GuildBossBattlePresentationStatus.ResultNotSaved:journalAccepted?GuildBossBattlePresentationStatus.Confirmed:journal.IsTerminal?GuildBossBattlePresentationStatus.Rejected:journal.RecoveryOnly?GuildBossBattlePresentationStatus.RecoveryRequired:unconfirmed?GuildBossBattlePresentationStatus.SubmissionUnconfirmed:GuildBossBattlePresentationStatus.SubmissionPending;
       // Without a journal, a held result is enough to leave.
       CanReturn=Finished&&(ResultSaved||(journal==null&&resultHeld));
       CanRetry=Finished&&frozen!=null&&journal!=null&&!journal.IsTerminal&&retryAvailable;

@@ -1,5 +1,4 @@
 using Firebase.Database;
-using Google;
 using Newtonsoft.Json.Linq;
 
 namespace Crow.Guild

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Crow.Arena;
 using Firebase.Database;
-using Google;
 
 namespace Crow.Guild
 {

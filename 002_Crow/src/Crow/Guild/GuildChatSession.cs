@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Firebase.Database;
-using Google;
 using Newtonsoft.Json.Linq;
 
 namespace Crow.Guild

@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

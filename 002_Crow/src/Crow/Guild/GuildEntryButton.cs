@@ -43,7 +43,7 @@ namespace Crow.Guild
             if (!inDungeon) CheckGuildFilm(available);
         }
 
-        static bool InDungeon { get { return Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.None; } }
+        static bool InDungeon { get { return Singleton<BattleManager>.HasInstance && Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal; } }
 
         void CheckGuildFilm(bool unlocked)
         {

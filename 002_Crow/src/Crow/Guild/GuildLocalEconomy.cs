@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Chart;
+using static Chart;
 using Newtonsoft.Json.Linq;
 
 namespace Crow.Guild

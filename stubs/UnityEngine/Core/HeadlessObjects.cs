@@ -1,0 +1,351 @@
+// Stand-in for Unity's scene/prefab serialization (Unity engine): type lookup by name, blank objects, serialized fields, Instantiate copies.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine.Headless
+{
+    internal static class ObjectTools
+    {
+        /// <summary>How deep blank objects for empty serialized references get blank references of their own.</summary>
+        private const int FillDepth = 1;
+        private const int CopyDepth = 8;
+
+        private static readonly Assembly StubsAssembly = typeof(Object).Assembly;
+        private static readonly Dictionary<Type, FieldInfo[]> serializedFields = new Dictionary<Type, FieldInfo[]>();
+        private static readonly Dictionary<Type, FieldInfo[]> copiedFields = new Dictionary<Type, FieldInfo[]>();
+        private static Dictionary<string, Type> behaviourTypes = new Dictionary<string, Type>(StringComparer.Ordinal);
+        private static int indexedAssemblyCount;
+
+        // ---- types by name ----
+
+        /// <summary>
+        /// A MonoBehaviour type of the loaded assemblies, by full or simple name. The game is loaded
+        /// from bytes, so it is looked up in AppDomain.CurrentDomain.GetAssemblies(); a later load wins.
+        /// </summary>
+        internal static Type FindBehaviourType(string name)
+        {
+            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            if (assemblies.Length != indexedAssemblyCount)
+            {
+                var index = new Dictionary<string, Type>(StringComparer.Ordinal);
+                foreach (Assembly assembly in assemblies)
+                {
+                    if (assembly.IsDynamic || !UsesStubs(assembly)) continue;
+                    Type[] types;
+                    try { types = assembly.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (Type type in types)
+                    {
+                        if (type == null || type.IsAbstract || type.ContainsGenericParameters || !typeof(MonoBehaviour).IsAssignableFrom(type)) continue;
+                        index[type.FullName] = type;
+                        index[type.Name] = type;
+                    }
+                }
+                behaviourTypes = index;
+                indexedAssemblyCount = assemblies.Length;
+            }
+            behaviourTypes.TryGetValue(name, out Type found);
+            return found;
+        }
+
+        private static bool UsesStubs(Assembly assembly)
+        {
+            if (assembly == StubsAssembly) return true;
+            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            {
+                if (reference.Name == StubsAssembly.GetName().Name) return true;
+            }
+            return false;
+        }
+
+        // ---- blank objects ----
+
+        /// <summary>A new blank object of the type (missing art and assets), or null if the type cannot be made.</summary>
+        internal static Object CreateBlank(Type type, string name)
+        {
+            if (type.IsAbstract || type.ContainsGenericParameters) return null;
+            Object blank = null;
+            if (type == typeof(GameObject)) blank = new GameObject(name, true);
+            else if (typeof(Component).IsAssignableFrom(type)) blank = new GameObject(name, true).AddComponent(type);
+            else if (typeof(ScriptableObject).IsAssignableFrom(type)) blank = (Object)ApplyDefaults(ScriptableObject.CreateInstance(type), 0);
+            else blank = Construct(type) as Object;
+            if (blank != null) blank.name = name;
+            return blank;
+        }
+
+        /// <summary>Runs the constructor with the fewest parameters that accepts default arguments.</summary>
+        private static object Construct(Type type)
+        {
+            var constructors = new List<ConstructorInfo>(type.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
+            constructors.Sort((a, b) => a.GetParameters().Length.CompareTo(b.GetParameters().Length));
+            foreach (ConstructorInfo constructor in constructors)
+            {
+                ParameterInfo[] parameters = constructor.GetParameters();
+                var args = new object[parameters.Length];
+                for (int i = 0; i < parameters.Length; i++)
+                {
+                    Type p = parameters[i].ParameterType;
+                    args[i] = p.IsValueType ? Activator.CreateInstance(p) : null;
+                }
+                try { return constructor.Invoke(args); }
+                catch (TargetInvocationException) { }
+            }
+            return null;
+        }
+
+        // ---- serialized fields ----
+
+        /// <summary>Fields Unity serializes: public or [SerializeField], not [NonSerialized], not readonly; declared below the engine's classes.</summary>
+        private static FieldInfo[] SerializedFields(Type type)
+        {
+            if (serializedFields.TryGetValue(type, out FieldInfo[] fields)) return fields;
+            var list = new List<FieldInfo>();
+            for (Type t = type; t != null && t != typeof(object) && t.Assembly != StubsAssembly; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized) continue;
+                    if (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) list.Add(f);
+                }
+            }
+            fields = list.ToArray();
+            serializedFields[type] = fields;
+            return fields;
+        }
+
+        /// <summary>
+        /// As a scene or prefab gives them: empty serialized references get blank objects (a Component
+        /// type on a new child object, a GameObject as a new child, an asset type as a new blank
+        /// asset), strings are "", arrays and lists are empty, [Serializable] classes are made.
+        /// </summary>
+        internal static void FillReferences(Component component, int depth)
+        {
+            if (component == null || component.GetType().Assembly == StubsAssembly) return;
+            foreach (FieldInfo f in SerializedFields(component.GetType()))
+            {
+                if (f.GetValue(component) != null) continue;
+                Type type = f.FieldType;
+                object value;
+                if (typeof(Object).IsAssignableFrom(type))
+                {
+                    if (type.IsAbstract && type != typeof(Object)) continue;
+                    if (type == typeof(GameObject)) value = NewChild(component, f.Name);
+                    else if (typeof(Transform).IsAssignableFrom(type)) value = NewChild(component, f.Name).transform;
+                    else if (typeof(Component).IsAssignableFrom(type))
+                    {
+                        Component added = NewChild(component, f.Name).AddComponent(type);
+                        if (depth < FillDepth) FillReferences(added, depth + 1);
+                        value = added;
+                    }
+                    else if (type == typeof(Object)) continue;
+                    else value = CreateBlank(type, f.Name);
+                }
+                else
+                {
+                    value = DefaultValue(type, 0);
+                }
+                if (value != null) f.SetValue(component, value);
+            }
+        }
+
+        private static GameObject NewChild(Component owner, string name)
+        {
+            var child = new GameObject(name, owner.gameObject.isAsset);
+            child.transform.SetParent(owner.transform, false);
+            return child;
+        }
+
+        private static object DefaultValue(Type type, int depth)
+        {
+            if (type == typeof(string)) return "";
+            if (type.IsArray && type.GetArrayRank() == 1) return Array.CreateInstance(type.GetElementType(), 0);
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            if (depth < CopyDepth && IsSerializableClass(type))
+            {
+                object instance = NewInstance(type);
+                return instance == null ? null : ApplyDefaults(instance, depth);
+            }
+            return null;
+        }
+
+        private static object ApplyDefaults(object instance, int depth)
+        {
+            foreach (FieldInfo f in SerializedFields(instance.GetType()))
+            {
+                if (typeof(Object).IsAssignableFrom(f.FieldType) || f.GetValue(instance) != null) continue;
+                object value = DefaultValue(f.FieldType, depth + 1);
+                if (value != null) f.SetValue(instance, value);
+            }
+            return instance;
+        }
+
+        private static bool IsSerializableClass(Type type)
+        {
+            return type.IsClass && !type.IsAbstract && !typeof(Delegate).IsAssignableFrom(type) && !typeof(Object).IsAssignableFrom(type)
+                && type.IsDefined(typeof(SerializableAttribute), false)
+                && (type.Namespace == null || !type.Namespace.StartsWith("System", StringComparison.Ordinal));
+        }
+
+        private static object NewInstance(Type type)
+        {
+            try { return Activator.CreateInstance(type, true); }
+            catch (MissingMethodException) { return RuntimeHelpers.GetUninitializedObject(type); }
+            catch (TargetInvocationException) { return null; }
+        }
+
+        // ---- Instantiate ----
+
+        /// <summary>
+        /// Copies an object tree: each component is a new instance whose serialized fields (all fields
+        /// for the stand-ins' own components) are copied, references inside the tree pointing at the
+        /// copies. Awake/OnEnable run once the whole copy exists.
+        /// </summary>
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        {
+            if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            if (source == null)
+            {
+                Object copy = original.ShallowCopy();
+                copy.destroyed = copy.destroyQueued = false;
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var pairs = new List<KeyValuePair<Component, Component>>();
+            GameObject root;
+            Engine.BeginBatch();
+            try
+            {
+                root = CopyNode(source, parent, map, pairs);
+                root.name = source.name + "(Clone)";
+                if (position.HasValue)
+                {
+                    root.transform.position = position.Value;
+                    root.transform.rotation = rotation.Value;
+                }
+                else if (worldPositionStays && !ReferenceEquals(parent, null))
+                {
+                    root.transform.position = source.transform.position;
+                    root.transform.rotation = source.transform.rotation;
+                }
+                foreach (KeyValuePair<Component, Component> pair in pairs)
+                {
+                    CopyFields(pair.Key, pair.Value, map);
+                    if (pair.Key is Behaviour from) ((Behaviour)pair.Value).enabled = from.enabled;
+                }
+            }
+            finally
+            {
+                Engine.EndBatch();
+            }
+            return map.TryGetValue(original, out Object result) ? result : root;
+        }
+
+        private static GameObject CopyNode(GameObject source, Transform parent, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
+        {
+            var copy = new GameObject(source.name, false) { layer = source.layer, hideFlags = source.hideFlags };
+            copy.SetActive(source.activeSelf);
+            if (!ReferenceEquals(parent, null)) copy.transform.SetParent(parent, false);
+            copy.transform.CopyLocalValues(source.transform);
+            ((RectTransform)copy.transform).CopyRectValues((RectTransform)source.transform);
+            map[source] = copy;
+            map[source.transform] = copy.transform;
+            foreach (Component component in source.components)
+            {
+                if (component is Transform || component.destroyed) continue;
+                var instance = (Component)Activator.CreateInstance(component.GetType(), true);
+                map[component] = instance;
+                pairs.Add(new KeyValuePair<Component, Component>(component, instance));
+                copy.Attach(instance);
+            }
+            foreach (Transform child in source.transform.children)
+            {
+                if (!child.destroyed) CopyNode(child.gameObject, copy.transform, map, pairs);
+            }
+            return copy;
+        }
+
+        /// <summary>The fields an Instantiate copies: the serialized ones, and every field of the stand-ins' own component classes.</summary>
+        private static FieldInfo[] CopiedFields(Type type)
+        {
+            if (copiedFields.TryGetValue(type, out FieldInfo[] fields)) return fields;
+            var list = new List<FieldInfo>();
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (t.Assembly == StubsAssembly || (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))))
+                        list.Add(f);
+                }
+            }
+            fields = list.ToArray();
+            copiedFields[type] = fields;
+            return fields;
+        }
+
+        private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        {
+            foreach (FieldInfo f in CopiedFields(from.GetType()))
+            {
+                object value = CopyValue(f.GetValue(from), map, 0, out bool skip);
+                if (!skip) f.SetValue(to, value);
+            }
+        }
+
+        private static object CopyValue(object value, Dictionary<Object, Object> map, int depth, out bool skip)
+        {
+            skip = false;
+            if (value == null) return null;
+            if (value is Object o) return map.TryGetValue(o, out Object mapped) ? mapped : o;
+            Type type = value.GetType();
+            if (type.IsValueType || value is string) return value;
+            if (type.IsArray && type.GetArrayRank() == 1)
+            {
+                var array = (Array)value;
+                Array copy = Array.CreateInstance(type.GetElementType(), array.Length);
+                for (int i = 0; i < array.Length; i++)
+                {
+                    object element = CopyValue(array.GetValue(i), map, depth + 1, out bool skipElement);
+                    copy.SetValue(skipElement ? array.GetValue(i) : element, i);
+                }
+                return copy;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (IList)value;
+                var copy = (IList)Activator.CreateInstance(type);
+                foreach (object item in list)
+                {
+                    object element = CopyValue(item, map, depth + 1, out bool skipElement);
+                    copy.Add(skipElement ? item : element);
+                }
+                return copy;
+            }
+            if (depth < CopyDepth && IsSerializableClass(type))
+            {
+                object copy = NewInstance(type);
+                if (copy == null) return value;
+                foreach (FieldInfo f in SerializedFields(type))
+                {
+                    object fieldValue = CopyValue(f.GetValue(value), map, depth + 1, out bool skipField);
+                    if (!skipField) f.SetValue(copy, fieldValue);
+                }
+                return copy;
+            }
+            skip = true;
+            return null;
+        }
+
+        /// <summary>An object moved into or out of a prefab template takes the template's state.</summary>
+        internal static void SetAsset(GameObject go, bool asset)
+        {
+            go.isAsset = asset;
+            if (!asset) Engine.Register(go);
+            foreach (Transform child in go.transform.children) SetAsset(child.gameObject, asset);
+        }
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for UnityEngine.Animation, AnimationClip and AnimationEvent (Unity engine), written from the game's calls.
+// Nothing is animated: a clip plays for its length on the game clock.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class AnimationEvent { }
+
+    public class AnimationClip : Object
+    {
+        public float length { get; internal set; }
+        public bool isLooping { get; internal set; }
+        public AnimationEvent[] events { get; internal set; } = new AnimationEvent[0];
+
+        public void SampleAnimation(GameObject go, float time) { }
+    }
+
+    public class Animation : Behaviour
+    {
+        private readonly List<AnimationClip> clips = new List<AnimationClip>();
+        private AnimationClip defaultClip;
+        private AnimationClip playing;
+        private float startTime;
+
+        public bool playAutomatically { get; set; } = true;
+
+        public AnimationClip clip
+        {
+            get => defaultClip;
+            set
+            {
+                defaultClip = value;
+                if (value != null && !clips.Contains(value)) clips.Add(value);
+            }
+        }
+
+        public bool isPlaying => playing != null && (playing.isLooping || Time.time - startTime < playing.length);
+
+        public AnimationClip GetClip(string name) => clips.Find(c => c != null && c.name == name);
+
+        public bool Play() => Start(defaultClip);
+        public bool Play(string animation) => Start(GetClip(animation));
+
+        public void Stop() => playing = null;
+
+        // Applies the first frame of the default clip; no pose is kept here.
+        public void Sample() { }
+
+        private bool Start(AnimationClip c)
+        {
+            if (c == null) return false;
+            playing = c;
+            startTime = Time.time;
+            return true;
+        }
+    }
+}
