@@ -231,7 +231,7 @@ public sealed class ObjectPooler<T> where T : MonoBehaviour, new()
         return true;
     }
 
-    public T Get(string name, Transform parent, Vector3 scale, Vector3 position, bool relativeLocal)
+    public T Get(string name, Transform parent, Vector3 scale, Vector3 position, bool relativeLocal = false)
     {
         name = prePath + name;
         lock (_threadLocker)

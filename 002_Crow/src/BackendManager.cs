@@ -2088,7 +2088,7 @@ public class BackendManager : Singleton<BackendManager>
         Singleton<FirebaseUserDataManager>.Instance.Enqueue(userData, force);
     }
 
-    public void TransactionTable(bool async)
+    public void TransactionTable(bool async = false)
     {
         using (PerfMarkers.SaveTransaction.Auto())
         {
@@ -2692,8 +2692,8 @@ public class BackendManager : Singleton<BackendManager>
                 Singleton<PopupManager>.Instance.Open<PopupReward>(x => x.SetData(rewardDatas));
             }
 
-            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupDungeonDetailIdleRank>()?.SetRewardMail(null);
-            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupDungeonMailReward>()?.SetRewardMail(null);
+            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupDungeonDetailIdleRank>()?.SetRewardMail((List<MailList.Data>)null);
+            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupDungeonMailReward>()?.SetRewardMail((List<MailList.Data>)null);
             Singleton<PopupManager>.Instance.CloseLoading();
         }, () =>
         {
@@ -3530,7 +3530,7 @@ public class BackendManager : Singleton<BackendManager>
         return Singleton<DataManager>.Instance.HasLocalGachaRateUp(type, level);
     }
 
-    public void GetProbabilityList(Chart.GachaType gachaType)
+    public void GetProbabilityList(Chart.GachaType gachaType = Chart.GachaType.None)
     {
         try
         {

@@ -434,7 +434,7 @@ public class BattleManager : Singleton<BattleManager>
     /// Work in flight for the old stage is stopped and the version bumped before the new stageInfo
     /// is read. The map is reloaded only after the fade-out.
     /// </summary>
-    public void GoStage(Type type, int stageId)
+    public void GoStage(Type type, int stageId = 1)
     {
         if (guildLeaving)
         {
@@ -1220,9 +1220,9 @@ public class BattleManager : Singleton<BattleManager>
             yield break;
         }
 
-        GameObject background = Instantiate(mapPrefab, transform);
-        background.transform.position = Vector3.zero;
-        this.background = background.GetComponent<Background>();
+        GameObject map = Instantiate(mapPrefab, transform);
+        map.transform.position = Vector3.zero;
+        this.background = map.GetComponent<Background>();
 
         // A camera bound sprite takes priority over the rectangle bound.
         if (this.background.camBound != null)

@@ -357,7 +357,7 @@ public class BuffListItem : ListItem<BuffList.Data>
     {
         if (!string.IsNullOrEmpty(levelupEffectPath))
         {
-            UIEffect effect = EffectManager.Instance.GetEffect(levelupEffectPath);
+            Effect effect = EffectManager.Instance.GetEffect(levelupEffectPath);
             effect.Play(transform, buffImage.transform.position, levelupEffectScale.x, 0);
         }
         if (!string.IsNullOrEmpty(levelupSoundPath))

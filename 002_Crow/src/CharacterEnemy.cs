@@ -85,7 +85,7 @@ public class CharacterEnemy : Character {
         return 0;
     }
 
-    public void SetData(Chart.EnemyData data, BattleGroup group) {
+    public void SetData(Chart.EnemyData data, BattleGroup group = null) {
         enemyData = data;
         if (data.info.Enemy_Type == Chart.EnemyType.Normal) {
             // Normal enemies scale HP by EnemyHpDownPer; every other enemy type uses

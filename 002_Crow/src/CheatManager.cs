@@ -580,12 +580,12 @@ public class CheatManager : MonoBehaviour
 
     public void ClickPassAccess()
     {
-        DataManager.Instance.AddPlayTime((long)7200);
+        DataManager.Instance.AddPlayTime(7200);
     }
 
     public void ClickPassMonster()
     {
-        DataManager.Instance.AddMonsterKill((long)10000);
+        DataManager.Instance.AddMonsterKill(10000);
     }
 
     public void ClickOpenGuild()

@@ -305,7 +305,7 @@ public partial class DataManager : Singleton<DataManager>
             Singleton<UIManager>.Instance.UpdateAlertMission();
     }
 
-    public void UpdateMissionCount(Chart.MissionType type, double count, int id, bool sum)
+    public void UpdateMissionCount(Chart.MissionType type, double count, int id = 0, bool sum = true)
     {
         Singleton<MissionManager>.Instance.UpdateMissionCount(type, count, id, sum);
 

@@ -11,7 +11,7 @@ public partial class DataManager : Singleton<DataManager>
 	/// For most types, id &gt; 0 reads one item and id &lt;= 0 takes the highest value over all
 	/// items. Types not listed return current unchanged.
 	/// </summary>
-	public double GetMissionCount(Chart.MissionType type, int id, double max, double current) {
+	public double GetMissionCount(Chart.MissionType type, int id, double max, double current = 0) {
 		switch (type) {
 		case Chart.MissionType.Account_Level:return GetPlayerLevel();
 		// With ads removed, the menu-touch mission for id 10 counts as done.

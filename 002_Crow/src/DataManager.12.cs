@@ -366,7 +366,7 @@ public partial class DataManager : Singleton<DataManager>
     public List<CostItem.Data> GetCurrentCostData()
     {
         var result = new List<CostItem.Data>();
-        var costTypes = Chart.PersistedCostTypes();
+        var costTypes = Chart.PersistedCostTypes().ToArray();
         for (int i = 0; i < costTypes.Length; i++)
         {
             var costType = (Chart.CostType)costTypes.GetValue(i);

@@ -189,7 +189,7 @@ public partial class DataManager : Singleton<DataManager>
     
     public CostumeList.Data GetEquippedCostume(Chart.CostumeParts parts)
     {
-        List<CostumeList.Data> list = GetCostumeListDatas(parts, useSort: false);
+        List<CostumeList.Data> list = GetCostumeListDatas(parts, isUpdate: false);
         // Returns the first equipped piece, or null when nothing of this part is equipped.
         return list.Exists(x => x.isEquip) ? list.Where(x => x.isEquip).First() : null;
     }

@@ -735,6 +735,21 @@ public partial class DataManager : Singleton<DataManager>
         }
         return data;
     }
+
+    /// <summary>
+    /// Rolls count rewards at the summon's current level, with the rate-up odds while rate-up is
+    /// active. An ad summon rolls with the same odds.
+    /// </summary>
+    public List<GachaRewardList.Data> PrepareLocalSummon(SummonList.Data data, int count, bool ads)
+    {
+        var active = IsLocalGachaRateUpActive(data.type, data.currentLevel);
+        var distribution = LocalGachaPolicy.Build(GetLocalGachaRate(data.type, data.currentLevel, active),
+            GetLocalGachaCandidates(data.type), active, GetMaxObtainableEquipmentGrade());
+        var rewards = new List<GachaRewardList.Data>();
+        for (int i = 0; i < count; i++)
+            rewards.Add(MakeLocalGachaReward(data.type, distribution.Draw(localGachaRandom.NextDouble)));
+        return rewards;
+    }
     #endregion
 
     #region OfflineReward

@@ -55,7 +55,7 @@ public partial class DataManager : Singleton<DataManager>
                             playerData,
                             costumeChart.rows.Select(x => x.CostumeTable_Id)))
                     {
-                        playerData.SaveData(apply: false, immediately: true);
+                        playerData.SaveData(force: false, async: false);
                     }
                 }
                 // This runs for both new and parsed player records.
@@ -106,7 +106,7 @@ public partial class DataManager : Singleton<DataManager>
 
                 // One save covers every clamped level.
                 if (growthSave)
-                    growthLevel.SaveData(apply: false, immediately: true);
+                    growthLevel.SaveData(force: false, async: false);
 
 
                 break;
@@ -149,7 +149,7 @@ public partial class DataManager : Singleton<DataManager>
                     {
                         coinData.hasCoin[Chart.CostType.CostumeStageTicket] =
                             DataManager.Instance.GetDefaultCostValue(Chart.CostType.CostumeStageTicket);
-                        coinData.SaveData(apply: false, immediately: true);
+                        coinData.SaveData(force: false, async: false);
                     }
 
                     if (coinData.DefenseTicketResetRevision < 1)
@@ -157,7 +157,7 @@ public partial class DataManager : Singleton<DataManager>
                         coinData.SetValue(Chart.CostType.DefenseStageTicket,
                             DataManager.Instance.GetDefaultCostValue(Chart.CostType.DefenseStageTicket));
                         coinData.DefenseTicketResetRevision = 1;
-                        coinData.SaveData(apply: false, immediately: true);
+                        coinData.SaveData(force: false, async: false);
                     }
 
                     if (coinData.CostumeTicketResetRevision < 1)
@@ -168,7 +168,7 @@ public partial class DataManager : Singleton<DataManager>
                         // save the record up to three times.
                         coinData.SetValue(Chart.CostType.CostumeStageTicket, 0);
                         coinData.CostumeTicketResetRevision = 1;
-                        coinData.SaveData(apply: false, immediately: true);
+                        coinData.SaveData(force: false, async: false);
                     }
                 }
                 break;
@@ -231,7 +231,7 @@ public partial class DataManager : Singleton<DataManager>
 
                     // Unlike the growth tables above, treasure data is saved as soon as it is
                     // realigned.
-                    gawi.SaveData(apply: false, immediately: true);
+                    gawi.SaveData(force: false, async: false);
                 }
                 break;
             case TableName.GrowthOption: 
@@ -293,7 +293,7 @@ public partial class DataManager : Singleton<DataManager>
                         equip.Count.SetDoubleArrayValue(i, arrayCalc.double1[i]);
                     }
 
-                    equip.SaveData(apply:false, immediately:true);
+                    equip.SaveData(force: false, async: false);
                 }
                 break;
             case TableName.Costume:
@@ -308,7 +308,7 @@ public partial class DataManager : Singleton<DataManager>
                 if (CostumeSaveReconciler.Reconcile(costume, ingCostume)
                     | CostumeSaveReconciler.ClampToChart(costume, GetCostumeMaxLimit))
                 {
-                    costume.SaveData(apply: false, immediately: true);
+                    costume.SaveData(force: false, async: false);
                 }
                 break;
 
@@ -384,11 +384,11 @@ public partial class DataManager : Singleton<DataManager>
                 {
                     var stageMisson = new User.StageMissionData();
                     userDatas.Add(tableName, stageMisson.Create(tableName));
-                    // A fresh stage mission record is saved, with apply set, only when
+                    // A fresh stage mission record is saved, with force set, only when
                     // RequiresImmediateInitialPersistence returns true; other new records are not
                     // saved here.
                     if (RequiresImmediateInitialPersistence(tableName))
-                        stageMisson.SaveData(apply: true, immediately: true);
+                        stageMisson.SaveData(force: true, async: false);
                 }
                 else
                 {
@@ -438,7 +438,7 @@ public partial class DataManager : Singleton<DataManager>
                         }
                     }
 
-                    petData.SaveData(apply: false, immediately: true);
+                    petData.SaveData(force: false, async: false);
                 }
                 break;
             case TableName.Pass:
@@ -499,7 +499,7 @@ public partial class DataManager : Singleton<DataManager>
                         avatarData.Limits.SetIntArrayValue(i, arrayCalc.int2[i]);
                     }
 
-                    avatarData.SaveData(apply: false, immediately: true);
+                    avatarData.SaveData(force: false, async: false);
                 }
                 break;
             case TableName.Mission:
@@ -508,7 +508,7 @@ public partial class DataManager : Singleton<DataManager>
                 var missionChartIds = GetChart<Chart.MissionTable>("Mission").rows.Select(x => x.MissionTable_Id).ToArray();
                 // The record is saved only when SyncMissionIds returns true.
                 if (missionData.SyncMissionIds(missionChartIds))
-                    missionData.SaveData(apply: false, immediately: true);
+                    missionData.SaveData(force: false, async: false);
 
                 var guideMissionUpdateDate = (long)GetConstValue("GuideMission_Update_Tick");
                 var guideMissionTable = GetChart<Chart.GuideMissionTable>("GuideMission");
@@ -517,7 +517,7 @@ public partial class DataManager : Singleton<DataManager>
                 if (lastUpdate > 0 && lastUpdate < guideMissionUpdateDate && missionData.GuideIdx == 91)
                 {
                     missionData.GuideIdx = 98;
-                    missionData.SaveData(apply: false, immediately: true);
+                    missionData.SaveData(force: false, async: false);
                 }
 
                 // GuideCount is resized to the guide mission table, and counts are kept by
@@ -533,13 +533,13 @@ public partial class DataManager : Singleton<DataManager>
                             guideCountNew.SetDoubleArrayValue(i, missionData.GuideCount[i]);
                     }
                     missionData.GuideCount = guideCountNew;
-                    missionData.SaveData(apply: false, immediately: true);
+                    missionData.SaveData(force: false, async: false);
                 }
                 // The record is saved only when this returns true. Its argument is whether the
                 // NewMission event content is unlocked.
                 if (missionData.TryDeferLegacyNewMissionWindow(
                     IsContentsUnlockedWithParent(Chart.ContentsCategory.Event, Chart.ContentsSubCategory.NewMission)))
-                    missionData.SaveData(apply: false, immediately: true);
+                    missionData.SaveData(force: false, async: false);
                 break;
             case TableName.RewardHistory:
                 var rewardHistoryData = AddUserData<User.RewardHistoryData>(tableName, rawData, preDeserialized);
@@ -641,7 +641,7 @@ public partial class DataManager : Singleton<DataManager>
                     // are not saved.
                     if (missionOutcome == EventDataReconcilePolicy.Outcome.Reconciled ||
                         rewardOutcome == EventDataReconcilePolicy.Outcome.Reconciled)
-                        eventData.SaveData(apply: false, immediately: true);
+                        eventData.SaveData(force: false, async: false);
                 }
                 break;
             case TableName.BuffData:

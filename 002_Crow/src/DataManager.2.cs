@@ -905,7 +905,7 @@ public partial class DataManager : Singleton<DataManager>
             costumeIdsByParts.Add(pair.Key, pair.Value.ToArray());
     }
 
-    public CostumeInfo GetCostumeRow(int id, int limit)
+    public CostumeInfo GetCostumeRow(int id, int limit = 0)
     {
         EnsureCostumeIndex();
         return costumeRowByIdLimit.TryGetValue(CostumeRowKey(id, limit), out var row) ? row : null;
@@ -982,6 +982,14 @@ public partial class DataManager : Singleton<DataManager>
             return null;
         }
         return (T)userDatas[tableName];
+    }
+
+    /// <summary>
+    /// The table named after the type, such as PlayerData.
+    /// </summary>
+    public T GetTable<T>() where T : UserData
+    {
+        return GetTable<T>(typeof(T).Name);
     }
 
     public bool HasUserData(string tableName)

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using UniRx;
 using User;
 using static Newtonsoft.Json.JsonConvert;
 using TimeZoneInfo = System.TimeZoneInfo;
@@ -681,8 +682,8 @@ public partial class DataManager : Singleton<DataManager>
 				SkillInfo info = data.limitInfo;
 				if (info != null
 					&& info.Skill_Type == SkillType.Passive
-					&& info.Condition_Type_1 == TriggerCondition.None
-					&& info.Condition_Type_2 == TriggerCondition.None
+					&& info.Condition_Type_1 == SkillPassiveConditionType1.None
+					&& info.Condition_Type_2 == SkillPassiveConditionType2.None
 					&& info.Duration_Time == 0
 					&& info.Skill_Count_Stack == 0
 					&& info.Passive_Stat_Type == stat)

@@ -167,13 +167,13 @@ public partial class DataManager : Singleton<DataManager>
                     weaponList[idx] = new EquipmentList.Data(
                         type: type,
                         limitInfo: limitInfo,
-                        limit: maxLimit,
+                        maxLimit: maxLimit,
                         count: weaponUser.GetCount(id),
                         level: weaponUser.GetLevel(id),
-                        limitLevel: weaponUser.GetLimit(id),
+                        limit: weaponUser.GetLimit(id),
                         needLimitCount: coreLimitCount,
                         isEquip: (weaponUser.EquipmentId == id),
-                        coreLimitInfo: coreLimitInfo
+                        setInfo: coreLimitInfo
                         );
                     return weaponList[idx];
                 }
@@ -182,13 +182,13 @@ public partial class DataManager : Singleton<DataManager>
                     EquipmentList.Data wepon = new EquipmentList.Data(
                         type: type,
                         limitInfo: limitInfo,
-                        limit: maxLimit,
+                        maxLimit: maxLimit,
                         count: weaponUser.GetCount(id),
                         level: weaponUser.GetLevel(id),
-                        limitLevel: weaponUser.GetLimit(id),
+                        limit: weaponUser.GetLimit(id),
                         needLimitCount: coreLimitCount,
                         isEquip: (weaponUser.EquipmentId == id),
-                        coreLimitInfo: coreLimitInfo
+                        setInfo: coreLimitInfo
                         );
                     weaponList.Add(wepon);
                     return wepon;
@@ -223,13 +223,13 @@ public partial class DataManager : Singleton<DataManager>
                     coreList[idx] = new EquipmentList.Data(
                         type: type,
                         limitInfo: limitInfo,
-                        limit: maxLimit,
+                        maxLimit: maxLimit,
                         count: coreUser.GetCount(id),
                         level: coreUser.GetLevel(id),
-                        limitLevel: coreUser.GetLimit(id),
+                        limit: coreUser.GetLimit(id),
                         needLimitCount: (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1))),
                         isEquip: (coreUser.EquipmentId == id),
-                        coreLimitInfo: weaponLimitInfo
+                        setInfo: weaponLimitInfo
                         );
                     return coreList[idx];
                 }
@@ -238,13 +238,13 @@ public partial class DataManager : Singleton<DataManager>
                     EquipmentList.Data core = new EquipmentList.Data(
                     type: type,
                     limitInfo: limitInfo,
-                    limit: maxLimit,
+                    maxLimit: maxLimit,
                     count: coreUser.GetCount(id),
                     level: coreUser.GetLevel(id),
-                    limitLevel: coreUser.GetLimit(id),
+                    limit: coreUser.GetLimit(id),
                     needLimitCount: (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1))),
                     isEquip: (coreUser.EquipmentId == id),
-                    coreLimitInfo: weaponLimitInfo
+                    setInfo: weaponLimitInfo
                     );
                     coreList.Add(core);
                     return core;
@@ -275,12 +275,12 @@ public partial class DataManager : Singleton<DataManager>
                 ringList[idx] = new EquipmentList.Data(
                     type: type,
                     limitInfo: limitInfo,
-                    limit: maxLimit,
+                    maxLimit: maxLimit,
                     count: ringUser.GetCount(id),
                     level: ringUser.GetLevel(id),
-                    limitLevel: ringUser.GetLimit(id),
+                    limit: ringUser.GetLimit(id),
                     needLimitCount: coreCount,
-                    isEquip: (ringUser.EquipmentId == id)
+                    isEquip: (ringUser.EquipmentId == id), setInfo: null
                     );
                 return ringList[idx];
             }
@@ -289,12 +289,12 @@ public partial class DataManager : Singleton<DataManager>
                 EquipmentList.Data ring = new EquipmentList.Data(
                 type: type,
                 limitInfo: limitInfo,
-                limit: maxLimit,
+                maxLimit: maxLimit,
                 count: ringUser.GetCount(id),
                 level: ringUser.GetLevel(id),
-                limitLevel: ringUser.GetLimit(id),
+                limit: ringUser.GetLimit(id),
                 needLimitCount: coreCount,
-                isEquip: (ringUser.EquipmentId == id)
+                isEquip: (ringUser.EquipmentId == id), setInfo: null
                 );
                 ringList.Add(ring);
                 return ring;

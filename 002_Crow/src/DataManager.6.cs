@@ -76,11 +76,11 @@ public partial class DataManager : Singleton<DataManager>
 	{
 		datas.Sort((l, r) =>
 		{
-			// Sorts by type descending, then by level descending within a type.
+			// Sorts by type descending, then by grade descending within a type.
 			int result = r.type.CompareTo(l.type);
 			if (result == 0)
 			{
-				result = r.limitInfo.Level.CompareTo(l.limitInfo.Level);
+				result = r.limitInfo.Grade.CompareTo(l.limitInfo.Grade);
 			}
 			return result;
 		});
@@ -286,14 +286,14 @@ public partial class DataManager : Singleton<DataManager>
 			UpdateSkillBonusData(attribute);
 		}
 
-		// Sorts by leastLevel descending, with ties broken by name. UpdateSkillBonusData re-sorts
-		// only by leastLevel.
+		// Sorts by level descending, with ties broken by attribute name. UpdateSkillBonusData
+		// re-sorts only by level.
 		skillBonusList.Sort((l, r) => 
 			{
-				var result = r.leastLevel.CompareTo(l.leastLevel);
+				var result = r.level.CompareTo(l.level);
 				if(result == 0)
                 {
-					result = string.Compare(l.name, r.name);
+					result = string.Compare(l.info.Skill_Property.ToString(), r.info.Skill_Property.ToString());
                 }
 				return result;
 			});
@@ -311,7 +311,7 @@ public partial class DataManager : Singleton<DataManager>
 		}
 
 		var newData = new SkillBonusList.Data();
-		var userSkillBonus = periodData.SkillBonus.SingleOrDefault(x => x.Skill_Property == (int)attribute);
+		var userSkillBonus = periodData.SkillBonus.SingleOrDefault(x => x.attribute == attribute);
 		newData.info = table.rows.SingleOrDefault(x => x.Skill_Property == attribute);
 		newData.id = newData.info.SkillBonusTable_Id;
 		newData.exp.Value = userSkillBonus.exp;
@@ -325,7 +325,7 @@ public partial class DataManager : Singleton<DataManager>
 		}
 
 		skillBonusList.Add(newData);
-		skillBonusList.Sort((l, r) => r.leastLevel.CompareTo(l.leastLevel));
+		skillBonusList.Sort((l, r) => r.level.CompareTo(l.level));
 
 		return newData;
 	}

@@ -348,18 +348,10 @@ public partial class FirebaseChartManager : Singleton<FirebaseChartManager>
             yield break;
         }
 
-        // The smart path needs both filtered metadata and at least one valid cached table.
-        if (clientMeta != null && clientMeta.Count > 0 && cachedData.Count > 0)
-        {
-            // 스마트 다운로드 경로 (이전 ChartCache/chartMeta hash 경로이며 현행 ``GameData`` 전체 다운로드에는 사용하지 않음)
-            yield return SmartDownloadCoroutine(clientMeta, clientSizes, cachedData, onComplete, onError);
-        }
-        else
-        {
-            // 전체 다운로드(첫 설치/캐시 무효화)
-            GameLog.Diagnostic("UserDataTrace", "Chart game-data-read complete");
-            yield return FullDownloadCoroutine(clientMeta, onComplete, onError);
-        }
+        // 전체 다운로드. The former per-table smart download is gone; this JSON path only runs
+        // when ShouldUseChartPackLoading is false.
+        GameLog.Diagnostic("UserDataTrace", "Chart game-data-read complete");
+        yield return FullDownloadCoroutine(clientMeta, onComplete, onError);
     }
 
     /// <summary>

@@ -1720,9 +1720,9 @@ public class FirebaseFunctionsManager : Singleton<FirebaseFunctionsManager>
             },
             (result) => { onSuccess?.Invoke(result); },
             (err) => {
-                // Any error without the capacity code maps to CONNECTION_FAILURE.
+                // Any error without the capacity code maps to UNKNOWN_ERROR.
                 var code = err.Contains("CHAT_CHANNEL_CAPACITY_EXCEEDED") ?
-                    ERROR_MESSAGE.CHAT_CHANNEL_CAPACITY_EXCEEDED : ERROR_MESSAGE.CONNECTION_FAILURE;
+                    ERROR_MESSAGE.CHANNEL_FULL : ERROR_MESSAGE.UNKNOWN_ERROR;
                 onFail?.Invoke(code);
             },
             timeoutSeconds: 0f));

@@ -220,7 +220,7 @@ public class GrowthUpgradeListItem : ListItem<GrowthUpgradeList.Data>
 		int step = GetStep();
 		double needCoin = GetStepNeedCoin();
 		var possessionInfo = Singleton<DataManager>.Instance.GetPossesionInfo(data.info.Passive_Skill);
-		float statPercent = possessionInfo.Mark_Percent;
+		bool statPercent = possessionInfo.Mark_Percent;
 
 		var statData = new StatAbilityList.Data();
 		statData.type = data.info.Passive_Skill;

@@ -57,8 +57,8 @@ public class HPObject : MonoBehaviour
         isInfinite = false;
         // Mirrors the ledger at once so GetPercent and readers see the shared HP before the first
         // hit.
-        maxHP = ledger.EffectiveHp;
-        currentHP = ledger.Remaining;
+        maxHP = (double)ledger.EffectiveHp;
+        currentHP = (double)ledger.Remaining;
     }
 
     public void UnbindGuildBossLedger()
@@ -228,8 +228,8 @@ public class HPObject : MonoBehaviour
             // values are refreshed from the ledger before listeners run.
             if (!guildCanHit() || !guildBossLedger.Apply(damage))
                 return;
-            maxHP = guildBossLedger.EffectiveHp;
-            currentHP = guildBossLedger.Remaining;
+            maxHP = (double)guildBossLedger.EffectiveHp;
+            currentHP = (double)guildBossLedger.Remaining;
             hpAction?.Invoke(maxHP, currentHP);
             guildHitCommitted?.Invoke();
             return;

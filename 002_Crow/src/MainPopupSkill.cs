@@ -449,7 +449,7 @@ public class MainPopupSkill : MainPopup
         }
     }
 
-    public SkillList.Data GetBreakSkillData(SkillList.Data data, bool right)
+    public SkillList.Data GetBreakSkillData(SkillList.Data data, bool right = false)
     {
         // Every skill with a positive count takes part, whatever its level; stepping wraps as
         // above.

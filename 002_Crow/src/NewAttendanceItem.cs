@@ -44,7 +44,7 @@ public class NewAttendanceItem : ListItem<Chart.NewAttendanceInfo>
         }
 
         int defaultAvatarId = (int)Singleton<DataManager>.Instance.GetConstValue("Default_Avatar");
-        graphic.SetSkin(PartConfig.HAIR, defaultAvatarId, ANIMTYPE.BACK, costumeSetId, costumeSetId, costumeSetId);
+        graphic.SetSkin(0, defaultAvatarId, 0, costumeSetId, costumeSetId, costumeSetId);
         graphic.AnimationState?.SetAnimation(0, "idle", true);
     }
 

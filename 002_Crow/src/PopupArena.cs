@@ -130,9 +130,9 @@ public sealed class PopupArena : Popup
         {
             view = viewHost.gameObject.AddComponent<ArenaDevView>();
             view.Initialize(fixedCandidates != null ? fixedCandidates.text : null, uiFont,
-                rankingBackground, starpaw, character, characterMaterial, closeCallback: Close,
-                applicationServicesReady: Application.isPlaying,
-                lifecycleLabel: ArenaText.Get("Entry/Preview"));
+                rankingBackground, starpaw, character, characterMaterial, onClose: Close,
+                useServerRanking: Application.isPlaying,
+                sourceCaption: ArenaText.Get("Entry/Preview"));
             if (!preserveSession)
             {
                 view.Open();

@@ -102,7 +102,7 @@ public class PopupContentsUnlock : Popup
 	
 	private IEnumerator StartAnimation()
 	{
-		if (info.Category == ContentsCategory.Bag && info.Sub_Category == CategoryDetail.Bag_Open)
+		if (info.Category == ContentsCategory.Bag && info.Sub_Category == ContentsSubCategory.Main)
 		{
 			// The owner is captured before the film. If the film is not viewed or the owner
 			// changes, the normal unlock animation plays instead.

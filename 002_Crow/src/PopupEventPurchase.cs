@@ -69,7 +69,7 @@ public class PopupEventPurchase : Popup
 			GuildGiftBadge.Apply(
 				purchaseButtons[i].transform.parent as RectTransform,
 				ref giftBadges[i], shop != null ? shop.ShopTable_ID : 0,
-				extraRightInset: true, size: GiftBadgeSize);
+				rightCorner: true, size: GiftBadgeSize);
 		}
 	}
 

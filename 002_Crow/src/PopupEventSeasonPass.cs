@@ -63,7 +63,7 @@ public class PopupEventSeasonPass : Popup
 
 	private void BindGiftBadge() => Crow.Guild.GuildGiftBadge.Apply(
 		costText.transform.parent as RectTransform, ref giftBadge, giftShopTableId,
-		extraRightInset: true, size: GiftBadgeSize);
+		rightCorner: true, size: GiftBadgeSize);
 
 	public void SetEventId(int eventId)
 	{

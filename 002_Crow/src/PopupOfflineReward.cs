@@ -315,7 +315,7 @@ public class PopupOfflineReward : Popup
         PopupManager.Instance.Open<PopupReward>(x => x.SetData(levelupRewards));
 
         // Force-saved so the new level is persisted.
-        periodData.SaveData(isForceSave: true);
+        periodData.SaveData(force: true);
 
         FirebaseManager.RewardLog rewardLog = Util.GetFBRewardLog(levelupRewards);
         // after_lv is the level after the level-up.
@@ -331,6 +331,6 @@ public class PopupOfflineReward : Popup
 
         UIManager.Instance.UpdateAlertOfflineReward();
 
-        BackendManager.Instance.TransactionTable(isForce: false);
+        BackendManager.Instance.TransactionTable(async: false);
     }
 }

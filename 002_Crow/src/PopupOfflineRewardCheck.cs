@@ -114,7 +114,7 @@ public class PopupOfflineRewardCheck : Popup
 
         UIManager.Instance.UpdateAlertOfflineReward();
 
-        BackendManager.Instance.TransactionTable(isForce: false);
+        BackendManager.Instance.TransactionTable(async: false);
     }
 
     public void ClickBonusReward()

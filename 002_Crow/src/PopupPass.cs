@@ -395,7 +395,7 @@ public class PopupPass : Popup
             ShopInfo shopInfo = table.rows.SingleOrDefault(x => x.ShopTable_ID == passInfo.ShopTable_Id[0]);
 
             if(shopInfo.Product_Link_StorePurchaseCode > 0) {
-                if(!Singleton<DataManager>.Instance.GetTable<ShopData>("ShopData").purchasedDatas.Exists(x => int.Parse(x.storeId, CultureInfo.InvariantCulture) == shopInfo.Product_Link_StorePurchaseCode)){
+                if(!Singleton<DataManager>.Instance.GetTable<User.ShopData>("ShopData").purchasedDatas.Exists(x => int.Parse(x.storeId, CultureInfo.InvariantCulture) == shopInfo.Product_Link_StorePurchaseCode)){
                     Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Pass/Info/Purchase/before_Pass"));
                     return;
                 }
@@ -418,7 +418,7 @@ public class PopupPass : Popup
             ShopInfo shopInfo = table.rows.SingleOrDefault(x => x.ShopTable_ID == passInfo.ShopTable_Id[1]);
 
             if(shopInfo.Product_Link_StorePurchaseCode > 0) {
-                if(!Singleton<DataManager>.Instance.GetTable<ShopData>("ShopData").purchasedDatas.Exists(x => int.Parse(x.storeId, CultureInfo.InvariantCulture) == shopInfo.Product_Link_StorePurchaseCode)){
+                if(!Singleton<DataManager>.Instance.GetTable<User.ShopData>("ShopData").purchasedDatas.Exists(x => int.Parse(x.storeId, CultureInfo.InvariantCulture) == shopInfo.Product_Link_StorePurchaseCode)){
                     Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Pass/Info/Purchase/before_Pass"));
                     return;
                 }

@@ -90,7 +90,7 @@ public class PopupProfile : Popup
 
         skeleton.SetSkin();
 
-        nicknameText.BindSelf(Singleton<BackendManager>.Instance.nickName);
+        Crow.Guild.GuildNickname.BindSelf(nicknameText, Singleton<BackendManager>.Instance.nickName);
         battleScoreText.text = Singleton<StatusManager>.Instance.BattleScore.Value.ToCurrencyString();
         // "{0:n0}" groups thousands by the current culture, e.g. rank 12345 shows as "12,345".
         rankingText.text = string.Format(TextManager.Get("Ranking/Desc/User_Rank"), string.Format("{0:n0}", Singleton<DataManager>.Instance.GetTable<PlayerData>("PlayerData").BattleScoreRank));

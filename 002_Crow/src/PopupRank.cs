@@ -268,12 +268,12 @@ public class PopupRank : Popup
         // week.
         if (Singleton<GameManager>.Instance.serverType != GameManager.ServerType.Live)
         {
-            long remainTime = Singleton<ACManager>.Instance.dateTimeUtc.GetRemainTimeNextDayUtc();
+            int remainTime = Singleton<ACManager>.Instance.dateTimeUtc.GetRemainTimeNextDayUtc();
             remainText.text = Util.GetTimeDaySecString(remainTime);
         }
         else
         {
-            long remainTime = Singleton<ACManager>.Instance.dateTimeUtc.GetRemainTimeNextWeekUtc();
+            int remainTime = Singleton<ACManager>.Instance.dateTimeUtc.GetRemainTimeNextWeekUtc();
 
             remainText.text = Util.GetTimeDaySecString(remainTime);
         }

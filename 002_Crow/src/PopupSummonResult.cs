@@ -47,7 +47,7 @@ public class PopupSummonResult : Popup
     /// A false checkOn clears auto-repeat, while true leaves the toggle as it was. Every repeat
     /// passes true, so the toggle carries across chained results.
     /// </summary>
-    public void SetData(SummonList.Data data, int idx, List<GachaRewardList.Data> rewardDatas, bool checkOn)
+    public void SetData(SummonList.Data data, int idx, List<GachaRewardList.Data> rewardDatas, bool checkOn = false)
     {
         if (!checkOn)
         {

@@ -620,7 +620,7 @@ public class ShopListItem : ListItem<ShopList.Data>
 			saleObj.SetActive(true);
 			saleText.text = firstBonusLabel;
 		}
-		else if (data.info.Product_Label_Type != SaleTagType.None)
+		else if (data.info.Product_Label_Type != ShopLabelType.None)
 		{
 			saleObj.SetActive(true);
 			// A label value of 30 with tag Sale shows "30%" above a smaller "Sale". A value of
@@ -770,7 +770,7 @@ public class ShopListItem : ListItem<ShopList.Data>
 			{
 				if (success)
 				{
-					Singleton<DataManager>.Instance.UpdateMissionCount(MissionType.Ads_Watch_Count, 1, (int)ContentsWatchADType.Shop, true);
+					Singleton<DataManager>.Instance.UpdateMissionCount(MissionType.Ads_Watch_Count, 1, 4, true);
 					Singleton<DataManager>.Instance.UpdateMissionCount(MissionType.Shop_Purchase_Count, 1, data.info.ShopTable_ID, true);
 					var rewards = data.info.GetRewardDatas();
 					var before = 0.0;

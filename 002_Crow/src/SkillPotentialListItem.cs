@@ -105,7 +105,7 @@ public class SkillPotentialListItem : ListItem<SkillPotentialList.Data>
 			// Captured because the row may be rebound to another slot before the popup answers. In
 			// that case the roll is saved directly instead of redrawn.
 			SkillPotentialList.Data target = data;
-			Singleton<PopupManager>.Instance.Message(TextManager.Get("Popup/Job_Possesion/OptionChange/Desc/Grade_Check"), isConfirm: true, delegate(bool isConfirm)
+			Singleton<PopupManager>.Instance.Message(TextManager.Get("Popup/Job_Possesion/OptionChange/Desc/Grade_Check"), showButton: true, delegate(bool isConfirm)
 			{
 				if (isConfirm && target.Set())
 				{

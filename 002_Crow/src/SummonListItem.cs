@@ -85,8 +85,8 @@ public class SummonListItem : ListItem<SummonList.Data>
 		if(data.type != Chart.GachaType.Skill && data.type != Chart.GachaType.Artifact)
 		{
 			levelText.text = string.Format(TextManager.Get("Gacha/Equipment/GachaRate/Desc/Gacha_Level"), data.currentLevel);
-			// Cast to float so that 30 of 120 fills 0.25 instead of integer 0.
-			expGaugeBar.fillAmount = (float)data.currentExp / data.currentNeedExp;
+			// The exp ratio fills the gauge: 30 of 120 fills 0.25.
+			expGaugeBar.fillAmount = (float)(data.currentExp / data.currentNeedExp);
 			expText.text = data.currentExp.ToString() + " / " + data.currentNeedExp.ToString();
 
 			// rewardable holds levels whose reward can still be claimed, and the first one is

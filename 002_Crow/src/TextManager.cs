@@ -408,7 +408,7 @@ public class TextManager : Singleton<TextManager>
             // A failed load leaves the field null, so loading is tried again on the next access.
             if (fontEnObj == null)
             {
-                fontEnObj = BundleManager.Load(addressableId: "Fonts/NotoSansCJKkr-Bold") as Font ;
+                fontEnObj = BundleManager.Load(resourcePath: "Fonts/NotoSansCJKkr-Bold") as Font ;
             }
 
             return fontEnObj;
@@ -422,7 +422,7 @@ public class TextManager : Singleton<TextManager>
         {
             if (fontUniObj == null)
             {
-                fontUniObj = BundleManager.Load(addressableId: "Fonts/NotoSansCJKkr-Bold") as Font ;
+                fontUniObj = BundleManager.Load(resourcePath: "Fonts/NotoSansCJKkr-Bold") as Font ;
             }
             return fontUniObj;
         }

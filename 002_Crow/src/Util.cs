@@ -556,7 +556,7 @@ public static class Util
         return result;
     }
 
-    public static string JN(LitJson.JsonData f)
+    public static string JN(this LitJson.JsonData f)
     {
         if (f != null)
         {
@@ -569,7 +569,7 @@ public static class Util
         return string.Empty;
     }
 
-    public static string JS(LitJson.JsonData f)
+    public static string JS(this LitJson.JsonData f)
     {
         if (f != null)
         {
@@ -582,14 +582,14 @@ public static class Util
         return string.Empty;
     }
 
-    public static bool JBool(LitJson.JsonData f)
+    public static bool JBool(this LitJson.JsonData f)
     {
         string str = (f == null) ? string.Empty : (f.ContainsKey("BOOL") ? f["BOOL"].ToString() : f.ToString());
         bool ret;
         return bool.TryParse(str, out ret) && ret;
     }
 
-    public static LitJson.JsonData JList(LitJson.JsonData f)
+    public static LitJson.JsonData JList(this LitJson.JsonData f)
     {
         if (f == null)
         {
@@ -598,7 +598,7 @@ public static class Util
         return f.ContainsKey("L") ? f["L"] : f;
     }
 
-    public static LitJson.JsonData JMap(LitJson.JsonData f)
+    public static LitJson.JsonData JMap(this LitJson.JsonData f)
     {
         if (f == null)
         {
@@ -607,19 +607,19 @@ public static class Util
         return f.ContainsKey("M") ? f["M"] : f;
     }
 
-    public static int JInt(LitJson.JsonData f, int defaultValue = 0)
+    public static int JInt(this LitJson.JsonData f, int defaultValue = 0)
     {
         int result;
         return int.TryParse(JN(f), NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
     }
 
-    public static double JDouble(LitJson.JsonData f, double defaultValue = 0)
+    public static double JDouble(this LitJson.JsonData f, double defaultValue = 0)
     {
         double result;
         return double.TryParse(JN(f), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
     }
 
-    public static LitJson.JsonData JField(LitJson.JsonData json, string key)
+    public static LitJson.JsonData JField(this LitJson.JsonData json, string key)
     {
         if (!json.ContainsKey(key))
         {
@@ -701,7 +701,7 @@ public static class Util
         return list;
     }
 
-    public static int[] AddJsonData(int[] list, LitJson.JsonData json, string key)
+    public static int[] AddJsonData(this int[] list, LitJson.JsonData json, string key)
     {
         var inner = JField(json, key);
         if (inner != null)
@@ -716,7 +716,7 @@ public static class Util
         return list;
     }
 
-    public static double[] AddJsonData(double[] list, LitJson.JsonData json, string key)
+    public static double[] AddJsonData(this double[] list, LitJson.JsonData json, string key)
     {
         var inner = JField(json, key);
         if (inner != null)
@@ -746,7 +746,7 @@ public static class Util
         return list;
     }
 
-    public static void AddJsonData(Dictionary<int, List<int>> dic, LitJson.JsonData json, string key)
+    public static void AddJsonData(this Dictionary<int, List<int>> dic, LitJson.JsonData json, string key)
     {
 
         var inner = JField(json, key);
@@ -796,7 +796,7 @@ public static class Util
             }
         }
     }
-    public static void AddJsonData(Dictionary<BattleManager.Type, int> dic, LitJson.JsonData json, string key)
+    public static void AddJsonData(this Dictionary<BattleManager.Type, int> dic, LitJson.JsonData json, string key)
     {
         var inner = JField(json, key);
         if (inner == null)
@@ -842,7 +842,7 @@ public static class Util
         }
     }
 
-    public static void AddJsonData(Dictionary<int, int> dic, LitJson.JsonData json, string key)
+    public static void AddJsonData(this Dictionary<int, int> dic, LitJson.JsonData json, string key)
     {
         var inner = JField(json, key);
         if (inner == null)

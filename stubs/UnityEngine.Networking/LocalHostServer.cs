@@ -1,5 +1,5 @@
-// Part of the UnityWebRequest stand-in: the in-process HTTP server on 127.0.0.1 that answers for the
-// host names mapped to local folders in UnityEngine.Headless.Settings.Hosts. A request for
+// Stand-in for the web servers that UnityEngine.Networking.UnityWebRequest (Unity engine) reaches: an in-process
+// HTTP server on 127.0.0.1 that answers for the host names mapped to local folders in UnityEngine.Headless.Settings.Hosts. A request for
 // http://<host>/<path> is sent to http://127.0.0.1:<port>/<host>/<path> and answered from <folder>/<path>.
 using System;
 using System.IO;
@@ -68,7 +68,7 @@ namespace UnityEngine.Networking
                     byte[] bytes = File.ReadAllBytes(file);
                     response.StatusCode = 200;
                     response.ContentLength64 = bytes.Length;
-                    if (context.Request.HttpMethod != "HEAD") response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
                 }
             }
             catch (Exception)

@@ -14,7 +14,6 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
-        public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
         public bool reverseArrangement { get; set; }
     }
@@ -49,7 +48,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 

@@ -29,29 +29,18 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
-
         float current;
 
         public float minValue { get; set; } = 0f;
         public float maxValue { get; set; } = 1f;
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
         public float value
         {
             get { return current; }
-            set { Set(value, true); }
+            set { current = Mathf.Clamp(value, minValue, maxValue); }
         }
 
-        public void SetValueWithoutNotify(float input) { Set(input, false); }
-
-        void Set(float input, bool notify)
-        {
-            float next = Mathf.Clamp(input, minValue, maxValue);
-            if (next == current) return;
-            current = next;
-            if (notify) onValueChanged.Invoke(current);
-        }
+        public void SetValueWithoutNotify(float input) { value = input; }
     }
 
     /// <summary>Holds the typed text; there is no keyboard, so text comes only from the <c>text</c> setter.</summary>

@@ -70,7 +70,7 @@ namespace User
                 Math.Max(0, GuildMissionCounts[missionId - 4001]) : 0;
         }
         public bool AddGuildMissionProgress(
-            int missionId, string serverDay, double amount, bool sum, long target)
+            int missionId, string serverDay, double amount, bool sum, long target = int.MaxValue)
         {
             // The stale-day guard is repeated here so a rejected call returns false before any
             // count is touched.
@@ -500,7 +500,7 @@ namespace User
         /// </summary>
         public Dictionary<int, int> SurpriseBoxCount = new Dictionary<int, int>();
 
-        public void AddSurpriseBox(int id, int count)
+        public void AddSurpriseBox(int id, int count = 1)
         {
             if (SurpriseBoxCount.ContainsKey(id))
                 SurpriseBoxCount[id] += count;

@@ -104,11 +104,11 @@ namespace User
         public bool AddHistory(RewardHistoryInfo info)
         {
             // Refused while repair is pending, for null info, for non-positive coupon ids and for
-            // coupon ids already in history. The save skips the cloud.
+            // coupon ids already in history. The save is queued unforced.
             if (!CanClaimCoupons || info == null || info.couponId <= 0 || IsRewardCoupon(info.couponId)) return false;
 
             history.Add(info);
-            SaveData(cloudSave: false, userDataSaveManager: true);
+            SaveData(force: false);
             return true;
         }
 

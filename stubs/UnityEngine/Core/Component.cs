@@ -67,7 +67,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (destroyed || !gameObjectRef.activeInHierarchy)
+            if (destroyed || !gameObjectRef.IsLive)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;

@@ -42,6 +42,12 @@ namespace UnityEngine
             Raise(condition, stackTrace, LogType.Exception);
         }
 
+        internal static void Reset()
+        {
+            logger.filterLogType = LogType.Log;
+            logger.logEnabled = true;
+        }
+
         public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
 
         private static int Severity(LogType type)

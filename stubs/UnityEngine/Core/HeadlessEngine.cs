@@ -192,6 +192,8 @@ namespace UnityEngine.Headless
             Resources.Reset();
             Time.Reset();
             Input.Reset();
+            Debug.Reset();
+            Application.targetFrameRate = -1;
         }
 
         // ---- registry ----
@@ -467,7 +469,7 @@ namespace UnityEngine.Headless
             foreach (Coroutine co in coroutines.ToArray())
             {
                 if (co.done) continue;
-                if (co.owner.destroyed || !co.owner.gameObject.activeInHierarchy)
+                if (co.owner.destroyed || !co.owner.gameObject.IsLive)
                 {
                     co.done = true;
                     continue;

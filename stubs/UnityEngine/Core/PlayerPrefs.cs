@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace UnityEngine
 {
@@ -17,6 +18,8 @@ namespace UnityEngine
         }
 
         private static readonly object Gate = new object();
+        // Not JsonConvert's defaults: the game replaces those.
+        private static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings());
         private static Store store;
         private static string loadedFrom;
 
@@ -29,7 +32,14 @@ namespace UnityEngine
                 string file = FilePath;
                 if (store == null || loadedFrom != file)
                 {
-                    store = File.Exists(file) ? JsonConvert.DeserializeObject<Store>(File.ReadAllText(file)) ?? new Store() : new Store();
+                    store = new Store();
+                    if (File.Exists(file))
+                    {
+                        JObject root = JObject.Parse(File.ReadAllText(file));
+                        foreach (var p in ((JObject)root["ints"]).Properties()) store.ints[p.Name] = (int)p.Value;
+                        foreach (var p in ((JObject)root["floats"]).Properties()) store.floats[p.Name] = (float)p.Value;
+                        foreach (var p in ((JObject)root["strings"]).Properties()) store.strings[p.Name] = (string)p.Value;
+                    }
                     loadedFrom = file;
                 }
                 return store;
@@ -108,7 +118,13 @@ namespace UnityEngine
                 Store s = Data;
                 string file = FilePath;
                 string temp = file + ".tmp";
-                File.WriteAllText(temp, JsonConvert.SerializeObject(s, Formatting.Indented));
+                var root = new JObject
+                {
+                    ["ints"] = JObject.FromObject(s.ints, Serializer),
+                    ["floats"] = JObject.FromObject(s.floats, Serializer),
+                    ["strings"] = JObject.FromObject(s.strings, Serializer),
+                };
+                File.WriteAllText(temp, root.ToString(Formatting.Indented));
                 File.Move(temp, file, true);
             }
         }

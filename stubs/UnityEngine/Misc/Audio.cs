@@ -18,5 +18,8 @@ namespace UnityEngine
 
         public void Play() => playing = true;
         public void Stop() => playing = false;
+
+        // A one-shot plays beside the clip and leaves the source's state as it is.
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }

@@ -269,6 +269,16 @@ namespace Crow.Arena
             Require(!double.IsNaN(d) && !double.IsInfinity(d) && d == Math.Truncate(d) && d >= min && d <= max, "bounds");
             return (long)d;
         }
+        /// <summary>
+        /// A JSON string of 1 to maximum characters; a number is never read as text.
+        /// </summary>
+        private static string Text(JToken value, int maximum)
+        {
+            Require(value != null && value.Type == JTokenType.String, "text");
+            var text = value.Value<string>();
+            Require(text.Length > 0 && text.Length <= maximum, "text length");
+            return text;
+        }
         private static string Key(JToken value)
         {
             var text = Text(value, 128);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 namespace Crow.Arena
 {
@@ -9,6 +11,63 @@ namespace Crow.Arena
         public const int MaxRows = 4096;
         public const int MaxStats = 64;
         public const int MaxJsonBytes = 262144;
+        /// <summary>
+        /// Packs the avatar record and its chart rows. Every saved id needs at least one chart row
+        /// and every row must belong to a saved id; one row per (id, Upgrade_Step). The equipped
+        /// avatar is -1 or 0 for none, or a saved id. Failures return false with the error set.
+        /// </summary>
+        public static bool TryBuild(string uid, int generation, string chartGeneration, User.AvatarData avatar,
+            IReadOnlyList<Chart.AvatarInfo> rows, out ArenaAvatarSourceSnapshot snapshot, out ArenaCombatSourceError error)
+        {
+            snapshot = null; error = ArenaCombatSourceError.None;
+            try
+            {
+                Require(!string.IsNullOrWhiteSpace(uid) && uid.Length <= 128 && !uid.Any(c => c < ' ' || c == 127 || ".#$[]/".IndexOf(c) >= 0)
+                    && generation > 0 && !string.IsNullOrWhiteSpace(chartGeneration) && chartGeneration.Length <= 256
+                    && !chartGeneration.Any(c => c <= ' ' || c == 127), ArenaCombatSourceError.InvalidIdentity);
+                Require(avatar != null && rows != null, ArenaCombatSourceError.NotReady);
+                Require(avatar.Ids != null && avatar.Levels != null && avatar.Limits != null
+                    && avatar.Ids.Length == avatar.Levels.Length && avatar.Ids.Length == avatar.Limits.Length);
+                Require(avatar.Ids.Length <= MaxIds && rows.Count <= MaxRows, ArenaCombatSourceError.SizeLimit);
+                var saved = new HashSet<int>();
+                for (int i = 0; i < avatar.Ids.Length; i++)
+                    Require(avatar.Ids[i] > 0 && avatar.Levels[i] >= 0 && avatar.Limits[i] >= 0 && saved.Add(avatar.Ids[i]));
+                Require(avatar.EquipmentId >= -1 && avatar.EquipmentLimit >= -1
+                    && (avatar.EquipmentId <= 0 || saved.Contains(avatar.EquipmentId)));
+                var keys = new HashSet<string>(); var covered = new HashSet<int>(); var charts = new JArray();
+                foreach (var row in rows)
+                {
+                    Require(row != null && saved.Contains(row.AvatarTable_Id) && row.Upgrade_Step >= 0 && row.Limit_Upgrade_Level >= 0
+                        && keys.Add(row.AvatarTable_Id + ":" + row.Upgrade_Step));
+                    Require(row.Avatar_Skill != null && row.Avatar_Skill.Length <= MaxStats
+                        && (row.Avatar_Skill_Value == null || row.Avatar_Skill_Value.Length == row.Avatar_Skill.Length)
+                        && (row.Avatar_Skill_Rate_Value == null || row.Avatar_Skill_Rate_Value.Length == row.Avatar_Skill.Length));
+                    covered.Add(row.AvatarTable_Id);
+                    charts.Add(new JObject
+                    {
+                        ["AvatarTable_Id"] = row.AvatarTable_Id, ["Upgrade_Step"] = row.Upgrade_Step,
+                        ["Limit_Upgrade_Level"] = row.Limit_Upgrade_Level, ["Sort_Index"] = row.Sort_Index,
+                        ["Avatar_Skill"] = new JArray(row.Avatar_Skill.Select(x => Name(x))), ["Avatar_Skill_Value"] = Numbers(row.Avatar_Skill_Value),
+                        ["Avatar_Skill_Rate_Type"] = Name(row.Avatar_Skill_Rate_Type), ["Avatar_Skill_Rate_Value"] = Numbers(row.Avatar_Skill_Rate_Value)
+                    });
+                }
+                Require(covered.SetEquals(saved));
+                var source = new JObject
+                {
+                    ["schemaVersion"] = 1, ["projectId"] = ArenaEnvironment.ProjectId, ["uid"] = uid,
+                    ["accountDataGeneration"] = generation, ["chartGeneration"] = chartGeneration,
+                    ["sourceRulesVersion"] = SourceRulesVersion, ["compiled"] = false, ["combatReady"] = false,
+                    ["data"] = new JObject { ["AvatarData"] = new JObject {
+                        ["EquipmentId"] = avatar.EquipmentId, ["EquipmentLimit"] = avatar.EquipmentLimit,
+                        ["Ids"] = new JArray(avatar.Ids), ["Levels"] = new JArray(avatar.Levels), ["Limits"] = new JArray(avatar.Limits) } },
+                    ["charts"] = new JObject { ["avatar"] = charts }
+                };
+                Require(ArenaProgressSourceBuilder.IsEnvelopeWithinLimits(source, MaxJsonBytes), ArenaCombatSourceError.SizeLimit);
+                snapshot = new ArenaAvatarSourceSnapshot(source);
+                return true;
+            }
+            catch (SourceException e) { error = e.Error; return false; }
+        }
         /// <summary>
         /// Rejects values with no enum name and the "Max" sentinel.
         /// </summary>

@@ -105,6 +105,65 @@ namespace Crow.Arena
                 SeasonId, Code, RequestedUid, RequestedAccountGeneration, flagged);
         }
         /// <summary>
+        /// Reads one latest-only page of attack history as HistoryEnvelope writes it. Every row
+        /// belongs to the page's season, battle ids are unique, ratings add up (before + delta =
+        /// after), and the code says whether there are rows. Anything else throws.
+        /// </summary>
+        public static ArenaBattleHistorySnapshot Parse(JObject value, string uid, int generation)
+        {
+            if (!Key(uid) || generation < 0) throw Invalid();
+            RequireFields(value, "schemaVersion", "projectId", "mode", "seasonId", "status", "code",
+                "direction", "limit", "latestOnly", "records");
+            if (Integer(value["schemaVersion"], 1, 1) != 1 ||
+                Text(value["projectId"], 128) != ArenaEnvironment.ProjectId ||
+                Text(value["mode"], 32) != "dev-attack-history" ||
+                Text(value["status"], 16) != "OK" ||
+                Text(value["direction"], 16) != "attack" ||
+                Integer(value["limit"], MaxRecords, MaxRecords) != MaxRecords ||
+                value["latestOnly"].Type != JTokenType.Boolean || !value["latestOnly"].Value<bool>())
+                throw Invalid();
+            string seasonId = Season(value["seasonId"]);
+            string code = Text(value["code"], 32);
+            JArray array = value["records"] as JArray;
+            if (array is null || array.Count > MaxRecords ||
+                code != (array.Count == 0 ? "NO_HISTORY" : "HISTORY_READY"))
+                throw Invalid();
+            var records = new ArenaBattleHistoryEntry[array.Count];
+            var battleIds = new HashSet<string>(StringComparer.Ordinal);
+            for (int i = 0; i < array.Count; i++)
+            {
+                var row = array[i] as JObject;
+                // opponentGuildName is optional.
+                if (row?["opponentGuildName"] is null)
+                    RequireFields(row, "battleId", "seasonId", "direction", "updatedAt", "opponentName",
+                        "outcome", "ratingBefore", "ratingDelta", "ratingAfter");
+                else
+                    RequireFields(row, "battleId", "seasonId", "direction", "updatedAt", "opponentName",
+                        "outcome", "ratingBefore", "ratingDelta", "ratingAfter", "opponentGuildName");
+                string battleId = Text(row["battleId"], 128);
+                string outcome = Text(row["outcome"], 8);
+                string opponent = Text(row["opponentName"], 100);
+                if (!Key(battleId) || !battleIds.Add(battleId) || Season(row["seasonId"]) != seasonId ||
+                    Text(row["direction"], 16) != "attack" || opponent.Any(char.IsControl) ||
+                    (outcome != "win" && outcome != "loss" && outcome != "draw"))
+                    throw Invalid();
+                int before = (int)Integer(row["ratingBefore"], 1000, int.MaxValue);
+                int delta = (int)Integer(row["ratingDelta"], int.MinValue + 1, int.MaxValue);
+                int after = (int)Integer(row["ratingAfter"], 1000, int.MaxValue);
+                if (before + (long)delta != after) throw Invalid();
+                string guild = null;
+                if (row["opponentGuildName"] is not null)
+                {
+                    guild = Text(row["opponentGuildName"], 64);
+                    if (string.IsNullOrWhiteSpace(guild) || guild.Any(char.IsControl)) throw Invalid();
+                }
+                records[i] = new ArenaBattleHistoryEntry(battleId, seasonId,
+                    Integer(row["updatedAt"], 1, MaximumTimestamp), opponent, outcome,
+                    before, delta, after, guild);
+            }
+            return new ArenaBattleHistorySnapshot(seasonId, code, uid, generation, records);
+        }
+        /// <summary>
         /// The field count must match exactly, so a response with an unexpected extra field is
         /// rejected as well as one missing a field.
         /// </summary>

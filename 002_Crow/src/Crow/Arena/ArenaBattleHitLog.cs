@@ -265,6 +265,17 @@ namespace Crow.Arena
             if (value.Any(char.IsControl)) throw Invalid();
             return value;
         }
+        /// <summary>
+        /// A missing or null guild name means no guild. Otherwise it is 1 to 64 characters, not
+        /// blank and free of control characters.
+        /// </summary>
+        private static string GuildTag(JToken token)
+        {
+            if (token is null || token.Type == JTokenType.Null) return null;
+            string value = Text(token, 64);
+            if (string.IsNullOrWhiteSpace(value) || value.Any(char.IsControl)) throw Invalid();
+            return value;
+        }
         private static string Side(JToken token)
         {
             string value = Text(token, 8);

@@ -124,6 +124,22 @@ namespace Crow.Arena
         }
 
         /// <summary>
+        /// A side is an object with a uid, a name, the saved tables and the list of ad-eligible
+        /// stats; ArenaClientActorCompiler checks their contents. The copy returned is not shared
+        /// with the root.
+        /// </summary>
+        private static JObject Actor(JToken token)
+        {
+            var actor = token as JObject;
+            if (actor == null || actor["uid"]?.Type != JTokenType.String ||
+                actor["name"]?.Type != JTokenType.String || !(actor["savedTables"] is JObject) ||
+                !(actor["advertisingEligibleStats"] is JArray stats) ||
+                stats.Any(stat => stat.Type != JTokenType.String))
+                throw new ArgumentException("Invalid client battle actor.");
+            return (JObject)actor.DeepClone();
+        }
+
+        /// <summary>
         /// Rejects NaN, infinity, fractions, negatives and anything above 253402300799999.
         /// </summary>
         private static bool Timestamp(JToken value)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 
 namespace Crow.Arena
@@ -11,6 +12,36 @@ namespace Crow.Arena
         public string Status { get; private set; }
         public long StartsAt { get; private set; }
         public long EndsAt { get; private set; }
+
+        /// <summary>
+        /// Reads the registration response: schema 1, this project, a yyyy-MM-dd season, the
+        /// caller's own uid, a status of 1 to 32 characters, and a season window whose end is after
+        /// its start.
+        /// </summary>
+        public static ArenaPlayerRegistrationReceipt Parse(JObject value, string expectedUid)
+        {
+            if (string.IsNullOrWhiteSpace(expectedUid)) throw Invalid();
+            Fields(value, "schemaVersion", "projectId", "seasonId", "uid", "status", "startsAt", "endsAt");
+            if (Integer(value["schemaVersion"], 1, 1) != 1 ||
+                Text(value["projectId"]) != ArenaEnvironment.ProjectId ||
+                Text(value["uid"]) != expectedUid)
+                throw Invalid();
+            string seasonId = Text(value["seasonId"]);
+            DateTime ignored;
+            if (!DateTime.TryParseExact(seasonId, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out ignored))
+                throw Invalid();
+            string status = Text(value["status"]);
+            if (status.Length == 0 || status.Length > 32) throw Invalid();
+            long startsAt = Integer(value["startsAt"], 0, 253402300799999L);
+            return new ArenaPlayerRegistrationReceipt
+            {
+                SeasonId = seasonId,
+                Uid = expectedUid,
+                Status = status,
+                StartsAt = startsAt,
+                EndsAt = Integer(value["endsAt"], startsAt + 1, 253402300799999L)
+            };
+        }
 
         /// <summary>
         /// The key count must equal the field list exactly. Extra or missing keys are rejected.

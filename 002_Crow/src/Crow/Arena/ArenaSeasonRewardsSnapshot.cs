@@ -135,6 +135,16 @@ namespace Crow.Arena
             return (long)number;
         }
 
+        private static string String(JObject value, string name, int maximum)
+        {
+            var token = value[name];
+            // Only a JSON string is accepted, so a number is never read as text.
+            if (token == null || token.Type != JTokenType.String) throw Invalid();
+            var text = token.Value<string>();
+            if (text.Length > maximum) throw Invalid();
+            return text;
+        }
+
         private static bool Boolean(JObject value, string name)
         {
             var token = value[name];

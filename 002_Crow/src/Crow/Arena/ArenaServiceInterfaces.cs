@@ -20,6 +20,11 @@ namespace Crow.Arena {
         void Save(string uid, ArenaAccountPendingCommand command);
         void Clear(string uid);
     }
+    /// <summary>
+    /// Marks an account service whose battles are computed on the client.
+    /// </summary>
+    public interface IArenaClientBattleService {
+    }
     public interface IArenaClientBattlePreparation {
         void WarmBattleCharts();
     }

@@ -15,7 +15,7 @@ namespace Crow.Arena
         public readonly BattleManager.Type? Dungeon;
 
         public ArenaShopOffer(string skuId, Chart.CostType grantType, long grantAmount,
-                              int price, int dailyLimit, BattleManager.Type? dungeon)
+                              int price, int dailyLimit, BattleManager.Type? dungeon = null)
         {
             SkuId = skuId; GrantType = grantType; GrantAmount = grantAmount;
             Price = price; DailyLimit = dailyLimit; Dungeon = dungeon;

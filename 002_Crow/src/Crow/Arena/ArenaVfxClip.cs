@@ -44,8 +44,8 @@ public sealed class ArenaVfxClip : MonoBehaviour {
         error = null;
         // Duration must be finite and within (0, 30]. Track arrays must be non-null and capped at
         // 128/64/16, with at least one track in total.
-        if (!Finite(duration) || duration <= 0 || duration > 30 || sprites == null || particles == null || trails == null || billboards == null || sprites.Length > 128 ||
-            particles.Length > 64 || trails.Length > 16 || sprites.Length + particles.Length + trails.Length == 0) return Fail("Invalid VFX clip bounds.", out error);
+        if (!Finite(duration) || duration <= 0 || duration > 30 || this.sprites == null || this.particles == null || this.trails == null || billboards == null || this.sprites.Length > 128 ||
+            this.particles.Length > 64 || this.trails.Length > 16 || this.sprites.Length + this.particles.Length + this.trails.Length == 0) return Fail("Invalid VFX clip bounds.", out error);
         var pivots = new HashSet<DirectionalEffectBillboard>();
         if (billboards.Length > 16) return Fail("Too many directional visual pivots.", out error);
         foreach (var pivot in billboards) {
