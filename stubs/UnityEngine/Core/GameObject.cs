@@ -91,6 +91,11 @@ namespace UnityEngine
                 {
                     string path = name.TrimStart('/');
                     int slash = path.IndexOf('/');
+                    if (slash < 0)
+                    {
+                        if (go.name == path) return go;
+                        continue;
+                    }
                     if (path.Substring(0, slash) != go.name) continue;
                     Transform found = go.transform.Find(path.Substring(slash + 1));
                     if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;

@@ -98,12 +98,18 @@ namespace UnityEngine.Headless
 
         // ---- serialized fields ----
 
+        private static bool IsEngineBase(Type t)
+        {
+            return t == null || t == typeof(object) || t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour)
+                || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject);
+        }
+
         /// <summary>Fields Unity serializes: public or [SerializeField], not [NonSerialized], not readonly; declared below the engine's classes.</summary>
         private static FieldInfo[] SerializedFields(Type type)
         {
             if (serializedFields.TryGetValue(type, out FieldInfo[] fields)) return fields;
             var list = new List<FieldInfo>();
-            for (Type t = type; t != null && t != typeof(object) && t.Assembly != StubsAssembly; t = t.BaseType)
+            for (Type t = type; !IsEngineBase(t); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
@@ -123,7 +129,7 @@ namespace UnityEngine.Headless
         /// </summary>
         internal static void FillReferences(Component component, int depth)
         {
-            if (component == null || component.GetType().Assembly == StubsAssembly) return;
+            if (component == null) return;
             foreach (FieldInfo f in SerializedFields(component.GetType()))
             {
                 if (f.GetValue(component) != null) continue;
@@ -182,10 +188,11 @@ namespace UnityEngine.Headless
             return instance;
         }
 
+        /// <summary>A [Serializable] class of the game or the stand-ins (UnityEvents are serialized as well).</summary>
         private static bool IsSerializableClass(Type type)
         {
             return type.IsClass && !type.IsAbstract && !typeof(Delegate).IsAssignableFrom(type) && !typeof(Object).IsAssignableFrom(type)
-                && type.IsDefined(typeof(SerializableAttribute), false)
+                && (type.IsDefined(typeof(SerializableAttribute), false) || typeof(Events.UnityEventBase).IsAssignableFrom(type))
                 && (type.Namespace == null || !type.Namespace.StartsWith("System", StringComparison.Ordinal));
         }
 
@@ -274,7 +281,7 @@ namespace UnityEngine.Headless
         {
             if (copiedFields.TryGetValue(type, out FieldInfo[] fields)) return fields;
             var list = new List<FieldInfo>();
-            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (Type t = type; !IsEngineBase(t); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
