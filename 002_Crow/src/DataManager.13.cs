@@ -76,17 +76,17 @@ public partial class DataManager : Singleton<DataManager>
         // Level is forced to Max_Level before stat is read, so the list reflects a fully upgraded
         // set rather than the user's pieces.
         costume.level = costume.info.Max_Level;
-        list.AddRange(costume.stat);
+        list.AddRange(costume.GetStat(costume.level));
 
         CostumeList.Data head = new CostumeList.Data();
         head.info = table.rows.Where(x => x.Set_Id == setId && x.Costume_Type == Chart.CostumeParts.Head).Last();
         head.level = head.info.Max_Level;
-        list.AddRange(head.stat);
+        list.AddRange(head.GetStat(head.level));
 
         CostumeList.Data body = new CostumeList.Data();
         body.info = table.rows.Where(x => x.Set_Id == setId && x.Costume_Type == Chart.CostumeParts.Body).Last();
         body.level = body.info.Max_Level;
-        list.AddRange(body.stat);
+        list.AddRange(body.GetStat(body.level));
 
         return list;
     }

@@ -83,7 +83,7 @@ public class EquipmentList : CustomList<EquipmentList.Data>
 				// as long as Possesion_Skill.
 				for (int i = 0; i < limitInfo.Possesion_Skill.Length; i++)
 				{
-					StatData item = default(StatData);
+					StatData item = new StatData();
 					item.type = limitInfo.Possesion_Skill[i];
 					item.value = Util.GetPassiveValue(limitInfo.Possesion_Skill_Rate_Type[i], limitInfo.Possesion_Skill_Value[i], limitInfo.Possesion_Skill_Rate_Value[i], level, limitInfo.Possesion_Skill_Max_Level[i]);
 					hasStat.Add(item);
@@ -98,7 +98,7 @@ public class EquipmentList : CustomList<EquipmentList.Data>
 			{
 				for (int j = 0; j < limitInfo.Limit_Skill.Length; j++)
 				{
-					StatData item2 = default(StatData);
+					StatData item2 = new StatData();
 					item2.type = limitInfo.Limit_Skill[j];
 					// If the value array is missing, every limit stat is still added, with value
 					// 0.
@@ -111,7 +111,7 @@ public class EquipmentList : CustomList<EquipmentList.Data>
 			{
 				for (int k = 0; k < setInfo.Set_Skill.Length; k++)
 				{
-					StatData item3 = default(StatData);
+					StatData item3 = new StatData();
 					item3.type = setInfo.Set_Skill[k];
 					item3.value = ((setInfo.Set_Skill_Value != null) ? setInfo.Set_Skill_Value[k] : 0f);
 					setStat.Add(item3);
@@ -134,7 +134,7 @@ public class EquipmentList : CustomList<EquipmentList.Data>
 			// Unlike the constructor, this loop has no null check on Possesion_Skill.
 			for (int i = 0; i < limitInfo.Possesion_Skill.Length; i++)
 			{
-				StatData item = default(StatData);
+				StatData item = new StatData();
 				item.type = limitInfo.Possesion_Skill[i];
 				item.value = Util.GetPassiveValue(limitInfo.Possesion_Skill_Rate_Type[i], limitInfo.Possesion_Skill_Value[i], limitInfo.Possesion_Skill_Rate_Value[i], level + 1, limitInfo.Possesion_Skill_Max_Level[i]);
 				list.Add(item);
@@ -158,7 +158,7 @@ public class EquipmentList : CustomList<EquipmentList.Data>
 				List<StatData> list = new List<StatData>();
 				for (int i = 0; i < equipmentNextLimit.Limit_Skill.Length; i++)
 				{
-					StatData item = default(StatData);
+					StatData item = new StatData();
 					item.type = equipmentNextLimit.Limit_Skill[i];
 					item.value = equipmentNextLimit.Limit_Skill_Value[i];
 					list.Add(item);

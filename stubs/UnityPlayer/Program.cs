@@ -12,7 +12,7 @@ namespace UnityPlayer
     /// Usage: UnityPlayer [--frames N] [--seconds N]. Runs until Application.Quit or the limit.
     /// Settings (paths, version, hosts) come from unityplayer.json beside the program.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         private static int Main(string[] args)
         {
@@ -42,7 +42,7 @@ namespace UnityPlayer
         }
 
         /// <summary>The scenes and the GameManager prefab: engine assets that are not in the project, named by their components.</summary>
-        private static void DeclareContent()
+        public static void DeclareContent()
         {
             Engine.DeclareScene("Boot", typeof(HotUpdateBoot).FullName);
             Engine.DeclareScene("Title", "TitleManager", "Intro");

@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using UnityEngine;
+using UnityEngine.Headless;
+using Xunit;
+
+// The engine stand-in is one process-wide world: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Crow.Tests
+{
+    /// <summary>
+    /// Runs the program in this process as the player does (same settings, scenes and prefab), on a
+    /// fresh data folder. The game classes are the referenced CrowHotUpdate, not the boot's byte copy.
+    /// </summary>
+    public static class Game
+    {
+        public static readonly string RepoRoot;
+        public static readonly string PlayerDir;
+
+        static Game()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Crow.sln"))) dir = dir.Parent;
+            RepoRoot = dir.FullName;
+            string config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+            PlayerDir = Path.Combine(RepoRoot, "stubs", "UnityPlayer", "bin", "UnityPlayer", config, "net10.0");
+            Environment.SetEnvironmentVariable("UNITY_PLAYER_SETTINGS", Path.Combine(PlayerDir, "unityplayer.json"));
+        }
+
+        /// <summary>Destroys everything and points the data folder at a new empty one.</summary>
+        public static string NewWorld()
+        {
+            Engine.Reset();
+            string data = Path.Combine(Path.GetTempPath(), "crow-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            Settings.Set("persistentDataPath", data);
+            UnityPlayer.Program.DeclareContent();
+            return data;
+        }
+
+        public static void RunUntil(Func<bool> done, double seconds = 60)
+        {
+            Assert.True(Engine.RunUntil(done, seconds), "timed out");
+        }
+
+        public static T Find<T>() where T : UnityEngine.Object
+        {
+            return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
+        /// <summary>
+        /// The start as a new player sees it, up to touch-to-start: the Title scene, the terms accepted by
+        /// the popup's own handler, guest login, charts, and the new player's user data.
+        /// </summary>
+        public static void StartToTitle()
+        {
+            NewWorld();
+            Crow.HotUpdate.HotUpdateEntry.Main();
+            Engine.LoadScene("Title");
+            RunUntil(() => Find<PopupTerms>() != null);
+            Find<PopupTerms>().ClickAllOk();
+            RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete);
+        }
+
+        /// <summary>The start, then the touch-to-start handler until the Main scene is in place.</summary>
+        public static void StartToMain()
+        {
+            StartToTitle();
+            RunUntil(() =>
+            {
+                if (Find<TitleManager>() != null) Find<TitleManager>().GoMain();
+                return Singleton<CustomSceneManager>.Instance.CurrentScene == CustomSceneManager.Scene.Main
+                    && Find<BattleManager>() != null;
+            });
+        }
+    }
+}
