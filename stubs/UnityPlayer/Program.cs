@@ -2,14 +2,16 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Headless;
 
 namespace UnityPlayer
 {
     /// <summary>
-    /// Usage: UnityPlayer [--frames N] [--seconds N]. Runs until Application.Quit or the limit.
+    /// Usage: UnityPlayer [--frames N] [--seconds N] [--tap Type.Method]... Runs until Application.Quit or the limit.
     /// Settings (paths, version, hosts) come from unityplayer.json beside the program.
     /// </summary>
     public static class Program
@@ -18,10 +20,12 @@ namespace UnityPlayer
         {
             int frames = -1;
             double seconds = double.PositiveInfinity;
+            var taps = new Dictionary<string, float>();
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--frames") frames = int.Parse(args[++i], CultureInfo.InvariantCulture);
                 else if (args[i] == "--seconds") seconds = double.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--tap") taps[args[++i]] = float.NegativeInfinity;
             }
 
             Console.WriteLine("[UnityPlayer] version " + Application.version + ", persistentDataPath " + Application.persistentDataPath + ", streamingAssetsPath " + Application.streamingAssetsPath);
@@ -35,13 +39,13 @@ namespace UnityPlayer
             Engine.LoadScene("Boot");
             RunHooks(boot, RuntimeInitializeLoadType.AfterSceneLoad);
 
-            Engine.RunUntil(() => frames >= 0 && Time.frameCount >= frames, seconds);
+            Engine.RunUntil(() => Tap(taps) && frames >= 0 && Time.frameCount >= frames, seconds);
             Engine.Shutdown();
             Console.WriteLine("[UnityPlayer] stopped after " + Time.frameCount + " frames" + (Engine.QuitRequested ? " (Application.Quit)" : ""));
             return 0;
         }
 
-        /// <summary>The scenes and the GameManager prefab: engine assets that are not in the project, named by their components.</summary>
+        /// <summary>The scenes and the GameManager prefab: engine assets that are not in the project, named by their components, with the serialized field values they hold (serializedfields.json).</summary>
         public static void DeclareContent()
         {
             Engine.DeclareScene("Boot", typeof(HotUpdateBoot).FullName);
@@ -54,6 +58,33 @@ namespace UnityPlayer
                 "FirebaseMailManager", "FirebaseNoticeManager", "FirebaseServerStatusManager", "DataManager", "ACManager", "ADManager",
                 "IAPManager", "CustomSceneManager", "SoundManager", "EffectManager", "LocalNotificationManager", "BackendNotificationManager",
                 "AccountLinkManager", "GuildManager", "StatusManager");
+        }
+
+        /// <summary>
+        /// --tap Type.Method: the handler that a button calls (buttons are wired in prefabs, which are not here).
+        /// While a live, active component of that type is on screen, the handler is called on it once a second, as
+        /// a player taps until the screen changes (the handler's own checks ignore a tap that comes too early);
+        /// once the component is gone or hidden after a tap, the tap is done. Always true.
+        /// </summary>
+        private static bool Tap(Dictionary<string, float> taps)
+        {
+            foreach (string tap in new List<string>(taps.Keys))
+            {
+                string typeName = tap.Substring(0, tap.LastIndexOf('.'));
+                MonoBehaviour target = Array.Find(UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None),
+                    b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.isActiveAndEnabled);
+                if (target == null)
+                {
+                    if (taps[tap] > float.NegativeInfinity) taps.Remove(tap);
+                    continue;
+                }
+                if (Time.realtimeSinceStartup - taps[tap] < 1f) continue;
+                if (taps[tap] == float.NegativeInfinity) Console.WriteLine("[UnityPlayer] tap " + tap);
+                taps[tap] = Time.realtimeSinceStartup;
+                try { target.GetType().GetMethod(tap.Substring(typeName.Length + 1), Type.EmptyTypes).Invoke(target, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+            return true;
         }
 
         /// <summary>Calls the assembly's [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Headless
@@ -31,6 +32,7 @@ namespace UnityEngine.Headless
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> messageCache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         private static readonly Dictionary<string, string[]> scenes = new Dictionary<string, string[]>(StringComparer.Ordinal);
         private static readonly Dictionary<string, string[]> prefabs = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, JObject> fieldValues = new Dictionary<string, JObject>(StringComparer.Ordinal);
         private static int batchDepth;
         private static bool objectsDirty;
         private static volatile bool quitRequested;
@@ -64,6 +66,20 @@ namespace UnityEngine.Headless
         public static void DeclarePrefab(string resourcePath, params string[] componentTypeNames)
         {
             prefabs[resourcePath] = componentTypeNames ?? new string[0];
+        }
+
+        /// <summary>
+        /// The serialized field values that the scenes and prefabs hold for a component type (full or simple
+        /// name): a JSON object of field name to value, set when a scene or prefab object of that type is created.
+        /// </summary>
+        public static void DeclareFieldValues(string componentTypeName, JObject values)
+        {
+            fieldValues[componentTypeName] = values;
+        }
+
+        internal static JObject GetFieldValues(Type type)
+        {
+            return fieldValues.TryGetValue(type.FullName, out JObject values) || fieldValues.TryGetValue(type.Name, out values) ? values : null;
         }
 
         internal static bool HasScene(string sceneName) => sceneName != null && scenes.ContainsKey(sceneName);
@@ -185,6 +201,7 @@ namespace UnityEngine.Headless
             coroutines.Clear();
             scenes.Clear();
             prefabs.Clear();
+            fieldValues.Clear();
             batchDepth = 0;
             quitRequested = false;
             exitSource = new CancellationTokenSource();

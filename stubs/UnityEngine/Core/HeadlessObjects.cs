@@ -4,6 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace UnityEngine.Headless
 {
@@ -123,13 +125,15 @@ namespace UnityEngine.Headless
         }
 
         /// <summary>
-        /// As a scene or prefab gives them: empty serialized references get blank objects (a Component
+        /// As a scene or prefab gives them: a scene or prefab component first gets its declared values;
+        /// empty serialized references get blank objects (a Component
         /// type on a new child object, a GameObject as a new child, an asset type as a new blank
         /// asset), strings are "", arrays and lists are empty, [Serializable] classes are made.
         /// </summary>
         internal static void FillReferences(Component component, int depth)
         {
             if (component == null) return;
+            if (depth == 0) ApplyDeclaredValues(component);
             foreach (FieldInfo f in SerializedFields(component.GetType()))
             {
                 if (f.GetValue(component) != null) continue;
@@ -154,6 +158,19 @@ namespace UnityEngine.Headless
                     value = DefaultValue(type, 0);
                 }
                 if (value != null) f.SetValue(component, value);
+            }
+        }
+
+        /// <summary>The values that the scene or prefab holds for the component's serialized fields (Engine.DeclareFieldValues).</summary>
+        private static void ApplyDeclaredValues(Component component)
+        {
+            JObject values = Engine.GetFieldValues(component.GetType());
+            if (values == null) return;
+            foreach (JProperty property in values.Properties())
+            {
+                FieldInfo field = Array.Find(SerializedFields(component.GetType()), f => f.Name == property.Name);
+                if (field == null) Debug.LogWarning("[Engine] " + component.GetType().Name + ": no serialized field " + property.Name);
+                else field.SetValue(component, property.Value.ToObject(field.FieldType, JsonSerializer.Create()));
             }
         }
 
