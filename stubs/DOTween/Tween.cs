@@ -21,6 +21,7 @@ namespace DG.Tweening
         internal bool started;
         internal bool active = true;
         internal bool playing = true;
+        internal bool completed;
         internal object target;
         internal TweenCallback onComplete;
         internal TweenCallback onUpdate;
@@ -53,6 +54,7 @@ namespace DG.Tweening
             Call(onUpdate);
             if (done && active)
             {
+                completed = true;
                 Call(onComplete);
                 Kill(false);
             }
@@ -61,8 +63,10 @@ namespace DG.Tweening
         internal void Kill(bool complete)
         {
             if (!active) return;
-            if (complete && Begin() && SafeApply(1f))
+            // A tween completes once: a kill from inside its own OnComplete does not complete it again.
+            if (complete && !completed && Begin() && SafeApply(1f))
             {
+                completed = true;
                 Call(onComplete);
                 if (!active) return;
             }

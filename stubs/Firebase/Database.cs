@@ -84,8 +84,10 @@ namespace Firebase.Database
             string key = url.TrimEnd('/');
             lock (instances)
             {
-                if (!instances.TryGetValue(key, out FirebaseDatabase database))
-                    instances[key] = database = new FirebaseDatabase(key);
+                // Kept per data folder too: a new data folder is a new machine's copy of the tree.
+                string folder = UnityEngine.Application.persistentDataPath;
+                if (!instances.TryGetValue(key + "|" + folder, out FirebaseDatabase database))
+                    instances[key + "|" + folder] = database = new FirebaseDatabase(key);
                 return database;
             }
         }

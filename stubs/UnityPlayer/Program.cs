@@ -48,6 +48,9 @@ namespace UnityPlayer
         /// <summary>The scenes and the GameManager prefab: engine assets that are not in the project, named by their components, with the serialized field values they hold (serializedfields.json).</summary>
         public static void DeclareContent()
         {
+            string values = Path.Combine(Settings.BaseDirectory, "serializedfields.json");
+            foreach (JProperty component in JObject.Parse(File.ReadAllText(values)).Properties())
+                Engine.DeclareFieldValues(component.Name, (JObject)component.Value);
             Engine.DeclareScene("Boot", typeof(HotUpdateBoot).FullName);
             Engine.DeclareScene("Title", "TitleManager", "Intro");
             Engine.DeclareScene("Main", "BattleManager", "UIManager", "CameraController", "JoyStick", "IndicatorManager", "GuideTooltipManager", "ContentLockManager");

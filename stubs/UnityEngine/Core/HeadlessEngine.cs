@@ -103,6 +103,7 @@ namespace UnityEngine.Headless
             BeginBatch();
             try
             {
+                var roots = new List<Component>();
                 foreach (string typeName in scenes[sceneName])
                 {
                     Type type = ObjectTools.FindBehaviourType(typeName);
@@ -111,9 +112,9 @@ namespace UnityEngine.Headless
                         Debug.LogWarning("[Engine] Scene " + sceneName + ": component type not found: " + typeName);
                         continue;
                     }
-                    Component component = new GameObject(type.Name).AddComponent(type);
-                    ObjectTools.FillReferences(component, 0);
+                    roots.Add(new GameObject(type.Name).AddComponent(type));
                 }
+                ObjectTools.FillReferences(roots);
             }
             finally
             {
@@ -377,6 +378,8 @@ namespace UnityEngine.Headless
             }
             catch (TargetInvocationException e)
             {
+                string path = ""; for (Transform t = b.transform; !ReferenceEquals(t, null); t = t.parent) path = t.gameObject.name + "/" + path;
+                System.Console.WriteLine("DBG path " + path + " asset=" + b.gameObject.isAsset + " " + new System.Diagnostics.StackTrace().ToString().Replace("\n", " | "));
                 Debug.LogException(e.InnerException ?? e);
             }
         }

@@ -12,7 +12,7 @@ namespace UnityEngine.Headless
     internal static class ObjectTools
     {
         /// <summary>How deep blank objects for empty serialized references get blank references of their own.</summary>
-        private const int FillDepth = 1;
+        private const int FillDepth = 3;
         private const int CopyDepth = 8;
 
         private static readonly Assembly StubsAssembly = typeof(Object).Assembly;
@@ -126,7 +126,8 @@ namespace UnityEngine.Headless
 
         /// <summary>
         /// As a scene or prefab gives them: a scene or prefab component first gets its declared values;
-        /// empty serialized references get blank objects (a Component
+        /// an empty reference to a game component type that the object or a parent carries points at it
+        /// (a part of a character points at the character); other empty serialized references get blank objects (a Component
         /// type on a new child object, a GameObject as a new child, an asset type as a new blank
         /// asset), strings are "", arrays and lists are empty, [Serializable] classes are made.
         /// </summary>
@@ -141,8 +142,10 @@ namespace UnityEngine.Headless
                 object value;
                 if (typeof(Object).IsAssignableFrom(type))
                 {
-                    if (type.IsAbstract && type != typeof(Object)) continue;
-                    if (type == typeof(GameObject)) value = NewChild(component, f.Name);
+                    Component inParents = FindInParents(component, type);
+                    if (inParents != null) value = inParents;
+                    else if (type.IsAbstract && type != typeof(Object)) continue;
+                    else if (type == typeof(GameObject)) value = NewChild(component, f.Name);
                     else if (typeof(Transform).IsAssignableFrom(type)) value = NewChild(component, f.Name).transform;
                     else if (typeof(Component).IsAssignableFrom(type))
                     {
@@ -159,6 +162,37 @@ namespace UnityEngine.Headless
                 }
                 if (value != null) f.SetValue(component, value);
             }
+        }
+
+        private static Component FindInParents(Component component, Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.Assembly == StubsAssembly) return null;
+            for (Transform t = component.transform; !ReferenceEquals(t, null); t = t.parent)
+            {
+                foreach (Component c in t.gameObject.components)
+                {
+                    if (!ReferenceEquals(c, component) && !c.destroyed && type.IsInstanceOfType(c)) return c;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The declared components of one scene or prefab: they reference each other (an empty serialized field
+        /// of a game type that another of them has points at it), then the rest is filled as above.
+        /// </summary>
+        internal static void FillReferences(List<Component> components)
+        {
+            foreach (Component component in components)
+            {
+                foreach (FieldInfo f in SerializedFields(component.GetType()))
+                {
+                    if (f.GetValue(component) != null || f.FieldType.Assembly == StubsAssembly) continue;
+                    Component other = components.Find(c => c != component && f.FieldType.IsInstanceOfType(c));
+                    if (other != null) f.SetValue(component, other);
+                }
+            }
+            foreach (Component component in components) FillReferences(component, 0);
         }
 
         /// <summary>The values that the scene or prefab holds for the component's serialized fields (Engine.DeclareFieldValues).</summary>

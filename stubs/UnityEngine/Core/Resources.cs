@@ -76,6 +76,7 @@ namespace UnityEngine
             if (declared != null)
             {
                 template = new GameObject(name, true);
+                var components = new List<Component>();
                 for (int i = 0; i < declared.Length; i++)
                 {
                     Type type = ObjectTools.FindBehaviourType(declared[i]);
@@ -90,8 +91,9 @@ namespace UnityEngine
                         host = new GameObject(type.Name, true);
                         host.transform.SetParent(template.transform, false);
                     }
-                    ObjectTools.FillReferences(host.AddComponent(type), 0);
+                    components.Add(host.AddComponent(type));
                 }
+                ObjectTools.FillReferences(components);
             }
             else
             {

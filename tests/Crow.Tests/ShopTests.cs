@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Firebase.Database;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Crow.Tests
+{
+    /// <summary>Job 12: the shop, bought with in-game currency (PopupShopCheckNum) and with cash (PopupShopCheck, IAPManager).</summary>
+    public class ShopTests
+    {
+        const int GoldForGems = 1001;   // shipped row: 1000 gold for 10 gems, 5 a day
+        const int GemsForCash = 1002;   // shipped row: 100 gems, paid in the store
+
+        static DataManager Data => Singleton<DataManager>.Instance;
+
+        static Chart.ShopInfo Row(int id) => Data.GetChart<Chart.ShopTable>("Shop").rows.Single(x => x.ShopTable_ID == id);
+
+        static T Open<T>(Action<T> setData) where T : Popup
+        {
+            Singleton<PopupManager>.Instance.Open<T>(x => setData(x));
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<T>() != null, 10);
+            return Singleton<PopupManager>.Instance.GetCurrentPopup<T>();
+        }
+
+        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
+        static JToken SavedTable(string table)
+        {
+            bool flushed = false;
+            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
+            Game.RunUntil(() => flushed, 20);
+            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
+            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
+            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
+        }
+
+        [Fact]
+        public void Shop_GemPurchaseSpendsGemsGrantsGoldAndRecordsTheCount()
+        {
+            Game.StartToMain();
+            Chart.ShopInfo row = Row(GoldForGems);
+            Data.ChargeCost(Chart.CostType.Gem, 25);
+            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
+
+            PopupShopCheckNum popup = Open<PopupShopCheckNum>(x => x.SetData(row));
+            popup.ClickMax();
+            popup.ClickPurchase();
+
+            Assert.Equal(gems - 2 * row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(gold + 2 * row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
+            Assert.Equal(2, Data.GetShopBuyCount(row));
+            Assert.Equal(2, (int)SavedTable("ShopData")["buyItemsNew"][GoldForGems.ToString()]);
+        }
+
+        [Fact]
+        public void Shop_CashPurchaseAnsweredUnpaidGrantsNothing()
+        {
+            Game.StartToMain();
+            Chart.ShopInfo row = Row(GemsForCash);
+            Game.RunUntil(() => Singleton<IAPManager>.Instance.IsShopProductAvailable(row), 10);
+            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+
+            Open<PopupShopCheck>(x => x.SetData(row)).ClickBuy();
+            PopupMessage message = null;
+            Game.RunUntil(() => (message = Game.Find<PopupMessage>()) != null && message.isActiveAndEnabled, 10);
+
+            string text = ((Text)typeof(PopupMessage).GetField("messageText1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(message)).text;
+            Assert.StartsWith(TextManager.Get("Popup/Notice/Shop/Product/Purchase/Fail"), text);
+            Assert.Equal(gems, Data.GetCurrentCost(Chart.CostType.Gem));
+            User.ShopData shop = Data.GetTable<User.ShopData>("ShopData");
+            Assert.Empty(shop.purchasedDatas);
+            Assert.Equal(0, Data.GetShopBuyCount(row));
+        }
+
+        [Fact]
+        public void Shop_QuantityStaysWithinTheLimitAndTheLimitIsRecheckedAtPurchase()
+        {
+            Game.StartToMain();
+            Chart.ShopInfo row = Row(GoldForGems);
+            User.ShopData shop = Data.GetTable<User.ShopData>("ShopData");
+            Data.ChargeCost(Chart.CostType.Gem, 1000);
+            shop.AddBuyItem(row, row.Purchase_Limit_Count - 2);
+
+            // 100 units are affordable but only 2 are left today.
+            PopupShopCheckNum popup = Open<PopupShopCheckNum>(x => x.SetData(row));
+            popup.ClickMax();
+            popup.ClickPlus();
+            var field = typeof(PopupShopCheckNum).GetField("currentNum", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(2, (int)field.GetValue(popup));
+
+            // Bought elsewhere while the picker was open: the purchase is refused, nothing is spent.
+            shop.AddBuyItem(row, 1);
+            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+            popup.ClickPurchase();
+            Assert.Equal(gems, Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(row.Purchase_Limit_Count - 1, Data.GetShopBuyCount(row));
+
+            // A cash row is never sold for currency: the picker closes without taking it.
+            popup.SetData(Row(GemsForCash));
+            Assert.False(popup.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void Shop_DailyCountsClearOnANewDayButCashRecordsStay()
+        {
+            Game.StartToMain();
+            User.ShopData shop = Data.GetTable<User.ShopData>("ShopData");
+            shop.AddBuyItem(Row(GoldForGems), 3);
+            shop.AddPurchase(Row(GemsForCash), "grant-1");
+
+            shop.CheckDate();
+            Assert.Equal(3, Data.GetShopBuyCount(Row(GoldForGems)));
+
+            shop.lastCheckDate = Singleton<ACManager>.Instance.dateTimeUtc.AddDays(-1).ToDate();
+            shop.CheckDate();
+            Assert.Equal(0, Data.GetShopBuyCount(Row(GoldForGems)));
+            Assert.Single(shop.purchasedDatas);
+            Assert.True(shop.HasFulfillmentGrant("grant-1"));
+            // The same store grant is never applied twice.
+            Assert.False(shop.AddPurchase(Row(GemsForCash), "grant-1"));
+            Assert.Single(shop.purchasedDatas);
+        }
+    }
+}
