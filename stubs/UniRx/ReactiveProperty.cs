@@ -4,11 +4,12 @@ using System.Collections.Generic;
 
 namespace UniRx
 {
-    /// <summary>A value that pushes itself to each new subscriber, then every change.</summary>
+    /// <summary>A value that pushes itself to each new subscriber, then every change. Unity serializes its value.</summary>
+    [Serializable]
     public class ReactiveProperty<T> : IObservable<T>, IDisposable
     {
         readonly ObserverList<T> observers = new ObserverList<T>();
-        T value;
+        [UnityEngine.SerializeField] T value;
         bool disposed;
 
         public ReactiveProperty() : this(default(T)) { }
@@ -51,18 +52,21 @@ namespace UniRx
         public override string ToString() => value == null ? "null" : value.ToString();
     }
 
+    [Serializable]
     public class IntReactiveProperty : ReactiveProperty<int>
     {
         public IntReactiveProperty() { }
         public IntReactiveProperty(int initialValue) : base(initialValue) { }
     }
 
+    [Serializable]
     public class LongReactiveProperty : ReactiveProperty<long>
     {
         public LongReactiveProperty() { }
         public LongReactiveProperty(long initialValue) : base(initialValue) { }
     }
 
+    [Serializable]
     public class DoubleReactiveProperty : ReactiveProperty<double>
     {
         public DoubleReactiveProperty() { }

@@ -61,6 +61,9 @@ namespace UnityPlayer
                 "FirebaseMailManager", "FirebaseNoticeManager", "FirebaseServerStatusManager", "DataManager", "ACManager", "ADManager",
                 "IAPManager", "CustomSceneManager", "SoundManager", "EffectManager", "LocalNotificationManager", "BackendNotificationManager",
                 "AccountLinkManager", "GuildManager", "StatusManager");
+            Engine.DeclarePrefab("Prefabs/Battle/battle_group", "BattleGroup");
+            Engine.DeclarePrefab("Prefabs/Battle/Skill/", "CharacterSkill");
+            Engine.DeclarePrefab("Prefabs/Effect/", "Effect");
         }
 
         /// <summary>

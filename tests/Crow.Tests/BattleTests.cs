@@ -18,9 +18,20 @@ namespace Crow.Tests
             Game.StartToMain();
             var bm = Game.Find<BattleManager>();
             var dm = Singleton<DataManager>.Instance;
-            Action dump = () => output.WriteLine($"t={Time.realtimeSinceStartup} type={bm.type} stage={bm.currentStage} isBattle={bm.isBattle} ready={bm.IsInitialSceneReady} fin={bm.IsInitialSceneLoadFinished} kill={bm.currentProgressKill.Value} time={bm.currentProgressStageTime.Value} gold={dm.GetCurrentCost(Chart.CostType.Gold)} exp={dm.GetTable<User.PlayerData>("PlayerData").Exp} normal={dm.GetStageIdx(BattleManager.Type.Normal)} sel={dm.GetNormalStageIdx()} player={bm.GetPlayerCharacter() != null} enemies={UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).Length} score={Singleton<StatusManager>.Instance.BattleScore.Value} auto={Singleton<GameManager>.Instance.isAutoStageMove}");
+            Action dump = () => Console.WriteLine($"PROBE t={Time.realtimeSinceStartup} type={bm.type} stage={bm.currentStage} isBattle={bm.isBattle} ready={bm.IsInitialSceneReady} fin={bm.IsInitialSceneLoadFinished} kill={bm.currentProgressKill.Value} time={bm.currentProgressStageTime.Value} gold={dm.GetCurrentCost(Chart.CostType.Gold)} exp={dm.GetTable<User.PlayerData>("PlayerData").Exp} normal={dm.GetStageIdx(BattleManager.Type.Normal)} sel={dm.GetNormalStageIdx()} player={bm.GetPlayerCharacter() != null} enemies={UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).Length} score={Singleton<StatusManager>.Instance.BattleScore.Value} auto={Singleton<GameManager>.Instance.isAutoStageMove}");
             dump();
-            for (int i = 0; i < 6; i++) { Engine_Run(5); dump(); }
+            foreach (var e in UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None))
+                Console.WriteLine($"PROBE enemy {e.name} type={e.enemyType} alive={e.IsAlive} active={e.gameObject.activeInHierarchy}");
+            var en = UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).First(x => x.IsAlive);
+            en.Damage(1e9);
+            Engine_Run(1); dump();
+            bm.GoStage(BattleManager.Type.Normal, 2);
+            Engine_Run(3); dump();
+            foreach (var e in UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None))
+                Console.WriteLine($"PROBE enemy {e.name} type={e.enemyType} alive={e.IsAlive} active={e.gameObject.activeInHierarchy}");
+            var boss = UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).FirstOrDefault(x => x.IsAlive && x.enemyType == Chart.EnemyType.Boss);
+            if (boss != null) { boss.Damage(1e9); Engine_Run(3); dump(); }
+            Console.WriteLine("PROBE cleared=" + string.Join(",", dm.GetTable<User.StageData>("StageData").ClearedBossStage));
         }
 
         static void Engine_Run(double s)

@@ -49,5 +49,48 @@ namespace Crow.Tests
             Assert.Equal("joinGuild", GuildEconomyPending.Load(FirebaseAuthManager.Instance.UserId, out corrupt).Endpoint);
             Assert.False(guild.State.InGuild);
         }
+
+        [Fact]
+        public void Guild_LocalEconomyPaysAttendanceMissionsAndShopOncePerPeriod()
+        {
+            Game.StartToTitle();
+            var data = DataManager.Instance.GetTable<User.GuildLocalData>("GuildLocalData");
+            var coins = DataManager.Instance.GetTable<User.CoinData>("CoinData");
+            // Nothing is paid before the first drain from the server seeds the local wallet.
+            Assert.False(GuildLocalEconomy.Attend(data, "20250106"));
+            Assert.True(GuildLocalEconomy.ApplyDrain(data, 1000, null, null));
+            Assert.False(GuildLocalEconomy.ApplyDrain(data, 1000, null, null));
+            Assert.Equal(1000, GuildLocalEconomy.Wallet(data));
+
+            Assert.True(GuildLocalEconomy.Attend(data, "20250106"));
+            Assert.False(GuildLocalEconomy.Attend(data, "20250106"));
+            Assert.False(GuildLocalEconomy.Attend(data, "20250105"));
+            Assert.True(GuildLocalEconomy.ClaimMission(data, 4001, "20250106"));
+            Assert.False(GuildLocalEconomy.ClaimMission(data, 4001, "20250106"));
+            Assert.False(GuildLocalEconomy.ClaimMission(data, 9999, "20250106"));
+            Assert.True(GuildLocalEconomy.ClaimMission(data, 4001, "20250107"));
+            Assert.False(GuildLocalEconomy.ClaimMission(data, 4002, "20250106"));
+            Assert.Equal(1250, GuildLocalEconomy.Wallet(data));
+
+            // The coin-dungeon ticket: 250 guild coins, three a week (weeks start on Monday).
+            double tickets = coins.GetValue(Chart.CostType.CoinStageTicket);
+            for (int i = 0; i < 3; i++) Assert.True(GuildLocalEconomy.Buy(data, coins, "guild_coin_ticket", "20250107"));
+            Assert.False(GuildLocalEconomy.Buy(data, coins, "guild_coin_ticket", "20250112"));
+            Assert.Equal(tickets + 3, coins.GetValue(Chart.CostType.CoinStageTicket));
+            Assert.Equal(500, GuildLocalEconomy.Wallet(data));
+            Assert.True(GuildLocalEconomy.Buy(data, coins, "guild_coin_ticket", "20250113"));
+            Assert.False(GuildLocalEconomy.Buy(data, coins, "guild_coin_ticket", "20250108"));
+            Assert.False(GuildLocalEconomy.Buy(data, coins, "guild_skill_produce", "20250113"));
+            Assert.Equal(250, GuildLocalEconomy.Wallet(data));
+            Assert.Equal("a|20250106,m|20250106|4001,m|20250107|4001", data.ExpOutbox);
+
+            // Boss tickets refill two a day up to four.
+            Assert.Equal(2, GuildLocalEconomy.EffectiveTickets(data, "20250113"));
+            Assert.True(GuildLocalEconomy.SpendTicket(data, "20250113"));
+            Assert.True(GuildLocalEconomy.SpendTicket(data, "20250113"));
+            Assert.False(GuildLocalEconomy.SpendTicket(data, "20250113"));
+            Assert.Equal(2, GuildLocalEconomy.EffectiveTickets(data, "20250114"));
+            Assert.Equal(4, GuildLocalEconomy.EffectiveTickets(data, "20250120"));
+        }
     }
 }

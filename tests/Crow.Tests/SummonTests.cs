@@ -1,36 +1,172 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Firebase.Database;
+using Newtonsoft.Json.Linq;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Crow.Tests
 {
+    /// <summary>
+    /// Job 11: the summon rolled on the device (BackendManager.Summon, which the summon screen's buttons call:
+    /// DataManager.PrepareLocalSummon, then SummonResult) and its rates from the GachaRate chart (LocalGachaPolicy).
+    /// </summary>
     public class SummonTests
     {
-        readonly ITestOutputHelper output;
-        public SummonTests(ITestOutputHelper output) { this.output = output; }
+        // The delay per grade comes from the GameManager prefab (GachaRewardDelay), which is not here; the screen passes it on.
+        static readonly float[] Delays = { 0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f };
+
+        static DataManager Data => Singleton<DataManager>.Instance;
+
+        static SummonList.Data Gacha(Chart.GachaType type) => Data.GetGachaDatas().Single(x => x.type == type);
+
+        static Chart.GachaRateInfo Rate(Chart.GachaType type) =>
+            Data.GetChart<Chart.GachaRateTable>("GachaRate").rows.Single(x => x.Gacha_Type == type && x.Gacha_Level == 1);
+
+        /// <summary>The summon as a button makes it; the rewards its callback receives, or null when it was not committed.</summary>
+        static List<GachaRewardList.Data> Summon(SummonList.Data data, int count, bool ads = false, float[] delays = null)
+        {
+            List<GachaRewardList.Data> result = null;
+            Singleton<BackendManager>.Instance.Summon(data, count, delays ?? Delays, ads, r => result = r);
+            return result;
+        }
+
+        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
+        static JToken SavedTable(string table)
+        {
+            bool flushed = false;
+            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
+            Game.RunUntil(() => flushed, 20);
+            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
+            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
+            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
+        }
 
         [Fact]
-        public void Probe_Start()
+        public void Summon_RollsOnTheDeviceAndGrantsTheRewards()
         {
             Game.StartToMain();
-            UnityEngine.Application.logMessageReceived += (m, st, t) => output.WriteLine("LOG " + t + " " + m);
-            var dm = Singleton<DataManager>.Instance;
-            dm.ChargeCost(Chart.CostType.Gem, 1000);
-            dm.ChargeCost(Chart.CostType.CostumeMTL, 1000);
-            var data = dm.GetGachaDatas().Single(x => x.type == Chart.GachaType.Costume);
-            var bm = Singleton<BackendManager>.Instance;
-            output.WriteLine("inflight " + typeof(BackendManager).GetField("summonInFlight", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(bm) + " userInfo " + (data.userInfo!=null));
-            try { var pr = dm.PrepareLocalSummon(data, 10, false); output.WriteLine("prepared " + pr.Count); } catch (Exception e) { output.WriteLine(e.ToString()); }
-            List<GachaRewardList.Data> got = null;
-            Singleton<BackendManager>.Instance.Summon(data, data.count[1], new float[] { 0.1f, 0.1f, 0.1f, 0.1f, 0.1f, 0.1f }, false, r => got = r);
-            output.WriteLine("got " + (got == null ? "null" : string.Join(",", got.Select(x => x.rewardData.type + ":" + x.rewardData.typeId + "x" + x.rewardData.amount))));
-            output.WriteLine("cmtl " + dm.GetCurrentCost(Chart.CostType.CostumeMTL) + " gold " + dm.GetCurrentCost(Chart.CostType.Gold));
-            foreach (var e in dm.GetEquipmentListDatas(EquipmentList.Type.Weapon))
-                output.WriteLine(e.id + " lv" + e.level + " c" + e.count);
-            var g = dm.GetTable<User.GachaData>("GachaData");
-            output.WriteLine("gacha count " + g.Costume.count + " cur " + g.Costume.currentCount + " cdata " + string.Join(",", dm.GetTable<User.EquipmentData>("CostumeData").Count));
+            Data.ChargeCost(Chart.CostType.CostumeMTL, 1000);
+            SummonList.Data gacha = Gacha(Chart.GachaType.Costume);
+
+            List<GachaRewardList.Data> rewards = Summon(gacha, gacha.count[1]);
+
+            Assert.Equal(gacha.count[1], rewards.Count);
+            Assert.All(rewards, r => Assert.Equal(CostItem.Type.COSTUME, r.rewardData.type));
+            Assert.Equal(1000 - gacha.price * gacha.count[1], Data.GetCurrentCost(Chart.CostType.CostumeMTL));
+            var costumes = Data.GetTable<User.EquipmentData>("CostumeData");
+            foreach (var same in rewards.GroupBy(r => r.rewardData.typeId))
+            {
+                Assert.Equal(same.Count(), costumes.GetCount(same.Key));
+                Assert.True(costumes.GetLevel(same.Key) >= 1);
+            }
+            User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Costume;
+            Assert.Equal(gacha.count[1], info.count);
+            Assert.Equal(gacha.count[1], info.currentCount);
+            Assert.Equal(gacha.count[1], (int)SavedTable("GachaData")["Costume"]["count"]);
+        }
+
+        [Fact]
+        public void Summon_ChartRatesGiveTheGradeAndTierOfEachPull()
+        {
+            Game.StartToTitle();
+            Assert.Equal(new double[] { 100, 0, 0, 0, 0, 0 }, Data.GetLocalGachaGradePercents(Chart.GachaType.Weapon, 1));
+
+            // Weapon row: Common 100, Tier_Percent 50,50,0,0,0. Equipment tiers run backwards: the first share is tier 5.
+            var pool = new[] { new LocalGachaPolicy.Candidate(1002, 1, 4), new LocalGachaPolicy.Candidate(1001, 1, 5) };
+            LocalGachaPolicy.Distribution weapons = LocalGachaPolicy.Build(Rate(Chart.GachaType.Weapon), pool, false);
+            Assert.Equal(new[] { 1001, 1002 }, weapons.Entries.Select(x => x.ItemId));
+            Assert.Equal(1001, weapons.Draw(() => 0.49).ItemId);
+            Assert.Equal(1002, weapons.Draw(() => 0.5).ItemId);
+            Assert.Throws<ArgumentOutOfRangeException>(() => weapons.Draw(() => 1.0));
+
+            // Rate-up doubles Mythic, at least to 0.08, and takes the difference from Common.
+            var rare = new Chart.GachaRateInfo { Gacha_Type = Chart.GachaType.Weapon, Common = 99.97f, Mythic = 0.03f };
+            double[] up = LocalGachaPolicy.GetGradePercents(rare, true);
+            Assert.Equal(0.08, up[5], 4);
+            Assert.Equal(99.92, up[0], 4);
+            rare.Common = 99.8f;
+            rare.Mythic = 0.2f;
+            Assert.Equal(0.4, LocalGachaPolicy.GetGradePercents(rare, true)[5], 4);
+            // A Mythic share is refused where grade 6 cannot be obtained, and rate-up is refused for skills.
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.GetGradePercents(rare, false, 5));
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.GetGradePercents(Rate(Chart.GachaType.Skill), true));
+        }
+
+        [Fact]
+        public void Summon_RateRowsThatCannotBeRolledAreRefused()
+        {
+            Game.StartToTitle();
+            var pool = new[] { new LocalGachaPolicy.Candidate(1001, 1, 5), new LocalGachaPolicy.Candidate(1002, 1, 4) };
+            Chart.GachaRateInfo row = Rate(Chart.GachaType.Weapon);
+            // Grades that do not add up to 100.
+            var grades = new Chart.GachaRateInfo { Gacha_Type = row.Gacha_Type, Common = 90, Rare = 5, Tier_Percent = row.Tier_Percent };
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(grades, pool, false));
+            // Tier shares that are not one per equipment tier.
+            var tiers = new Chart.GachaRateInfo { Gacha_Type = row.Gacha_Type, Common = 100, Tier_Percent = new[] { 50f, 50f } };
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(tiers, pool, false));
+            // A share with no item in it, an empty pool, and an item twice.
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Take(1).ToList(), false));
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, new LocalGachaPolicy.Candidate[0], false));
+            Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Concat(pool.Take(1)).ToList(), false));
+            // A summon level with no GachaRate row.
+            SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
+            gacha.currentLevel = 2;
+            Assert.Throws<InvalidOperationException>(() => Data.PrepareLocalSummon(gacha, 1, false));
+        }
+
+        [Fact]
+        public void Summon_NeedsThePriceMergesTheLargestPullAndFailsWholeOnABadPresentation()
+        {
+            Game.StartToMain();
+            SummonList.Data gacha = Gacha(Chart.GachaType.Costume);
+            User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Costume;
+            var costumes = Data.GetTable<User.EquipmentData>("CostumeData");
+
+            // Short of the price: nothing is rolled or spent, and the screen offers the currency.
+            Data.ChargeCost(Chart.CostType.CostumeMTL, gacha.price * gacha.count[1] - 1);
+            Assert.Null(Summon(gacha, gacha.count[1]));
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupCostClaim>() != null, 10);
+            Assert.Equal(0, info.count);
+            Assert.Equal(0, costumes.Count.Sum());
+
+            // A presentation delay that does not cover the grade fails the whole summon before anything is spent.
+            Data.ChargeCost(Chart.CostType.CostumeMTL, gacha.price * gacha.count[2] + 1);
+            double wallet = Data.GetCurrentCost(Chart.CostType.CostumeMTL);
+            Assert.Null(Summon(gacha, gacha.count[0], delays: new float[0]));
+            Assert.Equal(wallet, Data.GetCurrentCost(Chart.CostType.CostumeMTL));
+            Assert.Equal(0, info.count);
+
+            // The largest pull shows each costume once with its total.
+            List<GachaRewardList.Data> rewards = Summon(gacha, gacha.count[2]);
+            Assert.Equal(rewards.Count, rewards.Select(x => x.rewardData.typeId).Distinct().Count());
+            Assert.Equal(gacha.count[2], rewards.Sum(x => x.rewardData.amount));
+            Assert.Equal(gacha.count[2], costumes.Count.Sum());
+            Assert.Equal(gacha.count[2], info.count);
+            Assert.Equal(wallet - gacha.price * gacha.count[2], Data.GetCurrentCost(Chart.CostType.CostumeMTL));
+        }
+
+        [Fact]
+        public void Summon_AdPullIsFreeCountsTheAdAndWaitsOutTheCooldown()
+        {
+            Game.StartToMain();
+            SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
+            var weapons = Data.GetTable<User.EquipmentData>("WeaponData");
+            double owned = weapons.Count.Sum();
+            int pull = gacha.GetAdsRewardCount();
+
+            List<GachaRewardList.Data> rewards = Summon(gacha, pull, ads: true);
+
+            Assert.Equal(pull, rewards.Count);
+            Assert.Equal(owned + pull, weapons.Count.Sum());
+            User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Weapon;
+            Assert.Equal(1, info.adsCount);
+            Assert.Equal(1, info.adsTotalCount);
+            Assert.Equal(pull, info.count);
+            // The next ad pull waits for the cooldown; costume pulls are never free.
+            Assert.Null(Summon(gacha, pull, ads: true));
+            Assert.Null(Summon(Gacha(Chart.GachaType.Costume), 1, ads: true));
+            Assert.Equal(1, info.adsCount);
         }
     }
 }

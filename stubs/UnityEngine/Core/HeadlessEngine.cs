@@ -63,6 +63,7 @@ namespace UnityEngine.Headless
             scenes[sceneName] = rootComponentTypeNames ?? new string[0];
         }
 
+        /// <summary>A resource path ending in '/' declares every prefab in that folder (prefabs named by data, such as ids).</summary>
         public static void DeclarePrefab(string resourcePath, params string[] componentTypeNames)
         {
             prefabs[resourcePath] = componentTypeNames ?? new string[0];
@@ -86,7 +87,8 @@ namespace UnityEngine.Headless
 
         internal static string[] GetPrefab(string resourcePath)
         {
-            prefabs.TryGetValue(resourcePath, out string[] names);
+            if (!prefabs.TryGetValue(resourcePath, out string[] names))
+                prefabs.TryGetValue(resourcePath.Substring(0, resourcePath.LastIndexOf('/') + 1), out names);
             return names;
         }
 
@@ -378,8 +380,6 @@ namespace UnityEngine.Headless
             }
             catch (TargetInvocationException e)
             {
-                string path = ""; for (Transform t = b.transform; !ReferenceEquals(t, null); t = t.parent) path = t.gameObject.name + "/" + path;
-                System.Console.WriteLine("DBG path " + path + " asset=" + b.gameObject.isAsset + " " + new System.Diagnostics.StackTrace().ToString().Replace("\n", " | "));
                 Debug.LogException(e.InnerException ?? e);
             }
         }

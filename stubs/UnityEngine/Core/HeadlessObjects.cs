@@ -125,7 +125,8 @@ namespace UnityEngine.Headless
         }
 
         /// <summary>
-        /// As a scene or prefab gives them: a scene or prefab component first gets its declared values;
+        /// As a scene or prefab gives them: a scene or prefab component first gets its declared values (a declared
+        /// null stays null);
         /// an empty reference to a game component type that the object or a parent carries points at it
         /// (a part of a character points at the character); other empty serialized references get blank objects (a Component
         /// type on a new child object, a GameObject as a new child, an asset type as a new blank
@@ -134,10 +135,10 @@ namespace UnityEngine.Headless
         internal static void FillReferences(Component component, int depth)
         {
             if (component == null) return;
-            if (depth == 0) ApplyDeclaredValues(component);
+            JObject declared = ApplyDeclaredValues(component);
             foreach (FieldInfo f in SerializedFields(component.GetType()))
             {
-                if (f.GetValue(component) != null) continue;
+                if (f.GetValue(component) != null || (declared != null && declared.ContainsKey(f.Name))) continue;
                 Type type = f.FieldType;
                 object value;
                 if (typeof(Object).IsAssignableFrom(type))
@@ -195,17 +196,53 @@ namespace UnityEngine.Headless
             foreach (Component component in components) FillReferences(component, 0);
         }
 
-        /// <summary>The values that the scene or prefab holds for the component's serialized fields (Engine.DeclareFieldValues).</summary>
-        private static void ApplyDeclaredValues(Component component)
+        /// <summary>
+        /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
+        /// a reference is declared by the name of the component type that the referenced object carries.
+        /// </summary>
+        private static JObject ApplyDeclaredValues(Component component)
         {
             JObject values = Engine.GetFieldValues(component.GetType());
-            if (values == null) return;
+            if (values == null) return null;
             foreach (JProperty property in values.Properties())
             {
                 FieldInfo field = Array.Find(SerializedFields(component.GetType()), f => f.Name == property.Name);
                 if (field == null) Debug.LogWarning("[Engine] " + component.GetType().Name + ": no serialized field " + property.Name);
+                else if (property.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(field.FieldType))
+                    field.SetValue(component, BlankCarrying(component, field.Name, field.FieldType, (string)property.Value));
+                else if (property.Value is JArray names && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
+                {
+                    Array array = Array.CreateInstance(field.FieldType.GetElementType(), names.Count);
+                    for (int i = 0; i < names.Count; i++)
+                        array.SetValue(BlankCarrying(component, field.Name, field.FieldType.GetElementType(), (string)names[i]), i);
+                    field.SetValue(component, array);
+                }
                 else field.SetValue(component, property.Value.ToObject(field.FieldType, JsonSerializer.Create()));
             }
+            return values;
+        }
+
+        /// <summary>
+        /// A reference declared by component type names: a blank object carrying that component (such as a list's
+        /// row prefab); "A/B/C" is a path of objects, each inside the one before, and the field gets the one whose
+        /// component is of the field's type (a GameObject field: the last).
+        /// </summary>
+        private static Object BlankCarrying(Component owner, string name, Type fieldType, string typeNames)
+        {
+            Component carried = owner, result = null;
+            foreach (string typeName in typeNames.Split('/'))
+            {
+                Type type = FindBehaviourType(typeName);
+                if (type == null)
+                {
+                    Debug.LogWarning("[Engine] " + owner.GetType().Name + "." + name + ": component type not found: " + typeName);
+                    return null;
+                }
+                carried = NewChild(carried, name).AddComponent(type);
+                FillReferences(carried, 1);
+                if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
+            }
+            return fieldType == typeof(GameObject) ? carried.gameObject : (Object)result;
         }
 
         private static GameObject NewChild(Component owner, string name)

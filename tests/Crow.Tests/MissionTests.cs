@@ -1,0 +1,231 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Firebase.Database;
+using UnityEngine;
+using UnityEngine.Headless;
+using Xunit;
+
+namespace Crow.Tests
+{
+    /// <summary>Job 15: missions, guide missions, attendance, the pass, season events and hot time.</summary>
+    public class MissionTests
+    {
+        static DataManager Data => Singleton<DataManager>.Instance;
+        static double Gems => Data.GetCurrentCost(Chart.CostType.Gem);
+        static User.MissionData Missions => Data.GetTable<User.MissionData>("MissionData");
+        static string Yesterday => Singleton<ACManager>.Instance.dateTimeUtc.AddDays(-1).ToDate();
+
+        static void Wait(double seconds) => Engine.RunUntil(() => false, seconds);
+
+        /// <summary>A list row as its list makes it (the row prefab's placeholder), showing the given data.</summary>
+        static T Row<T>() where T : Component => UnityEngine.Object.Instantiate(Resources.Load<T>("Prefabs/List/" + typeof(T).Name));
+
+        static MissionList.Data Mission(int id) => Data.GetMissionListDatas().Single(x => x.id == id);
+
+        /// <summary>A tap on a list row: the list's click handler gets the row's data.</summary>
+        static void Tap<T>(CustomList<T> list, T data) where T : class
+        {
+            var handler = (CustomList<T>.ClickEvent)typeof(CustomList<T>).GetField("clickEvent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+            handler(data);
+        }
+
+        static T Open<T>() where T : Popup
+        {
+            Singleton<PopupManager>.Instance.Open<T>();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<T>() != null, 10);
+            return Singleton<PopupManager>.Instance.GetCurrentPopup<T>();
+        }
+
+        [Fact]
+        public void Mission_KillsCountTowardTheDailyMissionAndItsClaimPaysOnce()
+        {
+            Game.StartToMain();
+            double before = Gems;
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 30);
+            Assert.Equal(30, Mission(1001).current);
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 30);
+            Assert.Equal(50, Mission(1001).current);
+
+            MissionListItem row = Row<MissionListItem>();
+            row.SetData(Mission(1001));
+            row.ClickReward();
+            Assert.Equal(before + 10, Gems);
+            Assert.True(Mission(1001).receive);
+
+            row.SetData(Mission(1001));
+            row.ClickReward();
+            Assert.Equal(before + 10, Gems);
+
+            bool flushed = false;
+            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
+            Game.RunUntil(() => flushed, 20);
+            string saved = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Singleton<FirebaseAuthManager>.Instance.UserId)
+                .Child("data").Child("MissionData").GetValueAsync().Result.GetRawJsonValue();
+            Assert.Contains("60", saved);
+        }
+
+        [Fact]
+        public void Mission_RepeatPaysWholeCyclesAndDailyProgressResetsOnANewDay()
+        {
+            Game.StartToMain();
+            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 250);
+
+            MissionListItem row = Row<MissionListItem>();
+            row.SetData(Mission(3001));
+            row.ClickReward();
+            Assert.Equal(gold + 2 * 100, Data.GetCurrentCost(Chart.CostType.Gold));
+            Assert.Equal(50, Mission(3001).current);
+
+            row.SetData(Mission(1001));
+            row.ClickReward();
+            Assert.True(Mission(1001).receive);
+
+            // The next server day clears daily progress and claims; repeat progress carries on.
+            Missions.PlayDate = Yesterday;
+            Assert.Equal(0, Mission(1001).current);
+            Assert.False(Mission(1001).receive);
+            Assert.Equal(50, Mission(3001).current);
+        }
+
+        [Fact]
+        public void Guide_AFinishedStepPaysItsRewardAndMovesToTheNextStep()
+        {
+            Game.StartToMain();
+            DataManager.GuideMissionData first = Data.GetGuideMission();
+            Assert.Equal(1, first.info.GuideMission_Id);
+            double before = Gems;
+
+            // Not finished: the guide button only points the way.
+            GuideMissionItem item = Row<GuideMissionItem>();
+            item.UpdateData(first);
+            item.ClickMission();
+            Assert.Equal(1, Missions.GuideIdx);
+
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 5);
+            item.UpdateData(Data.GetGuideMission());
+            item.ClickMission();
+            Assert.Equal(before + first.info.Reward_Value, Gems);
+            Assert.Equal(2, Missions.GuideIdx);
+            Assert.Equal(2, Data.GetGuideMission().info.GuideMission_Id);
+        }
+
+        [Fact]
+        public void Attendance_FreeRewardIsClaimedOnceAndTheDayAdvancesOnlyAfterAClaim()
+        {
+            Game.StartToMain();
+            User.AttendanceData attendance = Data.GetTable<User.AttendanceData>("AttendanceData");
+            PopupAttendance popup = Open<PopupAttendance>();
+            Wait(0.1);
+            var list = (AttendanceList)typeof(PopupAttendance).GetField("list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            Func<AttendanceList.Data> today = () => Data.GetAttendanceDatas().Single(x => x.dateType == AttendanceList.DateType.Current);
+            double before = Gems;
+
+            Tap(list, today());
+            Assert.Equal(before + 10, Gems);
+            Assert.True(attendance.rewardFree);
+
+            // The second tap asks for an ad; none comes, so nothing more is paid.
+            Tap(list, today());
+            PopupMessage retry = null;
+            Game.RunUntil(() => (retry = Game.Find<PopupMessage>()) != null && retry.isActiveAndEnabled, 10);
+            retry.ClickNo();
+            Assert.False(attendance.rewardAds);
+            Assert.Equal(before + 10, Gems);
+
+            // A claimed day moves on at the next server day; an unclaimed one stays; past the last row it wraps.
+            int day = attendance.count;
+            attendance.lastDate = Yesterday;
+            attendance.CheckDate();
+            Assert.Equal(day + 1, attendance.count);
+            Assert.False(attendance.rewardFree);
+            attendance.lastDate = Yesterday;
+            attendance.CheckDate();
+            Assert.Equal(day + 1, attendance.count);
+            attendance.rewardFree = true;
+            attendance.lastDate = Yesterday;
+            attendance.CheckDate();
+            int rows = Data.GetChart<Chart.AttendanceTable>("Attendance").rows.Length;
+            Assert.Equal(day + 2 > rows ? 1 : day + 2, attendance.count);
+        }
+
+        [Fact]
+        public void Pass_CompletedStepsPayTheirFreeRewardOnceAndPaidTracksStayLocked()
+        {
+            Game.StartToMain();
+            double before = Gems;
+            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
+            Assert.Equal(before, Gems);
+
+            Data.AddMonsterKill(100);
+            PassList.Data step = Data.GetPassListData(Chart.PassType.Monster, 1).Single();
+            Assert.True(step.complete);
+            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
+            Assert.Equal(before + step.rewardFree.amount, Gems);
+            Assert.True(Data.GetPassListData(Chart.PassType.Monster, 1).Single().isRewardFree);
+            Assert.False(Data.GetPassListData(Chart.PassType.Monster, 1).Single().isRewardPurchase);
+
+            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
+            Assert.Equal(before + step.rewardFree.amount, Gems);
+        }
+
+        [Fact]
+        public void Event_MissionPaysEventCoinsThatBuyFromTheEventShop()
+        {
+            Game.StartToMain();
+            int eventId = Data.GetChart<Chart.EventMissionTable>("EventMission").rows[0].Event_Id;
+            Assert.True(Data.IsEventDate(eventId, Chart.EventType.Mission));
+            User.EventData table = Data.GetTable<User.EventData>(Data.GetEventTableName(eventId));
+            Chart.EventMissionInfo info = Data.GetChart<Chart.EventMissionTable>("EventMission").rows[0];
+            Chart.CostType coin = info.Reward_Type[0];
+            double coins = Data.GetCurrentCost(coin);
+
+            Data.UpdateMissionCount(info.Mission_Type, info.Mission_Value);
+            int at = Array.IndexOf(table.MissionIds, info.EventMissionTable_Id);
+            Assert.Equal(info.Mission_Value, table.MissionCounts[at]);
+
+            EventMissionListItem row = Row<EventMissionListItem>();
+            var data = new EventMissionList.Data { id = info.EventMissionTable_Id, info = info, count = table.MissionCounts[at] };
+            row.SetData(data);
+            row.ClickReward();
+            Assert.Equal(coins + info.Reward_Value[0], Data.GetCurrentCost(coin));
+            row.ClickReward();
+            Assert.Equal(coins + info.Reward_Value[0], Data.GetCurrentCost(coin));
+
+            // The coins buy the event shop's product, within its daily limit.
+            Chart.EventShopInfo product = Data.GetChart<Chart.EventShopTable>("EventShop").rows.Single(x => x.Price_Type == coin);
+            double gems = Gems;
+            Singleton<PopupManager>.Instance.Open<PopupEventShopCheckNum>(x => x.SetData(product));
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupEventShopCheckNum>() != null, 10);
+            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupEventShopCheckNum>().ClickPurchase();
+            Assert.Equal(coins + info.Reward_Value[0] - product.Price_Value, Data.GetCurrentCost(coin));
+            Assert.Equal(gems + product.Product_Value, Gems);
+            Assert.Equal(1, table.GetBuyCount(product));
+        }
+
+        [Fact]
+        public void HotTime_MultipliesDropsOnlyInsideItsWindow()
+        {
+            Game.StartToMain();
+            DataManager.HotTimeEnabled = true;
+            Chart.HottimeInfo hot = Data.GetChart<Chart.HottimeTable>("HotTime").rows[0];
+            ACManager clock = Singleton<ACManager>.Instance;
+            PropertyInfo utc = typeof(ACManager).GetProperty("dateTimeUtc");
+            DayOfWeek day = (DayOfWeek)Enum.Parse(typeof(DayOfWeek), hot.Event_Day);
+            DateTime local = clock.dateTime.Date;
+            while (local.DayOfWeek != day) local = local.AddDays(1);
+            TimeSpan offset = clock.dateTime - clock.dateTimeUtc;
+            Func<TimeSpan, float> goldAt = time =>
+            {
+                utc.SetValue(clock, DateTime.SpecifyKind(local + time - offset, DateTimeKind.Utc));
+                Data.ResetHottimeCache();
+                return Data.GetHottimeVal(Chart.CostType.Gold);
+            };
+
+            Assert.Equal(0f, goldAt(TimeSpan.Parse(hot.Event_Time_Start).Add(TimeSpan.FromMinutes(-1))));
+            Assert.Equal(2f, goldAt(TimeSpan.Parse(hot.Event_Time_Start).Add(TimeSpan.FromMinutes(1))));
+            Assert.Equal(0f, goldAt(TimeSpan.Parse(hot.Event_Time_End)));
+        }
+    }
+}

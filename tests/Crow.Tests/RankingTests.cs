@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Firebase.Database;
+using UnityEngine;
+using Xunit;
+
+namespace Crow.Tests
+{
+    /// <summary>Job 16: score submission and the ranking boards (FirebaseRankingManager, BackendManager, PopupRank).</summary>
+    public class RankingTests
+    {
+        static DataManager Data => Singleton<DataManager>.Instance;
+        static string Uid => Singleton<FirebaseAuthManager>.Instance.UserId;
+        static DatabaseReference Board(string type) =>
+            FirebaseDatabase.DefaultInstance.RootReference.Child("rankings").Child(CommunityServerRouter.CurrentRankingPoolId).Child(type);
+
+        /// <summary>A board row as the ranking server writes it.</summary>
+        static void PutRow(string type, string uid, double score, string nickname)
+        {
+            Board(type).Child(uid).SetValueAsync(new Dictionary<string, object>
+            {
+                { "score", score }, { "nickname", nickname }, { "avatarIdx", 1 }, { "server", "global" },
+            }).Wait();
+        }
+
+        static BackendCustom.RankData Shown(PopupRank popup, string field) =>
+            ((RankingListItem)typeof(PopupRank).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).GetData();
+
+        [Fact]
+        public void Ranking_ScoreIsSavedBeforeTheServerSubmitAndTheBoardShowsOrderedRows()
+        {
+            Game.StartToMain();
+            // A new battle score is queued, settled in the user data, then handed to the ranking server.
+            Singleton<BackendManager>.Instance.RequestBattleScoreSync(4321);
+            Game.RunUntil(() => Data.GetTable<User.RankData>("RankData").BattleScore == 4321, 10);
+            Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight == 0, 20);
+            DataSnapshot saved = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Uid).Child("data").Child("RankData").GetValueAsync().Result;
+            Assert.Contains("4321", saved.GetRawJsonValue());
+            // No ranking server here: the board is only ever written by the server, never by the game.
+            Assert.False(Board("BattleScore").Child(Uid).GetValueAsync().Result.Exists);
+
+            PutRow("BattleScore", "p-a", 900, "Ann");
+            PutRow("BattleScore", "p-b", 5000, "Bob");
+            PutRow("BattleScore", Uid, 4321, "Me");
+            PutRow("BattleScore", "p-c", 7000, "Cid");
+            PutRow("BattleScore", "p-d", 100, "Dee");
+
+            Singleton<PopupManager>.Instance.Open<PopupRank>();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>() != null, 10);
+            PopupRank popup = Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>();
+            Game.RunUntil(() => Shown(popup, "rankCharacter1") != null && Shown(popup, "myRankItem") != null, 10);
+
+            Assert.Equal("Cid", Shown(popup, "rankCharacter1").nickname.S);
+            Assert.Equal("Bob", Shown(popup, "rankCharacter2").nickname.S);
+            Assert.Equal("Me", Shown(popup, "rankCharacter3").nickname.S);
+            Assert.Equal("3", Shown(popup, "myRankItem").rank.N);
+            Assert.Equal(3, Data.GetTable<User.PlayerData>("PlayerData").BattleScoreRank);
+        }
+
+        [Fact]
+        public void Ranking_TopListIsBoundedAndTiesShareTheOwnRank()
+        {
+            Game.StartToMain();
+            PutRow("IdleRank", "p-a", 10, "A");
+            PutRow("IdleRank", "p-b", 30, "B");
+            PutRow("IdleRank", Uid, 20, "Me");
+            PutRow("IdleRank", "p-c", 30, "C");
+            PutRow("IdleRank", "p-d", 5, "D");
+            var ranking = Singleton<FirebaseRankingManager>.Instance;
+
+            List<FirebaseRankingManager.RankEntry> top = null;
+            ranking.GetTopRank(FirebaseRankingManager.RankType.IdleRank, 3, x => top = x);
+            Game.RunUntil(() => top != null, 10);
+            Assert.Equal(new double[] { 30, 30, 20 }, top.Select(x => x.score));
+            Assert.Equal(new[] { 1, 2, 3 }, top.Select(x => x.rank));
+
+            // The own rank counts only strictly higher scores: tied players share a rank.
+            PutRow("IdleRank", Uid, 30, "Me");
+            FirebaseRankingManager.RankEntry mine = null;
+            ranking.GetMyRank(FirebaseRankingManager.RankType.IdleRank, x => mine = x);
+            Game.RunUntil(() => mine != null, 10);
+            Assert.Equal(1, mine.rank);
+
+            // A row with an unreadable score voids the own rank rather than guessing it.
+            Board("IdleRank").Child("p-f").SetValueAsync(new Dictionary<string, object> { { "score", "40" }, { "nickname", "F" } }).Wait();
+            bool answered = false;
+            ranking.GetMyRank(FirebaseRankingManager.RankType.IdleRank, x => { mine = x; answered = true; });
+            Game.RunUntil(() => answered, 10);
+            Assert.Null(mine);
+
+            // Without an own row there is no rank at all.
+            Board("IdleRank").Child(Uid).RemoveValueAsync().Wait();
+            answered = false;
+            ranking.GetMyRank(FirebaseRankingManager.RankType.IdleRank, x => { mine = x; answered = true; });
+            Game.RunUntil(() => answered, 10);
+            Assert.Null(mine);
+        }
+    }
+}
