@@ -489,7 +489,6 @@ public class MainPopupGrowth : MainPopup
 
             if (count <= 0)
             {
-                DataManager.Instance.UseCost(data.info.Upgrade_Price_Type, data.GetNeedCoin());
                 return;
             }
 
@@ -644,6 +643,11 @@ public class MainPopupGrowth : MainPopup
         if (data.GetMaxStatLevelStep() - data.level < count)
         {
             count = data.GetMaxStatLevelStep() - data.level;
+        }
+
+        if (count <= 0)
+        {
+            return;
         }
 
         if (count > 0 && !DataManager.Instance.HasCost(data.info.StatGrow_Price_Type, data.GetNeedCoin(count)))

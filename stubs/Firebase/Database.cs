@@ -118,9 +118,14 @@ namespace Firebase.Database
             {
                 EnsureLoaded();
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                var paths = new List<string>();
                 foreach (KeyValuePair<string[], JToken> write in writes)
+                {
                     Put(write.Key, Normalize(write.Value, now));
+                    paths.Add(string.Join("/", write.Key));
+                }
                 Save();
+                Console.WriteLine("[Firebase.Database] saved " + string.Join(", ", paths.Take(4)) + (paths.Count > 4 ? " (+" + (paths.Count - 4) + " more)" : "") + " to " + Path.GetFileName(file));
                 Notify();
             }
         }

@@ -78,7 +78,12 @@ namespace Firebase.Functions
         public Task<HttpsCallableResult> CallAsync(object data)
         {
             JObject request = data == null ? new JObject() : JToken.FromObject(data) as JObject ?? new JObject();
-            return Task.Run(() => new HttpsCallableResult(Answer(request)));
+            return Task.Run(() =>
+            {
+                var result = new HttpsCallableResult(Answer(request));
+                Console.WriteLine("[Firebase.Functions] " + name + " answered");
+                return result;
+            });
         }
 
         /// <summary>The plainest answer each caller's parser accepts for a new player, from the request and the database stand-in.</summary>

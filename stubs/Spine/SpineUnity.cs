@@ -122,6 +122,9 @@ namespace Spine.Unity
         public bool allowMultipleCanvasRenderers;
         public float timeScale = 1f;
         public bool unscaledTime;
+        /// <summary>The animation that the scene or prefab sets to play on track 0 once the skeleton is made.</summary>
+        public string startingAnimation;
+        public bool startingLoop;
         SpineInstance instance;
 
         public bool IsValid => instance.skeleton != null;
@@ -158,7 +161,9 @@ namespace Spine.Unity
 
         public void Initialize(bool overwrite)
         {
-            if (instance.Initialize(skeletonDataAsset, overwrite)) OnRebuild?.Invoke(this);
+            if (!instance.Initialize(skeletonDataAsset, overwrite)) return;
+            if (!string.IsNullOrEmpty(startingAnimation)) instance.state.SetAnimation(0, startingAnimation, startingLoop);
+            OnRebuild?.Invoke(this);
         }
 
         /// <summary>Fits the RectTransform to the drawn bounds; nothing is drawn, so there are none and it answers false.</summary>

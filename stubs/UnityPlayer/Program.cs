@@ -16,16 +16,18 @@ namespace UnityPlayer
     /// </summary>
     public static class Program
     {
+        private static float nextTap;
+
         private static int Main(string[] args)
         {
             int frames = -1;
             double seconds = double.PositiveInfinity;
-            var taps = new Dictionary<string, float>();
+            var taps = new Dictionary<string, bool>();
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--frames") frames = int.Parse(args[++i], CultureInfo.InvariantCulture);
                 else if (args[i] == "--seconds") seconds = double.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i] == "--tap") taps[args[++i]] = float.NegativeInfinity;
+                else if (args[i] == "--tap") taps[args[++i]] = false;
             }
 
             Console.WriteLine("[UnityPlayer] version " + Application.version + ", persistentDataPath " + Application.persistentDataPath + ", streamingAssetsPath " + Application.streamingAssetsPath);
@@ -60,7 +62,7 @@ namespace UnityPlayer
                 "FirebaseAuthManager", "FirebaseUserDataManager", "FirebaseChartManager", "FirebaseFunctionsManager", "FirebaseRankingManager",
                 "FirebaseMailManager", "FirebaseNoticeManager", "FirebaseServerStatusManager", "DataManager", "ACManager", "ADManager",
                 "IAPManager", "CustomSceneManager", "SoundManager", "EffectManager", "LocalNotificationManager", "BackendNotificationManager",
-                "AccountLinkManager", "GuildManager", "StatusManager");
+                "AccountLinkManager", "GuildManager", "StatusManager", "ChatFilterManager");
             Engine.DeclarePrefab("Prefabs/Battle/battle_group", "BattleGroup");
             Engine.DeclarePrefab("Prefabs/Battle/Skill/", "CharacterSkill");
             Engine.DeclarePrefab("Prefabs/Effect/", "Effect");
@@ -72,8 +74,10 @@ namespace UnityPlayer
         /// a player taps until the screen changes (the handler's own checks ignore a tap that comes too early);
         /// once the component is gone or hidden after a tap, the tap is done. Always true.
         /// </summary>
-        private static bool Tap(Dictionary<string, float> taps)
+        private static bool Tap(Dictionary<string, bool> taps)
         {
+            if (taps.Count == 0 || Time.realtimeSinceStartup < nextTap) return true;
+            nextTap = Time.realtimeSinceStartup + 1f;
             foreach (string tap in new List<string>(taps.Keys))
             {
                 string typeName = tap.Substring(0, tap.LastIndexOf('.'));
@@ -81,12 +85,11 @@ namespace UnityPlayer
                     b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.isActiveAndEnabled);
                 if (target == null)
                 {
-                    if (taps[tap] > float.NegativeInfinity) taps.Remove(tap);
+                    if (taps[tap]) taps.Remove(tap);
                     continue;
                 }
-                if (Time.realtimeSinceStartup - taps[tap] < 1f) continue;
-                if (taps[tap] == float.NegativeInfinity) Console.WriteLine("[UnityPlayer] tap " + tap);
-                taps[tap] = Time.realtimeSinceStartup;
+                Console.WriteLine("[UnityPlayer] tap " + tap);
+                taps[tap] = true;
                 try { target.GetType().GetMethod(tap.Substring(typeName.Length + 1), Type.EmptyTypes).Invoke(target, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             }

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Headless;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Crow.Tests
@@ -15,15 +14,18 @@ namespace Crow.Tests
 
         static void Wait(double seconds) => Engine.RunUntil(() => false, seconds);
 
+        /// <summary>The message box when it is asking the player something (it holds an answer callback).</summary>
         static PopupMessage ShownMessage()
         {
-            PopupMessage message = Game.Find<PopupMessage>();
-            return message != null && message.isActiveAndEnabled ? message : null;
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            var message = (PopupMessage)typeof(PopupManager).GetField("messageObj", Private).GetValue(Singleton<PopupManager>.Instance);
+            return message.isActiveAndEnabled && typeof(PopupMessage).GetField("messageCallback", Private).GetValue(message) != null ? message : null;
         }
 
         /// <summary>Game.StartToTitle, with the player's earlier choices already on the device.</summary>
         static void StartToTitleWith(Action devicePrefs)
         {
+            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Game.NewWorld();
             devicePrefs();
             Crow.HotUpdate.HotUpdateEntry.Main();
@@ -36,7 +38,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_NoAdEverPlaysSoTheDoubleRewardOfferPaysTheBaseOnly()
         {
-            Game.StartToMain();
+            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToMain();
             var reward = new CostItem.Data { type = CostItem.Type.COST, costType = Chart.CostType.Gem, amount = 40 };
             Singleton<PopupManager>.Instance.Open<PopupAdvertiseReward>(x => x.SetData(reward));
             Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupAdvertiseReward>() != null, 10);
@@ -62,7 +64,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_ConsentIsStoredAsDeniedAtFirstStartAndAnEarlierChoiceIsKept()
         {
-            Game.StartToTitle();
+            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToTitle();
             Assert.Equal(1, PlayerPrefs.GetInt("AD_CONSENT_DECIDED", 0));
             Assert.Equal(0, PlayerPrefs.GetInt("AD_CONSENT_GRANTED", -1));
             Assert.False(Singleton<ADManager>.Instance.ConsentGranted);
@@ -83,7 +85,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_ABusyRequestIsRefusedAndRemovedAdsRewardAtOnce()
         {
-            Game.StartToMain();
+            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToMain();
             Wait(0.5);
             // A second request while one is loading is refused.
             bool? first = null, second = null;
@@ -97,7 +99,7 @@ namespace Crow.Tests
             Assert.False(first);
 
             // Once the ad-removal product is owned, every ad reward is granted without an ad.
-            Data.PurchaseRemoveAdvertise();
+            Data.GetTable<User.PeriodData>("PeriodicData").IsRemoveAdvertise = true;
             bool? removed = null;
             Singleton<ADManager>.Instance.ShowReward(x => removed = x);
             Assert.True(removed);

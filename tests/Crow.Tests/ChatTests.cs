@@ -1,4 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Firebase.Database;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -13,6 +17,90 @@ namespace Crow.Tests
             {
                 rows = words.Select((w, i) => new Chart.ForbiddenWordInfo { ForbiddednWordTable_Id = i + 1, Forbidden_Word = w }).ToArray()
             };
+        }
+
+        /// <summary>The newest toast (PopupManager.SimpleMessage) on screen.</summary>
+        static string LastToast()
+        {
+            var toasts = (List<SimpleMessage>)typeof(PopupManager).GetField("currentSimpleMessages", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(Singleton<PopupManager>.Instance);
+            return toasts.Count == 0 ? null : toasts.Last().GetMessage();
+        }
+
+        [Fact]
+        public void Chat_SendGoesThroughTheFilterToTheServerCallAndItsErrorPath()
+        {
+            Game.StartToMain();
+            BackendChatManagerV2 chat = Singleton<BackendChatManagerV2>.Instance;
+            Game.RunUntil(() => chat.IsConnect, 10);
+            // joinChatChannel is not on this server: no channel, nothing can be sent.
+            Game.RunUntil(() => true, 1);
+            Assert.Null(chat.GlobalChannelInfo);
+            Assert.False(chat.SendChat("hello"));
+
+            // The channel as the join answer gives it.
+            chat.OnJoinChannel(new ChannelInfo { ChannelId = "global_1", ChannelGroup = "global", ChannelName = "1", ChannelNumber = 1 });
+            Assert.Same(chat.GlobalChannelInfo, chat.GetChannelInfo("global", "1"));
+
+            Assert.False(chat.SendChat("what a Bad Word"));
+            Assert.Equal(TextManager.Get("Chat/Ban_Process"), LastToast());
+            Assert.False(chat.SendChat("two\nlines"));
+            Assert.Equal(TextManager.Get("Popup/Notice/Chat/Invalid_Characters"), LastToast());
+
+            // A clean message waits out the join cooldown and goes to sendChatMessageV2, which is not on this server.
+            Game.RunUntil(() => chat.SendChat("hello everyone"), 5);
+            Assert.False(chat.SendChat("again"));
+            Assert.Equal(TextManager.Get("Popup/Notice/Chat/Cooldown"), LastToast());
+            // The failed answer frees the sender, so the next message goes once the cooldown has passed.
+            float sent = Time.realtimeSinceStartup;
+            Game.RunUntil(() => chat.SendChat("once more"), 5);
+            Assert.InRange(Time.realtimeSinceStartup - sent, 0.5f, 3f);
+
+            // A message that is no longer kept cannot be reported.
+            chat.Report(99, "OTHER");
+            Assert.Equal(TextManager.Get("Popup/Notice/Chat/User_Info/Report/Fail"), LastToast());
+        }
+
+        [Fact]
+        public void Chat_BlockIsStoredInTheDatabaseAndOnTheDevice()
+        {
+            Game.StartToMain();
+            BackendChatManagerV2 chat = Singleton<BackendChatManagerV2>.Instance;
+            Game.RunUntil(() => chat.IsConnect, 10);
+            string uid = FirebaseAuthManager.Instance.UserId;
+            bool? done = null;
+            chat.Block("rival-uid", " Rival ", ok => done = ok);
+            Game.RunUntil(() => done.HasValue, 10);
+            Assert.True(done.Value);
+            Assert.True(chat.IsBlocked("rival-uid", "Renamed"));
+            Assert.True(chat.IsBlocked("", "Rival") == false);
+            DatabaseReference stored = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child("ChatBlockData");
+            JObject saved = JObject.Parse(stored.GetValueAsync().Result.GetRawJsonValue());
+            Assert.Equal("Rival", (string)saved["users"][0]["nickname"]);
+            Assert.Contains("rival-uid", PlayerPrefs.GetString("CHAT_BLOCKED"));
+
+            // Refused without a save: the same player again, oneself, or a blank name.
+            done = null;
+            chat.Block("rival-uid", "Rival", ok => done = ok);
+            Assert.False(done.Value);
+            done = null;
+            chat.Block(uid, "Me", ok => done = ok);
+            Assert.False(done.Value);
+
+            done = null;
+            chat.UnBlock("Rival", ok => done = ok);
+            Game.RunUntil(() => done.HasValue, 10);
+            Assert.True(done.Value);
+            Assert.Empty(chat.GetBlockedUsers());
+            // An empty list leaves no node in the database.
+            Assert.False(stored.GetValueAsync().Result.Exists);
+
+            // A list kept only on the device (an older version) is moved to the account on the next start.
+            PlayerPrefs.SetString("CHAT_BLOCKED", "Old1|Old2");
+            stored.RemoveValueAsync().Wait();
+            chat.ReInitialize();
+            Game.RunUntil(() => chat.IsConnect && stored.GetValueAsync().Result.Exists, 10);
+            Assert.Equal(new[] { "Old1", "Old2" }, chat.GetBlockList());
         }
 
         [Fact]

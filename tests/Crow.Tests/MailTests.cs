@@ -45,6 +45,14 @@ namespace Crow.Tests
             return node.GetValueAsync().Result.Value;
         }
 
+        /// <summary>A tap on a row of one of the mailbox's lists: the list's click handler gets the row's data.</summary>
+        static void Tap<T>(PopupMailbox mailbox, string list, T data) where T : class
+        {
+            object owner = typeof(PopupMailbox).GetField(list, Private).GetValue(mailbox);
+            var handler = (CustomList<T>.ClickEvent)typeof(CustomList<T>).GetField("clickEvent", Private).GetValue(owner);
+            handler(data);
+        }
+
         static void Wait(double seconds) => UnityEngine.Headless.Engine.RunUntil(() => false, seconds);
 
         static void Flush()
@@ -59,16 +67,17 @@ namespace Crow.Tests
         {
             Game.StartToMain();
             PutMail("m1", 50);
-            OpenMailbox();
+            PopupMailbox mailbox = OpenMailbox();
+            var row = new MailList.Data { inDate = "m1", title = "Gift m1" };
             double before = Gems;
 
-            // The mailbox row's tap hands the mail id to BackendManager.ReceiveMail.
-            Singleton<BackendManager>.Instance.ReceiveMail("m1", "Gift m1");
+            Tap(mailbox, "mailList", row);
             Game.RunUntil(() => Gems == before + 50, 20);
             Game.RunUntil(() => true.Equals(Stored("mail", Uid, "m1", "received")), 10);
 
             // Claimed again (a second tap, or another device): refused, nothing more is granted.
-            Singleton<BackendManager>.Instance.ReceiveMail("m1", "Gift m1");
+            Game.RunUntil(() => !Singleton<FirebaseMailManager>.Instance.HasPendingClaim, 20);
+            Tap(mailbox, "mailList", row);
             Game.RunUntil(() => !Singleton<FirebaseMailManager>.Instance.HasPendingClaim, 20);
             Wait(0.5);
             Assert.Equal(before + 50, Gems);
@@ -113,14 +122,15 @@ namespace Crow.Tests
             Assert.Equal(before, Gems);
             MailList.Data mail = shop.GetMailList().Single();
 
-            bool? claimed = null;
-            Data.ReceiveShopMail(mail.author, mail.sentDate, mail.idx, ok => claimed = ok);
-            Game.RunUntil(() => claimed.HasValue, 20);
-            Assert.True(claimed.Value);
+            PopupMailbox mailbox = OpenMailbox();
+            FieldInfo busy = typeof(PopupMailbox).GetField("isReceivingShopMail", Private);
+            Tap(mailbox, "mailList", mail);
+            Game.RunUntil(() => !(bool)busy.GetValue(mailbox), 20);
             Assert.Equal(before + row.Product_Value[0], Gems);
             Assert.Empty(shop.GetMailList());
 
-            claimed = null;
+            // The same mail tapped again grants nothing.
+            bool? claimed = null;
             Data.ReceiveShopMail(mail.author, mail.sentDate, mail.idx, ok => claimed = ok);
             Game.RunUntil(() => claimed.HasValue, 20);
             Assert.False(claimed.Value);
@@ -141,15 +151,13 @@ namespace Crow.Tests
             Assert.False(Data.CanClaimCoupon(coupon.Coupon_Id + 1000, now, out _));
             double before = Gems;
 
-            // The coupon list's tap handler.
-            MethodInfo receive = typeof(PopupMailbox).GetMethod("ReceiveCoupon", Private);
-            receive.Invoke(mailbox, new object[] { coupon });
+            Tap(mailbox, "couponList", coupon);
             Game.RunUntil(() => Gems == before + coupon.Reward_Value[0], 20);
             Assert.False(Data.CanClaimCoupon(coupon.Coupon_Id, now, out _));
             Assert.Empty(Data.GetCouponDatas());
 
             Game.RunUntil(() => !(bool)typeof(PopupMailbox).GetField("isReceivingCoupon", Private).GetValue(mailbox), 20);
-            receive.Invoke(mailbox, new object[] { coupon });
+            Tap(mailbox, "couponList", coupon);
             Wait(0.5);
             Assert.Equal(before + coupon.Reward_Value[0], Gems);
             Flush();
@@ -182,7 +190,7 @@ namespace Crow.Tests
 
             // The list row's tap opens the notice; the reward button claims it.
             double before = Gems;
-            typeof(PopupMailbox).GetMethod("ViewFirebaseNotice", Private).Invoke(mailbox, new object[] { notices[0] });
+            Tap(mailbox, "noticeList", new BackendCustom.NoticeData { inDate = new BackendCustom.Data { S = "n1" } });
             mailbox.ClickRewardNotice();
             Game.RunUntil(() => Gems == before + 30, 20);
             Assert.True(Data.IsRewardedNotice("n1"));

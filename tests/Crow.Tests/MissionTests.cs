@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Firebase.Database;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Headless;
 using Xunit;
@@ -60,9 +61,11 @@ namespace Crow.Tests
             bool flushed = false;
             Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
             Game.RunUntil(() => flushed, 20);
-            string saved = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Singleton<FirebaseAuthManager>.Instance.UserId)
-                .Child("data").Child("MissionData").GetValueAsync().Result.GetRawJsonValue();
-            Assert.Contains("60", saved);
+            JObject saved = JObject.Parse(FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Singleton<FirebaseAuthManager>.Instance.UserId)
+                .Child("data").Child("MissionData").GetValueAsync().Result.GetRawJsonValue());
+            int at = saved["Id"].Values<int>().ToList().IndexOf(1001);
+            Assert.Equal(60, (double)saved["Count"][at]);
+            Assert.True((bool)saved["IsReceive"][at]);
         }
 
         [Fact]

@@ -1,9 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Firebase.Auth;
 using Firebase.Database;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace Crow.Tests
@@ -15,7 +16,7 @@ namespace Crow.Tests
 
         static User.PeriodData Period => DM.GetTable<User.PeriodData>("PeriodicData");
 
-        /// <summary>As a save from a player who left the game the given seconds ago.</summary>
+        /// <summary>As the save of a player who left the game the given seconds ago.</summary>
         static void LeftAgo(int seconds)
         {
             Period.OfflineDuration = 0;
@@ -25,8 +26,19 @@ namespace Crow.Tests
 
         static T Opened<T>() where T : Popup
         {
-            Game.RunUntil(() => Game.Find<T>() != null && Game.Find<T>().gameObject.activeInHierarchy, 10);
-            return Game.Find<T>();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<T>() != null
+                && Singleton<PopupManager>.Instance.GetCurrentPopup<T>().gameObject.activeInHierarchy, 10);
+            return Singleton<PopupManager>.Instance.GetCurrentPopup<T>();
+        }
+
+        static F Field<F>(object owner, string name)
+        {
+            return (F)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        static double Amount(List<CostItem.Data> rewards, Chart.CostType type)
+        {
+            return rewards.Single(x => x.costType == type).amount;
         }
 
         static JObject Saved(string table)
@@ -38,42 +50,105 @@ namespace Crow.Tests
             return json == null ? null : JObject.Parse(json);
         }
 
-        static void Engine_Run(double s)
-        {
-            double end = Time.realtimeSinceStartup + s;
-            UnityEngine.Headless.Engine.RunUntil(() => Time.realtimeSinceStartup >= end, s + 5);
-        }
-
         [Fact]
-        public void OfflineReward_ShowsTheTimeAwayAndClaimPaysGoldAndExpAndResetsTheClock()
+        public void OfflineReward_ShowsTheRewardForTheTimeAwayAndTheClaimPaysItAndRestartsTheClock()
         {
             Game.StartToMain();
             LeftAgo(2 * 3600);
             double gold = DM.GetCurrentCost(Chart.CostType.Gold);
-            double exp = DM.GetTable<User.PlayerData>("PlayerData").Exp;
 
-            Console.WriteLine("PROBE unlock=" + DM.CheckUnlock(Chart.ContentsCategory.OfflineReward, Chart.ContentsSubCategory.Main));
             Singleton<UIManager>.Instance.ClickOfflineReward();
-            for (int f = 0; f < 100; f++) { UnityEngine.Headless.Engine.RunFrame(); var pp = Singleton<PopupManager>.Instance.GetCurrentPopup<PopupOfflineReward>(); Console.WriteLine("PROBE frame t=" + Time.realtimeSinceStartup + " cur=" + (pp != null) + " act=" + (pp != null && pp.gameObject.activeInHierarchy) + " find=" + (Game.Find<PopupOfflineReward>() != null)); }
-            Engine_Run(2);
-            foreach (var p in UnityEngine.Object.FindObjectsByType<Popup>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                Console.WriteLine("PROBE popup " + p.GetType().Name + " self=" + p.gameObject.activeSelf + " hier=" + p.gameObject.activeInHierarchy);
             var popup = Opened<PopupOfflineReward>();
-            var shown = DM.GetOfflineRewardSnapshot();
-            Assert.InRange(shown.durationMinutes, 120, 121);
-            // Stage 1 pays 10 gold and 5 exp per enemy, level 1 counts 10 enemies a minute.
-            double goldShown = shown.rewardDatas.Single(x => x.costType == Chart.CostType.Gold).amount;
-            Assert.Equal(10 * 10 * Singleton<StatusManager>.Instance.GoldRate * shown.durationMinutes, goldShown, 3);
+            List<CostItem.Data> shown = Field<CostList>(popup, "rewardList").GetDatas();
+            // Stage 1 pays 10 gold a kill and level 1 counts 10 kills a minute, for whole minutes away.
+            double minutes = Amount(shown, Chart.CostType.Gold) / (10 * 10 * Singleton<StatusManager>.Instance.GoldRate);
+            Assert.InRange(minutes, 118, 120);
+            Assert.Equal(Math.Floor(minutes), minutes);
+            Assert.True(Field<ButtonUtil>(popup, "rewardButton").enable);
 
             popup.ClickReward();
-            var check = Opened<PopupOfflineRewardCheck>();
-            check.ClickReward();
+            Opened<PopupOfflineRewardCheck>().ClickReward();
 
-            Assert.Equal(gold + goldShown, DM.GetCurrentCost(Chart.CostType.Gold), 3);
-            Assert.True(DM.GetTable<User.PlayerData>("PlayerData").Exp > exp || DM.GetTable<User.PlayerData>("PlayerData").Level > 1);
-            Assert.True(Period.OfflineDuration < 60);
+            Assert.Equal(gold + Amount(shown, Chart.CostType.Gold), DM.GetCurrentCost(Chart.CostType.Gold), 3);
+            Assert.True(DM.GetTable<User.PlayerData>("PlayerData").Level > 1);
+            Assert.InRange(Period.OfflineDuration, 0, 59);
             Assert.Empty(DM.GetOfflineRewardDatas());
-            Game.RunUntil(() => Saved("PeriodicData") != null && (long)Saved("PeriodicData")["RecentAccessUtcTicks"] == Period.RecentAccessUtcTicks, 10);
+            long anchor = Period.RecentAccessUtcTicks;
+            Assert.InRange(new DateTime(anchor, DateTimeKind.Utc), ACManager.I.dateTimeUtc.AddSeconds(-5), ACManager.I.dateTimeUtc);
+            Game.RunUntil(() => (long?)Saved("PeriodicData")?["RecentAccessUtcTicks"] == anchor, 10);
+        }
+
+        [Fact]
+        public void OfflineTime_IsTimeAwayLessPlayTimeCappedByTheConstAndNeverNegative()
+        {
+            var t0 = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            Assert.Equal(3300, User.PeriodData.CalculateOfflineDuration(600, t0, t0.AddHours(1), 900, 43200));
+            Assert.Equal(0, User.PeriodData.CalculateOfflineDuration(0, t0, t0.AddHours(-1), 0, 43200));
+            Assert.Equal(300, User.PeriodData.CalculateRemainingOfflineDuration(3300, 3000));
+            Assert.Equal(0, User.PeriodData.CalculateRemainingOfflineDuration(300, 3000));
+
+            Game.StartToTitle();
+            LeftAgo(20 * 3600);
+            var capped = DM.GetOfflineRewardSnapshot();
+            Assert.Equal((int)DM.GetConstValue("OfflineReward_Gain_Max_Time"), capped.durationSeconds);
+            Assert.Equal(capped.durationSeconds / 60, capped.durationMinutes);
+
+            // Under a whole minute away there is nothing to claim.
+            LeftAgo(50);
+            Assert.Empty(DM.GetOfflineRewardSnapshot().rewardDatas);
+
+            // A clock behind the saved access time counts as no time away, and the anchor does not move back.
+            LeftAgo(-600);
+            long ahead = Period.RecentAccessUtcTicks;
+            Assert.Equal(0, DM.GetOfflineRewardSnapshot().durationSeconds);
+            DM.SetOnlineTime();
+            Assert.Equal(0, Period.OfflineDuration);
+            Assert.Equal(ahead, Period.RecentAccessUtcTicks);
+        }
+
+        [Fact]
+        public void OfflineReward_LevelUpWaitsForTheTierMissionThenPaysTheTierRewardAndRaisesTheRate()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickOfflineReward();
+            var popup = Opened<PopupOfflineReward>();
+            var levelButton = Field<ButtonUtil>(popup, "levelButton");
+            // Tier 2 asks for account level 2.
+            Assert.False(levelButton.enable);
+
+            DM.ChargeCost(new CostItem.Data { type = CostItem.Type.COST, costType = Chart.CostType.Exp, amount = 100 });
+            Assert.True(DM.GetTable<User.PlayerData>("PlayerData").Level >= 2);
+            popup.UpdatePopup();
+            Assert.True(levelButton.enable);
+
+            double gold = DM.GetCurrentCost(Chart.CostType.Gold);
+            popup.ClickLevelup();
+            Assert.Equal(2, Period.OfflineLevel);
+            Assert.True(DM.GetCurrentCost(Chart.CostType.Gold) > gold);
+            // Tier 2 is the last: the button says so and stays off.
+            Assert.False(levelButton.enable);
+            Game.RunUntil(() => (int?)Saved("PeriodicData")?["OfflineLevel"] == 2, 10);
+
+            // Tier 2 counts 15 kills a minute.
+            LeftAgo(10 * 60 + 5);
+            double perMinute = Amount(DM.GetOfflineRewardDatas(), Chart.CostType.Gold) / 10 / Singleton<StatusManager>.Instance.GoldRate;
+            Assert.Equal(10 * 15, perMinute, 3);
+        }
+
+        [Fact]
+        public void OfflineReward_TheAdBonusPaysNothingWhenNoAdIsShown()
+        {
+            Game.StartToMain();
+            LeftAgo(3600);
+            Singleton<UIManager>.Instance.ClickOfflineReward();
+            Opened<PopupOfflineReward>().ClickReward();
+            double gold = DM.GetCurrentCost(Chart.CostType.Gold);
+
+            Opened<PopupOfflineRewardCheck>().ClickBonusReward();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupOfflineRewardCheck>() == null, 5);
+
+            Assert.Equal(gold, DM.GetCurrentCost(Chart.CostType.Gold));
+            Assert.InRange(DM.GetOfflineRewardSnapshot().durationMinutes, 58, 60);
         }
     }
 }

@@ -15,7 +15,11 @@ namespace Crow.Tests
         const int GoldForGems = 1001;   // shipped row: 1000 gold for 10 gems, 5 a day
         const int GemsForCash = 1002;   // shipped row: 100 gems, paid in the store
 
+        static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
         static DataManager Data => Singleton<DataManager>.Instance;
+
+        static void Wait(double seconds) => UnityEngine.Headless.Engine.RunUntil(() => false, seconds);
 
         static Chart.ShopInfo Row(int id) => Data.GetChart<Chart.ShopTable>("Shop").rows.Single(x => x.ShopTable_ID == id);
 
@@ -65,15 +69,40 @@ namespace Crow.Tests
             double gems = Data.GetCurrentCost(Chart.CostType.Gem);
 
             Open<PopupShopCheck>(x => x.SetData(row)).ClickBuy();
-            PopupMessage message = null;
-            Game.RunUntil(() => (message = Game.Find<PopupMessage>()) != null && message.isActiveAndEnabled, 10);
-
-            string text = ((Text)typeof(PopupMessage).GetField("messageText1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(message)).text;
-            Assert.StartsWith(TextManager.Get("Popup/Notice/Shop/Product/Purchase/Fail"), text);
+            // The store answers unpaid; the player is told the purchase failed.
+            var message = (PopupMessage)typeof(PopupManager).GetField("messageObj", Private).GetValue(Singleton<PopupManager>.Instance);
+            var text = (Text)typeof(PopupMessage).GetField("messageText1", Private).GetValue(message);
+            string failed = TextManager.Get("Popup/Notice/Shop/Product/Purchase/Fail");
+            Game.RunUntil(() => message.isActiveAndEnabled && text.text.StartsWith(failed), 10);
+            Wait(0.5);
             Assert.Equal(gems, Data.GetCurrentCost(Chart.CostType.Gem));
             User.ShopData shop = Data.GetTable<User.ShopData>("ShopData");
             Assert.Empty(shop.purchasedDatas);
             Assert.Equal(0, Data.GetShopBuyCount(row));
+        }
+
+        [Fact]
+        public void Shop_PaidOrderThatTheServerCannotValidateGrantsNothingAndStaysUnconfirmed()
+        {
+            Game.StartToMain();
+            Chart.ShopInfo row = Row(GemsForCash);
+            Game.RunUntil(() => Singleton<IAPManager>.Instance.IsShopProductAvailable(row), 10);
+            bool confirmed = false;
+            UnityEngine.Purchasing.UnityIAPServices.StoreController().OnPurchaseConfirmed += _ => confirmed = true;
+            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+
+            // This time the store takes the payment; the receipt then goes to the validation server, which is not here.
+            UnityEngine.Purchasing.StoreTestHooks.NextPurchaseSucceeds = true;
+            Singleton<IAPManager>.Instance.Buy(row.StorePurchaseCode_iOS);
+            var message = (PopupMessage)typeof(PopupManager).GetField("messageObj", Private).GetValue(Singleton<PopupManager>.Instance);
+            var text = (Text)typeof(PopupMessage).GetField("messageText1", Private).GetValue(message);
+            Game.RunUntil(() => message.isActiveAndEnabled && text.text.StartsWith(TextManager.Get("Popup/Notice/Shop/Product/Purchase/Fail")), 10);
+            Wait(0.5);
+
+            Assert.Equal(gems, Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Empty(Data.GetTable<User.ShopData>("ShopData").purchasedDatas);
+            // Without a server grant the store order is left open for a later retry.
+            Assert.False(confirmed);
         }
 
         [Fact]
@@ -89,7 +118,7 @@ namespace Crow.Tests
             PopupShopCheckNum popup = Open<PopupShopCheckNum>(x => x.SetData(row));
             popup.ClickMax();
             popup.ClickPlus();
-            var field = typeof(PopupShopCheckNum).GetField("currentNum", BindingFlags.NonPublic | BindingFlags.Instance);
+            var field = typeof(PopupShopCheckNum).GetField("currentNum", Private);
             Assert.Equal(2, (int)field.GetValue(popup));
 
             // Bought elsewhere while the picker was open: the purchase is refused, nothing is spent.

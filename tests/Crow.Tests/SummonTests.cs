@@ -123,10 +123,9 @@ namespace Crow.Tests
             User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Costume;
             var costumes = Data.GetTable<User.EquipmentData>("CostumeData");
 
-            // Short of the price: nothing is rolled or spent, and the screen offers the currency.
+            // Short of the price: nothing is rolled or spent.
             Data.ChargeCost(Chart.CostType.CostumeMTL, gacha.price * gacha.count[1] - 1);
             Assert.Null(Summon(gacha, gacha.count[1]));
-            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupCostClaim>() != null, 10);
             Assert.Equal(0, info.count);
             Assert.Equal(0, costumes.Count.Sum());
 

@@ -12,7 +12,7 @@ namespace UnityEngine.Headless
     internal static class ObjectTools
     {
         /// <summary>How deep blank objects for empty serialized references get blank references of their own.</summary>
-        private const int FillDepth = 3;
+        private const int FillDepth = 1;
         private const int CopyDepth = 8;
 
         private static readonly Assembly StubsAssembly = typeof(Object).Assembly;
@@ -132,10 +132,10 @@ namespace UnityEngine.Headless
         /// type on a new child object, a GameObject as a new child, an asset type as a new blank
         /// asset), strings are "", arrays and lists are empty, [Serializable] classes are made.
         /// </summary>
-        internal static void FillReferences(Component component, int depth)
+        internal static void FillReferences(Component component, int depth, JObject values = null)
         {
             if (component == null) return;
-            JObject declared = ApplyDeclaredValues(component);
+            JObject declared = ApplyDeclaredValues(component, values ?? Engine.GetFieldValues(component.GetType()));
             foreach (FieldInfo f in SerializedFields(component.GetType()))
             {
                 if (f.GetValue(component) != null || (declared != null && declared.ContainsKey(f.Name))) continue;
@@ -198,11 +198,11 @@ namespace UnityEngine.Headless
 
         /// <summary>
         /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
-        /// a reference is declared by the name of the component type that the referenced object carries.
+        /// a reference is declared by the name of the component type that the referenced object carries, or by the
+        /// values of a blank component of the field's type.
         /// </summary>
-        private static JObject ApplyDeclaredValues(Component component)
+        private static JObject ApplyDeclaredValues(Component component, JObject values)
         {
-            JObject values = Engine.GetFieldValues(component.GetType());
             if (values == null) return null;
             foreach (JProperty property in values.Properties())
             {
@@ -216,6 +216,12 @@ namespace UnityEngine.Headless
                     for (int i = 0; i < names.Count; i++)
                         array.SetValue(BlankCarrying(component, field.Name, field.FieldType.GetElementType(), (string)names[i]), i);
                     field.SetValue(component, array);
+                }
+                else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
+                {
+                    Component blank = NewChild(component, field.Name).AddComponent(field.FieldType);
+                    FillReferences(blank, 1, own);
+                    field.SetValue(component, blank);
                 }
                 else field.SetValue(component, property.Value.ToObject(field.FieldType, JsonSerializer.Create()));
             }
