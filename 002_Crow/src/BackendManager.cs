@@ -3284,7 +3284,7 @@ public class BackendManager : Singleton<BackendManager>
         {
             var app = Firebase.FirebaseApp.GetInstance(
                 Firebase.FirebaseApp.DefaultName);
-            if (app == null || app.Options.ProjectId != "YOUR_FIREBASE_PROJECT_ID")
+            if (app == null || app.Options.ProjectId != "your-firebase-project-id")
                 return default;
             string auditedRealtimeUrl = "https://realtime-database.example";
             string configuredUrl = app.Options.DatabaseUrl?.ToString().TrimEnd('/');

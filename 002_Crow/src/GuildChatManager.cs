@@ -221,7 +221,7 @@ public sealed class GuildChatManager : Singleton<GuildChatManager>
                 return;
             }
             var app=FirebaseApp.GetInstance(FirebaseApp.DefaultName);
-            if(app==null || app.Options.ProjectId!="YOUR_FIREBASE_PROJECT_ID")
+            if(app==null || app.Options.ProjectId!="your-firebase-project-id")
                 throw new InvalidOperationException();
             var database=FirebaseDatabase.GetInstance(app,"https://guild-chat-db.example");
             // A null storage generation selects the chat/{ChannelId} path; otherwise

@@ -66,6 +66,7 @@ namespace UnityPlayer
             Engine.DeclarePrefab("Prefabs/Battle/battle_group", "BattleGroup");
             Engine.DeclarePrefab("Prefabs/Battle/Skill/", "CharacterSkill");
             Engine.DeclarePrefab("Prefabs/Effect/", "Effect");
+            Engine.DeclarePrefab("Prefabs/Effect/field_coin", "EffectCoinDrop");
         }
 
         /// <summary>

@@ -25,7 +25,6 @@ namespace Crow.Tests
         /// <summary>Game.StartToTitle, with the player's earlier choices already on the device.</summary>
         static void StartToTitleWith(Action devicePrefs)
         {
-            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Game.NewWorld();
             devicePrefs();
             Crow.HotUpdate.HotUpdateEntry.Main();
@@ -38,7 +37,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_NoAdEverPlaysSoTheDoubleRewardOfferPaysTheBaseOnly()
         {
-            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToMain();
+            Game.StartToMain();
             var reward = new CostItem.Data { type = CostItem.Type.COST, costType = Chart.CostType.Gem, amount = 40 };
             Singleton<PopupManager>.Instance.Open<PopupAdvertiseReward>(x => x.SetData(reward));
             Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupAdvertiseReward>() != null, 10);
@@ -64,7 +63,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_ConsentIsStoredAsDeniedAtFirstStartAndAnEarlierChoiceIsKept()
         {
-            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToTitle();
+            Game.StartToTitle();
             Assert.Equal(1, PlayerPrefs.GetInt("AD_CONSENT_DECIDED", 0));
             Assert.Equal(0, PlayerPrefs.GetInt("AD_CONSENT_GRANTED", -1));
             Assert.False(Singleton<ADManager>.Instance.ConsentGranted);
@@ -85,7 +84,7 @@ namespace Crow.Tests
         [Fact]
         public void Ads_ABusyRequestIsRefusedAndRemovedAdsRewardAtOnce()
         {
-            typeof(BundleManager).GetMethod("ResetStaticState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); Game.StartToMain();
+            Game.StartToMain();
             Wait(0.5);
             // A second request while one is loading is refused.
             bool? first = null, second = null;

@@ -27,6 +27,12 @@ namespace Crow.Tests
             return toasts.Count == 0 ? null : toasts.Last().GetMessage();
         }
 
+        static void Wait(double seconds)
+        {
+            float from = Time.realtimeSinceStartup;
+            Game.RunUntil(() => Time.realtimeSinceStartup - from >= seconds, seconds + 5);
+        }
+
         [Fact]
         public void Chat_SendGoesThroughTheFilterToTheServerCallAndItsErrorPath()
         {
@@ -34,7 +40,7 @@ namespace Crow.Tests
             BackendChatManagerV2 chat = Singleton<BackendChatManagerV2>.Instance;
             Game.RunUntil(() => chat.IsConnect, 10);
             // joinChatChannel is not on this server: no channel, nothing can be sent.
-            Game.RunUntil(() => true, 1);
+            Wait(1);
             Assert.Null(chat.GlobalChannelInfo);
             Assert.False(chat.SendChat("hello"));
 
@@ -73,7 +79,8 @@ namespace Crow.Tests
             Game.RunUntil(() => done.HasValue, 10);
             Assert.True(done.Value);
             Assert.True(chat.IsBlocked("rival-uid", "Renamed"));
-            Assert.True(chat.IsBlocked("", "Rival") == false);
+            // An entry with a uid is matched by the uid, not by the name.
+            Assert.False(chat.IsBlocked("", "Rival"));
             DatabaseReference stored = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child("ChatBlockData");
             JObject saved = JObject.Parse(stored.GetValueAsync().Result.GetRawJsonValue());
             Assert.Equal("Rival", (string)saved["users"][0]["nickname"]);
@@ -86,6 +93,10 @@ namespace Crow.Tests
             done = null;
             chat.Block(uid, "Me", ok => done = ok);
             Assert.False(done.Value);
+            done = null;
+            chat.Block("other-uid", "  ", ok => done = ok);
+            Assert.False(done.Value);
+            Assert.Single(chat.GetBlockedUsers());
 
             done = null;
             chat.UnBlock("Rival", ok => done = ok);
@@ -101,6 +112,8 @@ namespace Crow.Tests
             chat.ReInitialize();
             Game.RunUntil(() => chat.IsConnect && stored.GetValueAsync().Result.Exists, 10);
             Assert.Equal(new[] { "Old1", "Old2" }, chat.GetBlockList());
+            // Let the rejoin that follows the restart come back before the world is torn down.
+            Wait(1);
         }
 
         [Fact]

@@ -92,5 +92,29 @@ namespace Crow.Tests
             Assert.Equal(2, GuildLocalEconomy.EffectiveTickets(data, "20250114"));
             Assert.Equal(4, GuildLocalEconomy.EffectiveTickets(data, "20250120"));
         }
+
+        [Fact]
+        public void Guild_CreateNeedsANameAndTheGemPriceBeforeAnythingIsSent()
+        {
+            Game.StartToTitle();
+            PopupGuildCreate popup = null;
+            Singleton<PopupManager>.Instance.Open<PopupGuildCreate>(p => popup = p);
+            Game.RunUntil(() => popup != null, 10);
+            InputField name = Field<InputField>(popup, "nameInput");
+            Text error = Field<Text>(popup, "errorText");
+            Button confirm = Field<Button>(popup, "confirmButton");
+            Assert.Equal(12, name.characterLimit);
+
+            name.text = " K ";
+            confirm.onClick.Invoke();
+            Assert.Equal(GuildText.Error("INVALID_NAME"), error.text);
+            // A new player has no gems for the 5000-gem price.
+            name.text = " Knights ";
+            confirm.onClick.Invoke();
+            Assert.Equal(GuildText.Error("INSUFFICIENT_GEMS"), error.text);
+            Assert.Equal(0d, GuildCreateCharge.ReservedGems);
+            Assert.False(Singleton<GuildManager>.Instance.HasUnresolvedCommand);
+            Assert.True(confirm.interactable);
+        }
     }
 }

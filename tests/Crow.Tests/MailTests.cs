@@ -62,6 +62,14 @@ namespace Crow.Tests
             Game.RunUntil(() => flushed, 20);
         }
 
+        /// <summary>The gem balance in the saved CoinData table, once every write is acknowledged.</summary>
+        static double SavedGems()
+        {
+            Flush();
+            JObject coins = JObject.Parse(Root.Child("users").Child(Uid).Child("data").Child("CoinData").GetValueAsync().Result.GetRawJsonValue());
+            return (double)coins.Descendants().OfType<JProperty>().First(p => p.Name == Chart.CostType.Gem.ToString()).Value;
+        }
+
         [Fact]
         public void Mail_ClaimGrantsTheItemsOnceAndMarksTheMailReceived()
         {
@@ -81,9 +89,7 @@ namespace Crow.Tests
             Game.RunUntil(() => !Singleton<FirebaseMailManager>.Instance.HasPendingClaim, 20);
             Wait(0.5);
             Assert.Equal(before + 50, Gems);
-            Flush();
-            Assert.Equal(before + 50, Convert.ToDouble(JObject.Parse(Root.Child("users").Child(Uid).Child("data").Child("CoinData").GetValueAsync().Result.GetRawJsonValue())
-                .Descendants().OfType<JProperty>().First(p => p.Name == "Gem").Value));
+            Assert.Equal(before + 50, SavedGems());
         }
 
         [Fact]
@@ -95,9 +101,13 @@ namespace Crow.Tests
             PutMail("fresh2", 20);
             PutMail("old", 1000, expiresAt: past);
             PutMail("done", 1000, received: true);
+            PopupMailbox mailbox = OpenMailbox();
+            Func<List<MailList.Data>> shown = () => (List<MailList.Data>)typeof(PopupMailbox).GetField("currentMailDatas", Private).GetValue(mailbox);
+            Game.RunUntil(() => shown().Count > 0, 10);
+            Assert.Equal(new[] { "fresh1", "fresh2" }, shown().Select(x => x.inDate).OrderBy(x => x));
             double before = Gems;
 
-            Singleton<BackendManager>.Instance.ReceiveMailAll();
+            mailbox.ClickReceiveAll();
             Game.RunUntil(() => Gems == before + 30, 20);
             Game.RunUntil(() => !Singleton<FirebaseMailManager>.Instance.HasPendingClaim, 20);
             Assert.Equal(true, Stored("mail", Uid, "fresh2", "received"));
@@ -165,7 +175,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Notice_ActiveNoticeReachesTheOpenMailboxAndItsRewardIsClaimedOnce()
+        public void Mail_ActiveNoticeReachesTheOpenMailboxAndItsRewardIsClaimedOnce()
         {
             Game.StartToMain();
             PopupMailbox mailbox = OpenMailbox();

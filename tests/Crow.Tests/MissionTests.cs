@@ -93,7 +93,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Guide_AFinishedStepPaysItsRewardAndMovesToTheNextStep()
+        public void Mission_GuideStepWhenFinishedPaysItsRewardAndMovesToTheNextStep()
         {
             Game.StartToMain();
             DataManager.GuideMissionData first = Data.GetGuideMission();
@@ -115,7 +115,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Attendance_FreeRewardIsClaimedOnceAndTheDayAdvancesOnlyAfterAClaim()
+        public void Mission_AttendanceFreeRewardIsClaimedOnceAndTheDayAdvancesOnlyAfterAClaim()
         {
             Game.StartToMain();
             User.AttendanceData attendance = Data.GetTable<User.AttendanceData>("AttendanceData");
@@ -131,8 +131,9 @@ namespace Crow.Tests
 
             // The second tap asks for an ad; none comes, so nothing more is paid.
             Tap(list, today());
-            PopupMessage retry = null;
-            Game.RunUntil(() => (retry = Game.Find<PopupMessage>()) != null && retry.isActiveAndEnabled, 10);
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            var retry = (PopupMessage)typeof(PopupManager).GetField("messageObj", Private).GetValue(Singleton<PopupManager>.Instance);
+            Game.RunUntil(() => retry.isActiveAndEnabled && typeof(PopupMessage).GetField("messageCallback", Private).GetValue(retry) != null, 10);
             retry.ClickNo();
             Assert.False(attendance.rewardAds);
             Assert.Equal(before + 10, Gems);
@@ -154,7 +155,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Pass_CompletedStepsPayTheirFreeRewardOnceAndPaidTracksStayLocked()
+        public void Mission_PassCompletedStepsPayTheirFreeRewardOnceAndPaidTracksStayLocked()
         {
             Game.StartToMain();
             double before = Gems;
@@ -174,7 +175,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Event_MissionPaysEventCoinsThatBuyFromTheEventShop()
+        public void Mission_EventMissionPaysEventCoinsThatBuyFromTheEventShop()
         {
             Game.StartToMain();
             int eventId = Data.GetChart<Chart.EventMissionTable>("EventMission").rows[0].Event_Id;
@@ -208,10 +209,9 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void HotTime_MultipliesDropsOnlyInsideItsWindow()
+        public void Mission_HotTimeMultiplierAppliesOnlyInsideItsWindow()
         {
             Game.StartToMain();
-            DataManager.HotTimeEnabled = true;
             Chart.HottimeInfo hot = Data.GetChart<Chart.HottimeTable>("HotTime").rows[0];
             ACManager clock = Singleton<ACManager>.Instance;
             PropertyInfo utc = typeof(ACManager).GetProperty("dateTimeUtc");
@@ -219,16 +219,30 @@ namespace Crow.Tests
             DateTime local = clock.dateTime.Date;
             while (local.DayOfWeek != day) local = local.AddDays(1);
             TimeSpan offset = clock.dateTime - clock.dateTimeUtc;
+            // The server clock read at the given local time of the hot-time day (no frame runs in between).
             Func<TimeSpan, float> goldAt = time =>
             {
                 utc.SetValue(clock, DateTime.SpecifyKind(local + time - offset, DateTimeKind.Utc));
                 Data.ResetHottimeCache();
                 return Data.GetHottimeVal(Chart.CostType.Gold);
             };
-
-            Assert.Equal(0f, goldAt(TimeSpan.Parse(hot.Event_Time_Start).Add(TimeSpan.FromMinutes(-1))));
-            Assert.Equal(2f, goldAt(TimeSpan.Parse(hot.Event_Time_Start).Add(TimeSpan.FromMinutes(1))));
-            Assert.Equal(0f, goldAt(TimeSpan.Parse(hot.Event_Time_End)));
+            TimeSpan start = TimeSpan.Parse(hot.Event_Time_Start), end = TimeSpan.Parse(hot.Event_Time_End);
+            bool enabled = DataManager.HotTimeEnabled;
+            try
+            {
+                // The Main scene's switch for the feature.
+                DataManager.HotTimeEnabled = true;
+                Assert.Equal(0f, goldAt(start - TimeSpan.FromMinutes(1)));
+                Assert.Equal(hot.GetVal(Chart.CostType.Gold), goldAt(start + TimeSpan.FromMinutes(1)));
+                Assert.True(hot.GetVal(Chart.CostType.Gold) > 1f);
+                Assert.Equal(0f, goldAt(end));
+                DataManager.HotTimeEnabled = false;
+                Assert.Equal(0f, goldAt(start + TimeSpan.FromMinutes(1)));
+            }
+            finally
+            {
+                DataManager.HotTimeEnabled = enabled;
+            }
         }
     }
 }

@@ -57,7 +57,8 @@ namespace Crow.Tests
             Assert.Equal(gems - 2 * row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
             Assert.Equal(gold + 2 * row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
             Assert.Equal(2, Data.GetShopBuyCount(row));
-            Assert.Equal(2, (int)SavedTable("ShopData")["buyItemsNew"][GoldForGems.ToString()]);
+            // The saved table keeps the counts as a JSON text of shop id to count.
+            Assert.Equal(2, (int)JObject.Parse((string)SavedTable("ShopData")["buyItemsNew"])[GoldForGems.ToString()]);
         }
 
         [Fact]

@@ -13,9 +13,6 @@ namespace Crow.Tests
     /// </summary>
     public class SummonTests
     {
-        // The delay per grade comes from the GameManager prefab (GachaRewardDelay), which is not here; the screen passes it on.
-        static readonly float[] Delays = { 0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f };
-
         static DataManager Data => Singleton<DataManager>.Instance;
 
         static SummonList.Data Gacha(Chart.GachaType type) => Data.GetGachaDatas().Single(x => x.type == type);
@@ -23,11 +20,11 @@ namespace Crow.Tests
         static Chart.GachaRateInfo Rate(Chart.GachaType type) =>
             Data.GetChart<Chart.GachaRateTable>("GachaRate").rows.Single(x => x.Gacha_Type == type && x.Gacha_Level == 1);
 
-        /// <summary>The summon as a button makes it; the rewards its callback receives, or null when it was not committed.</summary>
+        /// <summary>The summon as the summon screen's buttons make it; the rewards its callback receives, or null when it was not committed.</summary>
         static List<GachaRewardList.Data> Summon(SummonList.Data data, int count, bool ads = false, float[] delays = null)
         {
             List<GachaRewardList.Data> result = null;
-            Singleton<BackendManager>.Instance.Summon(data, count, delays ?? Delays, ads, r => result = r);
+            Singleton<BackendManager>.Instance.Summon(data, count, delays ?? Singleton<GameManager>.Instance.GachaRewardDelay, ads, r => result = r);
             return result;
         }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Firebase.Auth;
 using Firebase.Database;
 using UnityEngine;
@@ -54,6 +55,13 @@ namespace Crow.Tests
             string journal = PendingUserSaveJournal.GetPrefsKey(Uid);
             Singleton<FirebaseUserDataManager>.Instance.FlushAsync();
             Game.RunUntil(() => !PlayerPrefs.HasKey(journal), 10);
+        }
+
+        static string ShownMessageText()
+        {
+            PopupMessage message = Game.Find<PopupMessage>();
+            if (message == null || !message.gameObject.activeInHierarchy) return null;
+            return ((Text)typeof(PopupMessage).GetField("messageText1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(message)).text;
         }
 
         [Fact]
@@ -148,13 +156,7 @@ namespace Crow.Tests
             // The repair needs the server's cleanupOwnContaminatedRankingState, which is not here: the load fails with
             // the retry message, and the repaired values are not written over the server copy.
             KillAndStartAgain();
-            Game.RunUntil(() =>
-            {
-                PopupMessage message = Game.Find<PopupMessage>();
-                return message != null && message.gameObject.activeInHierarchy &&
-                    ((Text)typeof(PopupMessage).GetField("messageText1", System.Reflection.BindingFlags.NonPublic |
-                        System.Reflection.BindingFlags.Instance).GetValue(message)).text == TextManager.Get("Popup/SystemMsg/Network_Error/Desc");
-            }, 30);
+            Game.RunUntil(() => ShownMessageText() == TextManager.Get("Popup/SystemMsg/Network_Error/Desc"), 30);
             Assert.False(Singleton<BackendManager>.Instance.IsLoadComplete);
             Engine.RunUntil(() => false, 1);
             Assert.Equal(corrupt, ServerJson(uid, "GrwothData"));

@@ -189,9 +189,14 @@ namespace UnityEngine.Headless
         /// <summary>For tests: destroys every object and clears the declarations, time and queues.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in objects.ToArray())
+            // OnDestroy handlers may make new objects (a singleton's Instance made again): those go too.
+            for (int pass = 0, any = 1; any > 0 && pass < 8; pass++)
             {
-                if (!go.destroyed && ReferenceEquals(go.transform.parent, null)) DestroyNow(go);
+                any = 0;
+                foreach (GameObject go in objects.ToArray())
+                {
+                    if (!go.destroyed && ReferenceEquals(go.transform.parent, null)) { DestroyNow(go); any++; }
+                }
             }
             while (posted.TryDequeue(out _)) { }
             objects.Clear();

@@ -12,7 +12,7 @@ namespace UnityEngine.Headless
     internal static class ObjectTools
     {
         /// <summary>How deep blank objects for empty serialized references get blank references of their own.</summary>
-        private const int FillDepth = 1;
+        private const int FillDepth = 3;
         private const int CopyDepth = 8;
 
         private static readonly Assembly StubsAssembly = typeof(Object).Assembly;
@@ -125,11 +125,10 @@ namespace UnityEngine.Headless
         }
 
         /// <summary>
-        /// As a scene or prefab gives them: a scene or prefab component first gets its declared values (a declared
-        /// null stays null);
-        /// an empty reference to a game component type that the object or a parent carries points at it
-        /// (a part of a character points at the character); other empty serialized references get blank objects (a Component
-        /// type on a new child object, a GameObject as a new child, an asset type as a new blank
+        /// As a scene or prefab gives them: first the values declared for the component's type (a declared null
+        /// stays null); an empty reference to a game component type that the object or a parent carries points at
+        /// it (a part of a character points at the character); other empty serialized references get blank objects
+        /// (a Component type on a new child object, a GameObject as a new child, an asset type as a new blank
         /// asset), strings are "", arrays and lists are empty, [Serializable] classes are made.
         /// </summary>
         internal static void FillReferences(Component component, int depth, JObject values = null)
@@ -189,7 +188,7 @@ namespace UnityEngine.Headless
                 foreach (FieldInfo f in SerializedFields(component.GetType()))
                 {
                     if (f.GetValue(component) != null || f.FieldType.Assembly == StubsAssembly) continue;
-                    Component other = components.Find(c => c != component && f.FieldType.IsInstanceOfType(c));
+                    Component other = components.Find(c => !ReferenceEquals(c, component) && f.FieldType.IsInstanceOfType(c));
                     if (other != null) f.SetValue(component, other);
                 }
             }

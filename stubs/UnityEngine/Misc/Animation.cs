@@ -18,7 +18,8 @@ namespace UnityEngine
     public class Animation : Behaviour
     {
         private readonly List<AnimationClip> clips = new List<AnimationClip>();
-        private AnimationClip defaultClip;
+        // A prefab's Animation holds its clip: a blank one here, as missing art is blank.
+        private AnimationClip defaultClip = new AnimationClip();
         private AnimationClip playing;
         private float startTime;
 

@@ -10,8 +10,8 @@ namespace Crow.Arena
         /// Both response envelopes and the live Firebase options are compared against this value
         /// ordinally, with no case folding.
         /// </summary>
-        public static string ProjectId { get { return "PROD_PROJECT_ID"; } }
-        public static string DatabaseUrl { get { return "https://prod-project-db.example"; } }
+        public static string ProjectId { get { return "your-firebase-project-id"; } }
+        public static string DatabaseUrl { get { return "https://realtime-database.example"; } }
 
         public static ArenaEnvironmentStatus Current
         {
