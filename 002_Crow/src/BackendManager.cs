@@ -3576,8 +3576,8 @@ public class BackendManager : Singleton<BackendManager>
             DataManager dataManager = Singleton<DataManager>.Instance;
             Chart.CostType costType = data.type == Chart.GachaType.Costume
                 ? Chart.CostType.CostumeMTL
-                : Chart.CostType.Gold;
-            // Costume summons cost costume gems and all others gold; the total is price times
+                : Chart.CostType.Gem;
+            // Costume summons cost costume material and all others gems; the total is price times
             // count, for example 100 × 10 = 1000.
             double totalPrice = data.price * count;
             if (!ads && !dataManager.HasCost(costType, totalPrice))

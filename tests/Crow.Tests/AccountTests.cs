@@ -86,9 +86,10 @@ namespace Crow.Tests
             string uid = FirebaseAuthManager.Instance.UserId;
             PopupMessage message = Field<PopupMessage>(Singleton<PopupManager>.Instance, "messageObj");
             BackendManager.Instance.DrawAccount();
-            Game.RunUntil(() => message.gameObject.activeSelf, 10);
-            // The withdrawal is refused before any deletion: the player is told and stays signed in with the data kept.
-            Assert.Equal(TextManager.Get("Popup/Leave/Fail/Desc"), Field<Text>(message, "messageText1").text);
+            Game.RunUntil(() => FirebaseUserDataManager.Instance.HasUnconfirmedAccountWithdrawal && message.gameObject.activeSelf, 10);
+            // The deletion reaches the server call (deleteOwnAccount), which is not here: the withdrawal stays
+            // unconfirmed, the player goes back to the title still signed in, and the data is kept.
+            Assert.NotNull(Game.Find<TitleManager>());
             Assert.Equal(uid, FirebaseAuthManager.Instance.UserId);
             Assert.NotEqual(1, PlayerPrefs.GetInt("IS_SIGN_OUT"));
             Assert.True(FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data")

@@ -36,6 +36,7 @@ namespace Crow.Tests
             var hosts = (Newtonsoft.Json.Linq.JObject)json["hosts"];
             foreach (var host in hosts.Properties()) host.Value = Path.Combine(Game.PlayerDir, (string)host.Value);
             File.WriteAllText(settings, JsonConvert.SerializeObject(json));
+            File.Copy(Path.Combine(Game.PlayerDir, "serializedfields.json"), Path.Combine(data, "serializedfields.json"));
 
             var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Game.PlayerDir, "UnityPlayer.dll") + "\" --seconds 15")
             {
@@ -129,15 +130,24 @@ namespace Crow.Tests
             string stored = Path.Combine(web, "storage", "hotupdate-storage.example", "hotupdate_bundles", "ios", "graphic_core");
             Directory.CreateDirectory(Path.GetDirectoryName(stored));
             File.WriteAllBytes(stored, changedBundle);
+            string db = Settings.Hosts["hotupdate-db.example"], storage = Settings.Hosts["firebasestorage.googleapis.com"];
             Settings.Hosts["hotupdate-db.example"] = Path.Combine(web, "db");
             Settings.Hosts["firebasestorage.googleapis.com"] = Path.Combine(web, "storage");
 
-            var boot = new GameObject("boot").AddComponent<HotUpdateBoot>();
+            // The boot component stays inactive, so its own Start (the whole boot, which would load a second
+            // copy of the game code into this process) never runs; a plain host runs the update step.
+            var holder = new GameObject("boot");
+            holder.SetActive(false);
+            var boot = holder.AddComponent<HotUpdateBoot>();
             bool done = false;
-            boot.StartCoroutine(Wrap((IEnumerator)typeof(HotUpdateBoot).GetMethod("CheckAndDownloadBundleUpdates", Private).Invoke(boot, null), () => done = true));
+            new GameObject("host").AddComponent<CoroutineHost>().StartCoroutine(Wrap((IEnumerator)typeof(HotUpdateBoot).GetMethod("CheckAndDownloadBundleUpdates", Private).Invoke(boot, null), () => done = true));
             Game.RunUntil(() => done, 30);
+            Settings.Hosts["hotupdate-db.example"] = db;
+            Settings.Hosts["firebasestorage.googleapis.com"] = storage;
             return Path.Combine(Application.persistentDataPath, "Bundles");
         }
+
+        class CoroutineHost : MonoBehaviour { }
 
         static IEnumerator Wrap(IEnumerator inner, Action after)
         {

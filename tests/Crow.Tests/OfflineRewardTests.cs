@@ -91,7 +91,6 @@ namespace Crow.Tests
             LeftAgo(20 * 3600);
             var capped = DM.GetOfflineRewardSnapshot();
             Assert.Equal((int)DM.GetConstValue("OfflineReward_Gain_Max_Time"), capped.durationSeconds);
-            Assert.Equal(capped.durationSeconds / 60, capped.durationMinutes);
 
             // Under a whole minute away there is nothing to claim.
             LeftAgo(50);

@@ -33,9 +33,13 @@ namespace Crow.Tests
         {
             Game.StartToMain();
             // A new battle score is queued, settled in the user data, then handed to the ranking server.
+            // (The in-flight count is process-wide; count from where it stands.)
+            int inFlight = FirebaseRankingManager.RankSubmissionsInFlight;
             Singleton<BackendManager>.Instance.RequestBattleScoreSync(4321);
-            Game.RunUntil(() => Data.GetTable<User.RankData>("RankData").BattleScore == 4321, 10);
-            Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight == 0, 20);
+            Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight > inFlight, 10);
+            Assert.Equal(4321, Data.GetTable<User.RankData>("RankData").BattleScore);
+            // The server call fails here ("not found"); the submission still ends and releases its slot.
+            Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight == inFlight, 20);
             DataSnapshot saved = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Uid).Child("data").Child("RankData").GetValueAsync().Result;
             Assert.Contains("4321", saved.GetRawJsonValue());
             // No ranking server here: the board is only ever written by the server, never by the game.

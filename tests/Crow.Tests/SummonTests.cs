@@ -43,24 +43,25 @@ namespace Crow.Tests
         public void Summon_RollsOnTheDeviceAndGrantsTheRewards()
         {
             Game.StartToMain();
-            Data.ChargeCost(Chart.CostType.CostumeMTL, 1000);
-            SummonList.Data gacha = Gacha(Chart.GachaType.Costume);
+            Data.ChargeCost(Chart.CostType.Gem, 1000);
+            SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
+            var weapons = Data.GetTable<User.EquipmentData>("WeaponData");
+            double owned = weapons.Count.Sum();
 
             List<GachaRewardList.Data> rewards = Summon(gacha, gacha.count[1]);
 
+            // The pull is paid in gems, the price the summon buttons show.
             Assert.Equal(gacha.count[1], rewards.Count);
-            Assert.All(rewards, r => Assert.Equal(CostItem.Type.COSTUME, r.rewardData.type));
-            Assert.Equal(1000 - gacha.price * gacha.count[1], Data.GetCurrentCost(Chart.CostType.CostumeMTL));
-            var costumes = Data.GetTable<User.EquipmentData>("CostumeData");
+            Assert.All(rewards, r => Assert.Equal(CostItem.Type.EQUIPMENT, r.rewardData.type));
+            Assert.Equal(1000 - gacha.price * gacha.count[1], Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(0, Data.GetCurrentCost(Chart.CostType.Gold));
+            Assert.Equal(owned + gacha.count[1], weapons.Count.Sum());
             foreach (var same in rewards.GroupBy(r => r.rewardData.typeId))
-            {
-                Assert.Equal(same.Count(), costumes.GetCount(same.Key));
-                Assert.True(costumes.GetLevel(same.Key) >= 1);
-            }
-            User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Costume;
+                Assert.True(weapons.GetCount(same.Key) >= same.Count() && weapons.GetLevel(same.Key) >= 1);
+            User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Weapon;
             Assert.Equal(gacha.count[1], info.count);
             Assert.Equal(gacha.count[1], info.currentCount);
-            Assert.Equal(gacha.count[1], (int)SavedTable("GachaData")["Costume"]["count"]);
+            Assert.Equal(gacha.count[1], (int)SavedTable("GachaData")["Weapon"]["count"]);
         }
 
         [Fact]
@@ -120,7 +121,7 @@ namespace Crow.Tests
             User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Costume;
             var costumes = Data.GetTable<User.EquipmentData>("CostumeData");
 
-            // Short of the price: nothing is rolled or spent.
+            // Short of the price (costume summons are paid in costume material): nothing is rolled or spent.
             Data.ChargeCost(Chart.CostType.CostumeMTL, gacha.price * gacha.count[1] - 1);
             Assert.Null(Summon(gacha, gacha.count[1]));
             Assert.Equal(0, info.count);
