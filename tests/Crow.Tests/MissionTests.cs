@@ -197,7 +197,7 @@ namespace Crow.Tests
             row.ClickReward();
             Assert.Equal(coins + info.Reward_Value[0], Data.GetCurrentCost(coin));
 
-            // The coins buy the event shop's product, within its daily limit.
+            // The coins buy the event shop's product; the buy is counted against its limit.
             Chart.EventShopInfo product = Data.GetChart<Chart.EventShopTable>("EventShop").rows.Single(x => x.Price_Type == coin);
             double gems = Gems;
             Singleton<PopupManager>.Instance.Open<PopupEventShopCheckNum>(x => x.SetData(product));
