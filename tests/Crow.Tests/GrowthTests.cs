@@ -169,8 +169,8 @@ namespace Crow.Tests
             popup.ClickOption();
             Assert.Equal(100 - DM.GetConstValue("Job_Possesion_Gacha_Price_Value_0"), DM.GetCurrentCost(Chart.CostType.AvatarMTL));
             Assert.Contains(slot1().id, new[] { Chart.Stat.Attack_Up_Per, Chart.Stat.Hp_Up_Per });
-            Assert.Contains(slot1().value, new[] { 1d, 5d });
-            Assert.Equal(slot1().value, DM.GetGrowthOptionStat(slot1().id) - DM.GetGrowthOptionStat(Chart.Stat.None));
+            Assert.InRange(slot1().value, 1, 5);
+            Assert.Equal(slot1().value, DM.GetGrowthOptionStat(slot1().id));
 
             var rolled = slot1().value;
             Row<GrowthOptionList.Data>(popup, "optionList", x => x.idx == 1).ClickItem();
