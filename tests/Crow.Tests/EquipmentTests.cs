@@ -40,17 +40,6 @@ namespace Crow.Tests
             Data.ChargeCost(new CostItem.Data { type = type, typeId = id, amount = amount });
         }
 
-        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
-        static JToken SavedTable(string table)
-        {
-            bool flushed = false;
-            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
-            Game.RunUntil(() => flushed, 20);
-            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
-            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
-        }
-
         [Fact]
         public void Equipment_LevelLimitComposeAndEquipChangeTheOwnedWeapons()
         {
@@ -80,7 +69,7 @@ namespace Crow.Tests
             Assert.True(Data.GetEquipmentData(Weapon, Tier4).isEquip);
             Assert.False(Data.GetEquipmentData(Weapon, Tier5).isEquip);
             Assert.Equal(Tier4, Data.GetTable<User.PlayerData>("PlayerData").Equipments[0].id);
-            JToken saved = SavedTable("WeaponData");
+            JToken saved = Game.SavedTable("WeaponData");
             Assert.Equal(Tier4, (int)saved["EquipmentId"]);
             Assert.Equal(2, (double)saved["Count"][Array.IndexOf(Weapons.Id, Tier4)]);
         }
@@ -257,7 +246,7 @@ namespace Crow.Tests
             item.ClickEquip();
             Assert.Equal(pet.id, pets.EquipmentId);
             Assert.Equal(pet.id, Data.GetEquipSpirit().id);
-            Assert.Equal(pet.id, (int)SavedTable("FlameData")["EquipmentId"]);
+            Assert.Equal(pet.id, (int)Game.SavedTable("FlameData")["EquipmentId"]);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Firebase.Database;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Headless;
 using Xunit;
@@ -47,6 +49,17 @@ namespace Crow.Tests
         public static T Find<T>() where T : UnityEngine.Object
         {
             return UnityEngine.Object.FindFirstObjectByType<T>();
+        }
+
+        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
+        public static JToken SavedTable(string table)
+        {
+            bool flushed = false;
+            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
+            RunUntil(() => flushed, 20);
+            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
+            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
+            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
         }
 
         /// <summary>

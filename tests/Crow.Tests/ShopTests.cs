@@ -30,17 +30,6 @@ namespace Crow.Tests
             return Singleton<PopupManager>.Instance.GetCurrentPopup<T>();
         }
 
-        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
-        static JToken SavedTable(string table)
-        {
-            bool flushed = false;
-            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
-            Game.RunUntil(() => flushed, 20);
-            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
-            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
-        }
-
         [Fact]
         public void Shop_GemPurchaseSpendsGemsGrantsGoldAndRecordsTheCount()
         {
@@ -58,7 +47,7 @@ namespace Crow.Tests
             Assert.Equal(gold + 2 * row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
             Assert.Equal(2, Data.GetShopBuyCount(row));
             // The saved table keeps the counts as a JSON text of shop id to count.
-            Assert.Equal(2, (int)JObject.Parse((string)SavedTable("ShopData")["buyItemsNew"])[GoldForGems.ToString()]);
+            Assert.Equal(2, (int)JObject.Parse((string)Game.SavedTable("ShopData")["buyItemsNew"])[GoldForGems.ToString()]);
         }
 
         [Fact]

@@ -51,17 +51,6 @@ namespace Crow.Tests
             Data.ChargeCost(new CostItem.Data { type = CostItem.Type.SKILL, typeId = id, amount = amount });
         }
 
-        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
-        static JToken SavedTable(string table)
-        {
-            bool flushed = false;
-            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
-            Game.RunUntil(() => flushed, 20);
-            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
-            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
-        }
-
         [Fact]
         public void Skill_LevelLimitAndBreakChangeTheOwnedSkill()
         {
@@ -88,7 +77,7 @@ namespace Crow.Tests
             Assert.Equal(0, Skills.Count[index]);
             Assert.Equal(3, Data.GetCurrentCost(Chart.CostType.SkillProduceMTL));
 
-            JToken saved = SavedTable("SkillData");
+            JToken saved = Game.SavedTable("SkillData");
             Assert.Equal(1, (int)saved["Limit"][index]);
             Assert.Equal(0, (double)saved["Count"][index]);
         }
@@ -117,7 +106,7 @@ namespace Crow.Tests
             Assert.Equal(new[] { First, -1, -1, -1, -1, -1 }, Skills.Preset[1]);
             Assert.Equal(new[] { Second, -1, -1, -1, -1, -1 }, Skills.Preset[2]);
 
-            JToken saved = SavedTable("SkillData");
+            JToken saved = Game.SavedTable("SkillData");
             JToken presets = JToken.Parse((string)saved["Preset"]);
             Assert.Equal(Second, (int)presets["2"][0]);
             Assert.Equal(-1, (int)presets["1"][1]);

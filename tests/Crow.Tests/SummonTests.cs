@@ -28,17 +28,6 @@ namespace Crow.Tests
             return result;
         }
 
-        /// <summary>Waits until every queued user-data write is acknowledged, then reads the table from the database stand-in.</summary>
-        static JToken SavedTable(string table)
-        {
-            bool flushed = false;
-            Singleton<FirebaseUserDataManager>.Instance.FlushSync(() => flushed = true);
-            Game.RunUntil(() => flushed, 20);
-            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            DataSnapshot snapshot = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data").Child(table).GetValueAsync().Result;
-            return snapshot.Exists ? JToken.Parse(snapshot.GetRawJsonValue()) : null;
-        }
-
         [Fact]
         public void Summon_RollsOnTheDeviceAndGrantsTheRewards()
         {
@@ -61,7 +50,7 @@ namespace Crow.Tests
             User.GachaInfo info = Data.GetTable<User.GachaData>("GachaData").Weapon;
             Assert.Equal(gacha.count[1], info.count);
             Assert.Equal(gacha.count[1], info.currentCount);
-            Assert.Equal(gacha.count[1], (int)SavedTable("GachaData")["Weapon"]["count"]);
+            Assert.Equal(gacha.count[1], (int)Game.SavedTable("GachaData")["Weapon"]["count"]);
         }
 
         [Fact]
