@@ -59,7 +59,7 @@ namespace Firebase.Functions
         }
     }
 
-    public sealed class HttpsCallableReference
+    public sealed partial class HttpsCallableReference
     {
         private readonly FirebaseApp app;
         private readonly string name;
@@ -129,7 +129,8 @@ namespace Firebase.Functions
                 case "beginSession":
                     return BeginSession(uid, (string)request["device"] ?? "", now);
                 default:
-                    throw new FunctionsException(FunctionsErrorCode.NotFound, "function not found: " + name);
+                    return AnswerCommunity(uid, request, now) ?? AnswerGuild(uid, request, now) ?? AnswerArena(uid, request, now)
+                        ?? throw new FunctionsException(FunctionsErrorCode.NotFound, "function not found: " + name);
             }
         }
 
