@@ -1,4 +1,4 @@
-using Chart;
+using static Chart;
 
 /// <summary>
 /// Lists potential chart rows with their chances and value ranges.

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Chart;
+using static Chart;
 using UnityEngine;
 using UnityEngine.UI;
 
