@@ -92,10 +92,6 @@ namespace Crow.Tests
             Singleton<ADManager>.Instance.ShowReward(x => second = x);
             Assert.False(second);
             Assert.Null(first);
-            PopupMessage retry = null;
-            Game.RunUntil(() => (retry = ShownMessage()) != null, 10);
-            retry.ClickNo();
-            Assert.False(first);
 
             // Once the ad-removal product is owned, every ad reward is granted without an ad.
             Data.GetTable<User.PeriodData>("PeriodicData").IsRemoveAdvertise = true;

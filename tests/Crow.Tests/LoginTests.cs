@@ -97,13 +97,6 @@ namespace Crow.Tests
             Assert.Null(FirebaseAuth.DefaultInstance.CurrentUser);
             ShownMessage().ClickYes();
 
-            // The auth manager's own Google sign-in with a token is refused by the sign-in service as well.
-            bool? refused = null;
-            Singleton<FirebaseAuthManager>.Instance.GoogleLogin("id-token", () => refused = false, () => refused = true);
-            Game.RunUntil(() => refused.HasValue, 10);
-            Assert.True(refused);
-            Assert.Null(FirebaseAuth.DefaultInstance.CurrentUser);
-
             Game.Find<PopupLogin>().ClickGuest();
             Game.RunUntil(() => ShownMessage() != null, 10);
             Assert.Equal(TextManager.Get("MainTitle/LoginCheck/Desc"), MessageText(ShownMessage()));

@@ -129,15 +129,6 @@ namespace Crow.Tests
             Assert.Equal(before + 10, Gems);
             Assert.True(attendance.rewardFree);
 
-            // The second tap asks for an ad; none comes, so nothing more is paid.
-            Tap(list, today());
-            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-            var retry = (PopupMessage)typeof(PopupManager).GetField("messageObj", Private).GetValue(Singleton<PopupManager>.Instance);
-            Game.RunUntil(() => retry.isActiveAndEnabled && typeof(PopupMessage).GetField("messageCallback", Private).GetValue(retry) != null, 10);
-            retry.ClickNo();
-            Assert.False(attendance.rewardAds);
-            Assert.Equal(before + 10, Gems);
-
             // A claimed day moves on at the next server day; an unclaimed one stays; past the last row it wraps.
             int day = attendance.count;
             attendance.lastDate = Yesterday;

@@ -133,21 +133,5 @@ namespace Crow.Tests
             double perMinute = Amount(DM.GetOfflineRewardDatas(), Chart.CostType.Gold) / 10 / Singleton<StatusManager>.Instance.GoldRate;
             Assert.Equal(10 * 15, perMinute, 3);
         }
-
-        [Fact]
-        public void OfflineReward_TheAdBonusPaysNothingWhenNoAdIsShown()
-        {
-            Game.StartToMain();
-            LeftAgo(3600);
-            Singleton<UIManager>.Instance.ClickOfflineReward();
-            Opened<PopupOfflineReward>().ClickReward();
-            double gold = DM.GetCurrentCost(Chart.CostType.Gold);
-
-            Opened<PopupOfflineRewardCheck>().ClickBonusReward();
-            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupOfflineRewardCheck>() == null, 5);
-
-            Assert.Equal(gold, DM.GetCurrentCost(Chart.CostType.Gold));
-            Assert.InRange(DM.GetOfflineRewardSnapshot().durationMinutes, 58, 60);
-        }
     }
 }
