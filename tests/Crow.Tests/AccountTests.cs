@@ -17,7 +17,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Account_NicknameChangeIsCheckedThenRefundedWhenTheServerCallFails()
+        public void Account_NicknameIsCheckedThenChangedAndKeptAfterARestart()
         {
             Game.StartToTitle();
             FirebaseDatabase.DefaultInstance.RootReference.Child("nicknames").Child("Taken1").SetValueAsync("someone-else").Wait();
@@ -44,10 +44,19 @@ namespace Crow.Tests
             Assert.Equal(TextManager.Get("MainTitle/NickName/Unavailable/Desc/Already_Exists"), submit("Taken1"));
             Assert.Equal(mileage, DataManager.Instance.GetCurrentCost(Chart.CostType.Mileage));
 
-            // A free name is paid for, sent to changeNickname (not on this server), and the price is given back.
-            Assert.Equal(TextManager.Get("Popup/SystemMsg/Network_Error/Desc"), submit("Hero1"));
-            Assert.Equal(mileage, DataManager.Instance.GetCurrentCost(Chart.CostType.Mileage));
-            Assert.NotEqual("Hero1", BackendManager.Instance.nickName);
+            // A free name is paid for and taken by changeNickname; it is the player's name after a restart.
+            string uid = FirebaseAuthManager.Instance.UserId;
+            error.text = "";
+            input.text = "Hero1";
+            popup.ClickChangeNick();
+            Game.RunUntil(() => BackendManager.Instance.nickName == "Hero1" && !popup.gameObject.activeSelf, 10);
+            Assert.Equal("", error.text);
+            Assert.Equal(mileage - DataManager.Instance.GetConstValue("Nickname_Change_Price"), DataManager.Instance.GetCurrentCost(Chart.CostType.Mileage));
+            Assert.Equal(uid, FirebaseDatabase.DefaultInstance.RootReference.Child("nicknames").Child("Hero1").GetValueAsync().Result.Value);
+            Game.KillAndStartAgain();
+            Game.RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete);
+            Assert.Equal(uid, FirebaseAuthManager.Instance.UserId);
+            Assert.Equal("Hero1", BackendManager.Instance.nickName);
         }
 
         [Fact]
@@ -59,8 +68,8 @@ namespace Crow.Tests
             AccountLinkManager.Instance.onLinkFailed += message => failed = message;
             AccountLinkManager.Instance.LinkToSocial(AccountLinkManager.SocialProvider.Google);
             Game.RunUntil(() => failed != null, 20);
-            // No Google sign-in here: the link stops and the guest stays signed in.
-            Assert.Contains("Google Sign-In is not available", failed);
+            // No Google sign-in here: the link stops, the account transition ends and the guest stays signed in.
+            Assert.False(FirebaseUserDataManager.Instance.IsAccountTransitionInProgress);
             Assert.Equal(uid, FirebaseAuthManager.Instance.UserId);
 
             DataManager.Instance.ChargeCost(Chart.CostType.Gold, 1234);
@@ -80,20 +89,30 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Account_DeleteAccountEndsInItsErrorPath()
+        public void Account_DeleteAccountRemovesTheDataAndTheNextStartIsANewGuest()
         {
             Game.StartToTitle();
             string uid = FirebaseAuthManager.Instance.UserId;
+            DatabaseReference root = FirebaseDatabase.DefaultInstance.RootReference;
+            root.Child("nicknames").Child("Gone1").SetValueAsync(uid).Wait();
             PopupMessage message = Field<PopupMessage>(Singleton<PopupManager>.Instance, "messageObj");
             BackendManager.Instance.DrawAccount();
-            Game.RunUntil(() => FirebaseUserDataManager.Instance.HasUnconfirmedAccountWithdrawal && message.gameObject.activeSelf, 10);
-            // The deletion reaches the server call (deleteOwnAccount), which is not here: the withdrawal stays
-            // unconfirmed, the player goes back to the title still signed in, and the data is kept.
-            Assert.NotNull(Game.Find<TitleManager>());
-            Assert.Equal(uid, FirebaseAuthManager.Instance.UserId);
-            Assert.NotEqual(1, PlayerPrefs.GetInt("IS_SIGN_OUT"));
-            Assert.True(FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data")
-                .Child("PlayerData").GetValueAsync().Result.Exists);
+            Game.RunUntil(() => FirebaseAuth.DefaultInstance.CurrentUser == null && message.gameObject.activeSelf, 20);
+            Assert.False(root.Child("users").Child(uid).GetValueAsync().Result.Exists);
+            Assert.False(root.Child("sessions").Child(uid).GetValueAsync().Result.Exists);
+            Assert.False(root.Child("nicknames").Child("Gone1").GetValueAsync().Result.Exists);
+            message.ClickYes();
+
+            // The next start asks for a login; the guest button signs in a new user with new data.
+            Game.KillAndStartAgain();
+            Game.RunUntil(() => Game.Find<PopupLogin>() != null, 30);
+            Game.Find<PopupLogin>().ClickGuest();
+            message = Field<PopupMessage>(Singleton<PopupManager>.Instance, "messageObj");
+            Game.RunUntil(() => message.gameObject.activeSelf, 10);
+            message.ClickYes();
+            Game.RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete, 30);
+            Assert.NotEqual(uid, FirebaseAuthManager.Instance.UserId);
+            Assert.True(FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(FirebaseAuthManager.Instance.UserId).Child("data").Child("PlayerData").GetValueAsync().Result.Exists);
         }
     }
 }

@@ -34,37 +34,44 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Chat_SendGoesThroughTheFilterToTheServerCallAndItsErrorPath()
+        public void Chat_SentMessageShowsInTheChannelAndAnotherPlayersRowIsReportedAndBlocked()
         {
             Game.StartToMain();
             BackendChatManagerV2 chat = Singleton<BackendChatManagerV2>.Instance;
-            Game.RunUntil(() => chat.IsConnect, 10);
-            // joinChatChannel is not on this server: no channel, nothing can be sent.
-            Wait(1);
-            Assert.Null(chat.GlobalChannelInfo);
-            Assert.False(chat.SendChat("hello"));
-
-            // The channel as the join answer gives it.
-            chat.OnJoinChannel(new ChannelInfo { ChannelId = "global_1", ChannelGroup = "global", ChannelName = "1", ChannelNumber = 1 });
-            Assert.Same(chat.GlobalChannelInfo, chat.GetChannelInfo("global", "1"));
+            Game.RunUntil(() => chat.GlobalChannelInfo != null, 20);
+            string channelId = chat.GlobalChannelInfo.ChannelId, uid = FirebaseAuthManager.Instance.UserId;
+            DatabaseReference channel = FirebaseDatabase.DefaultInstance.RootReference.Child("chat").Child(channelId);
+            // Another player's message, as the server stores it.
+            channel.Push().SetValueAsync(new Dictionary<string, object>
+            {
+                { "uid", "rival-uid" }, { "gamerName", "Rival" }, { "message", "hi all" }, { "tag", "" }, { "ts", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
+            }).Wait();
+            Game.RunUntil(() => chat.GetChatDatas("rival-uid", "Rival").Length == 1, 10);
 
             Assert.False(chat.SendChat("what a Bad Word"));
             Assert.Equal(TextManager.Get("Chat/Ban_Process"), LastToast());
             Assert.False(chat.SendChat("two\nlines"));
             Assert.Equal(TextManager.Get("Popup/Notice/Chat/Invalid_Characters"), LastToast());
 
-            // A clean message waits out the join cooldown and goes to sendChatMessageV2, which is not on this server.
+            // A clean message waits out the join cooldown, is stored in the channel and comes back to the list.
             Game.RunUntil(() => chat.SendChat("hello everyone"), 5);
             Assert.False(chat.SendChat("again"));
             Assert.Equal(TextManager.Get("Popup/Notice/Chat/Cooldown"), LastToast());
-            // The failed answer frees the sender, so the next message goes once the cooldown has passed.
-            float sent = Time.realtimeSinceStartup;
-            Game.RunUntil(() => chat.SendChat("once more"), 5);
-            Assert.InRange(Time.realtimeSinceStartup - sent, 0.5f, 3f);
+            Game.RunUntil(() => chat.GetChatDatas(uid, "").Any(x => x.msg == "hello everyone"), 10);
+            Assert.Equal(new[] { "hi all", "hello everyone" },
+                channel.GetValueAsync().Result.Children.Select(x => (string)x.Child("message").Value));
+            Assert.DoesNotContain("Bad Word", channel.GetValueAsync().Result.GetRawJsonValue());
 
-            // A message that is no longer kept cannot be reported.
-            chat.Report(99, "OTHER");
-            Assert.Equal(TextManager.Get("Popup/Notice/Chat/User_Info/Report/Fail"), LastToast());
+            // The other player's line is reported to the server (the report popup's call), then its sender blocked.
+            chat.Report(chat.GetChatDatas("rival-uid", "Rival")[0].idx, "OTHER");
+            Game.RunUntil(() => LastToast() == TextManager.Get("Popup/Notice/Chat/User_Info/Report/Success"), 10);
+            Assert.Contains("rival-uid", FirebaseDatabase.DefaultInstance.RootReference.Child("chatReports").Child(channelId).GetValueAsync().Result.GetRawJsonValue());
+
+            bool? blocked = null;
+            chat.Block("Rival", ok => blocked = ok);
+            Game.RunUntil(() => blocked.HasValue, 10);
+            Assert.True(blocked.Value);
+            Assert.Empty(chat.GetChatDatas("rival-uid", "Rival"));
         }
 
         [Fact]

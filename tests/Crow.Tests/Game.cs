@@ -63,6 +63,29 @@ namespace Crow.Tests
         }
 
         /// <summary>
+        /// The app killed and started again on this device: what is in memory is gone, what was written to the data
+        /// folder (PlayerPrefs saved, the signed-in account, the database stand-in's file) is what the new start finds.
+        /// </summary>
+        public static void KillAndStartAgain()
+        {
+            string before = Application.persistentDataPath;
+            Engine.Reset();
+            string after = before + "-" + Path.GetRandomFileName();
+            foreach (string file in Directory.GetFiles(before, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(after, Path.GetRelativePath(before, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            Settings.Set("persistentDataPath", after);
+            UnityPlayer.Program.DeclareContent();
+            PlayerPrefs.SetInt("ACCEPT_TERMS", 1);
+            PlayerPrefs.SetInt("ACCEPT_PRIVACY", 1);
+            Crow.HotUpdate.HotUpdateEntry.Main();
+            Engine.LoadScene("Title");
+        }
+
+        /// <summary>
         /// The start as a new player sees it, up to touch-to-start: the Title scene, the terms accepted by
         /// the popup's own handler, guest login, charts, and the new player's user data.
         /// </summary>

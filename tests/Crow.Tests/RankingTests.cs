@@ -29,7 +29,7 @@ namespace Crow.Tests
             ((RankingListItem)typeof(PopupRank).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).GetData();
 
         [Fact]
-        public void Ranking_ScoreIsSavedBeforeTheServerSubmitAndTheBoardShowsOrderedRows()
+        public void Ranking_ScoreIsSavedThenSubmittedAndTheBoardShowsTheOwnRowAmongOthers()
         {
             Game.StartToMain();
             // A new battle score is queued, settled in the user data, then handed to the ranking server.
@@ -38,27 +38,27 @@ namespace Crow.Tests
             Singleton<BackendManager>.Instance.RequestBattleScoreSync(4321);
             Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight > inFlight, 10);
             Assert.Equal(4321, Data.GetTable<User.RankData>("RankData").BattleScore);
-            // The server call fails here ("not found"); the submission still ends and releases its slot.
             Game.RunUntil(() => FirebaseRankingManager.RankSubmissionsInFlight == inFlight, 20);
             DataSnapshot saved = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(Uid).Child("data").Child("RankData").GetValueAsync().Result;
             Assert.Contains("4321", saved.GetRawJsonValue());
-            // No ranking server here: the board is only ever written by the server, never by the game.
-            Assert.False(Board("BattleScore").Child(Uid).GetValueAsync().Result.Exists);
+            // The server put the player's row on the board from the saved score.
+            DataSnapshot own = Board("BattleScore").Child(Uid).GetValueAsync().Result;
+            Assert.Equal(4321d, Convert.ToDouble(own.Child("score").Value));
+            Assert.Equal(Singleton<BackendManager>.Instance.nickName, own.Child("nickname").Value);
 
             PutRow("BattleScore", "p-a", 900, "Ann");
             PutRow("BattleScore", "p-b", 5000, "Bob");
-            PutRow("BattleScore", Uid, 4321, "Me");
             PutRow("BattleScore", "p-c", 7000, "Cid");
             PutRow("BattleScore", "p-d", 100, "Dee");
 
-            Singleton<PopupManager>.Instance.Open<PopupRank>();
+            Singleton<UIManager>.Instance.ClickRank();
             Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>() != null, 10);
             PopupRank popup = Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>();
             Game.RunUntil(() => Shown(popup, "rankCharacter1") != null && Shown(popup, "myRankItem") != null, 10);
 
             Assert.Equal("Cid", Shown(popup, "rankCharacter1").nickname.S);
             Assert.Equal("Bob", Shown(popup, "rankCharacter2").nickname.S);
-            Assert.Equal("Me", Shown(popup, "rankCharacter3").nickname.S);
+            Assert.Equal(Uid, Shown(popup, "rankCharacter3").gamerIndate.S);
             Assert.Equal("3", Shown(popup, "myRankItem").rank.N);
             Assert.Equal(3, Data.GetTable<User.PlayerData>("PlayerData").BattleScoreRank);
         }

@@ -26,29 +26,6 @@ namespace Crow.Tests
 
         static DataManager Data => Singleton<DataManager>.Instance;
 
-        /// <summary>
-        /// The app killed and started again on this device: what is in memory is gone, what was written to the data
-        /// folder (PlayerPrefs saved, the signed-in account, the database stand-in's file) is what the new start finds.
-        /// </summary>
-        static void KillAndStartAgain()
-        {
-            string before = Application.persistentDataPath;
-            Engine.Reset();
-            string after = before + "-" + Path.GetRandomFileName();
-            foreach (string file in Directory.GetFiles(before, "*", SearchOption.AllDirectories))
-            {
-                string copy = Path.Combine(after, Path.GetRelativePath(before, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
-            Settings.Set("persistentDataPath", after);
-            UnityPlayer.Program.DeclareContent();
-            PlayerPrefs.SetInt("ACCEPT_TERMS", 1);
-            PlayerPrefs.SetInt("ACCEPT_PRIVACY", 1);
-            Crow.HotUpdate.HotUpdateEntry.Main();
-            Engine.LoadScene("Title");
-        }
-
         /// <summary>The start's own saves, sent and acknowledged (the journal is gone once every table is acknowledged).</summary>
         static void WaitForSavesAcknowledged()
         {
@@ -77,7 +54,7 @@ namespace Crow.Tests
             Game.RunUntil(() => ServerJson(uid, "CoinData") != null, 10);
             WaitForSavesAcknowledged();
 
-            KillAndStartAgain();
+            Game.KillAndStartAgain();
             Game.RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete, 30);
             Assert.Equal(uid, Uid);
             Assert.Equal(gold + 1234, Data.GetCurrentCost(Chart.CostType.Gold));
@@ -102,7 +79,7 @@ namespace Crow.Tests
             // The app is killed before the write is acknowledged, and the write never reached the server.
             UserData(uid).Child("CoinData").SetRawJsonValueAsync(serverCoin).Wait();
 
-            KillAndStartAgain();
+            Game.KillAndStartAgain();
             Game.RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete, 30);
             Assert.True(PendingUserSaveJournal.TryDeserialize(
                 PlayerPrefs.GetString(PendingUserSaveJournal.GetQuarantinePrefsKey(uid)), uid, out var quarantined));
@@ -155,7 +132,7 @@ namespace Crow.Tests
 
             // The repair needs the server's cleanupOwnContaminatedRankingState, which is not here: the load fails with
             // the retry message, and the repaired values are not written over the server copy.
-            KillAndStartAgain();
+            Game.KillAndStartAgain();
             Game.RunUntil(() => ShownMessageText() == TextManager.Get("Popup/SystemMsg/Network_Error/Desc"), 30);
             Assert.False(Singleton<BackendManager>.Instance.IsLoadComplete);
             Engine.RunUntil(() => false, 1);
