@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -11,23 +12,26 @@ using UnityEngine.Headless;
 namespace UnityPlayer
 {
     /// <summary>
-    /// Usage: UnityPlayer [--frames N] [--seconds N] [--tap Type.Method]... Runs until Application.Quit or the limit.
+    /// Usage: UnityPlayer [--frames N] [--seconds N] [--tap Type.Method[:arg] | --type Type.field=text | --wait N]...
+    /// Runs until Application.Quit or the limit.
     /// Settings (paths, version, hosts) come from unityplayer.json beside the program.
     /// </summary>
     public static class Program
     {
+        private static readonly Queue<string[]> steps = new Queue<string[]>();
         private static float nextTap;
+        /// <summary>The current tap was done and changed nothing on screen: it is repeated while its target is on screen.</summary>
+        private static bool tapped;
 
         private static int Main(string[] args)
         {
             int frames = -1;
             double seconds = double.PositiveInfinity;
-            var taps = new Dictionary<string, bool>();
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--frames") frames = int.Parse(args[++i], CultureInfo.InvariantCulture);
                 else if (args[i] == "--seconds") seconds = double.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i] == "--tap") taps[args[++i]] = false;
+                else if (args[i] == "--tap" || args[i] == "--type" || args[i] == "--wait") steps.Enqueue(new[] { args[i], args[++i] });
             }
 
             Console.WriteLine("[UnityPlayer] version " + Application.version + ", persistentDataPath " + Application.persistentDataPath + ", streamingAssetsPath " + Application.streamingAssetsPath);
@@ -41,7 +45,7 @@ namespace UnityPlayer
             Engine.LoadScene("Boot");
             RunHooks(boot, RuntimeInitializeLoadType.AfterSceneLoad);
 
-            Engine.RunUntil(() => Tap(taps) && frames >= 0 && Time.frameCount >= frames, seconds);
+            Engine.RunUntil(() => Tap() && frames >= 0 && Time.frameCount >= frames, seconds);
             Engine.Shutdown();
             Console.WriteLine("[UnityPlayer] stopped after " + Time.frameCount + " frames" + (Engine.QuitRequested ? " (Application.Quit)" : ""));
             return 0;
@@ -70,31 +74,107 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// --tap Type.Method: the handler that a button calls (buttons are wired in prefabs, which are not here).
-        /// While a live, active component of that type is on screen, the handler is called on it once a second, as
-        /// a player taps until the screen changes (the handler's own checks ignore a tap that comes too early);
-        /// once the component is gone or hidden after a tap, the tap is done. Always true.
+        /// The user's input (buttons are wired in prefabs, which are not here), one step a second in the order given:
+        /// --tap Type.Method calls the handler a button calls (Type.Method:arg, one argument of the parameter's type),
+        /// --tap Type.buttonField presses a Button that the code wires itself (its onClick), --type Type.field=text types
+        /// into an InputField (text set, then onEndEdit as the keyboard closes), --wait N waits N seconds. Type#k is the
+        /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1. A step waits
+        /// until its target is on screen; a tap that changed nothing on screen (the active objects, the texts shown) is
+        /// repeated once a second while its target stays on screen (the handler's own checks ignore a tap that comes too
+        /// early, as TitleManager.GoMain before the Title is ready). Always true.
         /// </summary>
-        private static bool Tap(Dictionary<string, bool> taps)
+        private static bool Tap()
         {
-            if (taps.Count == 0 || Time.realtimeSinceStartup < nextTap) return true;
+            if (steps.Count == 0 || Time.realtimeSinceStartup < nextTap) return true;
             nextTap = Time.realtimeSinceStartup + 1f;
-            foreach (string tap in new List<string>(taps.Keys))
+            string[] step = steps.Peek();
+            if (step[0] == "--wait")
             {
-                string typeName = tap.Substring(0, tap.LastIndexOf('.'));
-                MonoBehaviour target = Array.Find(UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None),
-                    b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.isActiveAndEnabled);
-                if (target == null)
-                {
-                    if (taps[tap]) taps.Remove(tap);
-                    continue;
-                }
-                Console.WriteLine("[UnityPlayer] tap " + tap);
-                taps[tap] = true;
-                try { target.GetType().GetMethod(tap.Substring(typeName.Length + 1), Type.EmptyTypes).Invoke(target, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                nextTap += float.Parse(step[1], CultureInfo.InvariantCulture) - 1f;
+                steps.Dequeue();
+                return true;
             }
+            int end = step[1].IndexOf(step[0] == "--type" ? '=' : ':');
+            string path = end < 0 ? step[1] : step[1].Substring(0, end), arg = end < 0 ? null : step[1].Substring(end + 1);
+            string typeName = path.Substring(0, path.LastIndexOf('.')), member = path.Substring(typeName.Length + 1);
+            int hash = typeName.IndexOf('#'), k = hash < 0 ? 1 : int.Parse(typeName.Substring(hash + 1), CultureInfo.InvariantCulture);
+            MonoBehaviour component = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), k);
+            MethodInfo method = component == null ? null : Array.Find(component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
+                m => m.Name == member && m.GetParameters().Length == (arg == null ? 0 : 1));
+            object field = null;
+            for (Type t = component?.GetType(); method == null && field == null && t != null; t = t.BaseType)
+                field = t.GetField(member, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(component);
+            if (component != null && method == null && !(field is UnityEngine.UI.Selectable))
+            {
+                Console.WriteLine("[UnityPlayer] no handler, button or text field: " + step[1]);
+                steps.Dequeue();
+                return true;
+            }
+            bool onScreen = method != null || (field is UnityEngine.UI.Selectable selectable && selectable.isActiveAndEnabled && selectable.interactable);
+            if (!onScreen)
+            {
+                if (tapped) steps.Dequeue();
+                tapped = false;
+                return true;
+            }
+            Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1]);
+            List<object> before = Screen();
+            try
+            {
+                if (method != null) method.Invoke(component, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
+                else if (field is UnityEngine.UI.Button button) button.onClick.Invoke();
+                else if (field is UnityEngine.UI.InputField input)
+                {
+                    input.text = arg;
+                    input.onEndEdit.Invoke(input.text);
+                }
+            }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            tapped = !(field is UnityEngine.UI.InputField) && Screen().SequenceEqual(before);
+            if (!tapped) steps.Dequeue();
             return true;
+        }
+
+        /// <summary>What a tap can change on screen: the active objects and the texts they show.</summary>
+        private static List<object> Screen()
+        {
+            var screen = new List<object>();
+            foreach (Component c in UnityEngine.Object.FindObjectsByType<Component>(FindObjectsSortMode.None))
+            {
+                if (c is Transform) screen.Add(c);
+                else if (c is UnityEngine.UI.Text text) screen.Add(text.text);
+                else if (c is TMPro.TMP_Text tmp) screen.Add(tmp.text);
+            }
+            return screen;
+        }
+
+        /// <summary>The k-th (from 1) live, active component of the type in hierarchy order, or null.</summary>
+        private static MonoBehaviour Shown(string typeName, int k)
+        {
+            Transform[] all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+            var shown = new List<MonoBehaviour>(Array.FindAll(UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None),
+                b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.isActiveAndEnabled));
+            var paths = new Dictionary<MonoBehaviour, List<int>>();
+            foreach (MonoBehaviour b in shown)
+            {
+                var p = new List<int>();
+                for (Transform t = b.transform; t != null; t = t.parent) p.Insert(0, t.parent == null ? Array.IndexOf(all, t) : t.GetSiblingIndex());
+                paths[b] = p;
+            }
+            shown.Sort((x, y) =>
+            {
+                List<int> a = paths[x], b = paths[y];
+                for (int i = 0; i < a.Count && i < b.Count; i++)
+                    if (a[i] != b[i]) return a[i].CompareTo(b[i]);
+                return a.Count.CompareTo(b.Count);
+            });
+            return k >= 1 && k <= shown.Count ? shown[k - 1] : null;
+        }
+
+        private static object ParseArgument(string text, Type type)
+        {
+            if (type.IsEnum) return Enum.Parse(type, text, true);
+            return type == typeof(string) ? text : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         /// <summary>Calls the assembly's [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>

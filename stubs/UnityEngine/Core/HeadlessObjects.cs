@@ -230,7 +230,8 @@ namespace UnityEngine.Headless
         /// <summary>
         /// A reference declared by component type names: a blank object carrying that component (such as a list's
         /// row prefab); "A/B/C" is a path of objects, each inside the one before, and the field gets the one whose
-        /// component is of the field's type (a GameObject field: the last).
+        /// component is of the field's type (a GameObject field: the last). A GameObject field so declared holds a
+        /// prefab that the code instantiates (a list's row template): it is not on screen, so it is made inactive.
         /// </summary>
         private static Object BlankCarrying(Component owner, string name, Type fieldType, string typeNames)
         {
@@ -243,7 +244,9 @@ namespace UnityEngine.Headless
                     Debug.LogWarning("[Engine] " + owner.GetType().Name + "." + name + ": component type not found: " + typeName);
                     return null;
                 }
-                carried = NewChild(carried, name).AddComponent(type);
+                GameObject child = NewChild(carried, name);
+                if (ReferenceEquals(carried, owner) && fieldType == typeof(GameObject)) child.SetActive(false);
+                carried = child.AddComponent(type);
                 FillReferences(carried, 1);
                 if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
             }
