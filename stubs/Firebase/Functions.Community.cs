@@ -93,7 +93,7 @@ namespace Firebase.Functions
                 }
                 case "deleteOwnAccount":
                 {
-                    // The user's data, session, mail, presence, names and board rows go, then the anonymous account.
+                    // The user's data, session, mail, presence, names, board rows and chat memberships go, then the anonymous account.
                     var removals = new Dictionary<string, object>
                     {
                         { "users/" + uid, null }, { "sessions/" + uid, null }, { "mail/" + uid, null }, { "mailV2/" + uid, null }, { "presence/" + uid, null },
@@ -103,6 +103,8 @@ namespace Firebase.Functions
                     foreach (DataSnapshot pool in root.Child("rankings").GetValueAsync().Result.Children)
                         foreach (DataSnapshot board in pool.Children)
                             if (board.HasChild(uid)) removals["rankings/" + pool.Key + "/" + board.Key + "/" + uid] = null;
+                    foreach (DataSnapshot channel in root.Child("chatChannels").GetValueAsync().Result.Children)
+                        if (channel.Child("members").HasChild(uid)) removals["chatChannels/" + channel.Key + "/members/" + uid] = null;
                     root.UpdateChildrenAsync(removals).Wait();
                     FirebaseAuth.GetAuth(app).DeleteUser(uid);
                     return new Dictionary<string, object> { { "status", "ok" }, { "authDeleted", true } };
