@@ -9,7 +9,7 @@ namespace Firebase.Functions
 {
     public sealed partial class HttpsCallableReference
     {
-        /// <summary>The answer for one of ranking, chat, nickname, account deletion and error reports's functions, or null when the name is not one of them.</summary>
+        /// <summary>The answer for a function of ranking, chat, nickname, account deletion or error reports, or null when the name is not one of them.</summary>
         private Dictionary<string, object> AnswerCommunity(string uid, JObject request, long now)
         {
             DatabaseReference root = FirebaseDatabase.GetInstance(app).RootReference;
