@@ -37,7 +37,17 @@ namespace UnityEngine
 
         public bool isPlaying => playing != null && (playing.isLooping || Time.time - startTime < playing.length);
 
-        public AnimationClip GetClip(string name) => clips.Find(c => c != null && c.name == name);
+        // The prefab's clips are art, which is not here: a clip the code names is a blank one of that name, kept afterwards.
+        public AnimationClip GetClip(string name)
+        {
+            AnimationClip found = clips.Find(c => c != null && c.name == name);
+            if (found == null)
+            {
+                found = new AnimationClip { name = name };
+                clips.Add(found);
+            }
+            return found;
+        }
 
         public bool Play() => Start(defaultClip);
         public bool Play(string animation) => Start(GetClip(animation));
