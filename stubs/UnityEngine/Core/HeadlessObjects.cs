@@ -232,10 +232,23 @@ namespace UnityEngine.Headless
         /// row prefab); "A/B/C" is a path of objects, each inside the one before, and the field gets the one whose
         /// component is of the field's type (a GameObject field: the last). A GameObject field so declared holds a
         /// prefab that the code instantiates (a list's row template): it is not on screen, so it is made inactive.
+        /// "+A" adds the component to the owner's own object instead (a part that moves the object it is on).
         /// </summary>
         private static Object BlankCarrying(Component owner, string name, Type fieldType, string typeNames)
         {
             Component carried = owner, result = null;
+            if (typeNames.StartsWith("+", StringComparison.Ordinal))
+            {
+                Type own = FindBehaviourType(typeNames.Substring(1));
+                if (own == null)
+                {
+                    Debug.LogWarning("[Engine] " + owner.GetType().Name + "." + name + ": component type not found: " + typeNames);
+                    return null;
+                }
+                Component added = owner.gameObject.AddComponent(own);
+                FillReferences(added, 1);
+                return added;
+            }
             foreach (string typeName in typeNames.Split('/'))
             {
                 Type type = FindBehaviourType(typeName);
