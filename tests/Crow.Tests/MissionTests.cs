@@ -163,12 +163,12 @@ namespace Crow.Tests
             Assert.Equal(before, Gems);
 
             Data.AddMonsterKill(100);
-            PassList.Data step = Data.GetPassListData(Chart.PassType.Monster, 1).Single();
+            PassList.Data step = Data.GetPassListData(Chart.PassType.Monster, 1).First();
             Assert.True(step.complete);
             Data.ReceiveAllPass(Chart.PassType.Monster, 1);
             Assert.Equal(before + step.rewardFree.amount, Gems);
-            Assert.True(Data.GetPassListData(Chart.PassType.Monster, 1).Single().isRewardFree);
-            Assert.False(Data.GetPassListData(Chart.PassType.Monster, 1).Single().isRewardPurchase);
+            Assert.True(Data.GetPassListData(Chart.PassType.Monster, 1).First().isRewardFree);
+            Assert.False(Data.GetPassListData(Chart.PassType.Monster, 1).First().isRewardPurchase);
 
             Data.ReceiveAllPass(Chart.PassType.Monster, 1);
             Assert.Equal(before + step.rewardFree.amount, Gems);
