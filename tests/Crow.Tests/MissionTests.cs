@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Firebase.Database;
@@ -66,6 +67,27 @@ namespace Crow.Tests
             int at = saved["Id"].Values<int>().ToList().IndexOf(1001);
             Assert.Equal(60, (double)saved["Count"][at]);
             Assert.True((bool)saved["IsReceive"][at]);
+        }
+
+        [Fact]
+        public void Mission_PopupOpensOnTheDailyTabAndTheAllClearPaysOnceTwoDailiesAreClaimed()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickMission();
+            PopupMission popup = Open<PopupMission>();
+            var allClear = (MissionListItem)typeof(PopupMission).GetField("resetAllClearItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            Assert.Equal(Chart.MissionType.Mission_Clear, allClear.GetData().info.Mission_Type);
+            Assert.Equal(Chart.MissionCategory.Daily, allClear.GetData().info.Category);
+            double before = Gems;
+
+            // Visiting the summon and growth menus finishes two dailies; claiming them finishes the all-clear.
+            Data.UpdateMissionCount(Chart.MissionType.Menu_Touch, 1, 7);
+            Data.UpdateMissionCount(Chart.MissionType.Menu_Touch, 1, 4);
+            popup.ClickReceiveAll();
+            Assert.Equal(before + 20, Gems);
+            allClear.ClickReward();
+            Assert.Equal(before + 20 + allClear.GetData().info.Reward_Value, Gems);
+            Assert.True(Mission(allClear.GetData().id).receive);
         }
 
         [Fact]
@@ -172,6 +194,22 @@ namespace Crow.Tests
 
             Data.ReceiveAllPass(Chart.PassType.Monster, 1);
             Assert.Equal(before + step.rewardFree.amount, Gems);
+        }
+
+        [Fact]
+        public void Mission_PassPopupReceiveAllPaysTheFinishedStepsOfTheOpenPass()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickPass();
+            PopupPass popup = Open<PopupPass>();
+            Data.AddPlayTime(60);
+            double before = Gems;
+
+            popup.ClickReceiveAll();
+            List<PassList.Data> steps = Data.GetPassListData(Chart.PassType.Access, 1);
+            Assert.Equal(before + steps[0].rewardFree.amount, Gems);
+            Assert.True(steps[0].isRewardFree);
+            Assert.False(steps[1].complete || steps[1].isRewardFree);
         }
 
         [Fact]

@@ -51,6 +51,28 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Shop_OpensOnItsDefaultTabWhoseGoldPackRowSellsForGems()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickShop();
+            Game.RunUntil(() => Singleton<UIManager>.Instance.GetCurrentPopup<MainPopupShop>() != null, 10);
+            var list = (ShopList)typeof(MainPopupShop).GetField("packageList", Private).GetValue(Singleton<UIManager>.Instance.GetCurrentPopup<MainPopupShop>());
+            var rows = list.GetList().Where(x => x.gameObject.activeSelf).ToList();
+            Assert.True(rows.Count >= 2);
+            Assert.All(rows, x => Assert.Equal(Chart.ShopCategory.Limit, x.GetData().info.Product_Category));
+
+            var goldPack = (ShopListItem)rows.First(x => x.GetData().info.Product_Type[0] == Chart.CostType.Gold);
+            Chart.ShopInfo row = goldPack.GetData().info;
+            Data.ChargeCost(Chart.CostType.Gem, row.Price_Value);
+            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+            goldPack.ClickPurchase();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupShopCheckNum>() != null, 10);
+            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupShopCheckNum>().ClickPurchase();
+            Assert.Equal(gems - row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
+        }
+
+        [Fact]
         public void Shop_CashPurchaseAnsweredUnpaidGrantsNothing()
         {
             Game.StartToMain();

@@ -54,6 +54,20 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Summon_CostumeBannerPreviewsItsLevelRewardBox()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickSummon();
+            Game.RunUntil(() => Singleton<UIManager>.Instance.GetCurrentPopup<MainPopupSummon>() != null, 10);
+            SummonListItem banner = UnityEngine.Object.FindObjectsByType<SummonListItem>(UnityEngine.FindObjectsSortMode.None)
+                .Single(x => x.gameObject.activeInHierarchy && x.GetData().type == Chart.GachaType.Costume);
+            var item = (CostItem)typeof(SummonListItem).GetField("rewardItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(banner);
+            CostItem.Data preview = item.GetData();
+            Assert.Equal(CostItem.Type.RANDOM_BOX, preview.type);
+            Assert.Equal(Rate(Chart.GachaType.Costume).Gacha_Reward_Id, preview.typeId);
+        }
+
+        [Fact]
         public void Summon_ChartRatesGiveTheGradeAndTierOfEachPull()
         {
             Game.StartToTitle();
