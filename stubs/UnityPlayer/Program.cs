@@ -79,9 +79,9 @@ namespace UnityPlayer
         /// --tap Type.buttonField presses a Button that the code wires itself (its onClick), --type Type.field=text types
         /// into an InputField (text set, then onEndEdit as the keyboard closes), --wait N waits N seconds. Type#k is the
         /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1. A step waits
-        /// until its target is on screen; a tap that changed nothing on screen (the active objects, the texts shown) is
-        /// repeated once a second while its target stays on screen (the handler's own checks ignore a tap that comes too
-        /// early, as TitleManager.GoMain before the Title is ready). Always true.
+        /// until its target is on screen; a tap that changed nothing on screen (the active objects, the texts shown) and
+        /// started no coroutine is repeated once a second while its target stays on screen (the handler's own checks
+        /// ignore a tap that comes too early, as TitleManager.GoMain before the Title is ready). Always true.
         /// </summary>
         private static bool Tap()
         {
@@ -117,8 +117,9 @@ namespace UnityPlayer
                 tapped = false;
                 return true;
             }
-            Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1]);
+            Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1] + " (" + component.name + ")");
             List<object> before = Screen();
+            int coroutines = Engine.StartedCoroutines;
             try
             {
                 if (method != null) method.Invoke(component, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
@@ -130,7 +131,7 @@ namespace UnityPlayer
                 }
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            tapped = !(field is UnityEngine.UI.InputField) && Screen().SequenceEqual(before);
+            tapped = !(field is UnityEngine.UI.InputField) && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(before);
             if (!tapped) steps.Dequeue();
             return true;
         }

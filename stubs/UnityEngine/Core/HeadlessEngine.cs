@@ -421,8 +421,12 @@ namespace UnityEngine.Headless
 
         // ---- coroutines ----
 
+        /// <summary>How many coroutines have been started (the player tells by it whether a tap started work).</summary>
+        public static int StartedCoroutines { get; private set; }
+
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
+            StartedCoroutines++;
             var co = new Coroutine(owner, routine);
             coroutines.Add(co);
             Step(co);
