@@ -78,7 +78,8 @@ namespace UnityPlayer
         /// --tap Type.Method calls the handler a button calls (Type.Method:arg, one argument of the parameter's type),
         /// --tap Type.buttonField presses a Button that the code wires itself (its onClick), --type Type.field=text types
         /// into an InputField (text set, then onEndEdit as the keyboard closes), --wait N waits N seconds. Type#k is the
-        /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1. A step waits
+        /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1; Type.field.Method
+        /// calls the handler of the component that the field holds (Type.field.buttonField likewise). A step waits
         /// until its target is on screen; a tap that changed nothing on screen (the active objects, the texts shown) and
         /// started no coroutine is repeated once a second while its target stays on screen (the handler's own checks
         /// ignore a tap that comes too early, as TitleManager.GoMain before the Title is ready). Always true.
@@ -95,22 +96,36 @@ namespace UnityPlayer
                 return true;
             }
             int end = step[1].IndexOf(step[0] == "--type" ? '=' : ':');
-            string path = end < 0 ? step[1] : step[1].Substring(0, end), arg = end < 0 ? null : step[1].Substring(end + 1);
-            string typeName = path.Substring(0, path.LastIndexOf('.')), member = path.Substring(typeName.Length + 1);
-            int hash = typeName.IndexOf('#'), k = hash < 0 ? 1 : int.Parse(typeName.Substring(hash + 1), CultureInfo.InvariantCulture);
-            MonoBehaviour component = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), k);
-            MethodInfo method = component == null ? null : Array.Find(component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
-                m => m.Name == member && m.GetParameters().Length == (arg == null ? 0 : 1));
-            object field = null;
-            for (Type t = component?.GetType(); method == null && field == null && t != null; t = t.BaseType)
-                field = t.GetField(member, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(component);
-            if (component != null && method == null && !(field is UnityEngine.UI.Selectable))
+            string arg = end < 0 ? null : step[1].Substring(end + 1);
+            string[] path = (end < 0 ? step[1] : step[1].Substring(0, end)).Split('.');
+            object target = null;
+            int member = path.Length - 1;
+            for (; target == null && member > 0; member--)
             {
-                Console.WriteLine("[UnityPlayer] no handler, button or text field: " + step[1]);
-                steps.Dequeue();
-                return true;
+                string typeName = string.Join(".", path, 0, member);
+                int hash = typeName.IndexOf('#');
+                target = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), hash < 0 ? 1 : int.Parse(typeName.Substring(hash + 1), CultureInfo.InvariantCulture));
             }
-            bool onScreen = method != null || (field is UnityEngine.UI.Selectable selectable && selectable.isActiveAndEnabled && selectable.interactable);
+            MethodInfo method = null;
+            for (member++; target != null && method == null && member < path.Length; member++)
+            {
+                string name = path[member];
+                method = member < path.Length - 1 ? null : Array.Find(target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
+                    m => m.Name == name && m.GetParameters().Length == (arg == null ? 0 : 1));
+                if (method != null) break;
+                FieldInfo field = null;
+                for (Type t = target.GetType(); field == null && t != null; t = t.BaseType)
+                    field = t.GetField(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                target = field?.GetValue(target);
+                if (target == null || (member == path.Length - 1 && !(target is UnityEngine.UI.Button) && !(target is UnityEngine.UI.InputField)))
+                {
+                    Console.WriteLine("[UnityPlayer] no handler, button or text field: " + step[1]);
+                    steps.Dequeue();
+                    return true;
+                }
+            }
+            var component = target as Component;
+            bool onScreen = component is MonoBehaviour b && b.isActiveAndEnabled && (method != null || !(b is UnityEngine.UI.Selectable s) || s.interactable);
             if (!onScreen)
             {
                 if (tapped) steps.Dequeue();
@@ -122,16 +137,16 @@ namespace UnityPlayer
             int coroutines = Engine.StartedCoroutines;
             try
             {
-                if (method != null) method.Invoke(component, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
-                else if (field is UnityEngine.UI.Button button) button.onClick.Invoke();
-                else if (field is UnityEngine.UI.InputField input)
+                if (method != null) method.Invoke(target, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
+                else if (target is UnityEngine.UI.Button button) button.onClick.Invoke();
+                else if (target is UnityEngine.UI.InputField input)
                 {
                     input.text = arg;
                     input.onEndEdit.Invoke(input.text);
                 }
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            tapped = !(field is UnityEngine.UI.InputField) && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(before);
+            tapped = method != null && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(before);
             if (!tapped) steps.Dequeue();
             return true;
         }
