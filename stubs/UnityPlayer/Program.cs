@@ -55,7 +55,7 @@ namespace UnityPlayer
                 Engine.DeclareFieldValues(component.Name, (JObject)component.Value);
             Engine.DeclareScene("Boot", typeof(HotUpdateBoot).FullName);
             Engine.DeclareScene("Title", "TitleManager", "Intro");
-            Engine.DeclareScene("Main", "BattleManager", "UIManager", "CameraController", "JoyStick", "IndicatorManager", "GuideTooltipManager", "ContentLockManager");
+            Engine.DeclareScene("Main", "BattleManager", "UIManager", "CameraController", "JoyStick", "IndicatorManager", "GuideTooltipManager", "ContentLockManager", "Crow.Guild.GuildEntryButton", "Crow.Arena.ArenaEntryButton", "MainChatPanel");
             Engine.DeclareScene("Arena", "Crow.Arena.ArenaBattleScene");
             Engine.DeclarePrefab("Prefabs/GameManager",
                 "GameManager", "PopupManager", "TextManager", "OptionManager", "BackendChatManagerV2", "FirebaseManager", "BackendManager",

@@ -198,7 +198,7 @@ namespace UnityEngine.Headless
         /// <summary>
         /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
         /// a reference is declared by the name of the component type that the referenced object carries, or by the
-        /// values of a blank component of the field's type.
+        /// values of a blank component of the field's type; an array of assets (sprites) by the names of blank assets.
         /// </summary>
         private static JObject ApplyDeclaredValues(Component component, JObject values)
         {
@@ -211,9 +211,11 @@ namespace UnityEngine.Headless
                     field.SetValue(component, BlankCarrying(component, field.Name, field.FieldType, (string)property.Value));
                 else if (property.Value is JArray names && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
                 {
-                    Array array = Array.CreateInstance(field.FieldType.GetElementType(), names.Count);
+                    Type element = field.FieldType.GetElementType();
+                    Array array = Array.CreateInstance(element, names.Count);
                     for (int i = 0; i < names.Count; i++)
-                        array.SetValue(BlankCarrying(component, field.Name, field.FieldType.GetElementType(), (string)names[i]), i);
+                        array.SetValue(element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element)
+                            ? BlankCarrying(component, field.Name, element, (string)names[i]) : CreateBlank(element, (string)names[i]), i);
                     field.SetValue(component, array);
                 }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
