@@ -132,7 +132,7 @@ namespace UnityPlayer
                 tapped = false;
                 return true;
             }
-            Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1] + " (" + component.name + ")");
+            Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1] + " (" + ObjectPath(component.transform) + ")");
             List<object> before = Screen();
             int coroutines = Engine.StartedCoroutines;
             try
@@ -149,6 +149,14 @@ namespace UnityPlayer
             tapped = method != null && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(before);
             if (!tapped) steps.Dequeue();
             return true;
+        }
+
+        /// <summary>The object's name after the names of its three nearest parents.</summary>
+        private static string ObjectPath(Transform t)
+        {
+            string path = t.name;
+            for (int i = 0; i < 3 && t.parent != null; i++, t = t.parent) path = t.parent.name + "/" + path;
+            return path;
         }
 
         /// <summary>What a tap can change on screen: the active objects and the texts they show.</summary>
