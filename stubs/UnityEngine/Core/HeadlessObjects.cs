@@ -237,9 +237,6 @@ namespace UnityEngine.Headless
         /// </summary>
         private static Object BlankCarrying(Component owner, string name, Type fieldType, string typeNames)
         {
-            // An asset (a sprite, ...) is declared by the name of its own type: a blank asset.
-            if (!typeof(Component).IsAssignableFrom(fieldType) && fieldType != typeof(GameObject) && typeNames == fieldType.Name)
-                return CreateBlank(fieldType, name);
             Component carried = owner, result = null;
             foreach (string typeName in typeNames.Split('/'))
             {
