@@ -452,7 +452,7 @@ public class FirebaseMailManager : Singleton<FirebaseMailManager>
             || Singleton<FirebaseUserDataManager>.Instance.IsAccountTransitionInProgress) return false;
         try
         {
-            if (Firebase.FirebaseApp.DefaultInstance.Options.ProjectId != "YOUR_FIREBASE_PROJECT_ID") return false;
+            if (Firebase.FirebaseApp.DefaultInstance.Options.ProjectId != FirebaseEnvironment.ProjectId) return false;
             uid = Singleton<FirebaseAuthManager>.Instance.UserId;
             generation = Singleton<FirebaseUserDataManager>.Instance.AccountDataGeneration;
             return !string.IsNullOrEmpty(uid) && GuildChatProfile.IsLoadedIdentity(uid, generation);

@@ -1,15 +1,402 @@
 // Stand-in for the game's server behind Firebase.Functions: the callable functions of the guild, answered from the request, the uid and the database stand-in. Written from the game's calls.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Firebase.Database;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Firebase.Functions
 {
     public sealed partial class HttpsCallableReference
     {
+        // Guilds are plain data in the database stand-in's tree: guildServer/guilds/<guildId> (name, intro, notice, emblem,
+        // joinType, masterUid, revision, members/<uid>, applications/<applicationId>) and guildServer/users/<uid> (guildId,
+        // role, epoch, version, lastCommandSeq, the last command's reply, the owed create charge, applications, economy).
+        private const string GuildRoot = "guildServer";
+        // This server keeps one storage; its name is the storage generation every answer carries.
+        private const string GuildStorage = "rtdb1";
+        private const int GuildMaxMembers = 30;
+        private static readonly object guildGate = new object();
+        // The one level this stand-in knows: level 1, grade "1", no buffs; levelsGeneration is the hash of that table.
+        private static readonly string GuildLevels = Hex(SHA256.HashData(Encoding.UTF8.GetBytes("[{\"level\":1,\"grade\":\"1\",\"buffs\":[]}]")));
+
         /// <summary>The answer for one of the guild's functions, or null when the name is not one of them.</summary>
         private Dictionary<string, object> AnswerGuild(string uid, JObject request, long now)
         {
+            switch (name)
+            {
+                case "getMyGuild": case "searchGuilds": case "getGuildNicknameTags": case "drainGuildWallet":
+                case "createGuild": case "joinGuild": case "leaveGuild": case "guildMemberCommand": case "claimGuildMission":
+                    break;
+                default:
+                    return null;
+            }
+            FirebaseDatabase db = FirebaseDatabase.GetInstance(app);
+            lock (guildGate)
+            {
+                JObject user = GuildNode(db, "users/" + uid) as JObject ?? new JObject();
+                string generation = (string)request["storageGeneration"];
+                if (name == "getMyGuild")
+                    return MyGuild(db, uid, user, now);
+                if (generation != null && generation != GuildStorage)
+                    return Reply(false, "STORAGE_GENERATION_CHANGED", user, request, null);
+                if (request["commandId"] == null)
+                    return ReadGuild(db, uid, user, request, now);
+                // A command: the same command again gets its first answer; otherwise it must take the next sequence
+                // number and the membership epoch the user has.
+                string commandId = (string)request["commandId"];
+                long seq = (long?)request["commandSeq"] ?? 0;
+                if ((string)user["lastCommandId"] == commandId && user["lastReply"] != null)
+                    return JObject.Parse((string)user["lastReply"]).ToObject<Dictionary<string, object>>();
+                long lastSeq = (long?)user["lastCommandSeq"] ?? 0;
+                string code = seq != lastSeq + 1 ? "COMMAND_SEQUENCE_CONFLICT"
+                    : (long?)request["expectedMembershipEpoch"] != ((long?)user["epoch"] ?? 0) ? "STALE_MEMBERSHIP" : null;
+                if (code != null)
+                    return Reply(false, code, user, request, null);
+                var writes = new Dictionary<string, JToken>();
+                var extra = new JObject();
+                code = GuildCommand(db, uid, user, request, now, writes, extra);
+                user["lastCommandSeq"] = seq;
+                user["lastCommandId"] = commandId;
+                Dictionary<string, object> reply = Reply(code == null, code, user, request, extra);
+                user["lastReply"] = JObject.FromObject(reply).ToString(Formatting.None);
+                writes["users/" + uid] = user;
+                GuildWrite(db, writes);
+                return reply;
+            }
+        }
+
+        /// <summary>A command's answer: its identity, the user's sequence and epoch after it, and the storage.</summary>
+        private static Dictionary<string, object> Reply(bool ok, string code, JObject user, JObject request, JObject extra)
+        {
+            var reply = new Dictionary<string, object>
+            {
+                { "contractVersion", 1L }, { "ok", ok }, { "terminal", true }, { "storageGeneration", GuildStorage },
+                { "lastCommandSeq", (long?)user["lastCommandSeq"] ?? 0 }, { "membershipEpoch", (long?)user["epoch"] ?? 0 },
+            };
+            if (!ok) reply["code"] = code;
+            if (request["commandId"] != null)
+            {
+                reply["commandId"] = (string)request["commandId"];
+                reply["commandSeq"] = (long?)request["commandSeq"] ?? 0;
+            }
+            if (extra != null)
+                foreach (JProperty field in extra.Properties()) reply[field.Name] = field.Value;
+            return reply;
+        }
+
+        private Dictionary<string, object> MyGuild(FirebaseDatabase db, string uid, JObject user, long now)
+        {
+            DateTime today = DateTime.UtcNow.Date;
+            string day = today.ToString("yyyyMMdd");
+            string guildId = (string)user["guildId"];
+            JObject guild = guildId == null ? null : GuildNode(db, "guilds/" + guildId) as JObject;
+            JToken charge = user["createCharge"];
+            // The create charge is owed until the user's saved shop data carries its marker.
+            if (charge != null && GuildNode(db, "../users/" + uid + "/data/ShopData")?.ToString(Formatting.None)
+                    .Contains((string)charge["marker"]) == true)
+            {
+                user.Remove("createCharge");
+                charge = null;
+                GuildWrite(db, new Dictionary<string, JToken> { { "users/" + uid, user } });
+            }
+            var myApplications = new JArray();
+            foreach (JProperty application in (user["applications"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                myApplications.Add(application.Value);
+            return new Dictionary<string, object>
+            {
+                { "contractVersion", 1L }, { "ok", true }, { "enabled", true }, { "storageGeneration", GuildStorage }, { "ready", true },
+                { "createChargeProtocol", 1L }, { "pendingCreateCharge", charge },
+                { "membershipEpoch", (long?)user["epoch"] ?? 0 }, { "membershipVersion", (long?)user["version"] ?? 0 },
+                { "lastCommandSeq", (long?)user["lastCommandSeq"] ?? 0 }, { "role", guild == null ? null : (string)user["role"] },
+                { "guild", guild == null ? null : GuildView(db, guildId, guild, (string)user["role"] != "member") },
+                { "myApplications", myApplications },
+                { "attendedToday", (string)user["attendedDay"] == day }, { "guildMTL", 0L }, { "serverDay", day },
+                { "resetAt", new DateTimeOffset(today.AddDays(1)).ToUnixTimeMilliseconds() },
+            };
+        }
+
+        private static JObject GuildView(FirebaseDatabase db, string guildId, JObject guild, bool officer)
+        {
+            var members = new JArray();
+            foreach (JProperty member in ((JObject)guild["members"]).Properties())
+                members.Add(new JObject
+                {
+                    ["uid"] = member.Name, ["role"] = member.Value["role"], ["joinedAt"] = member.Value["joinedAt"],
+                    ["epoch"] = member.Value["epoch"], ["nickname"] = Nickname(db, member.Name),
+                });
+            var applications = new JArray();
+            if (officer)
+                foreach (JProperty application in (guild["applications"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                {
+                    var row = (JObject)application.Value.DeepClone();
+                    row["nickname"] = Nickname(db, (string)row["uid"]);
+                    applications.Add(row);
+                }
+            return new JObject
+            {
+                ["guildId"] = guildId, ["name"] = guild["name"], ["intro"] = guild["intro"], ["notice"] = guild["notice"] ?? "",
+                ["joinType"] = guild["joinType"], ["emblem"] = guild["emblem"], ["memberCount"] = members.Count,
+                ["maxMembers"] = GuildMaxMembers, ["masterUid"] = guild["masterUid"], ["revision"] = guild["revision"],
+                ["members"] = members, ["applications"] = applications,
+                ["level"] = 1, ["grade"] = "1", ["exp"] = (long?)guild["exp"] ?? 0, ["nextLevelExp"] = null,
+                ["levelsGeneration"] = GuildLevels, ["buffs"] = new JArray(), ["dailyExpUsed"] = 0, ["dailyExpCap"] = null,
+            };
+        }
+
+        private static string Nickname(FirebaseDatabase db, string uid)
+        {
+            return (string)GuildNode(db, "../users/" + uid + "/data/PlayerData/nickname");
+        }
+
+        /// <summary>The reads that carry no command: each answers with the storage it was asked about.</summary>
+        private Dictionary<string, object> ReadGuild(FirebaseDatabase db, string uid, JObject user, JObject request, long now)
+        {
+            var reply = new Dictionary<string, object>
+            {
+                { "contractVersion", 1L }, { "ok", true }, { "storageGeneration", GuildStorage }, { "ready", true },
+            };
+            switch (name)
+            {
+                case "searchGuilds":
+                {
+                    string prefix = ((string)request["prefix"] ?? "").Trim();
+                    var guilds = new JArray();
+                    foreach (JProperty guild in (GuildNode(db, "guilds") as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                        if (((string)guild.Value["name"]).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                            guilds.Add(new JObject
+                            {
+                                ["guildId"] = guild.Name, ["name"] = guild.Value["name"], ["intro"] = guild.Value["intro"],
+                                ["memberCount"] = ((JObject)guild.Value["members"]).Count, ["maxMembers"] = GuildMaxMembers,
+                                ["joinType"] = guild.Value["joinType"], ["emblem"] = guild.Value["emblem"],
+                            });
+                    reply["guilds"] = new JArray(guilds.OrderBy(g => (string)g["name"], StringComparer.OrdinalIgnoreCase).Take(20));
+                    reply["nextCursor"] = null;
+                    return reply;
+                }
+                case "getGuildNicknameTags":
+                {
+                    var tags = new JArray();
+                    foreach (JToken tagged in request["uids"] as JArray ?? new JArray())
+                    {
+                        string guildId = (string)GuildNode(db, "users/" + (string)tagged + "/guildId");
+                        tags.Add(new JObject { ["uid"] = tagged, ["guildName"] = guildId == null ? null : GuildNode(db, "guilds/" + guildId + "/name") });
+                    }
+                    reply["tags"] = tags;
+                    return reply;
+                }
+                case "drainGuildWallet":
+                {
+                    // Guild coins are kept on the device (the local economy); the server hands over what it holds for the
+                    // user (nothing is credited here) and the mission claims and attendance it has recorded.
+                    JObject economy = user["economy"] as JObject ?? new JObject();
+                    reply["drainedTotal"] = (long?)user["drainedTotal"] ?? 0;
+                    reply["attendedDay"] = user["attendedDay"];
+                    reply["economy"] = economy;
+                    return reply;
+                }
+            }
             return null;
+        }
+
+        /// <summary>Applies one command to the user and guild rows (writes collected in writes); null when it is done, else the refusal code.</summary>
+        private string GuildCommand(FirebaseDatabase db, string uid, JObject user, JObject request, long now,
+            Dictionary<string, JToken> writes, JObject extra)
+        {
+            string guildId = (string)user["guildId"];
+            JObject guild = guildId == null ? null : GuildNode(db, "guilds/" + guildId) as JObject;
+            string role = (string)user["role"];
+            string day = DateTime.UtcNow.ToString("yyyyMMdd");
+            switch (name == "guildMemberCommand" ? (string)request["op"] : name)
+            {
+                case "createGuild":
+                {
+                    if (guild != null) return "ALREADY_MEMBER";
+                    string guildName = ((string)request["name"] ?? "").Trim();
+                    if (guildName.Length < 2 || guildName.Length > 12) return "INVALID_NAME";
+                    foreach (JProperty other in (GuildNode(db, "guilds") as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                        if (string.Equals((string)other.Value["name"], guildName, StringComparison.OrdinalIgnoreCase)) return "NAME_TAKEN";
+                    guildId = "g" + Guid.NewGuid().ToString("N").Substring(0, 20);
+                    guild = new JObject
+                    {
+                        ["name"] = guildName, ["intro"] = (string)request["intro"] ?? "", ["notice"] = "", ["emblem"] = request["emblem"],
+                        ["joinType"] = "free", ["masterUid"] = uid, ["createdAt"] = now, ["revision"] = 1, ["members"] = new JObject(),
+                    };
+                    Join(uid, user, guild, guildId, "master", now);
+                    string commandId = (string)request["commandId"];
+                    // The game charges the price itself: the charge stays owed until its saved data shows the marker.
+                    user["createCharge"] = new JObject
+                    {
+                        ["schemaVersion"] = 1, ["commandId"] = commandId,
+                        ["requestHash"] = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(request.ToString(Formatting.None)))),
+                        ["guildId"] = guildId, ["amount"] = 5000, ["marker"] = "guildCreate_" + commandId, ["createdAt"] = now, ["state"] = "owed",
+                    };
+                    break;
+                }
+                case "joinGuild":
+                case "apply":
+                {
+                    if (guild != null) return "ALREADY_MEMBER";
+                    guildId = (string)request["guildId"];
+                    guild = GuildNode(db, "guilds/" + guildId) as JObject;
+                    if (guild == null) return "GUILD_NOT_FOUND";
+                    if (((JObject)guild["members"]).Count >= GuildMaxMembers) return "GUILD_FULL";
+                    if (name == "joinGuild")
+                    {
+                        if ((string)guild["joinType"] == "approval") return "JOIN_APPROVAL_REQUIRED";
+                        Join(uid, user, guild, guildId, "member", now);
+                        break;
+                    }
+                    JObject mine = user["applications"] as JObject ?? new JObject();
+                    if (mine.Properties().Any(a => (string)a.Value["guildId"] == guildId)) return "ALREADY_APPLIED";
+                    string applicationId = "a" + Guid.NewGuid().ToString("N").Substring(0, 20);
+                    var application = new JObject
+                    {
+                        ["applicationId"] = applicationId, ["uid"] = uid, ["guildId"] = guildId, ["guildName"] = guild["name"],
+                        ["appliedAt"] = now, ["expiresAt"] = now + 7 * 86400000L,
+                    };
+                    mine[applicationId] = application;
+                    user["applications"] = mine;
+                    guild["applications"] = guild["applications"] as JObject ?? new JObject();
+                    guild["applications"][applicationId] = application;
+                    extra["applicationId"] = applicationId;
+                    break;
+                }
+                case "cancelApplication":
+                {
+                    string applicationId = (string)request["applicationId"];
+                    if (user["applications"]?[applicationId] == null) return "APPLICATION_NOT_FOUND";
+                    ((JObject)user["applications"]).Remove(applicationId);
+                    writes["guilds/" + (string)request["guildId"] + "/applications/" + applicationId] = null;
+                    return null;
+                }
+                case "leaveGuild":
+                {
+                    if (guild == null) return "NOT_MEMBER";
+                    var members = (JObject)guild["members"];
+                    if (role == "master" && members.Count > 1) return "MASTER_TRANSFER_REQUIRED";
+                    members.Remove(uid);
+                    Leave(user);
+                    if (members.Count == 0) guild = null;
+                    break;
+                }
+                case "attend":
+                    if (guild == null) return "NOT_MEMBER";
+                    if ((string)user["attendedDay"] == day) return "ALREADY_ATTENDED";
+                    user["attendedDay"] = day;
+                    return null;
+                case "claimGuildMission":
+                {
+                    if (guild == null) return "NOT_MEMBER";
+                    string serverDay = (string)request["serverDay"];
+                    if (serverDay != day) return "COMMAND_EXPIRED";
+                    JObject economy = user["economy"] as JObject ?? new JObject();
+                    if ((string)economy["missionDay"] != day) economy = new JObject { ["missionDay"] = day, ["claimedMissions"] = new JObject() };
+                    string missionId = (string)request["missionId"];
+                    if (economy["claimedMissions"][missionId] != null) return "MISSION_ALREADY_CLAIMED";
+                    economy["claimedMissions"][missionId] = true;
+                    user["economy"] = economy;
+                    return null;
+                }
+                default:
+                {
+                    // The officers' commands on another member or application, and the settings.
+                    if (guild == null) return "NOT_MEMBER";
+                    if (role != "master" && role != "submaster") return "NOT_AUTHORIZED";
+                    string op = (string)request["op"];
+                    if (op == "updateSettings")
+                    {
+                        foreach (string field in new[] { "intro", "notice", "emblem", "joinType" })
+                            if (request[field] != null) guild[field] = request[field];
+                        break;
+                    }
+                    string target = (string)request["targetUid"];
+                    JObject targetUser = GuildNode(db, "users/" + target) as JObject ?? new JObject();
+                    if (op == "acceptApplication" || op == "rejectApplication")
+                    {
+                        string applicationId = (string)request["applicationId"];
+                        if (guild["applications"]?[applicationId] == null) return "APPLICATION_NOT_FOUND";
+                        ((JObject)guild["applications"]).Remove(applicationId);
+                        (targetUser["applications"] as JObject)?.Remove(applicationId);
+                        if (op == "acceptApplication")
+                        {
+                            if (targetUser["guildId"] != null) return "ALREADY_MEMBER";
+                            Join(target, targetUser, guild, guildId, "member", now);
+                        }
+                        writes["users/" + target] = targetUser;
+                        break;
+                    }
+                    JObject member = guild["members"][target] as JObject;
+                    if (member == null) return "TARGET_NOT_MEMBER";
+                    if ((long?)request["expectedTargetEpoch"] != (long?)member["epoch"]) return "STALE_TARGET";
+                    if (op != "kick" && role != "master") return "NOT_AUTHORIZED";
+                    if (op == "kick")
+                    {
+                        if ((string)member["role"] != "member" && role != "master") return "NOT_AUTHORIZED";
+                        ((JObject)guild["members"]).Remove(target);
+                        Leave(targetUser);
+                    }
+                    else if (op == "setRole")
+                    {
+                        member["role"] = targetUser["role"] = request["role"];
+                        targetUser["version"] = ((long?)targetUser["version"] ?? 0) + 1;
+                    }
+                    else
+                    {
+                        member["role"] = targetUser["role"] = "master";
+                        guild["members"][uid]["role"] = user["role"] = "submaster";
+                        guild["masterUid"] = target;
+                        user["version"] = ((long?)user["version"] ?? 0) + 1;
+                        targetUser["version"] = ((long?)targetUser["version"] ?? 0) + 1;
+                    }
+                    writes["users/" + target] = targetUser;
+                    break;
+                }
+            }
+            if (guild != null) guild["revision"] = ((long?)guild["revision"] ?? 0) + 1;
+            writes["guilds/" + guildId] = guild;
+            extra["guildId"] = guildId;
+            return null;
+        }
+
+        /// <summary>Makes the user a member: a new membership epoch, the guild's member row and the user's guild.</summary>
+        private static void Join(string uid, JObject user, JObject guild, string guildId, string role, long now)
+        {
+            long epoch = ((long?)user["epoch"] ?? 0) + 1;
+            guild["members"][uid] = new JObject { ["role"] = role, ["joinedAt"] = now, ["epoch"] = epoch };
+            user["guildId"] = guildId;
+            user["role"] = role;
+            user["epoch"] = epoch;
+            user["version"] = ((long?)user["version"] ?? 0) + 1;
+            user.Remove("applications");
+        }
+
+        private static void Leave(JObject user)
+        {
+            user.Remove("guildId");
+            user.Remove("role");
+            user["epoch"] = ((long?)user["epoch"] ?? 0) + 1;
+            user["version"] = ((long?)user["version"] ?? 0) + 1;
+        }
+
+        /// <summary>A copy of the node at guildServer/path ("../" reaches the rest of the tree).</summary>
+        private static JToken GuildNode(FirebaseDatabase db, string path)
+        {
+            string full = path.StartsWith("../") ? path.Substring(3) : GuildRoot + "/" + path;
+            lock (db.Gate) return db.Read(full.Split('/'))?.DeepClone();
+        }
+
+        private static void GuildWrite(FirebaseDatabase db, Dictionary<string, JToken> writes)
+        {
+            db.Write(writes.Select(w => new KeyValuePair<string[], JToken>((GuildRoot + "/" + w.Key).Split('/'), w.Value)).ToArray());
+        }
+
+        private static string Hex(byte[] bytes)
+        {
+            return string.Concat(bytes.Select(b => b.ToString("x2")));
         }
     }
 }

@@ -109,18 +109,6 @@ namespace Firebase.Functions
                     if (group != "kr" && group != "jp") group = "global";
                     return new Dictionary<string, object> { { "communityServer", group } };
                 }
-                case "getMyGuild":
-                {
-                    // Not in a guild; the user's growth fields for today's UTC day (resetAt: the next UTC midnight).
-                    DateTime today = DateTime.UtcNow.Date;
-                    return new Dictionary<string, object>
-                    {
-                        { "contractVersion", 1L }, { "ok", true }, { "enabled", true }, { "guild", null },
-                        { "membershipEpoch", 0L }, { "membershipVersion", 0L }, { "lastCommandSeq", 0L },
-                        { "attendedToday", false }, { "guildMTL", 0L }, { "serverDay", today.ToString("yyyyMMdd") },
-                        { "resetAt", new DateTimeOffset(today.AddDays(1)).ToUnixTimeMilliseconds() },
-                    };
-                }
                 case "syncUserCountry":
                     return new Dictionary<string, object>
                     {

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using Crow.Guild;
 using UnityEngine;
@@ -6,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 17: the guild (GuildManager and its popups); the game's server is a stand-in, so a command ends in its error path.</summary>
+    /// <summary>Job 17: the guild (GuildManager and its popups); the game's server is a stand-in that keeps guilds in the database stand-in's tree.</summary>
     public class GuildTests
     {
         static T Field<T>(object target, string name)
@@ -15,39 +17,52 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Guild_EntryShowsTheLobbyAndAJoinEndsInTheServerErrorPath()
+        public void Guild_ACreatedGuildIsFoundAndJoinedByASecondUser()
         {
             Game.StartToTitle();
             GuildManager guild = Singleton<GuildManager>.Instance;
             // The start read the player's guild state (getMyGuild): enabled, no guild.
             Assert.True(guild.InitialStateReady);
             Assert.False(guild.State.InGuild);
+            var coins = DataManager.Instance.GetTable<User.CoinData>("CoinData");
+            coins.Charge(Chart.CostType.Gem, 6000);
+            double gems = coins.GetValue(Chart.CostType.Gem);
 
-            guild.OpenEntry();
-            Game.RunUntil(() => Game.Find<PopupGuildLobby>() != null, 10);
-            PopupGuildLobby lobby = Game.Find<PopupGuildLobby>();
-            Text empty = Field<Text>(lobby, "emptyText");
-            // searchGuilds is not on this server: the list stays empty.
-            Game.RunUntil(() => empty.text == GuildText.Get("Lobby/NoResult"), 10);
-
-            bool? joined = null;
-            string error = null;
-            // A guild id the server would not accept is refused before anything is sent.
-            guild.Join("guild-1", (ok, message) => { joined = ok; error = message; });
-            Assert.False(joined.Value);
-            Assert.Equal(GuildText.Error("INVALID_REQUEST"), error);
+            bool? done = null;
+            guild.Create("Knights", "hello", 3, (ok, message) => done = ok);
+            Game.RunUntil(() => done.HasValue, 10);
+            Assert.True(done.Value);
+            Assert.True(guild.State.IsMaster);
+            Assert.Equal("Knights", guild.State.Guild.Name);
+            // The price is charged once the server confirms the create, and the charge record is then settled.
+            Game.RunUntil(() => coins.GetValue(Chart.CostType.Gem) == gems - 5000 && GuildCreateCharge.ReservedGems == 0, 10);
             Assert.False(guild.HasUnresolvedCommand);
+            string master = FirebaseAuthManager.Instance.UserId;
 
-            joined = null;
-            guild.Join("g0123456789abcdef0123", (ok, message) => { joined = ok; error = message; });
-            Game.RunUntil(() => joined.HasValue, 10);
-            Assert.False(joined.Value);
-            Assert.Equal(GuildText.Get("Error/Connection"), error);
-            // The call may have reached the server, so the join stays pending (and kept on the device) to be settled later.
-            Assert.True(guild.HasUnresolvedCommand);
-            bool corrupt;
-            Assert.Equal("joinGuild", GuildEconomyPending.Load(FirebaseAuthManager.Instance.UserId, out corrupt).Endpoint);
-            Assert.False(guild.State.InGuild);
+            // A second player (another device, the same server): finds the guild by its name's start and joins it.
+            string database = Path.Combine(Application.persistentDataPath, "firebase-rtdb");
+            Game.NewWorld();
+            foreach (string file in Directory.GetFiles(database))
+                File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "firebase-rtdb")).FullName, Path.GetFileName(file)));
+            Crow.HotUpdate.HotUpdateEntry.Main();
+            UnityEngine.Headless.Engine.LoadScene("Title");
+            Game.RunUntil(() => Game.Find<PopupTerms>() != null);
+            Game.Find<PopupTerms>().ClickAllOk();
+            Game.RunUntil(() => Singleton<BackendManager>.Instance.IsLoadComplete);
+            guild = Singleton<GuildManager>.Instance;
+            Assert.NotEqual(master, FirebaseAuthManager.Instance.UserId);
+            GuildSearchPage page = null;
+            guild.Search("kni", null, (found, message) => page = found);
+            Game.RunUntil(() => page != null, 10);
+            Assert.Equal("Knights", Assert.Single(page.Items).Name);
+
+            done = null;
+            guild.Join(page.Items[0].GuildId, (ok, message) => done = ok);
+            Game.RunUntil(() => done.HasValue, 10);
+            Assert.True(done.Value);
+            Assert.False(guild.State.IsMaster);
+            Assert.Equal(new[] { master, FirebaseAuthManager.Instance.UserId }, guild.State.Guild.Members.Select(m => m.Uid));
+            Assert.False(guild.HasUnresolvedCommand);
         }
 
         [Fact]
