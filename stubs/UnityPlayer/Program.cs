@@ -22,6 +22,7 @@ namespace UnityPlayer
         private static float nextTap;
         /// <summary>The current tap was done and changed nothing on screen: it is repeated while its target is on screen.</summary>
         private static bool tapped;
+        private static int popupsShown;
 
         private static int Main(string[] args)
         {
@@ -117,8 +118,16 @@ namespace UnityPlayer
                 tapped = false;
                 return true;
             }
+            // A popup opens a frame or more after its tap (the game loads it in a coroutine): that tap is done too.
+            if (tapped && Popups() > popupsShown)
+            {
+                steps.Dequeue();
+                tapped = false;
+                return true;
+            }
             Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1]);
             List<object> before = Screen();
+            popupsShown = Popups();
             try
             {
                 if (method != null) method.Invoke(component, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
@@ -133,6 +142,17 @@ namespace UnityPlayer
             tapped = !(field is UnityEngine.UI.InputField) && Screen().SequenceEqual(before);
             if (!tapped) steps.Dequeue();
             return true;
+        }
+
+        /// <summary>The game's popups on screen (components derived from its Popup class).</summary>
+        private static int Popups()
+        {
+            return UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Count(b =>
+            {
+                for (Type t = b.GetType(); t != null; t = t.BaseType)
+                    if (t.Name == "Popup") return b.isActiveAndEnabled;
+                return false;
+            });
         }
 
         /// <summary>What a tap can change on screen: the active objects and the texts they show.</summary>
