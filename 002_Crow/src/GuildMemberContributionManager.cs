@@ -51,7 +51,7 @@ public sealed class GuildMemberContributionManager : Singleton<GuildMemberContri
         {
             return (null, -1);
         }
-        return FirebaseApp.DefaultInstance?.Options.ProjectId == "example-firebase-project" ?
+        return FirebaseApp.DefaultInstance?.Options.ProjectId == FirebaseEnvironment.ProjectId ?
             (FirebaseAuthManager.Instance.UserId, FirebaseUserDataManager.Instance.AccountDataGeneration) : (null, -1);
     }
 

@@ -21,6 +21,10 @@ namespace Firebase.Functions
         private const int GuildMaxMembers = 30;
         private static readonly object guildGate = new object();
         // The one level this stand-in knows: level 1, grade "1", no buffs; levelsGeneration is the hash of that table.
+        // The guild ranking's reward catalog (rank range and guild coins) and its generation.
+        private const string RankingCatalog = "9418e395de91b8961716ab4be252eb87919634e5c43608fd4aec86ed348622b7";
+        private static readonly int[][] RankingTiers =
+            { new[] { 1, 1, 2000 }, new[] { 2, 2, 1400 }, new[] { 3, 3, 1100 }, new[] { 4, 10, 800 }, new[] { 11, 25, 400 }, new[] { 26, 50, 200 }, new[] { 51, 100, 100 } };
         private static readonly string GuildLevels = Hex(SHA256.HashData(Encoding.UTF8.GetBytes("[{\"level\":1,\"grade\":\"1\",\"buffs\":[]}]")));
 
         /// <summary>The answer for one of the guild's functions, or null when the name is not one of them.</summary>
@@ -29,6 +33,7 @@ namespace Firebase.Functions
             switch (name)
             {
                 case "getMyGuild": case "searchGuilds": case "getGuildNicknameTags": case "drainGuildWallet":
+                case "getGuildRanking": case "getGuildMemberContributions":
                 case "createGuild": case "joinGuild": case "leaveGuild": case "guildMemberCommand": case "claimGuildMission":
                     break;
                 default:
@@ -198,8 +203,91 @@ namespace Firebase.Functions
                     reply["economy"] = economy;
                     return reply;
                 }
+                case "getGuildRanking":
+                {
+                    // Guilds rank by the week's boss damage (guilds/<id>/boss/<week>: damageUnits, reachedAt); a past week is
+                    // settled. Rewards need minGuilds qualifying guilds.
+                    string week = (string)request["weekId"] ?? WeekOf(DateTime.UtcNow);
+                    string serverWeek = WeekOf(DateTime.UtcNow);
+                    var rows = new List<JObject>();
+                    foreach (JProperty guild in (GuildNode(db, "guilds") as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                    {
+                        JToken boss = guild.Value["boss"]?[week];
+                        if (boss == null || (string)boss["damageUnits"] == "0") continue;
+                        rows.Add(new JObject
+                        {
+                            ["guildId"] = guild.Name, ["name"] = guild.Value["name"], ["emblem"] = guild.Value["emblem"], ["level"] = 1,
+                            ["grade"] = "1", ["memberCount"] = ((JObject)guild.Value["members"]).Count,
+                            ["damageUnits"] = boss["damageUnits"], ["reachedAt"] = boss["reachedAt"],
+                        });
+                    }
+                    rows = rows.OrderByDescending(r => System.Numerics.BigInteger.Parse((string)r["damageUnits"]))
+                        .ThenBy(r => (long)r["reachedAt"]).ToList();
+                    for (int i = 0; i < rows.Count; i++) rows[i].AddFirst(new JProperty("rank", i + 1));
+                    long start = WeekStart(week);
+                    bool completed = string.CompareOrdinal(week, serverWeek) < 0;
+                    reply["enabled"] = true;
+                    reply["serverNow"] = now;
+                    reply["serverWeek"] = serverWeek;
+                    reply["weekId"] = week;
+                    reply["startsAt"] = start;
+                    reply["endsAt"] = start + 604800000L;
+                    reply["status"] = completed ? "completed" : "open";
+                    reply["logicalServerId"] = "global";
+                    reply["catalogGeneration"] = RankingCatalog;
+                    reply["firstWeek"] = serverWeek;
+                    reply["minGuilds"] = 10;
+                    reply["totalGuilds"] = ((GuildNode(db, "guilds") as JObject)?.Count ?? 0);
+                    reply["qualifyingGuilds"] = rows.Count;
+                    reply["rewardTiers"] = JArray.FromObject(RankingTiers.Select(t => new { fromRank = t[0], toRank = t[1], guildMTL = t[2] }));
+                    reply["entries"] = new JArray(rows.Take(100));
+                    reply["ownEntry"] = rows.FirstOrDefault(r => (string)r["guildId"] == (string)user["guildId"]);
+                    reply["settlementId"] = completed ? "grs_" + Hex(SHA256.HashData(Encoding.UTF8.GetBytes(week + ":global"))) : null;
+                    reply["ownReward"] = null;
+                    return reply;
+                }
+                case "getGuildMemberContributions":
+                {
+                    // Each member's boss damage this week, highest first; rank 0 for none.
+                    string guildId = (string)user["guildId"];
+                    JObject guild = guildId == null ? null : GuildNode(db, "guilds/" + guildId) as JObject;
+                    if (guild == null) return Reply(false, "NOT_MEMBER", user, request, null);
+                    string week = WeekOf(DateTime.UtcNow);
+                    long start = WeekStart(week);
+                    var members = ((JObject)guild["members"]).Properties().Select(m => new JObject
+                    {
+                        ["nickname"] = Nickname(db, m.Name) ?? m.Name,
+                        ["damageUnits"] = (string)guild["boss"]?[week]?["members"]?[m.Name] ?? "0", ["isMe"] = m.Name == uid,
+                    }).OrderByDescending(m => System.Numerics.BigInteger.Parse((string)m["damageUnits"])).ToList();
+                    for (int i = 0; i < members.Count; i++)
+                    {
+                        bool tie = i > 0 && (string)members[i]["damageUnits"] == (string)members[i - 1]["damageUnits"];
+                        members[i].AddFirst(new JProperty("rank", (string)members[i]["damageUnits"] == "0" ? 0 : tie ? (int)members[i - 1]["rank"] : i + 1));
+                    }
+                    reply["serverNow"] = now;
+                    reply["serverWeek"] = week;
+                    reply["weekId"] = week;
+                    reply["startsAt"] = start;
+                    reply["endsAt"] = start + 604800000L;
+                    reply["guildId"] = guildId;
+                    reply["membershipEpoch"] = (long?)user["epoch"] ?? 0;
+                    reply["entries"] = new JArray(members);
+                    return reply;
+                }
             }
             return null;
+        }
+
+        /// <summary>The Monday (UTC) that starts the week of the day, yyyyMMdd.</summary>
+        private static string WeekOf(DateTime day)
+        {
+            return day.Date.AddDays(-(((int)day.DayOfWeek + 6) % 7)).ToString("yyyyMMdd");
+        }
+
+        private static long WeekStart(string week)
+        {
+            return new DateTimeOffset(DateTime.ParseExact(week, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal)).ToUnixTimeMilliseconds();
         }
 
         /// <summary>Applies one command to the user and guild rows (writes collected in writes); null when it is done, else the refusal code.</summary>
