@@ -33,7 +33,8 @@ namespace Firebase.Functions
             switch (name)
             {
                 case "getMyGuild": case "searchGuilds": case "getGuildNicknameTags": case "drainGuildWallet":
-                case "getGuildRanking": case "getGuildMemberContributions":
+                case "getGuildRanking": case "getGuildMemberContributions": case "getGuildBossState": case "recoverGuildBossBattle":
+                case "startGuildBossBattle": case "submitGuildBossBattle": case "claimGuildBossRewards":
                 case "createGuild": case "joinGuild": case "leaveGuild": case "guildMemberCommand": case "claimGuildMission":
                     break;
                 default:
@@ -119,7 +120,7 @@ namespace Firebase.Functions
                 { "lastCommandSeq", (long?)user["lastCommandSeq"] ?? 0 }, { "role", guild == null ? null : (string)user["role"] },
                 { "guild", guild == null ? null : GuildView(db, guildId, guild, (string)user["role"] != "member") },
                 { "myApplications", myApplications },
-                { "attendedToday", (string)user["attendedDay"] == day }, { "guildMTL", 0L }, { "serverDay", day },
+                { "attendedToday", (string)user["attendedDay"] == day }, { "guildMTL", ((long?)user["drainedTotal"] ?? 0) - ((long?)user["handedOver"] ?? 0) }, { "serverDay", day },
                 { "resetAt", new DateTimeOffset(today.AddDays(1)).ToUnixTimeMilliseconds() },
             };
         }
@@ -195,10 +196,12 @@ namespace Firebase.Functions
                 }
                 case "drainGuildWallet":
                 {
-                    // Guild coins are kept on the device (the local economy); the server hands over what it holds for the
-                    // user (nothing is credited here) and the mission claims and attendance it has recorded.
+                    // Guild coins are kept on the device (the local economy); the server hands over the running total of the
+                    // coins it credited (boss rewards) and the mission claims and attendance it has recorded.
                     JObject economy = user["economy"] as JObject ?? new JObject();
                     reply["drainedTotal"] = (long?)user["drainedTotal"] ?? 0;
+                    user["handedOver"] = (long?)user["drainedTotal"] ?? 0;
+                    GuildWrite(db, new Dictionary<string, JToken> { { "users/" + uid, user } });
                     reply["attendedDay"] = user["attendedDay"];
                     reply["economy"] = economy;
                     return reply;
@@ -274,8 +277,112 @@ namespace Firebase.Functions
                     reply["entries"] = new JArray(members);
                     return reply;
                 }
+                case "getGuildBossState":
+                {
+                    string guildId = (string)user["guildId"];
+                    string week = WeekOf(DateTime.UtcNow);
+                    JToken boss = guildId == null ? null : GuildNode(db, "guilds/" + guildId + "/boss/" + week);
+                    JObject catalog = BossCatalog();
+                    var rewards = new JArray();
+                    foreach (JProperty row in (user["bossWeeks"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                        rewards.Add(BossReward(db, user, row.Name));
+                    reply["enabled"] = true;
+                    reply["serverNow"] = now;
+                    reply["lastCommandSeq"] = (long?)user["lastCommandSeq"] ?? 0;
+                    reply["membershipEpoch"] = (long?)user["epoch"] ?? 0;
+                    reply["serverDay"] = DateTime.UtcNow.ToString("yyyyMMdd");
+                    reply["serverWeek"] = week;
+                    // Tickets are kept on the device (localTicket); the server counts the attempts it has started.
+                    reply["tickets"] = new JObject
+                    {
+                        ["balance"] = 0, ["attemptsToday"] = Math.Min(4, (int?)user["bossAttempts"]?[DateTime.UtcNow.ToString("yyyyMMdd")] ?? 0),
+                        ["attemptsWeek"] = Math.Min(16, (int?)user["bossAttempts"]?[week] ?? 0),
+                    };
+                    reply["wallet"] = new JObject { ["guildMTL"] = ((long?)user["drainedTotal"] ?? 0) - ((long?)user["handedOver"] ?? 0) };
+                    reply["catalog"] = catalog;
+                    reply["session"] = user["bossSession"];
+                    reply["guild"] = guildId == null ? null : new JObject
+                    {
+                        ["guildId"] = guildId, ["totalDamageUnits"] = (string)boss?["damageUnits"] ?? "0", ["clearedStage"] = (int?)boss?["clearedStage"] ?? 0,
+                    };
+                    reply["rewards"] = rewards;
+                    reply["nextCursor"] = null;
+                    return reply;
+                }
+                case "recoverGuildBossBattle":
+                {
+                    JToken session = user["bossSession"];
+                    if (session == null || (string)session["sessionId"] != (string)request["sessionId"])
+                        return Reply(false, "SESSION_NOT_FOUND", user, request, null);
+                    reply["serverNow"] = now;
+                    reply["session"] = session;
+                    return reply;
+                }
             }
             return null;
+        }
+
+        /// <summary>The boss catalog: 30 stages of the three guild bosses, each stage's HP and guild coins; thresholds add four
+        /// times a stage's HP; generation is the content hash of the rest.</summary>
+        private JObject BossCatalog()
+        {
+            var stages = new JArray();
+            long threshold = 0;
+            for (int stage = 1; stage <= 30; stage++)
+            {
+                long total = 600000L * stage;
+                threshold += 4 * total;
+                stages.Add(new JObject
+                {
+                    ["stage"] = stage, ["totalBaseHp"] = total.ToString(), ["thresholdUnits"] = threshold.ToString(), ["guildMTL"] = stage < 30 ? 80 : 130,
+                    ["bosses"] = new JArray(new[] { 201001, 201005, 201015 }.Select((enemy, i) => new JObject
+                    {
+                        ["slot"] = i + 1, ["enemyId"] = enemy, ["baseHp"] = (100000L * (i + 1) * stage).ToString(), ["attackDamage"] = 100 * stage,
+                    })),
+                });
+            }
+            long maxAttempt = 600000L * 30;
+            var catalog = new JObject
+            {
+                ["scope"] = "live-server", ["projectId"] = app.Options.ProjectId, ["schemaVersion"] = 2, ["numericPolicy"] = "guild-boss-hp-floor-v1",
+                ["maxDigits"] = 32, ["battleMs"] = 120000, ["minSubmitMs"] = 0, ["sessionTtlMs"] = 150000, ["dailyTickets"] = 2, ["ticketCap"] = 4,
+                ["maxDayAttempts"] = 4, ["maxWeekAttempts"] = 16, ["mapResource"] = "Map_GuildStage", ["stages"] = stages,
+                ["sourcePreviewGeneration"] = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(stages.ToString(Formatting.None)))),
+                ["maxAttemptDamage"] = maxAttempt.ToString(), ["maxDayDamage"] = (maxAttempt * 4).ToString(), ["maxWeekDamage"] = (maxAttempt * 16).ToString(),
+                ["maxWeekReward"] = 2450,
+            };
+            catalog["generation"] = ContentHash(catalog);
+            return catalog;
+        }
+
+        /// <summary>SHA-256 of the JSON with keys in ordinal order at every depth.</summary>
+        private static string ContentHash(JToken value)
+        {
+            return Hex(SHA256.HashData(Encoding.UTF8.GetBytes(Canonical(value).ToString(Formatting.None))));
+        }
+
+        private static JToken Canonical(JToken value)
+        {
+            if (value is JObject o) return new JObject(o.Properties().OrderBy(p => p.Name, StringComparer.Ordinal).Select(p => new JProperty(p.Name, Canonical(p.Value))));
+            return value is JArray a ? new JArray(a.Select(Canonical)) : value.DeepClone();
+        }
+
+        /// <summary>The user's boss reward right for a week: the stages its guild cleared since the user's first submit.</summary>
+        private JObject BossReward(FirebaseDatabase db, JObject user, string week)
+        {
+            JToken row = user["bossWeeks"][week];
+            int cleared = (int?)GuildNode(db, "guilds/" + (string)row["guildId"] + "/boss/" + week + "/clearedStage") ?? (int?)row["clearedStage"] ?? 0;
+            int from = (int?)row["fromStage"] ?? 0, earned = 0;
+            for (int stage = from + 1; stage <= cleared; stage++) earned |= 1 << (stage - 1);
+            int claimed = (int?)row["claimedMask"] ?? 0;
+            long claimable = 0;
+            for (int stage = 1; stage <= 30; stage++)
+                if ((earned & ~claimed & (1 << (stage - 1))) != 0) claimable += stage < 30 ? 80 : 130;
+            return new JObject
+            {
+                ["weekId"] = week, ["catalogGeneration"] = (string)row["catalogGeneration"], ["earnedMask"] = earned, ["claimedMask"] = claimed,
+                ["claimableGuildMTL"] = claimable,
+            };
         }
 
         /// <summary>The Monday (UTC) that starts the week of the day, yyyyMMdd.</summary>
@@ -389,6 +496,96 @@ namespace Firebase.Functions
                     user["economy"] = economy;
                     return null;
                 }
+                case "startGuildBossBattle":
+                {
+                    if (guild == null) return "NOT_MEMBER";
+                    string week = WeekOf(DateTime.UtcNow);
+                    JObject catalog = BossCatalog();
+                    if ((string)request["weekId"] != week || (string)request["catalogGeneration"] != (string)catalog["generation"]) return "CATALOG_CHANGED";
+                    JToken session = user["bossSession"];
+                    if (session != null && (string)session["state"] == "started" && now < (long)session["expiresAt"]) return "SESSION_ACTIVE";
+                    int stage = Math.Min(30, ((int?)guild["boss"]?[week]?["clearedStage"] ?? 0) + 1);
+                    var attempts = user["bossAttempts"] as JObject ?? new JObject();
+                    if (((int?)attempts[day] ?? 0) >= 4 || ((int?)attempts[week] ?? 0) >= 16) return "ATTEMPT_LIMIT";
+                    user["bossAttempts"] = new JObject { [day] = ((int?)attempts[day] ?? 0) + 1, [week] = ((int?)attempts[week] ?? 0) + 1 };
+                    var start = new JObject
+                    {
+                        ["contractVersion"] = 1, ["commandId"] = request["commandId"], ["commandSeq"] = request["commandSeq"],
+                        ["expectedMembershipEpoch"] = request["expectedMembershipEpoch"], ["weekId"] = week, ["catalogGeneration"] = catalog["generation"],
+                    };
+                    if (request["localTicket"] != null) start["localTicket"] = request["localTicket"];
+                    var created = new JObject
+                    {
+                        ["sessionId"] = "gbs_" + Guid.NewGuid().ToString("N"), ["weekId"] = week, ["guildId"] = guildId, ["catalogGeneration"] = catalog["generation"],
+                        ["membershipEpoch"] = user["epoch"], ["startedAt"] = now, ["battleEndsAt"] = now + 120000, ["expiresAt"] = now + 150000,
+                        ["submitNotBefore"] = now, ["state"] = "started", ["stage"] = catalog["stages"][stage - 1], ["startCommand"] = start,
+                    };
+                    created["sourceSnapshotHash"] = ContentHash(created);
+                    user["bossSession"] = created;
+                    extra["serverNow"] = now;
+                    extra["session"] = created;
+                    return null;
+                }
+                case "submitGuildBossBattle":
+                {
+                    JObject session = user["bossSession"] as JObject;
+                    if (session == null || (string)session["sessionId"] != (string)request["sessionId"]) return "SESSION_NOT_FOUND";
+                    if ((string)session["state"] != "started" || now >= (long)session["expiresAt"]) return "SESSION_EXPIRED";
+                    string week = (string)session["weekId"];
+                    var damage = System.Numerics.BigInteger.Parse((string)request["damageUnits"]);
+                    // The guild's week total and each member's share; the cleared stage is the last threshold reached.
+                    string bossPath = "guilds/" + (string)session["guildId"] + "/boss/" + week;
+                    JObject boss = GuildNode(db, bossPath) as JObject ?? new JObject { ["damageUnits"] = "0", ["clearedStage"] = 0 };
+                    JObject weeks = user["bossWeeks"] as JObject ?? new JObject();
+                    if (weeks[week] == null)
+                        weeks[week] = new JObject { ["guildId"] = session["guildId"], ["fromStage"] = boss["clearedStage"], ["catalogGeneration"] = session["catalogGeneration"], ["claimedMask"] = 0 };
+                    var total = System.Numerics.BigInteger.Parse((string)boss["damageUnits"]) + damage;
+                    boss["damageUnits"] = total.ToString();
+                    boss["reachedAt"] = now;
+                    boss["members"] = boss["members"] as JObject ?? new JObject();
+                    boss["members"][uid] = (System.Numerics.BigInteger.Parse((string)boss["members"][uid] ?? "0") + damage).ToString();
+                    int cleared = 0;
+                    foreach (JToken stage in BossCatalog()["stages"])
+                        if (total >= System.Numerics.BigInteger.Parse((string)stage["thresholdUnits"])) cleared = (int)stage["stage"];
+                    boss["clearedStage"] = cleared;
+                    weeks[week]["clearedStage"] = cleared;
+                    user["bossWeeks"] = weeks;
+                    session["state"] = "submitted";
+                    extra["serverNow"] = now;
+                    extra["sessionId"] = session["sessionId"];
+                    extra["weekId"] = week;
+                    extra["catalogGeneration"] = session["catalogGeneration"];
+                    extra["damageUnits"] = request["damageUnits"];
+                    extra["totalDamageUnits"] = boss["damageUnits"];
+                    extra["clearedStage"] = cleared;
+                    extra["session"] = session;
+                    GuildWrite(db, new Dictionary<string, JToken> { { bossPath, boss } });
+                    extra["earnedMask"] = BossReward(db, user, week)["earnedMask"];
+                    return null;
+                }
+                case "claimGuildBossRewards":
+                {
+                    string week = (string)request["weekId"];
+                    if (user["bossWeeks"]?[week] == null) return "NO_REWARD";
+                    JObject right = BossReward(db, user, week);
+                    int mask = (int)request["stageMask"] & (int)right["earnedMask"] & ~(int)right["claimedMask"];
+                    long credited = 0;
+                    for (int stage = 1; stage <= 30; stage++)
+                        if ((mask & (1 << (stage - 1))) != 0) credited += stage < 30 ? 80 : 130;
+                    // The guild coins go to the user's server wallet, which the next drain hands over to the device.
+                    user["bossWeeks"][week]["claimedMask"] = (int)right["claimedMask"] | mask;
+                    user["drainedTotal"] = ((long?)user["drainedTotal"] ?? 0) + credited;
+                    extra["serverNow"] = now;
+                    extra["weekId"] = week;
+                    extra["catalogGeneration"] = right["catalogGeneration"];
+                    extra["earnedMask"] = right["earnedMask"];
+                    extra["claimedMask"] = (int)right["claimedMask"] | mask;
+                    extra["creditedGuildMTL"] = credited;
+                    extra["guildMTL"] = ((long?)user["drainedTotal"] ?? 0) - ((long?)user["handedOver"] ?? 0);
+                    extra["membershipVersion"] = (long?)user["version"] ?? 0;
+                    extra["mailIds"] = new JArray();
+                    return null;
+                }
                 default:
                 {
                     // The officers' commands on another member or application, and the settings.
@@ -474,7 +671,17 @@ namespace Firebase.Functions
         private static JToken GuildNode(FirebaseDatabase db, string path)
         {
             string full = path.StartsWith("../") ? path.Substring(3) : GuildRoot + "/" + path;
-            lock (db.Gate) return db.Read(full.Split('/'))?.DeepClone();
+            lock (db.Gate) return Arrays(db.Read(full.Split('/'))?.DeepClone());
+        }
+
+        /// <summary>The tree keeps arrays as children keyed 0..n-1: they read back as arrays, as they were written.</summary>
+        private static JToken Arrays(JToken node)
+        {
+            if (!(node is JObject children)) return node;
+            foreach (JProperty child in children.Properties().ToList()) child.Value = Arrays(child.Value);
+            List<JProperty> items = children.Properties().ToList();
+            bool array = items.Count > 0 && items.Select((p, i) => p.Name == i.ToString()).All(b => b);
+            return array ? new JArray(items.Select(p => p.Value)) : node;
         }
 
         private static void GuildWrite(FirebaseDatabase db, Dictionary<string, JToken> writes)
