@@ -13,18 +13,19 @@ namespace Firebase.Functions
     public sealed partial class HttpsCallableReference
     {
         // Guilds are plain data in the database stand-in's tree: guildServer/guilds/<guildId> (name, intro, notice, emblem,
-        // joinType, masterUid, revision, members/<uid>, applications/<applicationId>) and guildServer/users/<uid> (guildId,
-        // role, epoch, version, lastCommandSeq, the last command's reply, the owed create charge, applications, economy).
+        // joinType, masterUid, revision, members/<uid>, applications/<applicationId>, boss/<week>) and guildServer/users/<uid>
+        // (guildId, role, epoch, version, lastCommandSeq, the last command's reply, the owed create charge, applications,
+        // economy, boss session, attempts and reward rights, the guild coins credited and handed over).
         private const string GuildRoot = "guildServer";
         // This server keeps one storage; its name is the storage generation every answer carries.
         private const string GuildStorage = "rtdb1";
         private const int GuildMaxMembers = 30;
         private static readonly object guildGate = new object();
-        // The one level this stand-in knows: level 1, grade "1", no buffs; levelsGeneration is the hash of that table.
         // The guild ranking's reward catalog (rank range and guild coins) and its generation.
         private const string RankingCatalog = "9418e395de91b8961716ab4be252eb87919634e5c43608fd4aec86ed348622b7";
         private static readonly int[][] RankingTiers =
             { new[] { 1, 1, 2000 }, new[] { 2, 2, 1400 }, new[] { 3, 3, 1100 }, new[] { 4, 10, 800 }, new[] { 11, 25, 400 }, new[] { 26, 50, 200 }, new[] { 51, 100, 100 } };
+        // The one level this stand-in knows: level 1, grade "1", no buffs; levelsGeneration is the hash of that table.
         private static readonly string GuildLevels = Hex(SHA256.HashData(Encoding.UTF8.GetBytes("[{\"level\":1,\"grade\":\"1\",\"buffs\":[]}]")));
 
         /// <summary>The answer for one of the guild's functions, or null when the name is not one of them.</summary>
