@@ -198,17 +198,19 @@ namespace UnityEngine.Headless
         /// <summary>
         /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
         /// a reference is declared by the name of the component type that the referenced object carries, or by the
-        /// values of a blank component of the field's type; an array of assets (sprites) by the names of blank assets.
+        /// values of a blank component of the field's type; an array of assets (sprites) by the names of blank assets;
+        /// a [Serializable] class field by its own values, its references carried by objects inside the component.
         /// </summary>
-        private static JObject ApplyDeclaredValues(Component component, JObject values)
+        private static JObject ApplyDeclaredValues(Component component, JObject values, object target = null)
         {
             if (values == null) return null;
+            target = target ?? component;
             foreach (JProperty property in values.Properties())
             {
-                FieldInfo field = Array.Find(SerializedFields(component.GetType()), f => f.Name == property.Name);
-                if (field == null) Debug.LogWarning("[Engine] " + component.GetType().Name + ": no serialized field " + property.Name);
+                FieldInfo field = Array.Find(SerializedFields(target.GetType()), f => f.Name == property.Name);
+                if (field == null) Debug.LogWarning("[Engine] " + target.GetType().Name + ": no serialized field " + property.Name);
                 else if (property.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(field.FieldType))
-                    field.SetValue(component, BlankCarrying(component, field.Name, field.FieldType, (string)property.Value));
+                    field.SetValue(target, BlankCarrying(component, field.Name, field.FieldType, (string)property.Value));
                 else if (property.Value is JArray names && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
                 {
                     Type element = field.FieldType.GetElementType();
@@ -216,15 +218,21 @@ namespace UnityEngine.Headless
                     for (int i = 0; i < names.Count; i++)
                         array.SetValue(element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element)
                             ? BlankCarrying(component, field.Name, element, (string)names[i]) : CreateBlank(element, (string)names[i]), i);
-                    field.SetValue(component, array);
+                    field.SetValue(target, array);
                 }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
                 {
                     Component blank = NewChild(component, field.Name).AddComponent(field.FieldType);
                     FillReferences(blank, 1, own);
-                    field.SetValue(component, blank);
+                    field.SetValue(target, blank);
                 }
-                else field.SetValue(component, property.Value.ToObject(field.FieldType, JsonSerializer.Create()));
+                else if (property.Value is JObject inner && IsSerializableClass(field.FieldType))
+                {
+                    object instance = DefaultValue(field.FieldType, 0);
+                    ApplyDeclaredValues(component, inner, instance);
+                    field.SetValue(target, instance);
+                }
+                else field.SetValue(target, property.Value.ToObject(field.FieldType, JsonSerializer.Create()));
             }
             return values;
         }
