@@ -94,9 +94,6 @@ namespace Firebase.Functions
             {
                 case "getServerTime":
                     return new Dictionary<string, object> { { "now", now } };
-                case "getArenaSeasonWindow":
-                    // No arena server here: the season is reported closed.
-                    return new Dictionary<string, object> { { "available", false }, { "serverNow", now } };
             }
             string uid = FirebaseAuth.GetAuth(app).CurrentUser?.UserId;
             if (uid == null)

@@ -5,6 +5,7 @@ using Crow.Arena;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.Headless;
 using Xunit;
 
 namespace Crow.Tests
@@ -33,6 +34,49 @@ namespace Crow.Tests
                 ["skills"] = new JArray(ArenaClientDuelContent.Skill(3000)),
                 ["passives"] = new JArray(), ["starpaws"] = new JArray(),
             };
+        }
+
+        [Fact]
+        public void Arena_Explore()
+        {
+            Game.StartToMain();
+            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
+            Singleton<DataManager>.Instance.GetTable<User.MissionData>("MissionData").GuideIdx = 57;
+            Singleton<DataManager>.Instance.SaveAllData();
+            Game.SavedTable("MissionData");
+            Singleton<FirebaseFunctionsManager>.Instance.GetArenaSeasonWindow(null);
+            var root = Firebase.Database.FirebaseDatabase.DefaultInstance.RootReference;
+            JObject data = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
+            Console.WriteLine("TABLES " + string.Join(",", data.Properties().Select(p => p.Name)));
+            data["PlayerData"]["nickname"] = "Rival";
+            root.Child("users").Child("rival-1").Child("data").SetRawJsonValueAsync(data.ToString()).Wait();
+            Game.RunUntil(() => ArenaServiceAvailability.IsAvailable, 20);
+            Console.WriteLine("CanUse " + ArenaEntryPolicy.CanUseService() + " env " + ArenaEnvironment.Current);
+            var button = new GameObject("ArenaEntry").AddComponent<ArenaEntryButton>();
+            button.Click();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupArena>() != null, 10);
+            Engine.RunUntil(() => false, 15);
+            var layout = Game.Find<ArenaPopupLayout>();
+            Action<string> press = id => { Console.WriteLine("PRESS " + id + " " + layout.Get<UnityEngine.UI.Button>(id).interactable); layout.Get<UnityEngine.UI.Button>(id).onClick.Invoke(); Engine.RunUntil(() => false, 5); Dump(); };
+            Dump();
+            press("Ranking.Battle");
+            press("Candidates.0.Select");
+            try { var charts = ArenaClientChartCapture.Capture(uid, FirebaseUserDataManager.Instance.AccountDataGeneration); Console.WriteLine("CAPTURE ok");
+                JObject saved = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
+                ArenaClientActorCompiler.Compile(saved, charts, uid, "Me", "attacker", 1, new string[0]); Console.WriteLine("COMPILE ok"); } catch (Exception e) { Console.WriteLine("CAPTURE " + e); }
+            Debug.unityLogger.filterLogType = LogType.Log;
+            layout.Get<UnityEngine.UI.Button>("Candidates.Start").onClick.Invoke();
+            string last = null;
+            Engine.RunUntil(() => { var vv = Game.Find<ArenaDevView>(); string now = (vv == null ? "noview" : vv.Session.Screen + " " + vv.Session.AccountBattlePrepared + " " + vv.Session.AccountMessage) + " " + Singleton<CustomSceneManager>.Instance.CurrentScene + " arena " + (ArenaBattleScene.Instance == null ? "-" : ArenaBattleScene.Instance.InitializationFinished + "/" + ArenaBattleScene.Instance.IsReady + " " + ((UnityEngine.UI.Text)typeof(ArenaBattleScene).GetField("errorMessage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ArenaBattleScene.Instance))?.text + " " + ((UnityEngine.UI.Text)typeof(ArenaBattleScene).GetField("title", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ArenaBattleScene.Instance))?.text); if (now != last) Console.WriteLine("STATE " + now + " @" + Time.frameCount + ""); last = now; return false; }, 10);
+            Engine.RunUntil(() => false, 20);
+            Dump();
+        }
+
+        static void Dump()
+        {
+            var v = Game.Find<ArenaDevView>();
+            if (v != null) Console.WriteLine("NOTICE " + typeof(ArenaDevView).GetField("notice", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(v) + " screen " + v.Session?.Screen + " prepared " + v.Session?.AccountBattlePrepared);
+            Console.WriteLine("SCENE " + Singleton<CustomSceneManager>.Instance.CurrentScene + " TEXTS " + string.Join(" | ", UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Select(t => t.text).Where(t => t.StartsWith("Arena") || t.Contains("Rival") || t.Contains("Scene"))));
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace Crow.Tests
     /// </summary>
     public class SkillTests
     {
-        const int First = 101, Second = 102;   // shipped skills: 101 is the new player's, with a limit-1 row and a potential row
+        const int First = 3000, Second = 2000;   // shipped skills: 3000 is the new player's, with a limit-1 row and a potential row
 
         static DataManager Data => Singleton<DataManager>.Instance;
         static User.SkillData Skills => Data.GetTable<User.SkillData>("SkillData");

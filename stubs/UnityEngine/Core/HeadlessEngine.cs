@@ -129,6 +129,9 @@ namespace UnityEngine.Headless
         public static void RunFrame()
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
+            // As in Unity, the thread that runs the frames carries the main thread's context.
+            if (!(SynchronizationContext.Current is UnitySynchronizationContext))
+                SynchronizationContext.SetSynchronizationContext(new UnitySynchronizationContext());
             Time.BeginFrame();
             Input.Poll();
             for (int n = posted.Count; n > 0 && posted.TryDequeue(out Action action); n--)

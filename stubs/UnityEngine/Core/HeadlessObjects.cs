@@ -216,6 +216,27 @@ namespace UnityEngine.Headless
                         array.SetValue(BlankCarrying(component, field.Name, field.FieldType.GetElementType(), (string)names[i]), i);
                     field.SetValue(component, array);
                 }
+                else if (property.Value is JArray rows && field.FieldType.IsArray && IsSerializableClass(field.FieldType.GetElementType())
+                    && Array.Exists(SerializedFields(field.FieldType.GetElementType()), f => typeof(Object).IsAssignableFrom(f.FieldType)))
+                {
+                    // Rows of a [Serializable] class holding references (a layout's pages and bindings): each reference is
+                    // declared by component type names as below, on objects named by the row's id.
+                    Type rowType = field.FieldType.GetElementType();
+                    Array array = Array.CreateInstance(rowType, rows.Count);
+                    for (int i = 0; i < rows.Count; i++)
+                    {
+                        object row = NewInstance(rowType);
+                        foreach (JProperty cell in ((JObject)rows[i]).Properties())
+                        {
+                            FieldInfo f = Array.Find(SerializedFields(rowType), x => x.Name == cell.Name);
+                            f.SetValue(row, cell.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType)
+                                ? BlankCarrying(component, (string)rows[i]["id"] ?? f.Name, f.FieldType, (string)cell.Value)
+                                : cell.Value.ToObject(f.FieldType, JsonSerializer.Create()));
+                        }
+                        array.SetValue(row, i);
+                    }
+                    field.SetValue(component, array);
+                }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
                 {
                     Component blank = NewChild(component, field.Name).AddComponent(field.FieldType);
@@ -238,6 +259,13 @@ namespace UnityEngine.Headless
             Component carried = owner, result = null;
             foreach (string typeName in typeNames.Split('/'))
             {
+                if (typeName == nameof(RectTransform))
+                {
+                    // A plain object: its RectTransform is the reference.
+                    carried = NewChild(carried, name).transform;
+                    if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
+                    continue;
+                }
                 Type type = FindBehaviourType(typeName);
                 if (type == null)
                 {
@@ -250,7 +278,8 @@ namespace UnityEngine.Headless
                 FillReferences(carried, 1);
                 if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
             }
-            return fieldType == typeof(GameObject) ? carried.gameObject : (Object)result;
+            return fieldType == typeof(GameObject) ? carried.gameObject
+                : result == null && typeof(Transform).IsAssignableFrom(fieldType) ? carried.transform : (Object)result;
         }
 
         private static GameObject NewChild(Component owner, string name)
