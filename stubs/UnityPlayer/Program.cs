@@ -102,6 +102,13 @@ namespace UnityPlayer
             MethodInfo method = component == null ? null : Array.Find(component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
                 m => m.Name == member && m.GetParameters().Length == (arg == null ? 0 : 1));
             object field = null;
+            int dot = path.IndexOf('.');
+            if (component == null && dot < typeName.Length && Shown(path.Substring(0, dot), 1) is MonoBehaviour owner)
+            {
+                // Type.Some.Name: the button on the object of that name inside the component's (a layout's bound buttons).
+                component = owner;
+                field = Array.Find(owner.GetComponentsInChildren<UnityEngine.UI.Button>(true), b => b.name == path.Substring(dot + 1));
+            }
             for (Type t = component?.GetType(); method == null && field == null && t != null; t = t.BaseType)
                 field = t.GetField(member, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(component);
             if (component != null && method == null && !(field is UnityEngine.UI.Selectable))

@@ -259,6 +259,13 @@ namespace UnityEngine.Headless
             Component carried = owner, result = null;
             foreach (string typeName in typeNames.Split('/'))
             {
+                // A path may start at the object of another reference field declared before it ("anchor/Type": inside it).
+                FieldInfo start = ReferenceEquals(carried, owner) ? Array.Find(SerializedFields(owner.GetType()), f => f.Name == typeName) : null;
+                if (start != null && start.GetValue(owner) is Component startAt)
+                {
+                    carried = startAt;
+                    continue;
+                }
                 if (typeName == nameof(RectTransform))
                 {
                     // A plain object: its RectTransform is the reference.
