@@ -239,7 +239,7 @@ namespace UnityEngine.Headless
                         }
                         array.SetValue(row, i);
                     }
-                    field.SetValue(component, array);
+                    field.SetValue(target, array);
                 }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
                 {
