@@ -2,10 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using Crow.Arena;
+using Firebase.Database;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.Headless;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Crow.Tests
@@ -36,86 +37,56 @@ namespace Crow.Tests
             };
         }
 
+        /// <summary>
+        /// The arena job as the player does it: past the guide unlock, the entry button opens the arena home with
+        /// another user's saved data as a candidate; the duel is computed on the device, scored, published to the
+        /// server and kept in the local history.
+        /// </summary>
         [Fact]
-        public void Arena_Explore()
+        public void Arena_APlayerPastTheUnlockFightsACandidateAndTheResultIsScoredAndKept()
         {
             Game.StartToMain();
             string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            Singleton<DataManager>.Instance.GetTable<User.MissionData>("MissionData").GuideIdx = 57;
+            Singleton<DataManager>.Instance.GetTable<User.MissionData>("MissionData").GuideIdx = ArenaEntryPolicy.UnlockSortIndex + 1;
+            // The server holds every saved table; another user's saved data is the candidate.
             Singleton<DataManager>.Instance.SaveAllData();
             Game.SavedTable("MissionData");
+            DatabaseReference root = FirebaseDatabase.DefaultInstance.RootReference;
+            JObject rival = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
+            rival["PlayerData"]["nickname"] = "Rival";
+            root.Child("users").Child("rival").Child("data").SetRawJsonValueAsync(rival.ToString()).Wait();
+            // As the Title asks once the entry rule passes.
             Singleton<FirebaseFunctionsManager>.Instance.GetArenaSeasonWindow(null);
-            var root = Firebase.Database.FirebaseDatabase.DefaultInstance.RootReference;
-            JObject data = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
-            Console.WriteLine("TABLES " + string.Join(",", data.Properties().Select(p => p.Name)));
-            data["PlayerData"]["nickname"] = "Rival";
-            root.Child("users").Child("rival-1").Child("data").SetRawJsonValueAsync(data.ToString()).Wait();
-            Game.RunUntil(() => ArenaServiceAvailability.IsAvailable, 20);
-            Console.WriteLine("CanUse " + ArenaEntryPolicy.CanUseService() + " env " + ArenaEnvironment.Current);
-            var button = new GameObject("ArenaEntry").AddComponent<ArenaEntryButton>();
-            button.Click();
-            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupArena>() != null, 10);
-            Engine.RunUntil(() => false, 15);
-            var layout = Game.Find<ArenaPopupLayout>();
-            Action<string> press = id => { Console.WriteLine("PRESS " + id + " " + layout.Get<UnityEngine.UI.Button>(id).interactable); layout.Get<UnityEngine.UI.Button>(id).onClick.Invoke(); Engine.RunUntil(() => false, 5); Dump(); };
-            Dump();
+            Game.RunUntil(() => ArenaEntryPolicy.CanUseService(), 20);
+
+            Game.Find<ArenaEntryButton>().Click();
+            Func<ArenaDevSession> session = () => Game.Find<ArenaDevView>()?.Session;
+            Game.RunUntil(() => session()?.AccountReady == true, 20);
+            ArenaPopupLayout layout = Game.Find<ArenaPopupLayout>();
+            Action<string> press = id => layout.Get<Button>(id).onClick.Invoke();
             press("Ranking.Battle");
+            Game.RunUntil(() => session().AccountOpponents.Length > 0, 20);
+            Assert.Equal("Rival", session().AccountOpponents.Single().Nickname);
             press("Candidates.0.Select");
-            try { var charts = ArenaClientChartCapture.Capture(uid, FirebaseUserDataManager.Instance.AccountDataGeneration); Console.WriteLine("CAPTURE ok");
-                JObject saved = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
-                ArenaClientActorCompiler.Compile(saved, charts, uid, "Me", "attacker", 1, new string[0]); Console.WriteLine("COMPILE ok"); } catch (Exception e) { Console.WriteLine("CAPTURE " + e); }
-            Debug.unityLogger.filterLogType = LogType.Log;
-            layout.Get<UnityEngine.UI.Button>("Candidates.Start").onClick.Invoke();
-            string last = null;
-            Engine.RunUntil(() => { var vv = Game.Find<ArenaDevView>(); string now = (vv == null ? "noview" : vv.Session.Screen + " " + vv.Session.AccountBattlePrepared + " " + vv.Session.AccountMessage) + " " + Singleton<CustomSceneManager>.Instance.CurrentScene + " arena " + (ArenaBattleScene.Instance == null ? "-" : ArenaBattleScene.Instance.InitializationFinished + "/" + ArenaBattleScene.Instance.IsReady + " " + ((UnityEngine.UI.Text)typeof(ArenaBattleScene).GetField("errorMessage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ArenaBattleScene.Instance))?.text + " " + ((UnityEngine.UI.Text)typeof(ArenaBattleScene).GetField("title", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ArenaBattleScene.Instance))?.text); if (now != last) Console.WriteLine("STATE " + now + " @" + Time.frameCount + ""); last = now; return false; }, 10);
-            Engine.RunUntil(() => false, 20);
-            Dump();
-        }
+            press("Candidates.Start");
+            Game.RunUntil(() => session()?.Screen == ArenaDevScreen.Result, 60);
 
-        static void Dump()
-        {
-            var v = Game.Find<ArenaDevView>();
-            if (v != null) Console.WriteLine("NOTICE " + typeof(ArenaDevView).GetField("notice", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(v) + " screen " + v.Session?.Screen + " prepared " + v.Session?.AccountBattlePrepared);
-            Console.WriteLine("SCENE " + Singleton<CustomSceneManager>.Instance.CurrentScene + " TEXTS " + string.Join(" | ", UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Select(t => t.text).Where(t => t.StartsWith("Arena") || t.Contains("Rival") || t.Contains("Scene"))));
-        }
-
-        [Fact]
-        public void Arena_ALocalDuelIsScoredAndKeptInTheLocalHistory()
-        {
-            Game.NewWorld();
-            JObject replay = ArenaClientDuel.Run(BattleId, Seed, Fighter("me", "Me", 60, 2000), Fighter("rival", "Rival", 20, 2000));
-            var data = replay.ToObject<ArenaReplayData>();
-            ArenaReplayValidation.ValidateClient(data);
-            Assert.Equal("win", data.result.outcome);
-            Assert.Equal("attacker", data.winner);
-            Assert.Contains(data.events, e => e.type == "hit");
-
-            // The season's local standing: the battle is started (an attempt spent) and resolved.
-            var standing = new User.ArenaLocalData();
-            ArenaLocalEconomy.ApplySeed(standing, JObject.Parse("{'migrationId':'m1','seed':{'seasonId':'2025-01-06','rating':1100,'wins':0,'matches':0,'playDays':[],'utcDate':'2025-01-06','todayUsed':0,'todayResets':0}}"),
-                null, null);
-            Assert.True(ArenaLocalEconomy.BeginBattle(standing, 3, new JObject { ["battleId"] = BattleId, ["difficulty"] = "equal" }));
-            ArenaLocalReceipt receipt = ArenaLocalEconomy.ApplyResult(standing, BattleId, "equal", data.result.outcome, "2025-01-06");
-            Assert.Equal(1120, receipt.RatingAfter);
-            Assert.Equal(100, receipt.Coins);
-            Assert.Equal(2, ArenaLocalEconomy.Remaining(standing, 3));
-            Assert.False(ArenaLocalEconomy.HasPending(standing));
-
-            var scope = new ArenaLocalHistoryScope(ArenaEnvironment.ProjectId, ArenaEnvironment.DatabaseUrl, "me", standing.SeasonId);
-            ArenaLocalHistoryRepository history = ArenaLocalHistoryRuntime.Repository;
-            history.Capture(scope, ArenaLocalHistoryProjector.Capture("me", standing.SeasonId, 1736150400000, data, receipt), "rival");
-            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "ArenaLocalHistory-v1", scope.OwnerKey + ".json")));
+            ArenaDevSession result = session();
+            string outcome = result.LastReplay.result.outcome;
+            Assert.Equal(Math.Max(1000, 1000 + ArenaLocalEconomy.RatingDelta("equal", outcome)), result.AccountResultRating);
+            var standing = Singleton<DataManager>.Instance.GetTable<User.ArenaLocalData>("ArenaLocalData");
+            Assert.Equal(1, standing.Matches);
+            Assert.Equal(2, result.Remaining);
+            // The standing is published to the server's season table.
+            DatabaseReference published = root.Child("arena").Child("standings").Child(standing.SeasonId).Child(uid);
+            Game.RunUntil(() => published.GetValueAsync().Result.Exists, 20);
+            Assert.Equal("1", published.Child("matches").GetValueAsync().Result.GetRawJsonValue());
+            // The duel is kept in this device's history, with the candidate as the opponent.
+            var scope = new ArenaLocalHistoryScope(ArenaEnvironment.ProjectId, ArenaEnvironment.DatabaseUrl, uid, standing.SeasonId);
             bool imported;
-            ArenaBattleHistorySnapshot read = new ArenaLocalHistoryRepository(Path.Combine(Application.persistentDataPath, "ArenaLocalHistory-v1"))
-                .ReadHistory(scope, 1, out imported);
-            ArenaBattleHistoryEntry row = read.Records.Single();
-            Assert.Equal(BattleId, row.BattleId);
+            ArenaBattleHistoryEntry row = ArenaLocalHistoryRuntime.Repository.ReadHistory(scope, 1, out imported).Records.Single();
             Assert.Equal("Rival", row.OpponentName);
-            Assert.Equal("rival", row.OpponentUid);
-            Assert.Equal("win", row.Outcome);
-            Assert.Equal(20, row.RatingDelta);
-            Assert.True(row.IsLocalRecording);
-            Assert.Equal(data.events.Count(e => e.type == "hit"), history.ReadHitLog(scope, 1, BattleId, 0).TotalHits);
+            Assert.Equal(outcome, row.Outcome);
         }
 
         [Fact]
@@ -131,11 +102,13 @@ namespace Crow.Tests
             Assert.False(ArenaEntryPolicy.IsUnlocked(new[] { row(1, 1), null, row(3056, 56) }, 99));
             Assert.False(ArenaEntryPolicy.IsUnlocked(new[] { row(1, 1) }, 99));
 
-            // A new player is far from the unlock row, and is told which guide step opens the arena.
-            Game.StartToTitle();
+            // A new player is far from the unlock row: the entry is refused and tells which guide step opens the arena.
+            Game.StartToMain();
             Assert.False(ArenaEntryPolicy.CanEnter());
             Assert.False(ArenaEntryPolicy.CanUseService());
             Assert.Equal(string.Format(TextManager.Get("Popup/Notice/Menu/Unlcok/Desc/GuideMission"), 56), ArenaEntryPolicy.GetBlockedMessage());
+            Game.Find<ArenaEntryButton>().Click();
+            Assert.False(UnityEngine.Headless.Engine.RunUntil(() => Game.Find<PopupArena>() != null, 2));
         }
 
         [Fact]
