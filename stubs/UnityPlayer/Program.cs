@@ -22,6 +22,7 @@ namespace UnityPlayer
         private static float nextTap;
         /// <summary>The current tap was done and changed nothing on screen: it is repeated while its target is on screen.</summary>
         private static bool tapped;
+        private static List<MonoBehaviour> popupsBeforeTap;
 
         private static int Main(string[] args)
         {
@@ -124,8 +125,16 @@ namespace UnityPlayer
                 tapped = false;
                 return true;
             }
+            // A tap that opens a popup (which loads over the next frames) is done once a new popup shows.
+            if (tapped && OpenPopups().Exists(p => !popupsBeforeTap.Contains(p)))
+            {
+                tapped = false;
+                steps.Dequeue();
+                return true;
+            }
             Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1]);
             List<object> before = Screen();
+            popupsBeforeTap = OpenPopups();
             try
             {
                 if (method != null) method.Invoke(component, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
@@ -140,6 +149,17 @@ namespace UnityPlayer
             tapped = !(field is UnityEngine.UI.InputField) && Screen().SequenceEqual(before);
             if (!tapped) steps.Dequeue();
             return true;
+        }
+
+        /// <summary>The popups on screen (the game's components derived from its Popup class).</summary>
+        private static List<MonoBehaviour> OpenPopups()
+        {
+            return new List<MonoBehaviour>(Array.FindAll(UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None), b =>
+            {
+                for (Type t = b.GetType(); t != null; t = t.BaseType)
+                    if (t.Name == "Popup") return b.isActiveAndEnabled;
+                return false;
+            }));
         }
 
         /// <summary>What a tap can change on screen: the active objects and the texts they show.</summary>
