@@ -16,6 +16,10 @@ namespace Firebase.Functions
         private static readonly string[] ArenaSavedTables =
             "GrwothData GrowthLevelData TreasureData JobData GrowthHighData WeaponData CoreData RingData AvatarData CostumeData ArtifactData KnightPartsData SkillData FlameData PeriodicData PlayerData StageData MissionData".Split(' ');
 
+        /// <summary>The tables a side cannot be compiled without (the others default when absent).</summary>
+        private static readonly string[] ArenaRequiredTables =
+            "GrwothData GrowthLevelData JobData WeaponData CoreData AvatarData SkillData PeriodicData PlayerData StageData MissionData".Split(' ');
+
         /// <summary>The answer for one of the arena's functions, or null when the name is not one of them.</summary>
         private Dictionary<string, object> AnswerArena(string uid, JObject request, long now)
         {
@@ -146,14 +150,14 @@ namespace Firebase.Functions
             };
         }
 
-        /// <summary>Up to three other users with saved player data, ranked against this user's power.</summary>
+        /// <summary>Up to three other users whose saved tables make a side, ranked against this user's power.</summary>
         private JObject ArenaSlate(string uid, string seasonId, long now, DatabaseReference arena)
         {
             JObject users = ArenaRead(FirebaseDatabase.GetInstance(app).RootReference.Child("users")) ?? new JObject();
             double own = (double?)users[uid]?["data"]?["PlayerData"]?["BattleScore"] ?? 0;
             JObject standings = ArenaRead(arena.Child("standings").Child(seasonId)) ?? new JObject();
             var candidates = new JArray();
-            foreach (JProperty user in users.Properties().Where(u => u.Name != uid && u.Value["data"]?["PlayerData"] is JObject).Take(3))
+            foreach (JProperty user in users.Properties().Where(u => u.Name != uid && ArenaRequiredTables.All(t => u.Value["data"]?[t] is JObject)).Take(3))
             {
                 double power = (double?)user.Value["data"]["PlayerData"]["BattleScore"] ?? 0;
                 double rating = (double?)standings[user.Name]?["rating"] ?? 0;
@@ -177,6 +181,5 @@ namespace Firebase.Functions
                 };
             }
         }
-
     }
 }

@@ -1,11 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using Crow.Arena;
 using Firebase.Database;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
