@@ -106,6 +106,14 @@ namespace UnityPlayer
                 int hash = typeName.IndexOf('#');
                 target = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), hash < 0 ? 1 : int.Parse(typeName.Substring(hash + 1), CultureInfo.InvariantCulture));
             }
+            // Type.Some.Name: the Button on the object of that name inside the component's (a layout's bound buttons).
+            string rest = target == null ? null : string.Join(".", path, member + 1, path.Length - member - 1);
+            UnityEngine.UI.Button named = rest == null ? null : Array.Find(((Component)target).GetComponentsInChildren<UnityEngine.UI.Button>(true), x => x.name == rest);
+            if (named != null)
+            {
+                target = named;
+                member = path.Length - 1;
+            }
             MethodInfo method = null;
             for (member++; target != null && method == null && member < path.Length; member++)
             {
