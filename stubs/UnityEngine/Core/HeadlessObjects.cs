@@ -199,7 +199,9 @@ namespace UnityEngine.Headless
         /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
         /// a reference is declared by the name of the component type that the referenced object carries, or by the
         /// values of a blank component of the field's type; an array of assets (sprites) by the names of blank assets;
-        /// a [Serializable] class field by its own values, its references carried by objects inside the component.
+        /// a [Serializable] class field by its own values, its references carried by objects inside the component;
+        /// a Transform of an array by its local position [x, y, z]; a key "/name" is a child object of that name
+        /// carrying the components listed ("Canvas,SafeArea"), one that the code finds by name; "/" the component's own object.
         /// </summary>
         private static JObject ApplyDeclaredValues(Component component, JObject values, object target = null)
         {
@@ -208,7 +210,13 @@ namespace UnityEngine.Headless
             foreach (JProperty property in values.Properties())
             {
                 FieldInfo field = Array.Find(SerializedFields(target.GetType()), f => f.Name == property.Name);
-                if (field == null) Debug.LogWarning("[Engine] " + target.GetType().Name + ": no serialized field " + property.Name);
+                if (field == null && property.Name.StartsWith("/", StringComparison.Ordinal) && ReferenceEquals(target, component))
+                {
+                    GameObject child = property.Name == "/" ? component.gameObject : NewChild(component, property.Name.Substring(1));
+                    foreach (string typeName in ((string)property.Value).Split(','))
+                        child.AddComponent(FindBehaviourType(typeName) ?? StubsAssembly.GetType("UnityEngine." + typeName, true));
+                }
+                else if (field == null) Debug.LogWarning("[Engine] " + target.GetType().Name + ": no serialized field " + property.Name);
                 else if (property.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(field.FieldType))
                     field.SetValue(target, BlankCarrying(component, field.Name, field.FieldType, (string)property.Value));
                 else if (property.Value is JArray names && field.FieldType.IsArray && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
@@ -216,7 +224,8 @@ namespace UnityEngine.Headless
                     Type element = field.FieldType.GetElementType();
                     Array array = Array.CreateInstance(element, names.Count);
                     for (int i = 0; i < names.Count; i++)
-                        array.SetValue(element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element)
+                        array.SetValue(names[i] is JArray at && element == typeof(Transform) ? Placed(component, field.Name, at)
+                            : element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element)
                             ? BlankCarrying(component, field.Name, element, (string)names[i]) : CreateBlank(element, (string)names[i]), i);
                     field.SetValue(target, array);
                 }
@@ -274,6 +283,14 @@ namespace UnityEngine.Headless
                 if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
             }
             return fieldType == typeof(GameObject) ? carried.gameObject : (Object)result;
+        }
+
+        /// <summary>A Transform declared by its local position [x, y, z] (a spawn point in a map): a new child placed there.</summary>
+        private static Transform Placed(Component owner, string name, JArray at)
+        {
+            Transform point = NewChild(owner, name).transform;
+            point.localPosition = new Vector3((float)at[0], (float)at[1], (float)at[2]);
+            return point;
         }
 
         private static GameObject NewChild(Component owner, string name)
