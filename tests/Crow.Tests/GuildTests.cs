@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Crow.Guild;
+using Firebase.Database;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -63,6 +65,41 @@ namespace Crow.Tests
             Assert.False(guild.State.IsMaster);
             Assert.Equal(new[] { master, FirebaseAuthManager.Instance.UserId }, guild.State.Guild.Members.Select(m => m.Uid));
             Assert.False(guild.HasUnresolvedCommand);
+        }
+
+        [Fact]
+        public void Guild_ABossBattleIsFoughtSubmittedAndItsStageRewardClaimed()
+        {
+            Game.StartToMain();
+            GuildManager guild = Singleton<GuildManager>.Instance;
+            DataManager.Instance.GetTable<User.CoinData>("CoinData").Charge(Chart.CostType.Gem, 5000);
+            bool? done = null;
+            guild.Create("Knights", "hello", 3, (ok, message) => done = ok);
+            Game.RunUntil(() => done == true, 10);
+            GuildBossManager boss = Singleton<GuildBossManager>.Instance;
+            boss.Refresh();
+            Game.RunUntil(() => boss.CanStart, 20);
+            // The rest of the guild's damage this week, one unit short of stage 1's threshold.
+            string week = boss.Snapshot.ServerWeek;
+            FirebaseDatabase.DefaultInstance.RootReference.Child("guildServer").Child("guilds").Child(guild.State.Guild.GuildId).Child("boss").Child(week)
+                .SetValueAsync(new Dictionary<string, object> { ["damageUnits"] = "2399999", ["clearedStage"] = 0 }).Wait();
+
+            // The map, the three bosses and the HUD load; the battle fights by itself until it ends, and its result is submitted.
+            boss.StartBattle(message => Assert.Fail(message));
+            Assert.True(boss.InBattle);
+            Game.RunUntil(() => boss.Journal?.IsTerminal == true, 150);
+            Assert.True((bool)boss.Journal.Terminal["ok"]);
+            Assert.Equal(1, (int)boss.Journal.Terminal["clearedStage"]);
+            boss.ReturnToNormal();
+            Assert.Equal(BattleManager.Type.Normal, Singleton<BattleManager>.Instance.type);
+
+            Game.RunUntil(() => boss.Fresh && boss.Snapshot.Rewards.Any(r => r.ClaimableMask == 1), 20);
+            done = null;
+            boss.Claim(week, 1, (ok, error) => done = ok);
+            Game.RunUntil(() => done.HasValue, 10);
+            Assert.True(done.Value);
+            var local = DataManager.Instance.GetTable<User.GuildLocalData>("GuildLocalData");
+            Game.RunUntil(() => GuildLocalEconomy.Wallet(local) == 80, 20);
         }
 
         [Fact]
