@@ -53,6 +53,13 @@ namespace UnityEngine.Headless
             return found;
         }
 
+        /// <summary>A behaviour by name, or one of the engine's own parts (a renderer, a canvas) that a declared object carries.</summary>
+        private static Type FindComponentType(string name)
+        {
+            return FindBehaviourType(name) ?? Array.Find(StubsAssembly.GetTypes(),
+                t => !t.IsAbstract && typeof(Component).IsAssignableFrom(t) && (t.Name == name || t.FullName == name));
+        }
+
         private static bool UsesStubs(Assembly assembly)
         {
             if (assembly == StubsAssembly) return true;
@@ -233,7 +240,9 @@ namespace UnityEngine.Headless
                         foreach (JProperty cell in ((JObject)rows[i]).Properties())
                         {
                             FieldInfo f = Array.Find(SerializedFields(rowType), x => x.Name == cell.Name);
-                            f.SetValue(row, cell.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType)
+                            if (cell.Value is JArray && f.FieldType.IsArray && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
+                                ApplyDeclaredValues(component, new JObject(new JProperty(cell)), row);
+                            else f.SetValue(row, cell.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType)
                                 ? BlankCarrying(component, (string)rows[i]["id"] ?? f.Name, f.FieldType, (string)cell.Value)
                                 : cell.Value.ToObject(f.FieldType, JsonSerializer.Create()));
                         }
@@ -241,11 +250,30 @@ namespace UnityEngine.Headless
                     }
                     field.SetValue(target, array);
                 }
+                else if (property.Value is JObject tree && typeof(Transform).IsAssignableFrom(field.FieldType))
+                {
+                    // A prefab the code instantiates, as a tree of named objects (each key a child, a string the component it carries).
+                    GameObject root = NewChild(component, field.Name);
+                    root.SetActive(false);
+                    AddTree(root, tree);
+                    field.SetValue(target, root.transform);
+                }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
                 {
-                    Component blank = NewChild(component, field.Name).AddComponent(field.FieldType);
-                    FillReferences(blank, 1, own);
+                    // {"$prefab": values}: a prefab the code instantiates, not on screen (inactive), as a GameObject prefab is.
+                    JObject prefab = own["$prefab"] as JObject;
+                    GameObject holder = NewChild(component, field.Name);
+                    if (prefab != null) holder.SetActive(false);
+                    Component blank = holder.AddComponent(field.FieldType);
+                    FillReferences(blank, 1, prefab ?? own);
                     field.SetValue(target, blank);
+                }
+                else if (property.Value is JObject asset && typeof(Object).IsAssignableFrom(field.FieldType) && !typeof(Component).IsAssignableFrom(field.FieldType))
+                {
+                    // An asset (a catalog, a clip): its values, its references carried by objects inside the component.
+                    Object instance = CreateBlank(field.FieldType, field.Name);
+                    ApplyDeclaredValues(component, asset, instance);
+                    field.SetValue(target, instance);
                 }
                 else if (property.Value is JObject inner && IsSerializableClass(field.FieldType))
                 {
@@ -296,7 +324,7 @@ namespace UnityEngine.Headless
                     if (result == null && fieldType.IsInstanceOfType(carried)) result = carried;
                     continue;
                 }
-                Type type = FindBehaviourType(typeName);
+                Type type = FindComponentType(typeName);
                 if (type == null)
                 {
                     Debug.LogWarning("[Engine] " + owner.GetType().Name + "." + name + ": component type not found: " + typeName);
@@ -310,6 +338,16 @@ namespace UnityEngine.Headless
             }
             return fieldType == typeof(GameObject) ? carried.gameObject
                 : result == null && typeof(Transform).IsAssignableFrom(fieldType) ? carried.transform : (Object)result;
+        }
+
+        private static void AddTree(GameObject parent, JObject tree)
+        {
+            foreach (JProperty node in tree.Properties())
+            {
+                GameObject child = NewChild(parent.transform, node.Name);
+                if (node.Value is JObject inner) AddTree(child, inner);
+                else FillReferences(child.AddComponent(FindComponentType((string)node.Value)), 1);
+            }
         }
 
         private static GameObject NewChild(Component owner, string name)

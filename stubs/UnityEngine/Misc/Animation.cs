@@ -8,7 +8,9 @@ namespace UnityEngine
 
     public class AnimationClip : Object
     {
-        public float length { get; internal set; }
+        // The clip's end on its timeline, as the asset holds it (its curves are art, blank here).
+        [SerializeField] private float stopTime;
+        public float length { get => stopTime; internal set => stopTime = value; }
         public bool isLooping { get; internal set; }
         public AnimationEvent[] events { get; internal set; } = new AnimationEvent[0];
 

@@ -44,6 +44,9 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
+        // As the engine gives a new sprite renderer, the default sprite material.
+        public SpriteRenderer() { sharedMaterial = new Material((Shader)null) { name = "Sprites-Default" }; }
+
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
