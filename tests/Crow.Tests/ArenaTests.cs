@@ -36,19 +36,22 @@ namespace Crow.Tests
 
         /// <summary>
         /// The arena job as the player does it: past the guide unlock, the entry button opens the arena home with
-        /// another user's saved data as a candidate; the duel is computed on the device, scored, published to the
-        /// server and kept in the local history.
+        /// another user's saved data as a candidate; the duel is computed on the device, played in the Arena scene,
+        /// scored, published to the server and kept in the local history.
         /// </summary>
         [Fact]
         public void Arena_APlayerPastTheUnlockFightsACandidateAndTheResultIsScoredAndKept()
         {
             Game.StartToMain();
             string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
-            Singleton<DataManager>.Instance.GetTable<User.MissionData>("MissionData").GuideIdx = ArenaEntryPolicy.UnlockSortIndex + 1;
-            // The server holds every saved table; another user's saved data is the candidate.
-            Singleton<DataManager>.Instance.SaveAllData();
+            var mission = Singleton<DataManager>.Instance.GetTable<User.MissionData>("MissionData");
+            mission.GuideIdx = ArenaEntryPolicy.UnlockSortIndex + 1;
+            mission.SaveData();
             Game.SavedTable("MissionData");
+            // The game's first critical save (the guild wallet's first seed) writes every table; the own side is read from them.
             DatabaseReference root = FirebaseDatabase.DefaultInstance.RootReference;
+            Game.RunUntil(() => root.Child("users").Child(uid).Child("data").Child("WeaponData").GetValueAsync().Result.Exists, 20);
+            // Another user's saved data is the candidate.
             JObject rival = JObject.Parse(root.Child("users").Child(uid).Child("data").GetValueAsync().Result.GetRawJsonValue());
             rival["PlayerData"]["nickname"] = "Rival";
             root.Child("users").Child("rival").Child("data").SetRawJsonValueAsync(rival.ToString()).Wait();
@@ -66,14 +69,15 @@ namespace Crow.Tests
             Assert.Equal("Rival", session().AccountOpponents.Single().Nickname);
             press("Candidates.0.Select");
             press("Candidates.Start");
-            Game.RunUntil(() => session()?.Screen == ArenaDevScreen.Result, 60);
+            // The duel plays in the Arena scene; its result shows there, and its ranking button returns to Main.
+            Game.RunUntil(() => Game.Find<ArenaSceneResultView>()?.IsVisible == true, 90);
+            ArenaPopupLayout shown = Game.Find<ArenaSceneResultView>().GetComponentsInChildren<ArenaPopupLayout>().Single();
+            shown.Get<Button>(shown.Pages[0].id + ".Ranking").onClick.Invoke();
+            Game.RunUntil(() => Singleton<CustomSceneManager>.Instance.CurrentScene == CustomSceneManager.Scene.Main && session() != null, 20);
 
-            ArenaDevSession result = session();
-            string outcome = result.LastReplay.result.outcome;
-            Assert.Equal(Math.Max(1000, 1000 + ArenaLocalEconomy.RatingDelta("equal", outcome)), result.AccountResultRating);
             var standing = Singleton<DataManager>.Instance.GetTable<User.ArenaLocalData>("ArenaLocalData");
             Assert.Equal(1, standing.Matches);
-            Assert.Equal(2, result.Remaining);
+            Assert.Equal(2, session().Remaining);
             // The standing is published to the server's season table.
             DatabaseReference published = root.Child("arena").Child("standings").Child(standing.SeasonId).Child(uid);
             Game.RunUntil(() => published.GetValueAsync().Result.Exists, 20);
@@ -83,7 +87,7 @@ namespace Crow.Tests
             bool imported;
             ArenaBattleHistoryEntry row = ArenaLocalHistoryRuntime.Repository.ReadHistory(scope, 1, out imported).Records.Single();
             Assert.Equal("Rival", row.OpponentName);
-            Assert.Equal(outcome, row.Outcome);
+            Assert.Equal(Math.Max(1000, 1000 + ArenaLocalEconomy.RatingDelta("equal", row.Outcome)), standing.Rating);
         }
 
         [Fact]
