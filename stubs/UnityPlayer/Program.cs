@@ -70,6 +70,7 @@ namespace UnityPlayer
             Engine.DeclarePrefab("Prefabs/Battle/battle_group", "BattleGroup");
             Engine.DeclarePrefab("Prefabs/Battle/Skill/", "CharacterSkill");
             Engine.DeclarePrefab("Prefabs/Effect/", "Effect");
+            Engine.DeclarePrefab("Prefabs/Effect/UI/", "Effect");
             Engine.DeclarePrefab("Prefabs/Effect/field_coin", "EffectCoinDrop");
             Engine.DeclarePrefab("Prefabs/Map/Map_GuildStage", "Crow.Guild.GuildBossMap");
         }
