@@ -20,22 +20,19 @@ namespace Crow.Tests
             double reward = data.GetDungeonStageData(BattleManager.Type.CoinStage, 1).rewardDatas.Single(r => r.costType == Chart.CostType.Gold).amount;
             double gold = data.GetCurrentCost(Chart.CostType.Gold);
 
-            // The coin-drop effect prefab is not here: reward effects are turned off in the options.
-            Singleton<OptionManager>.Instance.Set(OptionManager.Type.SHOW_REWARD, false);
-            DungeonList.Data coin = data.GetDungeonDatas(Chart.DungeonCategory.Normal).Single(d => d.info.Reference_Data == BattleManager.Type.CoinStage);
+            // Entered as the player does: the dungeon menu, the coin dungeon's row, enter; the idle battle fights it.
+            Singleton<UIManager>.Instance.ClickDungeon();
+            DungeonListItem row = null;
+            Game.RunUntil(() => (row = UnityEngine.Object.FindObjectsByType<DungeonListItem>(FindObjectsSortMode.None)
+                .FirstOrDefault(x => x.gameObject.activeInHierarchy && x.GetData()?.info.Reference_Data == BattleManager.Type.CoinStage)) != null, 10);
+            row.ClickItem();
             PopupDungeonDetail detail = null;
-            Singleton<PopupManager>.Instance.Open<PopupDungeonDetail>(p => { p.SetData(coin); detail = p; });
-            Game.RunUntil(() => detail != null, 10);
+            Game.RunUntil(() => (detail = Game.Find<PopupDungeonDetail>()) != null, 10);
             detail.ClickEnter();
+            DungeonList.Data coin = row.GetData();
             BattleManager battle = Singleton<BattleManager>.Instance;
             Assert.Equal(BattleManager.Type.CoinStage, battle.type);
-            Game.RunUntil(() =>
-            {
-                // The player's blows, as the fight would deal them.
-                foreach (CharacterEnemy enemy in UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None))
-                    if (battle.type == BattleManager.Type.CoinStage && battle.isBattle && enemy.IsAlive && enemy.gameObject.activeInHierarchy) enemy.Damage(1e9);
-                return Game.Find<PopupDungeonResult>() != null;
-            }, 30);
+            Game.RunUntil(() => Game.Find<PopupDungeonResult>() != null, 60);
             Assert.Equal(1, data.GetCurrentCost(Chart.CostType.CoinStageTicket));
             Assert.Equal(2, stages.GetDungeonStage(BattleManager.Type.CoinStage));
             Assert.Equal(1, stages.DungeonClearCount[BattleManager.Type.CoinStage]);
