@@ -112,7 +112,7 @@ namespace Crow.Tests
             Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Concat(pool.Take(1)).ToList(), false));
             // A summon level with no GachaRate row.
             SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
-            gacha.currentLevel = 2;
+            gacha.currentLevel = 3;
             Assert.Throws<InvalidOperationException>(() => Data.PrepareLocalSummon(gacha, 1, false));
         }
 
