@@ -20,8 +20,13 @@ namespace UnityPlayer
     {
         private static readonly Queue<string[]> steps = new Queue<string[]>();
         private static float nextTap;
-        /// <summary>The current tap was done and changed nothing on screen: it is repeated while its target is on screen.</summary>
-        private static bool tapped;
+        /// <summary>How many times the current tap was done and changed nothing on screen: it is repeated while its target is on screen, up to MaxTries.</summary>
+        private static int tries;
+        /// <summary>Enough for the Title to get ready (about 2 s from its first frame) before TitleManager.GoMain gets through.</summary>
+        private const int MaxTries = 10;
+        /// <summary>The screen before a tap that left work for later frames, compared at compareFrame, once that work has run.</summary>
+        private static List<object> before;
+        private static int compareFrame;
 
         private static int Main(string[] args)
         {
@@ -81,13 +86,23 @@ namespace UnityPlayer
         /// --tap Type.buttonField presses a Button that the code wires itself (its onClick), --type Type.field=text types
         /// into an InputField (text set, then onEndEdit as the keyboard closes), --wait N waits N seconds. Type#k is the
         /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1; Type.field.Method
-        /// calls the handler of the component that the field holds (Type.field.buttonField likewise). A step waits
-        /// until its target is on screen; a tap that changed nothing on screen (the active objects, the texts shown) and
-        /// started no coroutine is repeated once a second while its target stays on screen (the handler's own checks
-        /// ignore a tap that comes too early, as TitleManager.GoMain before the Title is ready). Always true.
+        /// calls the handler of the component that the field holds (Type.field.buttonField likewise); a component of an
+        /// active object is taken whether or not it is enabled, as a button calls it. A step waits until its target is
+        /// on screen; a tap that changed nothing on screen (the active objects, the texts shown, compared a few frames
+        /// later when the tap posted work for later frames) and started no coroutine is repeated once a second while its
+        /// target stays on screen, up to MaxTries times (the handler's own checks ignore a tap that comes too early, as
+        /// TitleManager.GoMain before the Title is ready), then the log says it changed nothing and the next step goes on.
+        /// A step that can't be done is logged and skipped. Always true.
         /// </summary>
         private static bool Tap()
         {
+            if (before != null)
+            {
+                if (Time.frameCount < compareFrame) return true;
+                Done(steps.Peek(), Screen().SequenceEqual(before));
+                before = null;
+                return true;
+            }
             if (steps.Count == 0 || Time.realtimeSinceStartup < nextTap) return true;
             nextTap = Time.realtimeSinceStartup + 1f;
             string[] step = steps.Peek();
@@ -117,11 +132,13 @@ namespace UnityPlayer
                 member = path.Length - 1;
             }
             MethodInfo method = null;
+            object value = null;
             for (member++; target != null && method == null && member < path.Length; member++)
             {
                 string name = path[member];
+                // The overload whose parameter type the argument parses to.
                 method = member < path.Length - 1 ? null : Array.Find(target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
-                    m => m.Name == name && m.GetParameters().Length == (arg == null ? 0 : 1));
+                    m => m.Name == name && m.GetParameters().Length == (arg == null ? 0 : 1) && (arg == null || TryParseArgument(arg, m.GetParameters()[0].ParameterType, out value)));
                 if (method != null) break;
                 FieldInfo field = null;
                 for (Type t = target.GetType(); field == null && t != null; t = t.BaseType)
@@ -129,25 +146,25 @@ namespace UnityPlayer
                 target = field?.GetValue(target);
                 if (target == null || (member == path.Length - 1 && !(target is UnityEngine.UI.Button) && !(target is UnityEngine.UI.InputField)))
                 {
-                    Console.WriteLine("[UnityPlayer] no handler, button or text field: " + step[1]);
+                    Console.WriteLine("[UnityPlayer] no handler (taking that argument), button or text field: " + step[1]);
                     steps.Dequeue();
                     return true;
                 }
             }
             var component = target as Component;
-            bool onScreen = component is MonoBehaviour b && b.isActiveAndEnabled && (method != null || !(b is UnityEngine.UI.Selectable s) || s.interactable);
+            bool onScreen = component is MonoBehaviour b && (method != null ? b.gameObject.activeInHierarchy : b.isActiveAndEnabled && (!(b is UnityEngine.UI.Selectable s) || s.interactable));
             if (!onScreen)
             {
-                if (tapped) steps.Dequeue();
-                tapped = false;
+                if (tries > 0) steps.Dequeue();
+                tries = 0;
                 return true;
             }
             Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1] + " (" + ObjectPath(component.transform) + ")");
-            List<object> before = Screen();
-            int coroutines = Engine.StartedCoroutines;
+            List<object> screen = Screen();
+            int coroutines = Engine.StartedCoroutines, posted = Engine.PostedActions;
             try
             {
-                if (method != null) method.Invoke(target, arg == null ? null : new[] { ParseArgument(arg, method.GetParameters()[0].ParameterType) });
+                if (method != null) method.Invoke(target, arg == null ? null : new[] { value });
                 else if (target is UnityEngine.UI.Button button) button.onClick.Invoke();
                 else if (target is UnityEngine.UI.InputField input)
                 {
@@ -156,9 +173,23 @@ namespace UnityPlayer
                 }
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            tapped = method != null && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(before);
-            if (!tapped) steps.Dequeue();
+            bool same = method != null && Engine.StartedCoroutines == coroutines && Screen().SequenceEqual(screen);
+            if (same && Engine.PostedActions != posted)
+            {
+                before = screen;
+                compareFrame = Time.frameCount + 3;
+            }
+            else Done(step, same);
             return true;
+        }
+
+        /// <summary>Ends the step unless its tap changed nothing and may be repeated.</summary>
+        private static void Done(string[] step, bool same)
+        {
+            if (same && ++tries < MaxTries) return;
+            if (same) Console.WriteLine("[UnityPlayer] " + step[0].Substring(2) + " " + step[1] + " changed nothing (" + tries + " taps): the next step goes on");
+            steps.Dequeue();
+            tries = 0;
         }
 
         /// <summary>The object's name after the names of its three nearest parents.</summary>
@@ -182,12 +213,12 @@ namespace UnityPlayer
             return screen;
         }
 
-        /// <summary>The k-th (from 1) live, active component of the type in hierarchy order, or null.</summary>
+        /// <summary>The k-th (from 1) live component of an active object of the type in hierarchy order, or null.</summary>
         private static MonoBehaviour Shown(string typeName, int k)
         {
             Transform[] all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
             var shown = new List<MonoBehaviour>(Array.FindAll(UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None),
-                b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.isActiveAndEnabled));
+                b => (b.GetType().Name == typeName || b.GetType().FullName == typeName) && b.gameObject.activeInHierarchy));
             var paths = new Dictionary<MonoBehaviour, List<int>>();
             foreach (MonoBehaviour b in shown)
             {
@@ -205,10 +236,18 @@ namespace UnityPlayer
             return k >= 1 && k <= shown.Count ? shown[k - 1] : null;
         }
 
-        private static object ParseArgument(string text, Type type)
+        private static bool TryParseArgument(string text, Type type, out object value)
         {
-            if (type.IsEnum) return Enum.Parse(type, text, true);
-            return type == typeof(string) ? text : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            try
+            {
+                value = type.IsEnum ? Enum.Parse(type, text, true) : type == typeof(string) ? text : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                return true;
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidCastException || e is OverflowException)
+            {
+                value = null;
+                return false;
+            }
         }
 
         /// <summary>Calls the assembly's [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>

@@ -47,10 +47,15 @@ namespace UnityEngine.Headless
 
         internal static CancellationToken ExitToken => exitSource.Token;
 
+        /// <summary>How many actions the main thread has posted (the player tells by it whether a tap left work for later frames).</summary>
+        public static int PostedActions { get; private set; }
+
         /// <summary>Runs the action on the main thread at the start of the next frame. Thread-safe.</summary>
         public static void Post(Action action)
         {
-            if (action != null) posted.Enqueue(action);
+            if (action == null) return;
+            if (IsMainThread) PostedActions++;
+            posted.Enqueue(action);
         }
 
         public static void Quit()
