@@ -139,8 +139,8 @@ public class EffectCoinDrop : Effect
     }
 
     /// <summary>
-    /// The drop only jumps while the scene is in the Battle state. A fly coroutine left from an
-    /// earlier play is stopped first, so it cannot start a second flight.
+    /// The drop only jumps while no scene change is under way (state None). A fly coroutine left
+    /// from an earlier play is stopped first, so it cannot start a second flight.
     /// </summary>
     public override void Play()
     {
@@ -165,8 +165,8 @@ public class EffectCoinDrop : Effect
             transform.DOMove(new Vector2(transform.position.x + Random.Range(-randomRange.x, randomRange.x), transform.position.y + Random.Range(-randomRange.y, randomRange.y)), jumpDuration);
             tweener = jumpTransform.DOLocalMoveY(height, jumpDuration * 0.5f).SetEase(Ease.OutCirc).OnComplete(() =>
             {
-                // Each stage checks the scene state again, so leaving Battle mid-jump stops the
-                // chain and Fly never starts.
+                // Each stage checks the scene state again, so a scene change starting mid-jump
+                // stops the chain and Fly never starts.
                 if (Singleton<CustomSceneManager>.Instance.state == CustomSceneManager.State.None)
                 {
                     tweener = jumpTransform.DOLocalMoveY(0, jumpDuration * 0.5f).SetEase(Ease.InCirc).OnComplete(() =>

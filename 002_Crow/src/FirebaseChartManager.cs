@@ -330,8 +330,8 @@ public partial class FirebaseChartManager : Singleton<FirebaseChartManager>
         if (!readTask.IsCompleted)
             yield return WaitWithFakeProgress(() => readTask.IsCompleted);
 
-        // Partial entries from a faulted read are cleared so the smart path never sees a
-        // half-filled cache.
+        // A faulted read is logged and its partial entries are cleared; the full download below
+        // reads every table from GameData either way.
         if (readTask.IsFaulted)
         {
             Debug.LogWarning($"[FirebaseChartManager] Failed to load chart cache: {readTask.Exception?.InnerException?.Message}");
@@ -348,8 +348,7 @@ public partial class FirebaseChartManager : Singleton<FirebaseChartManager>
             yield break;
         }
 
-        // 전체 다운로드. The former per-table smart download is gone; this JSON path only runs
-        // when ShouldUseChartPackLoading is false.
+        // 전체 다운로드(ChartPack 로딩을 쓰지 않을 때의 JSON 경로)
         GameLog.Diagnostic("UserDataTrace", "Chart game-data-read complete");
         yield return FullDownloadCoroutine(clientMeta, onComplete, onError);
     }

@@ -36,8 +36,8 @@ public class PassiveSkillManager : Singleton<PassiveSkillManager>
 
     System.Collections.IEnumerator CheckRandomActiveSkill()
     {
-        // Waits for the scene to reach FINISH. Start runs once, so this loop is never restarted
-        // after the scene leaves FINISH.
+        // Waits until no scene change is under way (state None). Start runs once, so this loop is
+        // never restarted after the next scene change leaves None.
         while (Singleton<CustomSceneManager>.Instance.state != CustomSceneManager.State.None)
             yield return null;
 

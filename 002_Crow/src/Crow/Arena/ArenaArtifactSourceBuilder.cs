@@ -51,14 +51,14 @@ namespace Crow.Arena
                     // needs repair.
                     Require(chart.Max_Level_Count >= 0 && levels[chart.ArtifactTable_Id] <= chart.Max_Level_Count, ArenaCombatSourceError.RepairRequired);
                     var category = Name(chart.Category); var type = Name(chart.Artifact_Type);
-                    // Only Base artifacts are counted per category. The second pass relies on
+                    // Only Main artifacts are counted per category. The second pass relies on
                     // these totals being complete.
                     if (chart.Artifact_Type == Chart.ArtifactType.Main) categories[chart.Category] = categories.TryGetValue(chart.Category, out var seen) ? seen + 1 : 1;
                     charts.Add(new JObject { ["ArtifactTable_Id"] = chart.ArtifactTable_Id, ["Category"] = category, ["Artifact_Type"] = type, ["Passive_Skill"] = Name(chart.Passive_Skill), ["Increase_Per_Traning"] = Float32(chart.Increase_Per_Traning), ["Max_Level_Count"] = chart.Max_Level_Count, ["Next_Level_Up_Value"] = Float32(chart.Next_Level_Up_Value), ["Next_Level_Rate_Type"] = Name(chart.Next_Level_Rate_Type), ["Next_Level_Rate_Value"] = Float32(chart.Next_Level_Rate_Value) });
                 }
-                // This runs as a separate pass because it needs every category's final Base count.
-                // A levelled row with a rate type requires exactly one Base artifact in its
-                // category; with two Base rows, seen is 2 and the build fails.
+                // This runs as a separate pass because it needs every category's final Main count.
+                // A levelled row with a rate type other than None requires exactly one Main artifact
+                // in its category; with two Main rows, seen is 2 and the build fails.
                 foreach (var chart in rows)
                     if (chart.Next_Level_Rate_Type != Chart.CalculateType.None && levels[chart.ArtifactTable_Id] > 0)
                         Require(categories.TryGetValue(chart.Category, out var seen) && seen == 1, ArenaCombatSourceError.RepairRequired);
