@@ -182,6 +182,11 @@ namespace Crow.Tests
                 Assert.Equal(second.Manifest.generation, InstalledGeneration("current.manifest.json"));
                 Assert.Equal(first.Manifest.generation, InstalledGeneration("rollback.manifest.json"));
 
+                // A release for another app version is refused at its pointer; the installed current serves.
+                ServeRemoteCurrent(web, BuildPack(9, "1.0.1"));
+                Assert.Equal(second.Manifest.generation, ResolveAtBoot(out source));
+                Assert.Equal("last-known-good", source);
+
                 // A release whose download has one flipped byte is refused, the damaged installed current too:
                 // the rollback install is what the boot uses, and nothing new is installed.
                 byte[] damaged = (byte[])third.Artifact.Clone();
@@ -232,17 +237,6 @@ namespace Crow.Tests
             using (var sha = SHA256.Create())
                 Buffer.BlockCopy(sha.ComputeHash(flipped, 0, flipped.Length - 32), 0, flipped, flipped.Length - 32, 32);
             Assert.False(decodes(flipped, "live", Project, "ios", version));
-
-            // The artifact is checked against its manifest before it is opened; a manifest for another app version is refused.
-            byte[] artifact = (byte[])pack.Artifact.Clone();
-            artifact[artifact.Length - 20] ^= 0x01;
-            Assert.False(ChartPackLocalCache.TryValidateExternalPack(artifact, pack.Manifest, "live", Project, "ios", version, fp,
-                out _, out _, out string error, null));
-            Assert.Equal("artifact hash differs from manifest", error);
-            Pack foreign = BuildPack(7, "1.0.1");
-            Assert.False(ChartPackLocalCache.TryValidateExternalPack(foreign.Artifact, foreign.Manifest, "live", Project, "ios", version, fp,
-                out _, out _, out error, null));
-            Assert.StartsWith("manifest app version mismatch", error);
         }
 
         [Fact]

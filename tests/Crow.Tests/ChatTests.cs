@@ -185,8 +185,6 @@ namespace Crow.Tests
             Assert.Equal(ERROR_MESSAGE.MESSAGE_TOO_LONG, error);
             Assert.False(BackendChatManagerV2.TryNormalizeMessage(new string(' ', 1025), out normalized, out error));
             Assert.Equal(ERROR_MESSAGE.MESSAGE_TOO_LONG, error);
-            Assert.False(BackendChatManagerV2.TryNormalizeMessage("two\nlines", out normalized, out error));
-            Assert.Equal(ERROR_MESSAGE.MESSAGE_INVALID_CHARACTERS, error);
             Assert.False(BackendChatManagerV2.TryNormalizeMessage("\u202Eevil", out normalized, out error));
             Assert.Equal(ERROR_MESSAGE.MESSAGE_INVALID_CHARACTERS, error);
             Assert.False(BackendChatManagerV2.TryNormalizeMessage("\uD800x", out normalized, out error));

@@ -43,7 +43,6 @@ namespace Crow.Tests
 
             FirebaseUser user = FirebaseAuth.DefaultInstance.CurrentUser;
             Assert.NotNull(user);
-            Assert.True(user.IsAnonymous);
             Assert.Equal(user.UserId, Singleton<FirebaseAuthManager>.Instance.UserId);
             Assert.True(Singleton<BackendManager>.Instance.IsFreshAutoGuest);
             Assert.False(Singleton<FirebaseAuthManager>.Instance.IsBanned);

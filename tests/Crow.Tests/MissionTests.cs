@@ -168,39 +168,25 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Mission_PassCompletedStepsPayTheirFreeRewardOnceAndPaidTracksStayLocked()
-        {
-            Game.StartToMain();
-            double before = Gems;
-            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
-            Assert.Equal(before, Gems);
-
-            Data.AddMonsterKill(100);
-            PassList.Data step = Data.GetPassListData(Chart.PassType.Monster, 1).First();
-            Assert.True(step.complete);
-            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
-            Assert.Equal(before + step.rewardFree.amount, Gems);
-            Assert.True(Data.GetPassListData(Chart.PassType.Monster, 1).First().isRewardFree);
-            Assert.False(Data.GetPassListData(Chart.PassType.Monster, 1).First().isRewardPurchase);
-
-            Data.ReceiveAllPass(Chart.PassType.Monster, 1);
-            Assert.Equal(before + step.rewardFree.amount, Gems);
-        }
-
-        [Fact]
-        public void Mission_PassPopupReceiveAllPaysTheFinishedStepsOfTheOpenPass()
+        public void Mission_PassPopupReceiveAllPaysTheFinishedFreeStepsOnceAndPaidTracksStayLocked()
         {
             Game.StartToMain();
             Singleton<UIManager>.Instance.ClickPass();
             PopupPass popup = Open<PopupPass>();
-            Data.AddPlayTime(60);
             double before = Gems;
+            popup.ClickReceiveAll();
+            Assert.Equal(before, Gems);
 
+            Data.AddPlayTime(60);
             popup.ClickReceiveAll();
             List<PassList.Data> steps = Data.GetPassListData(Chart.PassType.Access, 1);
             Assert.Equal(before + steps[0].rewardFree.amount, Gems);
             Assert.True(steps[0].isRewardFree);
+            Assert.False(steps[0].isRewardPurchase);
             Assert.False(steps[1].complete || steps[1].isRewardFree);
+
+            popup.ClickReceiveAll();
+            Assert.Equal(before + steps[0].rewardFree.amount, Gems);
         }
 
         [Fact]

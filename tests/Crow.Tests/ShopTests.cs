@@ -31,27 +31,7 @@ namespace Crow.Tests
         }
 
         [Fact]
-        public void Shop_GemPurchaseSpendsGemsGrantsGoldAndRecordsTheCount()
-        {
-            Game.StartToMain();
-            Chart.ShopInfo row = Row(GoldForGems);
-            Data.ChargeCost(Chart.CostType.Gem, 25);
-            double gems = Data.GetCurrentCost(Chart.CostType.Gem);
-            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
-
-            PopupShopCheckNum popup = Open<PopupShopCheckNum>(x => x.SetData(row));
-            popup.ClickMax();
-            popup.ClickPurchase();
-
-            Assert.Equal(gems - 2 * row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
-            Assert.Equal(gold + 2 * row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
-            Assert.Equal(2, Data.GetShopBuyCount(row));
-            // The saved table keeps the counts as a JSON text of shop id to count.
-            Assert.Equal(2, (int)JObject.Parse((string)Game.SavedTable("ShopData")["buyItemsNew"])[GoldForGems.ToString()]);
-        }
-
-        [Fact]
-        public void Shop_OpensOnItsDefaultTabWhoseGoldPackRowSellsForGems()
+        public void Shop_OpensOnItsDefaultTabWhoseGoldPackSellsForGemsAndRecordsTheCount()
         {
             Game.StartToMain();
             Singleton<UIManager>.Instance.ClickShop();
@@ -61,15 +41,23 @@ namespace Crow.Tests
             Assert.True(rows.Count >= 2);
             Assert.All(rows, x => Assert.Equal(Chart.ShopCategory.Limit, x.GetData().info.Product_Category));
 
+            // Gems for two and a half packs: the count popup's maximum buys two.
             var goldPack = (ShopListItem)rows.First(x => x.GetData().info.Product_Type[0] == Chart.CostType.Gold);
             Chart.ShopInfo row = goldPack.GetData().info;
-            Data.ChargeCost(Chart.CostType.Gem, row.Price_Value);
+            Data.ChargeCost(Chart.CostType.Gem, row.Price_Value * 5 / 2);
             double gems = Data.GetCurrentCost(Chart.CostType.Gem);
+            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
             goldPack.ClickPurchase();
             Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupShopCheckNum>() != null, 10);
-            Singleton<PopupManager>.Instance.GetCurrentPopup<PopupShopCheckNum>().ClickPurchase();
-            Assert.Equal(gems - row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
-            Assert.Equal(row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
+            PopupShopCheckNum popup = Singleton<PopupManager>.Instance.GetCurrentPopup<PopupShopCheckNum>();
+            popup.ClickMax();
+            popup.ClickPurchase();
+
+            Assert.Equal(gems - 2 * row.Price_Value, Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(gold + 2 * row.Product_Value[0], Data.GetCurrentCost(Chart.CostType.Gold));
+            Assert.Equal(2, Data.GetShopBuyCount(row));
+            // The saved table keeps the counts as a JSON text of shop id to count.
+            Assert.Equal(2, (int)JObject.Parse((string)Game.SavedTable("ShopData")["buyItemsNew"])[row.ShopTable_ID.ToString()]);
         }
 
         [Fact]

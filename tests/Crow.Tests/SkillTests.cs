@@ -116,17 +116,29 @@ namespace Crow.Tests
         public void Skill_PotentialProduceAndBonusPayAndGrow()
         {
             Game.StartToMain();
-            Data.ChargeCost(Chart.CostType.SkillMTL, 15);
             Data.ChargeCost(Chart.CostType.SkillProduceMTL, 10);
 
-            // Potential: the first change of slot 1 pays Potential_Unlock_Price_Value and rolls within Min..Max.
+            // Potential: a slot needs its limit and the one before it rolled; short of the unlock price nothing is rolled.
             Chart.SkillPotentialInfo potential = Data.GetChart<Chart.SkillPotentialTable>("SkillPotential").rows.Single(x => x.Skill_Id == First);
             Open<PopupSkillPotential>(x => x.SetData(Data.GetSkillData(First)));
-            UnityEngine.Object.FindObjectsByType<SkillPotentialListItem>(FindObjectsSortMode.None).Single(x => x.GetData() != null).ClickItem();
+            Action click = () => UnityEngine.Object.FindObjectsByType<SkillPotentialListItem>(FindObjectsSortMode.None).Single(x => x.GetData() != null).ClickItem();
+            Assert.False(Skills.IsPotentialAvailable(First, 0, 1));
+            Assert.False(Skills.CanChangePotential(First, 1, 0));
+            click();
+            Assert.Equal(0, Skills.GetPotential(First, 0).grade);
+
+            // The first change of slot 1 pays Potential_Unlock_Price_Value and rolls within Min..Max; it then stays open
+            // whatever the limit, and a reroll pays Potential_Reset_Price_Value.
+            Data.ChargeCost(Chart.CostType.SkillMTL, potential.Potential_Unlock_Price_Value + potential.Potential_Reset_Price_Value);
+            click();
             User.SkillPotentialData rolled = Skills.GetPotential(First, 0);
             Assert.Equal(1, rolled.grade);
             Assert.InRange(rolled.value, potential.Potential_Passive_Skill_Min_Value, potential.Potential_Passive_Skill_Max_Value);
-            Assert.Equal(15 - potential.Potential_Unlock_Price_Value, Data.GetCurrentCost(Chart.CostType.SkillMTL));
+            Assert.Equal(potential.Potential_Reset_Price_Value, Data.GetCurrentCost(Chart.CostType.SkillMTL));
+            Assert.True(Skills.CanChangePotential(First, 1, 0));
+            Assert.True(Skills.IsPotentialAvailable(First, 0, 5));
+            click();
+            Assert.Equal(0, Data.GetCurrentCost(Chart.CostType.SkillMTL));
 
             // Produce: SkillProduce_Value material for one skill of the row's list.
             double owned = Skills.Count.Sum();
@@ -181,31 +193,6 @@ namespace Crow.Tests
             limit.ClickLevelup();
             Assert.Equal(0, Skills.Limit[index]);
             Assert.Equal(1, Skills.Count[index]);
-        }
-
-        [Fact]
-        public void Skill_PotentialSlotsOpenInOrderAndRerollsPayTheResetPrice()
-        {
-            Game.StartToMain();
-            Chart.SkillPotentialInfo row = Data.GetChart<Chart.SkillPotentialTable>("SkillPotential").rows.Single(x => x.Skill_Id == First);
-            var slot = new SkillPotentialList.Data { skillId = First, idx = 0, info = row, data = Skills.GetPotential(First, 0) };
-
-            // A slot needs its limit, and the one before it rolled.
-            Assert.False(Skills.IsPotentialAvailable(First, 0, 1));
-            Assert.False(Skills.CanChangePotential(First, 1, 0));
-            // Short of the unlock price: nothing is rolled.
-            Assert.False(slot.Set());
-            Assert.Equal(0, Skills.GetPotential(First, 0).grade);
-
-            Data.ChargeCost(Chart.CostType.SkillMTL, row.Potential_Unlock_Price_Value + row.Potential_Reset_Price_Value);
-            Assert.True(slot.Set());
-            Assert.Equal(1, Skills.GetPotential(First, 0).grade);
-            Assert.True(Skills.CanChangePotential(First, 1, 0));
-            // Once rolled a slot stays open whatever the limit, and a reroll pays the reset price.
-            Assert.True(Skills.IsPotentialAvailable(First, 0, 5));
-            Assert.True(slot.Set());
-            Assert.Equal(0, Data.GetCurrentCost(Chart.CostType.SkillMTL));
-            Assert.False(slot.Set());
         }
 
         [Fact]

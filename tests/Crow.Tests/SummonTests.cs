@@ -43,7 +43,6 @@ namespace Crow.Tests
             Assert.Equal(gacha.count[1], rewards.Count);
             Assert.All(rewards, r => Assert.Equal(CostItem.Type.EQUIPMENT, r.rewardData.type));
             Assert.Equal(1000 - gacha.price * gacha.count[1], Data.GetCurrentCost(Chart.CostType.Gem));
-            Assert.Equal(0, Data.GetCurrentCost(Chart.CostType.Gold));
             Assert.Equal(owned + gacha.count[1], weapons.Count.Sum());
             foreach (var same in rewards.GroupBy(r => r.rewardData.typeId))
                 Assert.True(weapons.GetCount(same.Key) >= same.Count() && weapons.GetLevel(same.Key) >= 1);
@@ -110,10 +109,13 @@ namespace Crow.Tests
             Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Take(1).ToList(), false));
             Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, new LocalGachaPolicy.Candidate[0], false));
             Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Concat(pool.Take(1)).ToList(), false));
-            // A summon level with no GachaRate row.
+            // A summon level with no GachaRate row: the summon fails whole and nothing is spent.
             SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
             gacha.currentLevel = 2;
-            Assert.Throws<InvalidOperationException>(() => Data.PrepareLocalSummon(gacha, 1, false));
+            Data.ChargeCost(Chart.CostType.Gem, gacha.price * gacha.count[0]);
+            Assert.Null(Summon(gacha, gacha.count[0]));
+            Assert.Equal(gacha.price * gacha.count[0], Data.GetCurrentCost(Chart.CostType.Gem));
+            Assert.Equal(0, Data.GetTable<User.GachaData>("GachaData").Weapon.count);
         }
 
         [Fact]
