@@ -240,7 +240,8 @@ namespace UnityEngine.Headless
                     && Array.Exists(SerializedFields(field.FieldType.GetElementType()), f => typeof(Object).IsAssignableFrom(f.FieldType)))
                 {
                     // Rows of a [Serializable] class holding references (a layout's pages and bindings): each reference is
-                    // declared by component type names as below, on objects named by the row's id.
+                    // declared by component type names as below, on objects named by the row's id; a row "Page.Name" sits
+                    // inside the object of the row "Page" declared before it (a page's buttons inside the page).
                     Type rowType = field.FieldType.GetElementType();
                     Array array = Array.CreateInstance(rowType, rows.Count);
                     for (int i = 0; i < rows.Count; i++)
@@ -252,7 +253,7 @@ namespace UnityEngine.Headless
                             if (cell.Value is JArray && f.FieldType.IsArray && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
                                 ApplyDeclaredValues(component, new JObject(new JProperty(cell)), row);
                             else f.SetValue(row, cell.Value.Type == JTokenType.String && typeof(Object).IsAssignableFrom(f.FieldType)
-                                ? BlankCarrying(component, (string)rows[i]["id"] ?? f.Name, f.FieldType, (string)cell.Value)
+                                ? BlankCarrying(InsidePage(component, (string)rows[i]["id"]), (string)rows[i]["id"] ?? f.Name, f.FieldType, (string)cell.Value)
                                 : cell.Value.ToObject(f.FieldType, JsonSerializer.Create()));
                         }
                         array.SetValue(row, i);
@@ -269,8 +270,9 @@ namespace UnityEngine.Headless
                 }
                 else if (property.Value is JObject own && typeof(Component).IsAssignableFrom(field.FieldType))
                 {
-                    // {"$prefab": values}: a prefab the code instantiates, not on screen (inactive), as a GameObject prefab is.
-                    JObject prefab = own["$prefab"] as JObject;
+                    // {"$prefab": values}: a prefab the code instantiates, not on screen (inactive), as a GameObject prefab is;
+                    // {"$inactive": values}: an object of the scene that starts hidden (a popup the code shows).
+                    JObject prefab = (own["$prefab"] ?? own["$inactive"]) as JObject;
                     GameObject holder = NewChild(component, field.Name);
                     if (prefab != null) holder.SetActive(false);
                     Component blank = holder.AddComponent(field.FieldType);
@@ -319,9 +321,13 @@ namespace UnityEngine.Headless
             }
             foreach (string typeName in typeNames.Split('/'))
             {
-                // A path may start at the object of another reference field declared before it ("anchor/Type": inside it).
-                FieldInfo start = ReferenceEquals(carried, owner) ? Array.Find(SerializedFields(owner.GetType()), f => f.Name == typeName) : null;
-                if (start != null && start.GetValue(owner) is Component startAt)
+                // A path may start at the object of another reference field declared before it ("anchor/Type": inside it;
+                // "pages.2/Type": inside the third object of an array field).
+                string[] anchor = typeName.Split('.');
+                FieldInfo start = ReferenceEquals(carried, owner) ? Array.Find(SerializedFields(owner.GetType()), f => f.Name == anchor[0]) : null;
+                object at = start?.GetValue(owner);
+                if (at is Array objects && anchor.Length == 2) at = objects.GetValue(int.Parse(anchor[1], System.Globalization.CultureInfo.InvariantCulture));
+                if (start != null && (at is GameObject go ? go.transform : at as Component) is Component startAt)
                 {
                     carried = startAt;
                     continue;
@@ -347,6 +353,13 @@ namespace UnityEngine.Headless
             }
             return fieldType == typeof(GameObject) ? carried.gameObject
                 : result == null && typeof(Transform).IsAssignableFrom(fieldType) ? carried.transform : (Object)result;
+        }
+
+        /// <summary>The object named by the part of the id before its first dot, when the component holds one; else the component.</summary>
+        private static Component InsidePage(Component component, string id)
+        {
+            int dot = id == null ? -1 : id.IndexOf('.');
+            return (dot > 0 ? component.transform.Find(id.Substring(0, dot)) : null) ?? (Component)component;
         }
 
         /// <summary>A Transform declared by its local position [x, y, z] (a spawn point in a map): a new child placed there.</summary>
