@@ -39,12 +39,15 @@ namespace Crow.Tests
             Game.StartToMain();
             Fighting(1);
             var status = Singleton<StatusManager>.Instance;
+            // The hot time (open every day) multiplies the drops.
+            float hot = Singleton<DataManager>.Instance.GetHottimeVal(Chart.CostType.Gold);
+            double rate = (hot > 0 ? hot : 1) * status.GoldRate;
             double gold = Gold;
             Player.Exp = 99;
 
             NextKill();
             // Stage 1 pays 10 gold and 5 exp for enemy 1001; 100 exp reaches level 2, whose popup closes by itself.
-            Assert.Equal(gold + 10 * status.GoldRate, Gold, 3);
+            Assert.Equal(gold + 10 * rate, Gold, 3);
             Assert.Equal(2, Player.Level);
             Game.RunUntil(() => Game.Find<PopupLevelup>() != null);
             Game.RunUntil(() => Game.Find<PopupLevelup>() == null || !Game.Find<PopupLevelup>().isActiveAndEnabled, 10);
@@ -57,7 +60,7 @@ namespace Crow.Tests
             Game.RunUntil(() => hp.currentHP < hp.maxHP, 30);
             Fighting(3);
 
-            Assert.Equal(gold + 100 * status.GoldRate, Gold, 3);
+            Assert.Equal(gold + 100 * rate, Gold, 3);
             Assert.Contains(2, Stages.ClearedBossStage);
             Assert.Equal(3, DM.GetNormalStageIdx());
             Assert.Equal(3, (int)Game.SavedTable("StageData")["NormalStage"]);
