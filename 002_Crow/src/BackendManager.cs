@@ -2738,8 +2738,6 @@ public class BackendManager : Singleton<BackendManager>
             Singleton<PopupManager>.Instance.CloseLoading();
             PlayerPrefs.DeleteKey("DRAW_ACCOUNT_TIME");
 
-            PrepareTitleLogin();
-
             Singleton<PopupManager>.Instance.Message(TextManager.Get("Popup/Leave/Check/Desc/V2"), (isConfirm) =>
             {
                 GoTitle();

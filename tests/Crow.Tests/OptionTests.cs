@@ -80,6 +80,50 @@ namespace Crow.Tests
             Assert.Equal(0.75f, GraphicsQuality.RenderScale);
         }
 
+        static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        [Fact]
+        public void Options_TheOptionScreenKeepsTheUsersChoicesAndLeaveReachesTheTitleLogin()
+        {
+            Game.StartToMain();
+            Singleton<UIManager>.Instance.ClickOption();
+            Game.RunUntil(() => Game.Find<PopupOption>() != null, 10);
+            PopupOption popup = Game.Find<PopupOption>();
+            Assert.False(Field<ToggleButton>(popup, "bgmToggle").isOn);
+            Assert.True(Field<ToggleButton>(popup, "nightPushToggle").isOn);
+
+            popup.ClickLocale(Locale.KOR);
+            popup.ClickTier(GraphicsQuality.Tier.Low);
+            popup.ClickBgm(true);
+            popup.ClickPushDay(false);
+            OptionCameraZoomList zooms = Field<OptionCameraZoomList>(popup, "cameraZoomList");
+            Array.Find(zooms.GetComponentsInChildren<OptionCameraZoomListItem>(), row => row.GetData().zoom == 4).ClickItem();
+            Assert.Equal((int)Locale.KOR, PlayerPrefs.GetInt("LOCALE"));
+            Assert.Equal(30, Application.targetFrameRate);
+            Assert.Equal(1, PlayerPrefs.GetInt("OPTION_BGM"));
+            // Day push off takes night push with it, as on the terms popup.
+            Assert.Equal(0, PlayerPrefs.GetInt("PUSH_NIGHT"));
+            Assert.Equal(4, PlayerPrefs.GetInt("OPTION_CAM_ZOOM"));
+            Assert.True(Field<ToggleButton>(popup, "bgmToggle").isOn);
+            Assert.False(Field<ToggleButton>(popup, "nightPushToggle").isOn);
+            Assert.Equal(3, zooms.currentIdx);
+
+            // No Google sign-in here: the refused link is told in a message.
+            PopupMessage message = Field<PopupMessage>(Singleton<PopupManager>.Instance, "messageObj");
+            popup.ClickLink(AccountLinkManager.SocialProvider.Google);
+            Game.RunUntil(() => message.gameObject.activeSelf, 20);
+            message.ClickYes();
+
+            // Leave: the account is deleted, and the message's OK goes to the Title, which asks for a login.
+            popup.ClickLeave();
+            Game.RunUntil(() => message.gameObject.activeSelf && Firebase.Auth.FirebaseAuth.DefaultInstance.CurrentUser == null, 20);
+            message.ClickYes();
+            Game.RunUntil(() => Game.Find<PopupLogin>() != null, 30);
+        }
+
         [Fact]
         public void Options_NotificationTimesFollowNoonNightConsentAndTheOfflineCap()
         {
