@@ -65,7 +65,7 @@ public class PopupOption : Popup
         pushToggle.SetOn(option.Get(OptionManager.Type.DAY_PUSH));
         nightPushToggle.SetOn(option.Get(OptionManager.Type.NIGHT_PUSH));
 
-        // One row per zoom step of the battle camera (1 is the nearest), the saved one focused.
+        // One row per zoom step of the battle camera (1 to camZoomStep), the saved one focused.
         var zooms = new List<OptionCameraZoomList.Data>();
         int steps = Singleton<BattleManager>.HasInstance ? Singleton<BattleManager>.Instance.camZoomStep : 0;
         for (int zoom = 1; zoom <= steps; zoom++)
