@@ -1,4 +1,4 @@
-// Stand-in for the game's server behind Firebase.Functions: the callable functions of ranking, chat, nickname, account deletion and error reports, answered from the request, the uid and the database stand-in. Written from the game's calls.
+// Stand-in for the game's server behind Firebase.Functions: the callable functions of ranking (the board and its reward rows), chat, nickname, account deletion and error reports, answered from the request, the uid and the database stand-in. Written from the game's calls.
 using System;
 using System.Collections.Generic;
 using Firebase.Auth;
@@ -31,6 +31,14 @@ namespace Firebase.Functions
                         { "server", (data.Child("PlayerData").Child("Server").Value ?? 0L).ToString() },
                     }).Wait();
                     return new Dictionary<string, object> { { "success", true }, { "projected", true }, { "score", score }, { "communityServer", pool } };
+                }
+                case "getRankRewardList":
+                {
+                    // The reward rows kept under rankRewards/<rankUUID> ({startRank, endRank, rewardItemCount, rewardChartName, costType}), in key order.
+                    var rows = new List<object>();
+                    foreach (DataSnapshot row in root.Child("rankRewards").Child((string)request["rankUUID"]).GetValueAsync().Result.Children)
+                        rows.Add(row.Value);
+                    return new Dictionary<string, object> { { "rows", rows } };
                 }
                 case "joinChatChannel":
                 {

@@ -25,6 +25,10 @@ namespace Firebase.Functions
         private const string RankingCatalog = "9418e395de91b8961716ab4be252eb87919634e5c43608fd4aec86ed348622b7";
         private static readonly int[][] RankingTiers =
             { new[] { 1, 1, 2000 }, new[] { 2, 2, 1400 }, new[] { 3, 3, 1100 }, new[] { 4, 10, 800 }, new[] { 11, 25, 400 }, new[] { 26, 50, 200 }, new[] { 51, 100, 100 } };
+        // The guild EXP a claim adds: attendance, and each guild mission's row (mission id, EXP) as the client shows them.
+        private const long GuildAttendExp = 5;
+        private static readonly Dictionary<string, long> GuildMissionExp = new Dictionary<string, long>
+            { { "4001", 1 }, { "4002", 3 }, { "4003", 2 }, { "4004", 2 }, { "4005", 2 }, { "4006", 1 }, { "4007", 1 } };
         // The one level this stand-in knows: level 1, grade "1", no buffs; levelsGeneration is the hash of that table.
         private static readonly string GuildLevels = Hex(SHA256.HashData(Encoding.UTF8.GetBytes("[{\"level\":1,\"grade\":\"1\",\"buffs\":[]}]")));
 
@@ -483,6 +487,7 @@ namespace Firebase.Functions
                     if (guild == null) return "NOT_MEMBER";
                     if ((string)user["attendedDay"] == day) return "ALREADY_ATTENDED";
                     user["attendedDay"] = day;
+                    writes["guilds/" + guildId + "/exp"] = ((long?)guild["exp"] ?? 0) + GuildAttendExp;
                     return null;
                 case "claimGuildMission":
                 {
@@ -495,6 +500,7 @@ namespace Firebase.Functions
                     if (economy["claimedMissions"][missionId] != null) return "MISSION_ALREADY_CLAIMED";
                     economy["claimedMissions"][missionId] = true;
                     user["economy"] = economy;
+                    writes["guilds/" + guildId + "/exp"] = ((long?)guild["exp"] ?? 0) + GuildMissionExp.GetValueOrDefault(missionId);
                     return null;
                 }
                 case "startGuildBossBattle":

@@ -78,16 +78,18 @@ namespace Firebase.Functions
         public Task<HttpsCallableResult> CallAsync(object data)
         {
             JObject request = data == null ? new JObject() : JToken.FromObject(data) as JObject ?? new JObject();
+            // The caller's user is taken when the call is made, as a callable sends its token with the call.
+            string uid = FirebaseAuth.GetAuth(app).CurrentUser?.UserId;
             return Task.Run(() =>
             {
-                var result = new HttpsCallableResult(Answer(request));
+                var result = new HttpsCallableResult(Answer(uid, request));
                 Console.WriteLine("[Firebase.Functions] " + name + " answered");
                 return result;
             });
         }
 
         /// <summary>The plainest answer each caller's parser accepts for a new player, from the request and the database stand-in.</summary>
-        private Dictionary<string, object> Answer(JObject request)
+        private Dictionary<string, object> Answer(string uid, JObject request)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             switch (name)
@@ -95,7 +97,6 @@ namespace Firebase.Functions
                 case "getServerTime":
                     return new Dictionary<string, object> { { "now", now } };
             }
-            string uid = FirebaseAuth.GetAuth(app).CurrentUser?.UserId;
             if (uid == null)
                 throw new FunctionsException(FunctionsErrorCode.Unauthenticated, "The function must be called while signed in.");
             switch (name)
