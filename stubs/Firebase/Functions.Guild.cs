@@ -301,7 +301,7 @@ namespace Firebase.Functions
                     reply["tickets"] = new JObject
                     {
                         ["balance"] = 0, ["attemptsToday"] = Math.Min(4, (int?)user["bossAttempts"]?[DateTime.UtcNow.ToString("yyyyMMdd")] ?? 0),
-                        ["attemptsWeek"] = Math.Min(16, (int?)user["bossAttempts"]?[week] ?? 0),
+                        ["attemptsWeek"] = Math.Min(16, (int?)user["bossAttempts"]?["week" + week] ?? 0),
                     };
                     reply["wallet"] = new JObject { ["guildMTL"] = ((long?)user["drainedTotal"] ?? 0) - ((long?)user["handedOver"] ?? 0) };
                     reply["catalog"] = catalog;
@@ -513,8 +513,9 @@ namespace Firebase.Functions
                     if (session != null && (string)session["state"] == "started" && now < (long)session["expiresAt"]) return "SESSION_ACTIVE";
                     int stage = Math.Min(30, ((int?)guild["boss"]?[week]?["clearedStage"] ?? 0) + 1);
                     var attempts = user["bossAttempts"] as JObject ?? new JObject();
-                    if (((int?)attempts[day] ?? 0) >= 4 || ((int?)attempts[week] ?? 0) >= 16) return "ATTEMPT_LIMIT";
-                    user["bossAttempts"] = new JObject { [day] = ((int?)attempts[day] ?? 0) + 1, [week] = ((int?)attempts[week] ?? 0) + 1 };
+                    // The week is counted under its own key: on a Monday the week's id is the day's date.
+                    if (((int?)attempts[day] ?? 0) >= 4 || ((int?)attempts["week" + week] ?? 0) >= 16) return "ATTEMPT_LIMIT";
+                    user["bossAttempts"] = new JObject { [day] = ((int?)attempts[day] ?? 0) + 1, ["week" + week] = ((int?)attempts["week" + week] ?? 0) + 1 };
                     var start = new JObject
                     {
                         ["contractVersion"] = 1, ["commandId"] = request["commandId"], ["commandSeq"] = request["commandSeq"],
