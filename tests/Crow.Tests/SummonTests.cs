@@ -111,7 +111,7 @@ namespace Crow.Tests
             Assert.Throws<InvalidOperationException>(() => LocalGachaPolicy.Build(row, pool.Concat(pool.Take(1)).ToList(), false));
             // A summon level with no GachaRate row: the summon fails whole and nothing is spent.
             SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
-            gacha.currentLevel = 2;
+            gacha.currentLevel = 3;
             Data.ChargeCost(Chart.CostType.Gem, gacha.price * gacha.count[0]);
             Assert.Null(Summon(gacha, gacha.count[0]));
             Assert.Equal(gacha.price * gacha.count[0], Data.GetCurrentCost(Chart.CostType.Gem));
