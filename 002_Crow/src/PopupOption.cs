@@ -90,38 +90,39 @@ public class PopupOption : Popup
 
     public void ClickBgm(bool on)
     {
-        Singleton<OptionManager>.Instance.Set(OptionManager.Type.BGM, on);
-        UpdatePopup();
+        SetOption(OptionManager.Type.BGM, on);
     }
 
     public void ClickEffect(bool on)
     {
-        Singleton<OptionManager>.Instance.Set(OptionManager.Type.EFFECT, on);
-        UpdatePopup();
+        SetOption(OptionManager.Type.EFFECT, on);
     }
 
     public void ClickCamShake(bool on)
     {
-        Singleton<OptionManager>.Instance.Set(OptionManager.Type.CAM_SHAKE, on);
-        UpdatePopup();
+        SetOption(OptionManager.Type.CAM_SHAKE, on);
     }
 
     public void ClickShowDamage(bool on)
     {
-        Singleton<OptionManager>.Instance.Set(OptionManager.Type.SHOW_DAMAGE, on);
-        UpdatePopup();
+        SetOption(OptionManager.Type.SHOW_DAMAGE, on);
     }
 
     public void ClickShowReward(bool on)
     {
-        Singleton<OptionManager>.Instance.Set(OptionManager.Type.SHOW_REWARD, on);
+        SetOption(OptionManager.Type.SHOW_REWARD, on);
+    }
+
+    /// <summary>Keeps the toggle's new value and shows it.</summary>
+    void SetOption(OptionManager.Type type, bool on)
+    {
+        Singleton<OptionManager>.Instance.Set(type, on);
         UpdatePopup();
     }
 
     public void ClickPushDay(bool on)
     {
         Singleton<OptionManager>.Instance.Set(OptionManager.Type.DAY_PUSH, on);
-        Debug.Log("ClickPushDay" + "   on : " + on + "   | night push : " + Singleton<OptionManager>.Instance.Get(OptionManager.Type.NIGHT_PUSH));
         // Night push needs day push, as on the terms popup: day push off turns night push off.
         if (!on && Singleton<OptionManager>.Instance.Get(OptionManager.Type.NIGHT_PUSH))
         {
@@ -137,7 +138,6 @@ public class PopupOption : Popup
             Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Popup/Notice/TermService/Night_Push_Agree"));
         }
         Singleton<OptionManager>.Instance.Set(OptionManager.Type.NIGHT_PUSH, on);
-        Debug.Log("ClickPushNight" + "   on : " + on + "   | day push : " + Singleton<OptionManager>.Instance.Get(OptionManager.Type.DAY_PUSH));
         // Night push on turns day push on, as on the terms popup.
         if (on && !Singleton<OptionManager>.Instance.Get(OptionManager.Type.DAY_PUSH))
         {
