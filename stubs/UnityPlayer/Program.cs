@@ -83,7 +83,8 @@ namespace UnityPlayer
         /// <summary>
         /// The user's input (buttons are wired in prefabs, which are not here), one step a second in the order given:
         /// --tap Type.Method calls the handler a button calls (Type.Method:arg, one argument of the parameter's type),
-        /// --tap Type.buttonField presses a Button that the code wires itself (its onClick), --type Type.field=text types
+        /// --tap Type.buttonField presses a Button that the code wires itself (its onClick) or a target that handles pointer
+        /// clicks (its OnPointerClick, as the event system calls it), --type Type.field=text types
         /// into an InputField (text set, then onEndEdit as the keyboard closes), --wait N waits N seconds. Type#k is the
         /// k-th live, active component of the type in hierarchy order (the k-th row shown), Type is Type#1; Type.field.Method
         /// calls the handler of the component that the field holds (Type.field.buttonField likewise); a component of an
@@ -120,8 +121,9 @@ namespace UnityPlayer
             for (; target == null && member > 0; member--)
             {
                 string typeName = string.Join(".", path, 0, member);
-                int hash = typeName.IndexOf('#');
-                target = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), hash < 0 ? 1 : int.Parse(typeName.Substring(hash + 1), CultureInfo.InvariantCulture));
+                int hash = typeName.IndexOf('#'), k = 1;
+                if (hash < 0 || int.TryParse(typeName.Substring(hash + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out k))
+                    target = Shown(hash < 0 ? typeName : typeName.Substring(0, hash), k);
             }
             // Type.Some.Name: the Button on the object of that name inside the component's (a layout's bound buttons).
             string rest = target == null ? null : string.Join(".", path, member + 1, path.Length - member - 1);
@@ -144,7 +146,7 @@ namespace UnityPlayer
                 for (Type t = target.GetType(); field == null && t != null; t = t.BaseType)
                     field = t.GetField(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 target = field?.GetValue(target);
-                if (target == null || (member == path.Length - 1 && !(target is UnityEngine.UI.Button) && !(target is UnityEngine.UI.InputField)))
+                if (target == null || (member == path.Length - 1 && !(target is UnityEngine.UI.Button) && !(target is UnityEngine.UI.InputField) && !(target is UnityEngine.EventSystems.IPointerClickHandler)))
                 {
                     Console.WriteLine("[UnityPlayer] no handler (taking that argument), button or text field: " + step[1]);
                     steps.Dequeue();
@@ -166,6 +168,7 @@ namespace UnityPlayer
             {
                 if (method != null) method.Invoke(target, arg == null ? null : new[] { value });
                 else if (target is UnityEngine.UI.Button button) button.onClick.Invoke();
+                else if (target is UnityEngine.EventSystems.IPointerClickHandler click) click.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
                 else if (target is UnityEngine.UI.InputField input)
                 {
                     input.text = arg;
