@@ -90,6 +90,17 @@ namespace Crow.Tests
 
             Data.EquipActiveSkill(Second, 1);
             Assert.Equal(new[] { First, Second, -1, -1, -1, -1 }, Skills.Preset[1]);
+            // The battle casts it as its HUD button does: MP is spent, the enemies are hit, then the cooldown runs.
+            BattleManager battle = Singleton<BattleManager>.Instance;
+            battle.UpdatePlayerCharacterSkill();
+            CharacterSkill skill = battle.GetPlayerSkill(Second);
+            Game.RunUntil(() => skill.state == CharacterSkill.State.Ready, 30);
+            Func<double> enemyHp = () => UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).Sum(x => x.GetHp().currentHP);
+            double mp = battle.GetPlayerCharacter().GetMP(), hp = enemyHp();
+            battle.Skill(Second);
+            Assert.Equal(mp - skill.consumeMp, battle.GetPlayerCharacter().GetMP(), 6);
+            Assert.True(enemyHp() < hp);
+            Game.RunUntil(() => skill.currentCool.Value > 0, 5);
             // A skill already in the set is not moved to another slot.
             Data.EquipActiveSkill(Second, 3);
             Assert.Equal(new[] { First, Second, -1, -1, -1, -1 }, Skills.Preset[1]);

@@ -76,7 +76,9 @@ namespace UnityEngine.Headless
 
         /// <summary>
         /// The serialized field values that the scenes and prefabs hold for a component type (full or simple
-        /// name): a JSON object of field name to value, set when a scene or prefab object of that type is created.
+        /// name), or that one prefab holds for its root component (its resource path, such as
+        /// "Prefabs/Battle/Skill/Skill_3000"): a JSON object of field name to value, set when a scene or prefab
+        /// object of that type is created.
         /// </summary>
         public static void DeclareFieldValues(string componentTypeName, JObject values)
         {
@@ -86,6 +88,16 @@ namespace UnityEngine.Headless
         internal static JObject GetFieldValues(Type type)
         {
             return fieldValues.TryGetValue(type.FullName, out JObject values) || fieldValues.TryGetValue(type.Name, out values) ? values : null;
+        }
+
+        /// <summary>The values of a prefab's root component: those declared for its resource path over those of its type.</summary>
+        internal static JObject GetFieldValues(Type type, string resourcePath)
+        {
+            JObject values = GetFieldValues(type);
+            if (!fieldValues.TryGetValue(resourcePath, out JObject own)) return values;
+            values = (JObject)values?.DeepClone() ?? new JObject();
+            values.Merge(own);
+            return values;
         }
 
         internal static bool HasScene(string sceneName) => sceneName != null && scenes.ContainsKey(sceneName);

@@ -186,9 +186,10 @@ namespace UnityEngine.Headless
 
         /// <summary>
         /// The declared components of one scene or prefab: they reference each other (an empty serialized field
-        /// of a game type that another of them has points at it), then the rest is filled as above.
+        /// of a game type that another of them has points at it), then the rest is filled as above; a prefab's
+        /// root component (the first) takes the values declared for its resource path over its type's.
         /// </summary>
-        internal static void FillReferences(List<Component> components)
+        internal static void FillReferences(List<Component> components, string resourcePath = null)
         {
             foreach (Component component in components)
             {
@@ -199,11 +200,13 @@ namespace UnityEngine.Headless
                     if (other != null) f.SetValue(component, other);
                 }
             }
-            foreach (Component component in components) FillReferences(component, 0);
+            for (int i = 0; i < components.Count; i++)
+                FillReferences(components[i], 0, i == 0 && resourcePath != null ? Engine.GetFieldValues(components[i].GetType(), resourcePath) : null);
         }
 
         /// <summary>
-        /// The values that the scenes and prefabs hold for the component type's serialized fields (Engine.DeclareFieldValues);
+        /// The values that the scenes and prefabs hold for the component type's serialized fields, or that one prefab
+        /// holds for its root component (Engine.DeclareFieldValues);
         /// a reference is declared by the name of the component type that the referenced object carries, or by the
         /// values of a blank component of the field's type; an array of assets (sprites) by the names of blank assets;
         /// a [Serializable] class field by its own values, its references carried by objects inside the component;

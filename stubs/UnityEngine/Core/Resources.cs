@@ -13,7 +13,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Prefabs: a path declared with Engine.DeclarePrefab gives a template with those components; any
+    /// Prefabs: a path declared with Engine.DeclarePrefab gives a template with those components (the
+    /// first takes the field values declared for the path, over its type's); any
     /// other path whose last segment names a MonoBehaviour type gives a blank placeholder carrying
     /// it. TextAssets are files in the resources folder (setting "resourcesPath"). Other asset types
     /// are blank objects: the art is not here.
@@ -93,7 +94,7 @@ namespace UnityEngine
                     }
                     components.Add(host.AddComponent(type));
                 }
-                ObjectTools.FillReferences(components);
+                ObjectTools.FillReferences(components, path);
             }
             else
             {
