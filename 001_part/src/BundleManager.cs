@@ -355,7 +355,7 @@ public static partial class BundleManager
 
         // Unlike LoadAsync, this adds a fixed lowercased prefix. "UI/Main" becomes
         // "assets/bundleassets/ui/main.prefab".
-        string bundlePath = "assets/bundleassets/" + resourcePath.ToLower() + ".prefab";
+        string bundlePath = "assets/bundleassets/" + resourcePath.ToLowerInvariant() + ".prefab";
 
         if (_assetToBundle.TryGetValue(bundlePath, out AssetBundle indexedBundle))
         {
