@@ -155,6 +155,8 @@ public class HotUpdateBoot : MonoBehaviour
         stepTimer = BootTrace.Begin("boot.3_dll_load");
         yield return LoadHotUpdateDll();
         stepTimer.Stop();
+        if (hotUpdateEntry == null)
+            yield break;
 
         // === Step 4: Boot chart stage asset + identity-bound mapping ===
         BeginPhase("Checking chart pack...", 0.25f, 0.40f);

@@ -64,6 +64,49 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Player_WithNoGameCodeStopsAtTheErrorAndLoadsNoTitle()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "crow-tests", Guid.NewGuid().ToString("N"));
+            string assets = Path.Combine(data, "StreamingAssets"), shipped = Path.Combine(Game.PlayerDir, "StreamingAssets");
+            // The shipped files without the bundled game code (and no cached copy on the device).
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                if (Path.GetFileName(file) == "CrowHotUpdate.dll.bytes") continue;
+                string copy = Path.Combine(assets, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            string settings = Path.Combine(data, "unityplayer.json");
+            var json = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(
+                File.ReadAllText(Path.Combine(Game.PlayerDir, "unityplayer.json")));
+            json["streamingAssetsPath"] = assets;
+            json["resourcesPath"] = Path.Combine(Game.PlayerDir, (string)json["resourcesPath"]);
+            json["persistentDataPath"] = Path.Combine(data, "PlayerData");
+            var hosts = (Newtonsoft.Json.Linq.JObject)json["hosts"];
+            foreach (var host in hosts.Properties()) host.Value = Path.Combine(Game.PlayerDir, (string)host.Value);
+            File.WriteAllText(settings, JsonConvert.SerializeObject(json));
+            File.Copy(Path.Combine(Game.PlayerDir, "serializedfields.json"), Path.Combine(data, "serializedfields.json"));
+
+            var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Game.PlayerDir, "UnityPlayer.dll") + "\" --seconds 10")
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            start.Environment["UNITY_PLAYER_SETTINGS"] = settings;
+            string log;
+            using (Process player = Process.Start(start))
+            {
+                var stdout = player.StandardOutput.ReadToEndAsync();
+                var stderr = player.StandardError.ReadToEndAsync();
+                Assert.True(player.WaitForExit(120000));
+                log = stdout.Result + stderr.Result;
+            }
+            // The error stays the boot's last word: no later phase overwrites it and no Title opens without code.
+            const string error = "[HotUpdateBoot] ERROR: HotUpdate DLL not found!";
+            Assert.Contains(error, log);
+            Assert.DoesNotContain("[HotUpdateBoot]", log.Substring(log.IndexOf(error, StringComparison.Ordinal) + error.Length));
+        }
+
+        [Fact]
         public void DllUpdate_IsDownloadedOnlyForANewerVersionOrAReplacedHash()
         {
             Assert.True(HotUpdateBoot.ShouldDownloadDllUpdate(3, "aa", 2, "aa"));
