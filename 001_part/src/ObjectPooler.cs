@@ -199,6 +199,7 @@ public sealed class ObjectPooler<T> where T : MonoBehaviour, new()
             // Put would queue the object elsewhere.
             obj.gameObject.name = name;
             obj.gameObject.SetActive(true);
+            obj.transform.SetParent(parent);
 
             return obj;
         }
