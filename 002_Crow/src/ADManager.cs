@@ -88,9 +88,8 @@ public class ADManager : Singleton<ADManager>
         closeWithoutRewardRoutine = null;
         // Nothing to do if the request was completed or replaced during the grace period.
         if (pendingReward != request) yield break;
-        // The request is parked so a late reward event can still pay out. Only the latest closed
-        // request is kept.
-        closedAwaitingReward = ReleasePending();
+        // No reward arrived within the grace period, so the caller receives false.
+        Deliver(ReleasePending(), false);
     }
 
     protected override void OnDestroy()
@@ -256,7 +255,7 @@ public class ADManager : Singleton<ADManager>
     {
         Debug.Log("[LevelPlaySample] Received RewardedVideoOnAdRewardedEvent With AdInfo: " + adInfo + " and Reward: " + reward);
         // Order matters: the displayed current request first, then a request released after the
-        // close grace, then the pending request as is.
+        // close grace. A request whose ad has not been displayed is not paid.
         if (pendingReward != null && pendingReward.displayed)
         {
             CompleteReward(true);
@@ -267,7 +266,7 @@ public class ADManager : Singleton<ADManager>
             closedAwaitingReward = null;
             Deliver(closed, true);
         }
-        else CompleteReward(true);
+        else Debug.LogWarning("[ADManager] Reward event arrived with no displayed request; ignored.");
     }
 
     void RewardedVideoOnAdClickedEvent(LevelPlayAdInfo adInfo)
@@ -279,7 +278,7 @@ public class ADManager : Singleton<ADManager>
     {
         Debug.Log("[LevelPlaySample] Received RewardedVideoOnAdClosedEvent With AdInfo: " + adInfo);
         // Closing does not complete the request. Example: a reward 1 s after close pays through
-        // the current request; one at 3 s pays through closedAwaitingReward.
+        // the current request; after the grace period the request completes with false.
         if (pendingReward != null && closeWithoutRewardRoutine == null)
             closeWithoutRewardRoutine = StartCoroutine(ReleaseClosedRequestAfterGrace(pendingReward));
     }
