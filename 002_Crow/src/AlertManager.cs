@@ -7,6 +7,7 @@ using UnityEngine.Events;
 public class AlertManager : Singleton<AlertManager>
 {
     bool hasMail;
+    bool hasFirebaseMail;
     bool checkMail;
 
     bool hasNotice;
@@ -566,6 +567,7 @@ public class AlertManager : Singleton<AlertManager>
         checkNotice = false;
 
         hasMail = false;
+        hasFirebaseMail = false;
         hasNotice = false;
     }
 
@@ -578,10 +580,10 @@ public class AlertManager : Singleton<AlertManager>
             return false;
 
         // After the first request, the cached server answer is combined with local mail in
-        // ShopData. Each SetHasMail overwrites hasMail, so the latest answer wins.
+        // ShopData. Each mail source keeps its own flag, so either source can raise the alert.
         if (checkMail)
         {
-            return (hasMail || DataManager.Instance.GetTable<User.ShopData>("ShopData").GetMailList().Count > 0);
+            return (hasMail || hasFirebaseMail || DataManager.Instance.GetTable<User.ShopData>("ShopData").GetMailList().Count > 0);
         }
         else
         {
@@ -591,7 +593,7 @@ public class AlertManager : Singleton<AlertManager>
             checkMail = true;
 
             if (FirebaseMailManager.HasInstance)
-                FirebaseMailManager.Instance.WatchMailbox(CreateAccountCallback(SetHasMail), RefreshMailAlert);
+                FirebaseMailManager.Instance.WatchMailbox(CreateAccountCallback(SetHasFirebaseMail), RefreshMailAlert);
             BackendManager.Instance.HasMail(CreateAccountCallback(SetHasMail));
         }
         return (DataManager.Instance.GetTable<User.ShopData>("ShopData").GetMailList().Count > 0);
@@ -605,6 +607,12 @@ public class AlertManager : Singleton<AlertManager>
         if (UIManager.HasInstance)
             UIManager.Instance.UpdateAlertMail();
         PopupManager.Instance.GetCurrentPopup<PopupMailbox>()?.UpdateAlert();
+    }
+
+    void SetHasFirebaseMail(bool has)
+    {
+        hasFirebaseMail = has;
+        SetHasMail(hasMail);
     }
 
     public void SetHasMail(bool has)
