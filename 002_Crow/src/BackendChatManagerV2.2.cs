@@ -411,7 +411,7 @@ public class BackendChatManagerV2 : Singleton<BackendChatManagerV2>
 
         // 클라이언트 필터는 체감 차단이 목적이다. 서버 검사와 저장을 건너뛰는
         // 보안·무결성 조건으로 사용하지 않는다.
-        var msg = Regex.Replace(message, @"\s+", " ").Trim();
+        var msg = normalizedMessage;
         if (Singleton<ChatFilterManager>.HasInstance
             && Singleton<ChatFilterManager>.Instance.ContainsForbiddenWordForChat(msg))
         {

@@ -638,7 +638,7 @@ public sealed class GuildChatManager : Singleton<GuildChatManager>
             done?.Invoke(false,Crow.Guild.GuildLocalization.T("메시지는 1~40자, 최대 160바이트로 입력해 주세요."));
             return false;
         }
-        message=Regex.Replace(raw,@"\s+"," ").Trim();
+        message=text;
         if(Singleton<ChatFilterManager>.HasInstance && Singleton<ChatFilterManager>.Instance.ContainsForbiddenWordForChat(message))
         {
             done?.Invoke(false,Crow.Guild.GuildLocalization.T("사용할 수 없는 표현이 포함되어 있습니다."));
