@@ -175,6 +175,8 @@ public class BackendMatchManager : Singleton<BackendMatchManager>
     private RaidUserList.Data[] waitingRoomUsers = new RaidUserList.Data[maxUserCount];
     private bool isConnectGameServer = false; // 클리어 후 로비로 이동시 처리하기 위함.
     private int receiveReadyCount = 0;         // Firebase relay receive count
+    private Firebase.Database.DatabaseReference waitingPlayersRef;
+    private Firebase.Database.DatabaseReference waitingStateRef;
 
     // 닉네임 / UID 헬퍼
     private string MyNickname => Singleton<FirebaseAuthManager>.Instance.Nickname;
@@ -291,13 +293,31 @@ public class BackendMatchManager : Singleton<BackendMatchManager>
         if (string.IsNullOrEmpty(currentRoomId))
             return;
 
+        UnsubscribeWaitingRoomListeners();
+
         var playersRef = dbRef.Child("matchRooms").Child(currentRoomId).Child("players");
 
         playersRef.ChildAdded += OnWaitingRoomPlayerJoined;
         playersRef.ChildRemoved += OnWaitingRoomPlayerLeft;
+        waitingPlayersRef = playersRef;
 
-        dbRef.Child("matchRooms").Child(currentRoomId).Child("state")
-            .ValueChanged += OnRoomStateChanged;
+        waitingStateRef = dbRef.Child("matchRooms").Child(currentRoomId).Child("state");
+        waitingStateRef.ValueChanged += OnRoomStateChanged;
+    }
+
+    private void UnsubscribeWaitingRoomListeners()
+    {
+        if (waitingPlayersRef != null)
+        {
+            waitingPlayersRef.ChildAdded -= OnWaitingRoomPlayerJoined;
+            waitingPlayersRef.ChildRemoved -= OnWaitingRoomPlayerLeft;
+            waitingPlayersRef = null;
+        }
+        if (waitingStateRef != null)
+        {
+            waitingStateRef.ValueChanged -= OnRoomStateChanged;
+            waitingStateRef = null;
+        }
     }
 
     private void OnWaitingRoomPlayerJoined(object sender, Firebase.Database.ChildChangedEventArgs args)
@@ -430,6 +450,7 @@ public class BackendMatchManager : Singleton<BackendMatchManager>
             return;
 
         isJoinWaitingRoom = false;
+        UnsubscribeWaitingRoomListeners();
 
         if (!string.IsNullOrEmpty(currentRoomId))
         {
@@ -641,6 +662,7 @@ public class BackendMatchManager : Singleton<BackendMatchManager>
         Singleton<PopupManager>.Instance.CloseAll();
         Singleton<PopupManager>.Instance.CloseLoading();
 
+        UnsubscribeWaitingRoomListeners();
         currentRoomId = gameRoomId;
         isConnectGameServer = true;
         isSuperGamer = isHost;
@@ -966,14 +988,16 @@ public class BackendMatchManager : Singleton<BackendMatchManager>
 
             if (data.initData != null)
             {
-                var oldData = raidPlayerDatas.Where(x => x.record != null).Select(x => x.playerData).ToArray();
+                var oldData = raidPlayerDatas.Where(x => x.record != null).Select(x => new { x.record, x.playerData }).ToArray();
                 for (int i = 0; i < data.initData.orderData.Length; ++i)
                 {
                     var order = data.initData.orderData[i];
                     if (order == null || order.idx < 0 || order.idx >= raidPlayerDatas.Length)
                         continue;
 
-                    raidPlayerDatas[order.idx].playerData = oldData.SingleOrDefault(x => x.nickname == order.nickname);
+                    var match = oldData.SingleOrDefault(x => x.record.m_nickname == order.nickname);
+                    raidPlayerDatas[order.idx].playerData = match?.playerData;
+                    raidPlayerDatas[order.idx].record = match?.record;
                 }
 
                 if (data.initData.aiDatas != null && data.initData.aiDatas.Length > 0)
