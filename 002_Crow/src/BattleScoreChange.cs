@@ -56,7 +56,15 @@ public class BattleScoreChange : MonoBehaviour
     public void ChangeScore(double score)
     {
         if (score == currentScore)
+        {
+            targetScore = score;
+            if (delayCoroutine != null)
+            {
+                StopCoroutine(delayCoroutine);
+                delayCoroutine = null;
+            }
             return;
+        }
 
         targetScore = score;
 
