@@ -262,6 +262,7 @@ public class ButtonUtil : MonoBehaviour, IPointerDownHandler, IPointerExitHandle
 
     bool repeatFiredThisPress;
     bool isDown;
+    int pressId;
     public void OnPointerDown(PointerEventData pointerEventData)
     {
         // Extra fingers are ignored, so a second touch cannot start a new press.
@@ -271,6 +272,7 @@ public class ButtonUtil : MonoBehaviour, IPointerDownHandler, IPointerExitHandle
         }
 
         isDown = true;
+        pressId++;
         repeatFiredThisPress = false;
         continuePressStarted = UsesContinuePress();
         gestureCancelled = false;
@@ -333,6 +335,7 @@ public class ButtonUtil : MonoBehaviour, IPointerDownHandler, IPointerExitHandle
 
     IEnumerator ContinuePress()
     {
+        int id = pressId;
         int count = 0;
         float downTime = 0f;
         int currentIdx = 0;
@@ -340,7 +343,7 @@ public class ButtonUtil : MonoBehaviour, IPointerDownHandler, IPointerExitHandle
         yield return Yielders.Get(continueStartTime);
         // The loop stops on release, on Disable() (whatever callbackOnlyEnable says), or when
         // continuous press is switched off.
-        while (isDown && isEnable && continuousPressEnabled)
+        while (id == pressId && isDown && isEnable && continuousPressEnabled)
         {
             if (isDown)
             {
@@ -370,7 +373,7 @@ public class ButtonUtil : MonoBehaviour, IPointerDownHandler, IPointerExitHandle
         }
         // Still held but stopped by a switch, not by release: mark the press cancelled so that the
         // release fires no tap.
-        if (isDown && (!continuousPressEnabled || (callbackOnlyEnable && !isEnable)))
+        if (id == pressId && isDown && (!continuousPressEnabled || (callbackOnlyEnable && !isEnable)))
         {
             gestureCancelled = true;
         }
