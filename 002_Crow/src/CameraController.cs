@@ -237,9 +237,10 @@ public class CameraController : MonoBehaviour
             tweener = null;
         }
         currentTarget = null;
+        currentTargetPosition = pos;
 
-        // Going through Vector2 drops z, so the tween's destination has z = 0.
-        var destination = (Vector3)(pos - (Vector2)(camTransform.forward * distance));
+        // The position is taken on the z = 0 plane, and the camera sits distance units back from it.
+        var destination = (Vector3)pos - (camTransform.forward * distance);
         tweener = camTransform.DOMove(destination, movingDuration)
             .SetEase(movingEase)
             .OnComplete(() =>
