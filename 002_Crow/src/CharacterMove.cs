@@ -259,6 +259,11 @@ public class CharacterMove : MonoBehaviour
             return;
 
         ReleaseSkillMoveTween();
+        forceTweener?.Kill();
+        var previousYTweener = yTweener;
+        yTweener?.Kill(true);
+        if (yTweener != previousYTweener)
+            yTweener?.Kill(true);
         // Locks and ends any walk so Update cannot fight the knockback tween.
         IsLock = true;
         moveValue = 1;
