@@ -29,7 +29,11 @@ public static class ChartJsonSourceConverter
     {
         List<JObject> rows = new List<JObject>();
 
-        JToken parsed = JToken.Parse(rawFirebaseJson);
+        JToken parsed;
+        using (var reader = new JsonTextReader(new System.IO.StringReader(rawFirebaseJson)) { DateParseHandling = DateParseHandling.None })
+        {
+            parsed = JToken.ReadFrom(reader);
+        }
         IEnumerable<JToken> rowTokens;
 
         if (parsed is JObject tableObject)
@@ -66,7 +70,9 @@ public static class ChartJsonSourceConverter
             foreach (JProperty prop in srcRow.Properties())
             {
                 // 기존 flat 테이블의 모든 리프를 Firebase와 같은 String 전송형으로 유지한다.
-                string sValue = prop.Value.Type == JTokenType.Null ? "" : prop.Value.ToString();
+                string sValue = prop.Value.Type == JTokenType.Null ? ""
+                    : prop.Value is JValue leaf && leaf.Type != JTokenType.String ? leaf.ToString(Formatting.None)
+                    : prop.Value.ToString();
                 translatedRow[prop.Name] = new JObject { ["S"] = sValue };
             }
 
