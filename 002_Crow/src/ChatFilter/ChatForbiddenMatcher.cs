@@ -326,7 +326,9 @@ namespace ChatFilter
                                || IsStandaloneConjoiningEmotive(codePoints, ci);
                 // NFKD splits a syllable into conjoining jamo, e.g. 씹 becomes ᄊ ᅵ ᆸ; lowercasing
                 // makes Latin matching ignore case.
-                string normalized = CodePointToString(codePoint).Normalize(NormalizationForm.FormKD).ToLowerInvariant();
+                string normalized = (codePoint >= 0xD800 && codePoint <= 0xDFFF
+                    ? CodePointToString(codePoint)
+                    : CodePointToString(codePoint).Normalize(NormalizationForm.FormKD)).ToLowerInvariant();
                 for (int i = 0; i < normalized.Length; i++)
                 {
                     string character;
