@@ -340,6 +340,7 @@ public class ChatListItem : ListItem<ChatList.Data>
         if (!externalPresentation)
             return;
         StopAllCoroutines();
+        translating = false;
         data = null;
         clickEvent = null;
         clickCountEvent = null;
@@ -369,6 +370,7 @@ public class ChatListItem : ListItem<ChatList.Data>
     /// </summary>
     void OnDisable()
     {
+        translating = false;
         if (externalPresentation)
             ClearExternal();
     }
@@ -562,7 +564,8 @@ public class ChatListItem : ListItem<ChatList.Data>
             return;
         if (string.IsNullOrEmpty(backupMessage))
         {
-            StartCoroutine(TranslateTextRoutine());
+            if (!translating)
+                StartCoroutine(TranslateTextRoutine());
         }
         else
         {
@@ -582,15 +585,19 @@ public class ChatListItem : ListItem<ChatList.Data>
 
     string backupMessage = "";
 
+    bool translating;
+
     IEnumerator TranslateTextRoutine()
     {
         if (externalPresentation || data == null)
             yield break;
+        translating = true;
         // The source language is auto-detected and the target comes from
         // TextManager.TranslateTarget. The message is URL-escaped.
         string url = "https://translate.googleapis.com/translate_a/single?client=gtx&sl=auto&tl=" + Singleton<TextManager>.Instance.TranslateTarget + "&dt=t&q=" + UnityWebRequest.EscapeURL(data.msg);
         UnityWebRequest webRequest = UnityWebRequest.Get(url);
         yield return webRequest.SendWebRequest();
+        translating = false;
         // The row may have switched mode or been cleared while the request was in flight; the
         // result is then dropped.
         if (externalPresentation || data == null)
