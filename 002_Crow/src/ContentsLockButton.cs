@@ -32,6 +32,11 @@ public class ContentsLockButton : MonoBehaviour
     bool isDungeon = false;
 
     /// <summary>
+    /// 던전 레벨 조건으로 잠겼을 때 표시하는 문구. 그 외에는 null.
+    /// </summary>
+    string dungeonLockDesc;
+
+    /// <summary>
     /// data 바인딩
     /// </summary>
     public void SetData(string constKey, bool isGuideMission)
@@ -46,6 +51,7 @@ public class ContentsLockButton : MonoBehaviour
     public void SetDungeonLock(BattleManager.Type dungeonType)
     {
         isDungeon = true;
+        dungeonLockDesc = null;
         constKey = "Gate_Unlock_GuideMission";
         isGuideMissionUnlock = true;
         unlockVal = 0;
@@ -61,9 +67,10 @@ public class ContentsLockButton : MonoBehaviour
             var dungeonInfo = table.rows.SingleOrDefault(x => x.Reference_Data == dungeonType);
             gameObject.SetActive(!Singleton<DataManager>.Instance.IsDungeonLevelUnlocked(dungeonInfo));
             
+            dungeonLockDesc = string.Format(TextManager.Get(dungeonInfo.Unlock_Desc), dungeonInfo.Unlock_Level);
             if (text != null)
             {
-                text.text = string.Format(TextManager.Get(dungeonInfo.Unlock_Desc), dungeonInfo.Unlock_Level);
+                text.text = dungeonLockDesc;
             }            
         }
     }
@@ -126,6 +133,10 @@ public class ContentsLockButton : MonoBehaviour
             Singleton<BattleManager>.Instance.type != BattleManager.Type.Normal) // adventure만 입장 가능한 경우.
         {
             Singleton<PopupManager>.Instance.SimpleMessage("can not enter in dungeon");
+        }
+        else if (isDungeon && dungeonLockDesc != null)
+        {
+            Singleton<PopupManager>.Instance.SimpleMessage(dungeonLockDesc);
         }
         else
         {
