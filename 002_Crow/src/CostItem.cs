@@ -430,7 +430,10 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.SetNativeSize();
                 iconImage.rectTransform.anchoredPosition = iconDefaultPos;
                 if (priceText != null)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = data.amount.ToCurrencyString();
+                }
 
                 if(gradeText != null)
                 {
@@ -447,7 +450,10 @@ public class CostItem : ListItem<CostItem.Data>
                 // Cash tiles show no icon, and GetIconPath returns an empty path for them.
                 iconImage.gameObject.SetActive(false);
                 if (priceText)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = data.amount.ToCurrencyString();
+                }
 
                 if (gradeText != null)
                 {
@@ -472,7 +478,10 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.sprite = BundleManager.Load<Sprite>("Graphic/Cost/Advertise");
                 iconImage.SetNativeSize();
                 if (priceText != null)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = TextManager.Get("Shop/Cost/Product/Btn/Watch_Ads");
+                }
 
                 if (gradeText != null)
                 {
@@ -499,6 +508,7 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.SetNativeSize();
                 if (priceText != null)
                 {
+                    priceText.gameObject.SetActive(true);
                     if (data.amount > 0)
                     {
                         // A positive amount is read as a duration and appended to the label. Zero
@@ -545,7 +555,10 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.transform.localScale = new Vector3(iconRandomBoxScale, iconRandomBoxScale, 1f);
                 iconImage.transform.localPosition = iconRandomBoxPos;
                 if (priceText != null)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = TextManager.Get("Shop/Cost/Product/Btn/Auto_SurpriseBox");
+                }
 
                 if (gradeText != null)
                 {
@@ -580,7 +593,10 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.transform.localScale = new Vector3(iconRandomBoxScale, iconRandomBoxScale, 1f);
                 iconImage.transform.localPosition = iconRandomBoxPos;
                 if (priceText != null)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = TextManager.Get("Shop/Cost/Product/Btn/Auto_StageMove");
+                }
 
                 if (gradeText != null)
                 {
@@ -675,7 +691,10 @@ public class CostItem : ListItem<CostItem.Data>
                 iconImage.gameObject.SetActive(false);
                 iconImage.SetNativeSize();
                 if (priceText != null)
+                {
+                    priceText.gameObject.SetActive(true);
                     priceText.text = TextManager.Get("Pass/Reward_Type/Free_Reward");
+                }
 
                 if (gradeText != null)
                 {
@@ -748,6 +767,7 @@ public class CostItem : ListItem<CostItem.Data>
                 }
                 break;
             case Type.RANDOM_EQUIPMENT:
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>("Graphic/Cost/RandomEquipment");
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconEquipmentScale, iconEquipmentScale, 1f);
@@ -778,6 +798,7 @@ public class CostItem : ListItem<CostItem.Data>
 
             case Type.COSTUME:
                 var costumeData = Singleton<DataManager>.Instance.GetCostumeData(data.typeId);
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>(costumeData.GetIconResourcePath());
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconCostumeScale, iconCostumeScale, 1f);
@@ -824,6 +845,7 @@ public class CostItem : ListItem<CostItem.Data>
                 {
                     break;
                 }
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>("Graphic/Cost/" + info.RandomBox_Resource);
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconRandomBoxScale, iconRandomBoxScale, 1f);
@@ -865,6 +887,7 @@ public class CostItem : ListItem<CostItem.Data>
                 }
                 break;
             case Type.KNIGHTPARTS:
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>(data.GetIconPath());
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconRandomBoxScale, iconRandomBoxScale, 1f);
@@ -927,6 +950,7 @@ public class CostItem : ListItem<CostItem.Data>
                 break;
             case Type.KNIGHTPARTS_EQUIP:
                 var info3 = Singleton<DataManager>.Instance.GetChart<Chart.KnightPartsTable>("KnightParts").rows.SingleOrDefault(x => x.KnightPartsTable_Id == data.typeId);
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>(data.GetIconPath());
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconEquipmentScale, iconEquipmentScale, 1f);
@@ -975,6 +999,7 @@ public class CostItem : ListItem<CostItem.Data>
                 break;
             case Type.SKILL_RANDOM_SS:
             case Type.SKILL_RANDOM_SSS:
+                iconImage.gameObject.SetActive(true);
                 iconImage.sprite = BundleManager.Load<Sprite>(data.GetIconPath());
                 iconImage.SetNativeSize();
                 iconImage.transform.localScale = new Vector3(iconRandomSkillScale, iconRandomSkillScale, 1f);
