@@ -460,7 +460,7 @@ public class CostTooltip : MonoBehaviour
                     skillAttributeImage.gameObject.SetActive(false);
                 }
                 skillFrame.gameObject.SetActive(true);
-                skillFrame.sprite = skillGradeInfo.frameSprite;
+                skillFrame.sprite = skillGradeInfo?.frameSprite;
 
                 gemFree.gameObject.SetActive(false);
                 gemPurchase.gameObject.SetActive(false);
@@ -665,6 +665,9 @@ public class CostTooltip : MonoBehaviour
                 currentCostText.gameObject.SetActive(false);
                 break;
             case CostItem.Type.STAT:
+                typeText.text = string.Empty;
+                nameText.text = TextManager.Get(((Chart.Stat)data.typeId).ToString());
+                descText.text = string.Empty;
                 icon.gameObject.SetActive(true);
 
                 icon.sprite = BundleManager.Load<Sprite>(data.GetIconPath());
