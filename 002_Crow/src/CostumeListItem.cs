@@ -175,7 +175,7 @@ public class CostumeListItem : ListItem<CostumeList.Data>
 		if(Singleton<DataManager>.Instance.IsCompleteGuideMission()) //예외
 			return;
 
-		buttonObj.enabled = focusObj;
+		buttonObj.enabled = focusObj != null && focusObj.activeSelf;
 	}
 
 	public void FocusCostume(int grade, bool focus)
