@@ -99,7 +99,7 @@ namespace Crow.Arena
                 ArenaReplayActor defend = candidate.replay == null ? null : ArenaReplayValidation.Actor(candidate.replay.actors, "defender");
                 int[] displayedSkills = session.IsServerAccount
                     ? i < session.AccountOpponents.Length ? session.AccountOpponents[i].SkillIds : null
-                    : defend.skillIds;
+                    : defend?.skillIds;
                 RectTransform check;
                 bool enhanced = layout.TryGet(prefix + ".SelectedCheck", out check);
                 bool selected = session.Selected == i;
@@ -112,7 +112,7 @@ namespace Crow.Arena
                     candidate.name,
                     name => enhanced ? name : difficultyName + "  |  " + name);
                 string powerText = ArenaBattleHitLogView.Number(candidate.power);
-                Text(prefix + ".Stats", ArenaText.Get("Candidates/Stats", candidate.rank, powerText, string.Join(", ", displayedSkills ?? new int[0])) + "\n" + (session.IsServerAccount ? ArenaText.Get("Candidates/SavedLoadout") : ArenaText.Get("Candidates/Starpaws", defend.starpawIds?.Length ?? 0)));
+                Text(prefix + ".Stats", ArenaText.Get("Candidates/Stats", candidate.rank, powerText, string.Join(", ", displayedSkills ?? new int[0])) + "\n" + (session.IsServerAccount ? ArenaText.Get("Candidates/SavedLoadout") : ArenaText.Get("Candidates/Starpaws", defend?.starpawIds?.Length ?? 0)));
                 OptionalText(prefix + ".Rating", ArenaText.Get("Candidates/NoRating"));
                 OptionalText(prefix + ".Power", enhanced ? powerText : ArenaText.Get("Candidates/Power", powerText));
                 int[] guards = { 10, 8, 6 };
