@@ -142,6 +142,17 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Arena_DuelRecoversMpAfterACastSpendsItAll()
+        {
+            // The skill costs 40 MP: a side with 40 MP is left at zero by its first cast and recovers from there.
+            JObject me = Fighter("me", "Me", 30, 1500);
+            me["stats"]["maxMp"] = 40;
+            JObject duel = ArenaClientDuel.Run(BattleId, Seed, me, Fighter("rival", "Rival", 30, 1500));
+            Assert.Contains(duel["events"], e => (string)e["type"] == "heal" && (string)e["status"] == "mp" && (string)e["actorId"] == "attacker");
+            Assert.True(duel["events"].Count(e => (string)e["type"] == "cast" && (int)e["skillId"] == 3000 && (string)e["actorId"] == "attacker") > 1);
+        }
+
+        [Fact]
         public void Arena_LocalEconomyRatesAttemptsTicketsAndTheStandingQueue()
         {
             Assert.Equal(-8, ArenaLocalEconomy.RatingDelta("equal", "loss"));

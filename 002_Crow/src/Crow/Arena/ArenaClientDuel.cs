@@ -490,7 +490,7 @@ namespace Crow.Arena
                     a.Hp += granted; a.HpRecoveryAt = time + CalibrationMsMin;
                     EmitText("heal", a, null, 0, Text(granted), "hp");
                 }
-                if (a.Mp > 0 && a.Mp < a.MaxMp && s.MpRecovery > 0 && time >= a.MpRecoveryAt)
+                if (a.Mp >= 0 && a.Mp < a.MaxMp && s.MpRecovery > 0 && time >= a.MpRecoveryAt)
                 {
                     double amount = Math.Min(a.MaxMp - a.Mp, s.MpRecovery); a.Mp += amount; a.MpRecoveryAt = time + CalibrationMsMin; Emit("heal", a, null, 0, amount, "mp");
                 }
@@ -812,7 +812,7 @@ namespace Crow.Arena
                 if (index < 0) Fail("UNKNOWN_ARENA_PASSIVE_DATA_ID");
                 // Expiry resets the whole stat total to 0.
                 s.Skills[index].StackCount = 0; s.Skills[index].CurrentCool = 0; s.Totals[s.Definitions[index].Stat] = 0; s.ActiveIds.Remove(id);
-                s.Validate(); a.Passive = s; RecordPassives(a, before);
+                s.Validate(); a.Passive = s; Refresh(a, s); RecordPassives(a, before);
             }
         }
         private static void Fail(string code) { throw new ArgumentException(code); }
