@@ -456,7 +456,13 @@ namespace Crow.Arena
             // A command that was already acknowledged, either restored at creation or presented
             // before, only drops its pending ids. Its result, rewards and missions are not applied
             // a second time.
-            if (completedPresentation == command) { pendingCommand = pendingSeason = null; return; }
+            if (completedPresentation == command)
+            {
+                var record = PendingRecord();
+                record.Acknowledged = true;
+                pendingStore?.Save(accountUid, record);
+                pendingCommand = pendingSeason = null; return;
+            }
             accountResultDefenderUid = response.DefenderUid;
             LastReplay = response.Replay;
             RatingBefore = response.RatingBefore;
