@@ -184,8 +184,8 @@ namespace Crow.Arena
                 DisableButtons();
                 return;
             }
-            // While a server request is busy, Close and Back stay usable.
-            if (session.IsServerAccount && session.AccountBusy)
+            // While idle or while a server request is busy, Close and Back stay usable.
+            if (!acting || session.IsServerAccount && session.AccountBusy)
             {
                 instance.Get<Button>("Candidates.Close").interactable = true;
                 instance.Get<Button>("Candidates.Back").interactable = true;
