@@ -120,7 +120,7 @@ namespace Crow.Guild
                 // Text never gets a record even when it matches a catalog key.
                 if (text.GetComponentInParent<ChatListItem>(true) != null ||
                     text.GetComponentInParent<RankingListItem>(true) != null) continue;
-                InputField input = text.GetComponentInParent<InputField>();
+                InputField input = text.GetComponentInParent<InputField>(true);
                 // The field's text component holds what the user typed and is never overwritten;
                 // only its placeholder is eligible.
                 if (input != null && input.textComponent == text) continue;
