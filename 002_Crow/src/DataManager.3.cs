@@ -125,7 +125,7 @@ public partial class DataManager : Singleton<DataManager>
 				Dictionary<int, MissionProgressType[]> newData = (Dictionary<int, MissionProgressType[]>)val;
 				foreach (KeyValuePair<int, MissionProgressType[]> data in newData)
 				{
-					if (!oldData.ContainsKey(data.Key))
+					if (!oldData.ContainsKey(data.Key) || oldData[data.Key].Length != data.Value.Length)
 					{
 						RegistUserData(tableName, varName, val);
 						return true;
