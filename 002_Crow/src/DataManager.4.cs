@@ -107,11 +107,16 @@ public partial class DataManager : Singleton<DataManager>
 		for (int i = 0; i < growthUpgradeOrder.Length; i++)
 		{
 			int chartIndex = growthUpgradeOrder[i];
+			int slot = growthUpgradeUserSlot[chartIndex];
+			if (slot < 0)
+			{
+				continue;
+			}
+
 			var data = new GrowthUpgradeList.Data();
 			data.info = chart.rows[chartIndex];
 			data.id = chart.rows[chartIndex].LevelStatGrow_Id;
-			data.level = user.Level[
-				growthUpgradeUserSlot[chartIndex]];
+			data.level = user.Level[slot];
 			datas.Add(data);
 		}
 		return datas;

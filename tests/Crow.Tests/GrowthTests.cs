@@ -152,6 +152,19 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Growth_UpgradeListSkipsAChartRowTheSavedUpgradesHaveNoLevelFor()
+        {
+            Game.StartToMain();
+            var upgrades = DM.GetTable<User.GrowthUpgradeData>("GrowthLevelData");
+            int rows = DM.GetChart<Chart.GrowthUpgradeTable>("LevelStatGrow").rows.Length;
+            // Saved before the chart gained its last row.
+            upgrades.Id = upgrades.Id.Take(rows - 1).ToArray();
+            upgrades.Level = upgrades.Level.Take(rows - 1).ToArray();
+
+            Assert.Equal(rows - 1, DM.GetGrowthUpgradeDatas().Count);
+        }
+
+        [Fact]
         public void Growth_OptionRollNeedsAnOpenSlotAndMaterialAndKeepsALockedSlot()
         {
             Game.StartToMain();
