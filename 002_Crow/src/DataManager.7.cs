@@ -723,7 +723,7 @@ public partial class DataManager : Singleton<DataManager>
         else if (cachedLevelRows.Length > 1)
         {
             var maxIndex = cachedLevelRows.Length - 1;
-            level = cachedLevelRows[maxIndex].LevelTable_Id - 1;
+            level = cachedLevelRows[maxIndex].LevelTable_Id;
             currentLevelStartExp = cachedLevelCumulativeExp[maxIndex];
         }
 

@@ -165,6 +165,19 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Growth_ExpUpToTheLastLevelRowReachesTheLastLevel()
+        {
+            Game.StartToMain();
+            var player = DM.GetTable<User.PlayerData>("PlayerData");
+            var levels = DM.GetChart<Chart.LevelTable>("Level").rows.OrderBy(x => x.LevelTable_Id).ToArray();
+            // The first row's exp is never needed: the last level takes the exp of every other row.
+            double total = levels.Skip(1).Sum(x => x.Exp);
+
+            DM.ChargeCost(new CostItem.Data { type = CostItem.Type.COST, costType = Chart.CostType.Exp, amount = total - player.Exp });
+            Assert.Equal(levels.Last().LevelTable_Id, player.Level);
+        }
+
+        [Fact]
         public void Growth_OptionRollNeedsAnOpenSlotAndMaterialAndKeepsALockedSlot()
         {
             Game.StartToMain();
