@@ -488,7 +488,7 @@ public partial class DataManager : Singleton<DataManager>
                 }
                 if (isGroundItemAutoCollect && IsRemoveAdvertise())
                 {
-                    if (!passDatas[i].isRewardAds)
+                    if (!passDatas[i].isRewardAds && passDatas[i].rewardAds != null)
                     {
                         rewardDatas.Add(passDatas[i].rewardAds);
                         passData.RewardAds(type, passDatas[i].idx);
