@@ -112,8 +112,11 @@ public class EffectDamageNum : Effect
                 criImage.gameObject.SetActive(false);
 
             // The block branch writes only textUI, not text.
-            textUI.color = blockColor;
-            textUI.text = "BLOCK";
+            if (textUI != null)
+            {
+                textUI.color = blockColor;
+                textUI.text = "BLOCK";
+            }
         }
 
         // The offset and the random jitter are added to the current position, so the position must
