@@ -133,7 +133,7 @@ public class EquipmentListItem : ListItem<EquipmentList.Data>
 		// its last state.
 		if (!Singleton<DataManager>.Instance.IsCompleteGuideMission())
 		{
-			buttonObj.SetActive(focusObj);
+			buttonObj.SetActive(focusObj != null && focusObj.activeSelf);
 		}
 	}
 
