@@ -199,6 +199,8 @@ public class EventMinigameDice : MonoBehaviour
         if (plan.finalTile.Slot_Type == Chart.EventMinigameSlotType.Get_Reward)
         {
             plan.tileReward = plan.finalTile.GetRewardData();
+            // The last step ended on this tile, so its pass-by entry is the last one; tileReward carries it instead.
+            plan.startRewards.RemoveAt(plan.startRewards.Count - 1);
         }
 
         return plan;

@@ -224,6 +224,26 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Mission_DiceRollEndingOnARewardTilePaysThatTileOnce()
+        {
+            Game.StartToMain();
+            // The board's own forced faces: 1 and 2 walk past the gem tile and the move tile onto the gold tile.
+            var cheat = (CheatManager)typeof(PopupManager).GetField("cheatManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Singleton<PopupManager>.Instance);
+            ((UnityEngine.UI.InputField)typeof(CheatManager).GetField("dice1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cheat)).text = "1";
+            ((UnityEngine.UI.InputField)typeof(CheatManager).GetField("dice2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cheat)).text = "2";
+            PopupEvent popup = Open<PopupEvent>();
+            var dice = (EventMinigameDice)typeof(PopupEvent).GetField("minigame", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            Chart.EventMinigameInfo[] board = Data.GetChart<Chart.EventMinigameTable>("EventMinigame").rows.Where(x => x.Event_Id == 1).ToArray();
+            dice.SetData(1);
+            Data.ChargeCost(Chart.CostType.Dice, 1);
+            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
+
+            dice.RollDice();
+            Assert.Equal(3, Data.GetTable<User.EventData>(Data.GetEventTableName(1)).DicePosition);
+            Assert.Equal(gold + board[3].Reward_Value, Data.GetCurrentCost(Chart.CostType.Gold));
+        }
+
+        [Fact]
         public void Mission_HotTimeMultiplierAppliesOnlyInsideItsWindow()
         {
             Game.StartToMain();
