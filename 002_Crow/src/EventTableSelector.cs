@@ -25,12 +25,12 @@ public static class EventTableSelector
         for (int i = 0; i < knownEvents.Count; ++i)
         {
             string tableName = knownEvents[i].Value;
-            // A name is marked seen before the keep test. If its first event is neither relevant
-            // nor present, later events sharing that table are skipped as well.
-            if (string.IsNullOrEmpty(tableName) || !seen.Add(tableName))
+            // A name is marked seen only once it is kept, so a later event sharing that table
+            // can still keep it.
+            if (string.IsNullOrEmpty(tableName) || seen.Contains(tableName))
                 continue;
-            if ((relevantEventIds != null && relevantEventIds.Contains(knownEvents[i].Key)) ||
-                (presentInSnapshot != null && presentInSnapshot(tableName)))
+            if (((relevantEventIds != null && relevantEventIds.Contains(knownEvents[i].Key)) ||
+                (presentInSnapshot != null && presentInSnapshot(tableName))) && seen.Add(tableName))
                 result.Add(tableName);
         }
         return result;
