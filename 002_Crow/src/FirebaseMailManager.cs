@@ -853,6 +853,7 @@ public class FirebaseMailManager : Singleton<FirebaseMailManager>
 
     public void SendMail(string targetUid, MailItem mail, UnityAction<bool> callback)
     {
+        if (dbRef == null) Initialize();
         StartCoroutine(SendMailCoroutine(targetUid, mail, callback));
     }
 
