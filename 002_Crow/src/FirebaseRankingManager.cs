@@ -525,7 +525,7 @@ public class FirebaseRankingManager : Singleton<FirebaseRankingManager>
         if (eventDailySubmit.InFlight)
         {
             if (onComplete != null)
-                eventDailyCompleted = onComplete;
+                eventDailyCompleted += onComplete;
             return;
         }
 
