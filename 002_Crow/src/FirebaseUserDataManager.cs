@@ -868,7 +868,14 @@ public class FirebaseUserDataManager : Singleton<FirebaseUserDataManager>
         if (pendingSaveRetry != null) { StopCoroutine(pendingSaveRetry); pendingSaveRetry = null; }
 
         // Empty means no tables are loaded; nothing is sent and the call fails.
-        Dictionary<string, string> tableJson = CreateAllUserDataSnapshot();
+        Dictionary<string, string> tableJson;
+        try { tableJson = CreateAllUserDataSnapshot(); }
+        catch (Exception exception)
+        {
+            ReportSaveFailure("snapshot", null, exception);
+            onDone?.Invoke(false);
+            yield break;
+        }
         if (tableJson.Count == 0)
         {
             Debug.LogWarning("[FirebaseUserDataManager] Direct write: no user tables loaded.");
@@ -1192,7 +1199,15 @@ public class FirebaseUserDataManager : Singleton<FirebaseUserDataManager>
                 onDone?.Invoke(false);
                 yield break;
             }
-            Dictionary<string, string> tableJson = CreateAllUserDataSnapshot();
+            Dictionary<string, string> tableJson;
+            try { tableJson = CreateAllUserDataSnapshot(); }
+            catch (Exception exception)
+            {
+                ReportSaveFailure("snapshot", null, exception);
+                isAccountExitSaving = false;
+                if (!timeoutReported) onDone?.Invoke(false);
+                yield break;
+            }
             if (tableJson.Count == 0)
             {
                 isAccountExitSaving = false;
@@ -1213,10 +1228,16 @@ public class FirebaseUserDataManager : Singleton<FirebaseUserDataManager>
                 Dictionary<string, object> updates = BuildUpdates(ownerUid, tableJson, exitAuditBatch.prepared);
                 task = dbRef.UpdateChildrenAsync(updates);
             }
-            catch
+            catch (Exception exception)
             {
                 RecoveryAudit.SaveStage(exitAuditBatch.auditTrace, "write_failed", exitAuditBatch.auditAttempt);
-                throw;
+                isSaving = false;
+                inFlightBatch = null;
+                queueOwnerUid = null;
+                isAccountExitSaving = false;
+                ReportSaveFailure("build-updates", tableJson.Keys, exception);
+                if (!timeoutReported) onDone?.Invoke(false);
+                yield break;
             }
             var exitWithdrawalWrite = TrackWithdrawalWrite(ownerUid, task);
             exitAuditBatch.auditAttempt++;
