@@ -64,6 +64,10 @@ public class FriendListItem : ListItem<FriendList.Data>
 
         Singleton<BackendManager>.Instance.GetUserData(data.inDate.S, delegate (User.PlayerData playerData)
         {
+            if (this.data != data)
+            {
+                return;
+            }
             this.playerData = playerData;
             character.gameObject.SetActive(true);
             character.SetSkin(playerData);

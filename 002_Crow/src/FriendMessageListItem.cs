@@ -31,6 +31,10 @@ public class FriendMessageListItem : ListItem<FriendMessageList.Data>
 
         Singleton<BackendManager>.Instance.GetUserData(data.sender.S, delegate (User.PlayerData playerData)
         {
+            if (this.data != data)
+            {
+                return;
+            }
             character.gameObject.SetActive(true);
             character.SetSkin(playerData);
             int rank = playerData.BattleScoreRank;
