@@ -108,6 +108,7 @@ public class GuideMissionItem : MonoBehaviour
 
         guideData = null;
         missionData = data;
+        gameObject.SetActive(true);
 
         CostItem.Data reward = new CostItem.Data();
         // A mission with no direct reward is paid through an ad, so the ad reward is shown
@@ -151,6 +152,7 @@ public class GuideMissionItem : MonoBehaviour
 
         missionData = null;
         guideData = data;
+        gameObject.SetActive(true);
 
         CostItem.Data rewardData = new CostItem.Data();
         // A guide reward with no cost type is a stat identified by Reward_Stat.
