@@ -57,7 +57,7 @@ public class GuideTooltip : AlertObject
         }
 
         // Stops the bob tween from any earlier target before it is reused.
-        moveTweener?.Kill();
+        StopMove();
         this.action = action;
         this.step = step;
         cachedTargetRt = targetRt;
@@ -169,6 +169,7 @@ public class GuideTooltip : AlertObject
     /// </summary>
     public void MoveDirection(float angle)
     {
+        StopMove();
         moveStart = moveTransform.localPosition;
         angle *= Mathf.Deg2Rad;
         moveTarget = new Vector3(moveStart.x + Mathf.Cos(angle) * moveAmount, moveStart.y + Mathf.Sin(angle) * moveAmount);
@@ -198,6 +199,19 @@ public class GuideTooltip : AlertObject
         moveTweener?.Kill();
         moveTransform.localPosition = moveStart;
         moveTweener = moveTransform?.DOLocalMove(moveTarget, moveDuration).OnComplete(() => MoveTween());
+    }
+
+    private void StopMove()
+    {
+        if (moveTweener != null && moveTweener.IsActive())
+        {
+            Transform moving = moveTweener.target as Transform;
+            moveTweener.Kill();
+            if (moving != null)
+            {
+                moving.localPosition = moveStart;
+            }
+        }
     }
 
     public void Close()

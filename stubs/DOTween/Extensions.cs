@@ -19,6 +19,7 @@ namespace DG.Tweening
     public static class TweenExtensions
     {
         public static void Kill(this Tween t, bool complete = false) => t.Kill(complete);
+        public static bool IsActive(this Tween t) => t.active;
         public static T Pause<T>(this T t) where T : Tween { t.playing = false; return t; }
     }
 

@@ -22,7 +22,7 @@ namespace DG.Tweening
         internal bool active = true;
         internal bool playing = true;
         internal bool completed;
-        internal object target;
+        public object target;
         internal TweenCallback onComplete;
         internal TweenCallback onUpdate;
         internal TweenCallback onKill;
