@@ -134,7 +134,7 @@ public sealed class GuildBossBattleHUD : MonoBehaviour
 
     public static void Hide(GuildBossManager manager)
     {
-        if (current == null || (manager != null && current.owner != manager))
+        if (current == null || (manager != null && current.owner != null && current.owner != manager))
             return;
         GuildBossBattleHUD hud = current;
         // The static is cleared before teardown. SetActive(false) then runs OnDisable, which calls
