@@ -111,9 +111,9 @@ public class HPObject : MonoBehaviour
 
     private IEnumerator CheckRecover()
     {
-        // Ends at full HP, at zero or below, or when inactive. Resetting to zero drops any
+        // Ends at full HP, at zero or below unless recoverableZero is set, or when inactive. Resetting to zero drops any
         // overshoot: frames adding up to 1.02 s give one tick, and the 0.02 is discarded.
-        while (currentHP < maxHP && currentHP > 0f && gameObject.activeInHierarchy)
+        while (currentHP < maxHP && (currentHP > 0f || recoverableZero) && gameObject.activeInHierarchy)
         {
             yield return null;
             recoveryElapsed += Time.deltaTime;
@@ -134,7 +134,7 @@ public class HPObject : MonoBehaviour
 
     private void EnsureRecovery()
     {
-        if (HasGuildBossLedger || recoverCoroutine != null || recoverPerSecond <= 0d || currentHP <= 0d || currentHP >= maxHP || !gameObject.activeInHierarchy)
+        if (HasGuildBossLedger || recoverCoroutine != null || recoverPerSecond <= 0d || (currentHP <= 0d && !recoverableZero) || currentHP >= maxHP || !gameObject.activeInHierarchy)
             return;
 
         recoverCoroutine = StartCoroutine(CheckRecover());
