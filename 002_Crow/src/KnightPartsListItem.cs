@@ -94,6 +94,7 @@ public class KnightPartsListItem : ListItem<KnightPartsList.Data>
             if (boxImage != null)
             {
                 boxImage.sprite = BundleManager.Load<Sprite>(data.GetIconPath());
+                boxImage.gameObject.SetActive(true);
             }
             
             if (countText != null)
