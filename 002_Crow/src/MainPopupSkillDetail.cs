@@ -34,7 +34,7 @@ public class MainPopupSkillDetail : MonoBehaviour
 			equipButton.gameObject.SetActive(true);
 			if (isEquip)
 			{
-				equipButton.Disable();
+				equipButton.Enable();
 				equipButton.SetText(TextManager.Get("Skill/Active/Btn/UnEquip"));
 			}
 			else
