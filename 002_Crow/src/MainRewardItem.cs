@@ -48,6 +48,10 @@ public class MainRewardItem : MonoBehaviour
 				amountText.gameObject.SetActive(true);
 				amountText.text = "x" + data.amount.ToCurrencyString();
 			}
+			else
+			{
+				amountText.gameObject.SetActive(false);
+			}
 		}
 		this.callback = completeCallback;
 		if (this.coroutine != null)
