@@ -1216,7 +1216,7 @@ public class MissionManager : Singleton<MissionManager>
       MissionList.Data current = liveEntries.OrderByDescending(x => x.current / x.info.Mission_Value).First();
       if (current.info.Mission_Type == Chart.MissionType.Mission_Clear && liveEntries.Length > 1)
       {
-         current = liveEntries[1];
+         current = liveEntries.OrderByDescending(x => x.current / x.info.Mission_Value).ElementAt(1);
       }
       return current;
    }

@@ -137,6 +137,22 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Mission_StripSkipsALeadingAllClearForTheNextBestDaily()
+        {
+            Game.StartToMain();
+            // One daily claimed puts the all-clear at 1 of 2; the kill daily at 10 of 50 comes next.
+            Data.UpdateMissionCount(Chart.MissionType.Menu_Touch, 1, 7);
+            MissionListItem row = Row<MissionListItem>();
+            row.SetData(Data.GetMissionListDatas().First(x => x.info.Category == Chart.MissionCategory.Daily
+                && x.info.Mission_Type == Chart.MissionType.Menu_Touch && x.current >= x.info.Mission_Value));
+            row.ClickReward();
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 10);
+
+            Singleton<MissionManager>.Instance.UpdateCurrentMission();
+            Assert.Equal(1001, Singleton<MissionManager>.Instance.GetCurrentMission().id);
+        }
+
+        [Fact]
         public void Mission_AttendanceFreeRewardIsClaimedOnceAndTheDayAdvancesOnlyAfterAClaim()
         {
             Game.StartToMain();
