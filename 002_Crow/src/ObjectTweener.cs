@@ -135,6 +135,7 @@ public class ObjectTweener : MonoBehaviour, IPointerDownHandler, IPointerExitHan
         {
             tweener.Kill();
         }
+        DOTween.Kill(this);
     }
 
     public virtual void Play(Data data)
@@ -148,6 +149,7 @@ public class ObjectTweener : MonoBehaviour, IPointerDownHandler, IPointerExitHan
         {
             tweener.Kill();
         }
+        DOTween.Kill(this);
 
         // A loopCount of 0 loops without limit. With loopCount 3 the tween runs four times, for
         // counts 0 to 3, because the check is strictly greater-than.
@@ -231,17 +233,17 @@ public class ObjectTweener : MonoBehaviour, IPointerDownHandler, IPointerExitHan
             case Type.FADE:
                 {
                     // Each present target starts its own tween, but the field keeps only the last
-                    // one, so an earlier target's tween is not killed by a later Play or by
-                    // OnDisable.
+                    // one, so all of them use this component as target and are killed together.
                     if (image != null)
                     {
                         if (data.init)
                             image.color = new Color(image.color.r, image.color.g, image.color.b, data.initValue.x);
 
                         tweener = DOTween.ToAlpha(() => image.color, x => image.color = x, data.targetValue.x, data.duration)
-                            .SetDelay(data.delay).SetEase(data.ease)
+                            .SetDelay(data.delay).SetEase(data.ease).SetTarget(this)
                             .OnComplete(() => {
                                 tweener = null;
+                                DOTween.Kill(this);
                                 if (completeEvent != null)
                                     completeEvent.Invoke();
 
@@ -258,9 +260,10 @@ public class ObjectTweener : MonoBehaviour, IPointerDownHandler, IPointerExitHan
                             text.color = new Color(text.color.r, text.color.g, text.color.b, data.initValue.x);
 
                         tweener = DOTween.ToAlpha(() => text.color, x => text.color = x, data.targetValue.x, data.duration)
-                            .SetDelay(data.delay).SetEase(data.ease)
+                            .SetDelay(data.delay).SetEase(data.ease).SetTarget(this)
                             .OnComplete(() => {
                                 tweener = null;
+                                DOTween.Kill(this);
                                 if (completeEvent != null)
                                     completeEvent.Invoke();
 
@@ -277,9 +280,10 @@ public class ObjectTweener : MonoBehaviour, IPointerDownHandler, IPointerExitHan
                             tmp.color = new Color(tmp.color.r, tmp.color.g, tmp.color.b, data.initValue.x);
 
                         tweener = DOTween.ToAlpha(() => tmp.color, x => tmp.color = x, data.targetValue.x, data.duration)
-                            .SetDelay(data.delay).SetEase(data.ease)
+                            .SetDelay(data.delay).SetEase(data.ease).SetTarget(this)
                             .OnComplete(() => {
                                 tweener = null;
+                                DOTween.Kill(this);
                                 if (completeEvent != null)
                                     completeEvent.Invoke();
 

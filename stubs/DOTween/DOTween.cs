@@ -45,6 +45,9 @@ namespace DG.Tweening
             return count;
         }
 
+        /// <summary>Kills the tweens whose target is the given object; returns how many.</summary>
+        public static int Kill(object target, bool complete = false) => KillTarget(target, complete);
+
         /// <summary>Drops every tween without calling any of its callbacks.</summary>
         public static void Clear(bool destroy = false)
         {
