@@ -71,7 +71,9 @@ public class PassiveSkillManager : Singleton<PassiveSkillManager>
                 // With an interval of 3, the free skill fires on every third tick while in battle,
                 // then the counter restarts.
                 currentFreeRandomCount++;
-                if (currentFreeRandomCount >= freeRandomActiveSkillCount)
+                if (freeRandomActiveSkillCount <= 0)
+                    currentFreeRandomCount = 0;
+                else if (currentFreeRandomCount >= freeRandomActiveSkillCount)
                 {
                     BattleManager.Instance.GetPlayerCharacter().RandomSkill(freeRandomSkillAttribute);
                     currentFreeRandomCount = 0;
