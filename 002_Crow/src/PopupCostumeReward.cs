@@ -90,15 +90,7 @@ public class PopupCostumeReward : Popup
 
         scroll.verticalNormalizedPosition = 1;
 
-        // Scrolls linearly from top to bottom over totalDelay so the view follows the reveal.
-        DOTween.To(() => scroll.verticalNormalizedPosition, x => scroll.verticalNormalizedPosition = x, 0, totalDelay).SetEase(Ease.Linear);
-
-        StartCoroutine(CheckDelay());
-
-
-        rewardList.gameObject.SetActive(true);
-
-        rewardList.UpdateList(datas);
+        StartCoroutine(CheckAnimationComplete(datas));
     }
 
     IEnumerator CheckAnimationComplete(List<GachaRewardList.Data> datas)
@@ -107,6 +99,9 @@ public class PopupCostumeReward : Popup
         {
             yield return Yielders.EndOfFrame;
         }
+
+        // Scrolls linearly from top to bottom over totalDelay so the view follows the reveal.
+        DOTween.To(() => scroll.verticalNormalizedPosition, x => scroll.verticalNormalizedPosition = x, 0, totalDelay).SetEase(Ease.Linear);
 
         StartCoroutine(CheckDelay());
 
