@@ -1446,6 +1446,10 @@ public class PopupEvent : Popup
                 attendanceItems[i].gameObject.SetActive(true);
                 attendanceItems[i].SetData(datas[i]);
             }
+            else
+            {
+                attendanceItems[i].gameObject.SetActive(false);
+            }
         }
     }
 
