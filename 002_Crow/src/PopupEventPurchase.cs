@@ -208,10 +208,20 @@ public class PopupEventPurchase : Popup
 					// The purchase is recorded before the reward is granted.
 					Singleton<DataManager>.Instance.GetTable<User.EventData>(Singleton<DataManager>.Instance.GetEventTableName(data.Event_Id))
 						.AddBuyItem(info.ShopTable_ID);
-					FirebaseManager.RewardLog rewardLog = Util.GrantRewardWithLog(info.GetRewardDatas());
+					var rewards = info.GetRewardDatas();
+					if (info.Product_Mileage_Value > 0.0)
+					{
+						rewards.Add(new CostItem.Data
+						{
+							type = CostItem.Type.COST,
+							costType = CostType.Mileage,
+							amount = info.Product_Mileage_Value
+						});
+					}
+					FirebaseManager.RewardLog rewardLog = Util.GrantRewardWithLog(rewards);
 					Singleton<PopupManager>.Instance.Open<PopupReward>((x) =>
 					{
-						x.SetData(info.GetRewardDatas());
+						x.SetData(rewards);
 					});
 					Singleton<FirebaseManager>.Instance.Log("log_shop", new FirebaseManager.LogParam[]
 					{
