@@ -122,9 +122,9 @@ public class PopupFriend : Popup
                     noFriend.SetActive(datas == null || datas.Length == 0);
                     friendList.UpdateList(datas);
                     // Counts are shown against a fixed cap of 30, e.g. "12/30".
-                    friendCountText.text = new StringBuilder().AppendFormat(countFormat, datas.Length, 30).ToString();
+                    friendCountText.text = new StringBuilder().AppendFormat(countFormat, datas == null ? 0 : datas.Length, 30).ToString();
                     // Enabled when at least one friend has not been sent points yet.
-                    if (datas.Any(x => !Singleton<DataManager>.Instance.GetTable<User.FriendsData>("FriendsData").IsSent(x.inDate.S)))
+                    if (datas != null && datas.Any(x => !Singleton<DataManager>.Instance.GetTable<User.FriendsData>("FriendsData").IsSent(x.inDate.S)))
                     {
                         sendPointAllButton.Enable();
                     }
@@ -139,7 +139,7 @@ public class PopupFriend : Popup
                 {
                     noFriendReceived.SetActive(datas == null || datas.Length == 0);
                     friendListReceived.UpdateList(datas);
-                    friendReceivedCountText.text = new StringBuilder().AppendFormat(countFormat, datas.Length, 30).ToString();
+                    friendReceivedCountText.text = new StringBuilder().AppendFormat(countFormat, datas == null ? 0 : datas.Length, 30).ToString();
                 });
                 break;
             case 2:
@@ -147,7 +147,7 @@ public class PopupFriend : Popup
                 {
                     noFriendSend.SetActive(datas == null || datas.Length == 0);
                     friendListSend.UpdateList(datas);
-                    friendSendCountText.text = new StringBuilder().AppendFormat(countFormat, datas.Length, 30).ToString();
+                    friendSendCountText.text = new StringBuilder().AppendFormat(countFormat, datas == null ? 0 : datas.Length, 30).ToString();
                 });
                 break;
             case 3:
@@ -162,7 +162,7 @@ public class PopupFriend : Popup
                 receiveAllButton.Disable();
                 Singleton<BackendManager>.Instance.GetFriendMessageList(delegate (System.Collections.Generic.List<FriendMessageList.Data> table)
                 {
-                    messageCountText.text = new StringBuilder().AppendFormat(countFormat, table.Count, 30).ToString();
+                    messageCountText.text = new StringBuilder().AppendFormat(countFormat, table == null ? 0 : table.Count, 30).ToString();
                     if (table == null || table.Count == 0)
                     {
                         noMessage.SetActive(true);
