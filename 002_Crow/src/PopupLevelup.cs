@@ -44,6 +44,9 @@ public class PopupLevelup : Popup
 
     public override void Close()
     {
+        if (hideTweener != null)
+            hideTweener.Kill();
+
         base.Close();
 
         currentLevel = 0;
