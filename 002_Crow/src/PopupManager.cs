@@ -29,6 +29,7 @@ public class PopupManager : Singleton<PopupManager>
 	[SerializeField] private List<string> underFadePopups = new List<string>();
 	private List<Popup> currentPopups = new List<Popup>();
 	private List<Popup> waitPopups = new List<Popup>();
+	private Dictionary<Popup, UnityAction> waitCloseCallbacks = new Dictionary<Popup, UnityAction>();
 	private List<string> loadingLists = new List<string>();
 	private static readonly string[] FREQUENT_POPUP_NAMES =
 		{ "PopupReward", "PopupCostClaim", "PopupTip" };
@@ -166,6 +167,7 @@ public class PopupManager : Singleton<PopupManager>
 					{
 						popup.gameObject.SetActive(false);
 						waitPopups.Add(popup);
+						waitCloseCallbacks[popup] = closeCallback;
 						callback?.Invoke((T)popup);
 						loadingLists.Remove(typeof(T).ToString());
 						return;
@@ -288,6 +290,7 @@ public class PopupManager : Singleton<PopupManager>
 				while (waitPopups.Count > 0 && !GuildManager.CanOpenPopup(waitPopups[0].GetType()))
 				{
 					var blockedPopup = waitPopups[0];
+					waitCloseCallbacks.Remove(blockedPopup);
 					waitPopups.RemoveAt(0);
 					blockedPopup.gameObject.SetActive(false);
 					popupPooler.Put(blockedPopup);
@@ -298,7 +301,16 @@ public class PopupManager : Singleton<PopupManager>
 					waitPopups.RemoveAt(0);
 					currentPopups.Insert(0, popup1);
 					popup1.gameObject.SetActive(true);
-					popup1.Open();
+					waitCloseCallbacks.TryGetValue(popup1, out var waitCloseCallback);
+					waitCloseCallbacks.Remove(popup1);
+					if (waitCloseCallback != null)
+					{
+						popup1.Open(waitCloseCallback);
+					}
+					else
+					{
+						popup1.Open();
+					}
 					popup1.transform.SetAsLastSibling();
 				}
 				else
