@@ -81,6 +81,7 @@ public class PopupNickname : Popup
         }
         else
         {
+            this.costData = null;
             currentCost.gameObject.SetActive(false);
                 
             titleText.text = TextManager.Get("MainTitle/NickName/Title/Creation");
@@ -115,7 +116,7 @@ public class PopupNickname : Popup
             if(result.success)
             {
                 // The charge applies only when costData exists and is COST. costData is set only
-                // by SetData(false) and is not cleared in create mode.
+                // by SetData(false) and is cleared in create mode.
                 if(this.costData != null && costData.type == CostItem.Type.COST)
                 {
                     double beforeCost = DataManager.Instance.GetCurrentCost(costData.costType);

@@ -60,6 +60,27 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Account_NicknameCreationAfterAChangeIsNotCharged()
+        {
+            Game.StartToTitle();
+            DataManager.Instance.ChargeCost(Chart.CostType.Mileage, 100);
+            double mileage = DataManager.Instance.GetCurrentCost(Chart.CostType.Mileage);
+
+            // The change popup is closed unused; the pooled popup is then opened to create a name.
+            PopupNickname popup = null;
+            Singleton<PopupManager>.Instance.Open<PopupNickname>(p => { p.SetData(false); popup = p; });
+            Game.RunUntil(() => popup != null, 10);
+            popup.Close();
+            popup = null;
+            Singleton<PopupManager>.Instance.Open<PopupNickname>(p => { p.SetData(true); popup = p; });
+            Game.RunUntil(() => popup != null, 10);
+            Field<InputField>(popup, "inputField").text = "Hero2";
+            popup.ClickChangeNick();
+            Game.RunUntil(() => BackendManager.Instance.nickName == "Hero2" && !popup.gameObject.activeSelf, 10);
+            Assert.Equal(mileage, DataManager.Instance.GetCurrentCost(Chart.CostType.Mileage));
+        }
+
+        [Fact]
         public void Account_LinkIsRefusedAndLogOutSavesAndSignsOut()
         {
             Game.StartToTitle();
