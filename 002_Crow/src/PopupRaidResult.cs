@@ -49,7 +49,7 @@ public class PopupRaidResult : Popup
             , new FirebaseManager.LogParam("type", Singleton<GameManager>.Instance.CurrentSelectRaidChapter.ToString())
             , new FirebaseManager.LogParam("stage", Singleton<RaidBattleManager>.Instance.currentStep.ToString())
             , new FirebaseManager.LogParam("result", "1")
-            , new FirebaseManager.LogParam("rec_now", $"{Math.Round((myRaidData.damage / datas.Sum(x=>x.damage)) * 100, 2)}%")
+            , new FirebaseManager.LogParam("rec_now", $"{Math.Round(((myRaidData != null ? myRaidData.damage : 0) / datas.Sum(x=>x.damage)) * 100, 2)}%")
             , new FirebaseManager.LogParam("count", Singleton<RaidBattleManager>.Instance.currentSceneTime.ToString())
             , new FirebaseManager.LogParam("reward_type", fbrl.types)
             , new FirebaseManager.LogParam("before_quan", fbrl.before)
