@@ -92,6 +92,7 @@ public class PopupReward : Popup
         isSkip = false;
         currentDatas = data;
         rewardList.UpdateList(data);
+        StartCoroutine(CheckDelay());
     }
 
     private IEnumerator CheckDelay()
@@ -105,8 +106,8 @@ public class PopupReward : Popup
 
     public override void Close()
     {
-        // Closing takes two steps: the first call finishes the reveal at once, and the next call
-        // closes the popup.
+        // While the reveal runs, closing takes two steps: the first call finishes the reveal at
+        // once, and the next call closes the popup.
         if (isSkip == false)
         {
             isSkip = true;
