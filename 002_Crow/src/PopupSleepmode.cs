@@ -85,7 +85,7 @@ public class PopupSleepmode : Popup
         stageText.text = string.Format(TextManager.Get("SaveMode/Desc/Advance_Stage"), Singleton<BattleManager>.Instance.currentChapter, Singleton<BattleManager>.Instance.currentStage);
         autoStateText.text = Singleton<GameManager>.Instance.isAuto
             ? TextManager.Get("SaveMode/Desc/Automatic_Battle")
-            : TextManager.Get("SaveMode /Desc/Non_Automatic_Battle");
+            : TextManager.Get("SaveMode/Desc/Non_Automatic_Battle");
 
         // Undo any fade or zoom a previous drag left behind.
         canvasGroup.transform.localScale = Vector3.one;
