@@ -47,7 +47,7 @@ public class ProjectileBoomerang : Projectile
 
         yield return null;
 
-        if (!complete && time >= lifeTime)
+        if (!complete)
             Complete();
     }
 }
