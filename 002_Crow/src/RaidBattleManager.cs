@@ -200,10 +200,10 @@ public class RaidBattleManager : Singleton<RaidBattleManager>
 
 			}
 
-			Singleton<RaidUIManager>.Instance.ShowNickname(i, raidPlayers[i].transform.position, datas[i].playerData.nickname);
+			Singleton<RaidUIManager>.Instance.ShowNickname(i, raidPlayers[i].transform.position, datas[i]?.playerData?.nickname ?? string.Empty);
 
 			//HP 동기화
-			var hpInfo = hpInfos.SingleOrDefault(x => x.nickname == raidPlayers[i].playerData.nickname);
+			var hpInfo = hpInfos.SingleOrDefault(x => raidPlayers[i].playerData != null && x.nickname == raidPlayers[i].playerData.nickname);
 			if (hpInfo != null) SetHPData(hpInfo);
 		}
 
