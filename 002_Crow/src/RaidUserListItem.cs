@@ -56,6 +56,7 @@ public class RaidUserListItem : ListItem<RaidUserList.Data>
         {
             //카운트 해제
             StopCoroutine(inviteWaitingCoroutine);
+            inviteWaitingCoroutine = null;
         }
     }
 
@@ -88,6 +89,7 @@ public class RaidUserListItem : ListItem<RaidUserList.Data>
     IEnumerator CheckWaitInvite()
     {
         yield return Yielders.Get(inviteWaitTime);
+        inviteWaitingCoroutine = null;
         
         if (data.isWaiting)
         {
@@ -106,6 +108,7 @@ public class RaidUserListItem : ListItem<RaidUserList.Data>
             if (inviteWaitingCoroutine != null)
             {
                 StopCoroutine(inviteWaitingCoroutine);
+                inviteWaitingCoroutine = null;
             }
         }
     }
