@@ -454,7 +454,7 @@ public class RankingListItem : ListItem<RankData>
                         {
                             var data1 = Singleton<DataManager>.Instance.GetCostumeData(playerData.CostumeEquipments[0].id);
                             var data2 = Singleton<DataManager>.Instance.GetCostumeData(playerData.CostumeEquipments[1].id);
-                            var data3 = Singleton<DataManager>.Instance.GetCostumeData(playerData.CostumeEquipments[2].id);
+                            var data3 = playerData.CostumeEquipments.Length > 2 ? Singleton<DataManager>.Instance.GetCostumeData(playerData.CostumeEquipments[2].id) : null;
                             if (data1 != null)
                             {
                                 costumeSetId1 = data1.info.Set_Id;

@@ -64,6 +64,26 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Ranking_PodiumRowDressesAPlayerWhoseDataHoldsTwoCostumes()
+        {
+            Game.StartToMain();
+            PutRow("BattleScore", "p-c", 7000, "Cid");
+            // An older save of the other player lists only the weapon and head costume slots.
+            FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child("p-c").Child("data").Child("PlayerData")
+                .SetRawJsonValueAsync("{\"nickname\":\"Cid\",\"CostumeEquipments\":[{\"id\":0,\"level\":0,\"limit\":0},{\"id\":0,\"level\":0,\"limit\":0}]}").Wait();
+
+            Singleton<UIManager>.Instance.ClickRank();
+            Game.RunUntil(() => Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>() != null, 10);
+            PopupRank popup = Singleton<PopupManager>.Instance.GetCurrentPopup<PopupRank>();
+            Game.RunUntil(() => Shown(popup, "rankCharacter1") != null, 10);
+            Assert.Equal("Cid", Shown(popup, "rankCharacter1").nickname.S);
+            var row = (RankingListItem)typeof(PopupRank).GetField("rankCharacter1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            var skeleton = (Spine.Unity.SkeletonGraphic)typeof(RankingListItem).GetField("skeleton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row);
+            // The player data arrives later; the row then dresses its skeleton in that player's look.
+            Game.RunUntil(() => skeleton.Skeleton.Skin != null, 10);
+        }
+
+        [Fact]
         public void Ranking_TopListIsBoundedAndTiesShareTheOwnRank()
         {
             Game.StartToMain();
