@@ -159,9 +159,9 @@ public static class RecoveryAudit
             if (trace.Context != CaptureContext()) return;
             if (Routine(trace, stage, attempt))
             {
-                // Routine events remain bounded while still advancing the
-                // checkpoint dependency required by a later interesting save.
-                if (stage == "ack") trace.Context.LastAcknowledgedHash = trace.Hash;
+                // Routine events remain bounded; the acknowledged hash advances
+                // only when this save's snapshot was sent.
+                if (stage == "ack" && trace.SnapshotEmitted) trace.Context.LastAcknowledgedHash = trace.Hash;
                 return;
             }
             trace.Interesting = true;
