@@ -39,6 +39,11 @@ public class SimpleMessage : MonoBehaviour
         {
             StopCoroutine(hideCoroutine);
         }
+        if (hideTweener != null)
+        {
+            hideTweener.Kill();
+            hideTweener = null;
+        }
         hideCoroutine = StartCoroutine(Hide());
     }
 
