@@ -19,6 +19,7 @@ public class SpriteAnimation : MonoBehaviour
     [SerializeField] SpriteRenderer mUnitySprite;
     [SerializeField] Image mImage;
     float mUpdate = 0f;
+    bool mDelaying = false;
     [SerializeField] bool pixelPerfect = false;
 
     public bool isPlaying { get { return enabled; } }
@@ -35,6 +36,7 @@ public class SpriteAnimation : MonoBehaviour
             UpdateSprite();
             if (mImage != null) mImage.enabled = false;
             if (mUnitySprite != null) mUnitySprite.enabled = false;                        
+            mDelaying = true;
             StartCoroutine(CheckDelay());
         }
         else
@@ -54,6 +56,7 @@ public class SpriteAnimation : MonoBehaviour
         {
             yield return Yielders.EndOfFrame;
         }
+        mDelaying = false;
 
         if (frames != null && frames.Length > 0)
         {
@@ -101,6 +104,8 @@ public class SpriteAnimation : MonoBehaviour
 	void Update()
 	{
         Debug.Log("Update " + framerate.ToString());
+
+        if (mDelaying) return;
 
         if (frames == null || frames.Length == 0)
         {
