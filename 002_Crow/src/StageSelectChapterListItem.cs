@@ -3,6 +3,7 @@ using UnityEngine.UI;
 
 public class StageSelectChapterListItem : ListItem<StageSelectChapterList.Data>
 {
+    [SerializeField]
     private Text chapterText;
 
     public override void SetData(StageSelectChapterList.Data data)
