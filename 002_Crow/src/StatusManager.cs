@@ -1343,8 +1343,8 @@ public class StatusManager : Singleton<StatusManager>
         float enemy_hp_down_val_rate = (float)Enemy_Hp_Down_Per * Enemy_Hp_Down_Rate * 0.01f;
         float boss_hp_down_val_rate = (float)Boss_Hp_Down_Per * Boss_Hp_Down_Rate * 0.01f;
 
-        float damage_per_attack_min_val_rate = (float)(BaseDamagePerAttackMin * 100 + Damage_Per_Attack_Min) * Attack_Min_Rate * 0.01f;
-        float damage_per_attack_max_val_rate = (float)(BaseDamagePerAttackMax * 100 + Damage_Per_Attack_Max) * Attack_Max_Rate * 0.01f;
+        float damage_per_attack_min_val_rate = BaseDamagePerAttackMin * 100 * Attack_Min_Rate * 0.01f;
+        float damage_per_attack_max_val_rate = BaseDamagePerAttackMax * 100 * Attack_Max_Rate * 0.01f;
         float basic_attack_val_rate = (float)Basic_Attack_Up_Per_Origin * 0.01f * Basic_Attack_Rate;
         float pvp_basic_attack_val_rate = (float)PVP_Basic_Attack_Up_Per_Origin * 0.01f * PVP_Basic_Attack_Rate;
 
