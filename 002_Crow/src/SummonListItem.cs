@@ -227,6 +227,8 @@ public class SummonListItem : ListItem<SummonList.Data>
 				// instead of a button index.
 				BackendManager.Instance.Summon(data, data.GetAdsRewardCount(), GameManager.Instance.GachaRewardDelay, true, (List<GachaRewardList.Data> rewardDatas) =>
 				{
+					if(rewardDatas == null || rewardDatas.Count == 0) return;
+
 					UIManager.Instance.RefreshPopup<MainPopupSummon>();
 					
 					PopupManager.Instance.Open<PopupSummonResult>(x =>
