@@ -138,7 +138,14 @@ public class TextManager : Singleton<TextManager>
         }
 
         remoteStringTable = stringTable;
-        textData = buildTask.Result;
+        if (locale != localeSnapshot || localTextModel != localSnapshot)
+        {
+            RebuildTextData();
+        }
+        else
+        {
+            textData = buildTask.Result;
+        }
         // IsInit depends only on the bundled text. Remote text alone does not set it.
         IsInit = localTextModel?.text != null && localTextModel.text.Length > 0;
         RefreshVisibleText();
