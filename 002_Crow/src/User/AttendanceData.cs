@@ -64,6 +64,7 @@ namespace User
             param.Add("count", count);
             param.Add("rewardFree", rewardFree);
             param.Add("rewardAds", rewardAds);
+            param.Add("repeat", repeat);
 
             // A null weekDate is saved as an empty string. This writes back to the field, so later
             // code never sees it as null.
