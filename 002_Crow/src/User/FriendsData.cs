@@ -40,6 +40,8 @@ namespace User
 			// day.
 			lastDate = Util.JField(json, "lastDate") is JsonData lastDateJson ? Util.JS(lastDateJson) : Singleton<ACManager>.Instance.dateTimeUtc.ToDate();
 			sent = Util.AddJsonData(sent, json, "sent");
+			requestCount = Util.JField(json, "requestCount") is JsonData requestCountJson && int.TryParse(requestCountJson.ToString(), out int loadedRequestCount) ? loadedRequestCount : 0;
+			sendGiftCount = Util.JField(json, "sendGiftCount") is JsonData sendGiftCountJson && int.TryParse(sendGiftCountJson.ToString(), out int loadedSendGiftCount) ? loadedSendGiftCount : 0;
 		}
 
 		public override Param GetParam()
@@ -47,6 +49,8 @@ namespace User
 			Param param = new Param();
 			param.Add("lastDate", lastDate);
 			param.Add("sent", sent.ToPlainValues());
+			param.Add("requestCount", requestCount);
+			param.Add("sendGiftCount", sendGiftCount);
 			return param;
 		}
 
