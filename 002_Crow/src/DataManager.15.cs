@@ -39,7 +39,7 @@ public partial class DataManager : Singleton<DataManager>
         // original time.
         if (!GetTable<User.ShopData>("ShopData").openedTime.ContainsKey(info.ShopTable_ID))
         {
-            GetTable<User.ShopData>("ShopData").openedTime.Add(info.ShopTable_ID, Singleton<ACManager>.Instance.dateTime.ToString());
+            GetTable<User.ShopData>("ShopData").openedTime.Add(info.ShopTable_ID, Singleton<ACManager>.Instance.dateTime.ToAll());
             return true;
         }
         else

@@ -1024,7 +1024,7 @@ namespace User
                     return info.Event_Time;
                 }
 
-                openedTime.Add(info.ShopTable_ID, Singleton<ACManager>.Instance.dateTime.ToString());
+                openedTime.Add(info.ShopTable_ID, Singleton<ACManager>.Instance.dateTime.ToAll());
                 SaveData(false, true);
 
                 if ((info.ShopTable_ID == 1110 || info.ShopTable_ID == 1111) && Singleton<DataManager>.Instance.IsFirstAutoStageMoveReward())
