@@ -192,7 +192,7 @@ namespace User
             if (Singleton<DataManager>.Instance.IsChangeUserData(tableName, "ArenaDefensePreset", ArenaDefensePreset))
                 param.Add("ArenaDefensePreset", ArenaDefensePreset);
             if (Singleton<DataManager>.Instance.IsChangeUserData(tableName, "Potential", Potential.ToPlainValues()))
-                param.Add("Potential", Potential);
+                param.Add("Potential", Potential.ToPlainValues());
             if (Singleton<DataManager>.Instance.IsChangeUserData(tableName, "PotentialAlertSeenStep", PotentialAlertSeenStep.ToPlainValues()))
                 param.Add("PotentialAlertSeenStep", PotentialAlertSeenStep.ToPlainValues());
 
