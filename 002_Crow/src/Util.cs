@@ -161,16 +161,16 @@ public static class Util
         }
         else if (randomNumber == 1)
         {
-            if (left)
+            if (top && left)
                 outputPosition = GetSidePosition(rect, 1);
-            else if (right)
+            else if (right && (top || left))
                 outputPosition = GetSidePosition(rect, 2);
             else
                 outputPosition = GetSidePosition(rect, 3);
         }
         else if (randomNumber == 2)
         {
-            if (right)
+            if (top && left && right)
                 outputPosition = GetSidePosition(rect, 2);
             else
                 outputPosition = GetSidePosition(rect, 3);
