@@ -19,7 +19,6 @@ public class ADManager : Singleton<ADManager>
     private bool isWaitShowReward = false;
     private bool isLoadedReward = false;
     private RewardRequest pendingReward;
-    private RewardRequest closedAwaitingReward;
     private Coroutine closeWithoutRewardRoutine;
     private const float RewardAfterCloseGraceSeconds = 2f;
 
@@ -77,7 +76,6 @@ public class ADManager : Singleton<ADManager>
     {
         // The released request is discarded without invoking its callback.
         ReleasePending();
-        closedAwaitingReward = null;
     }
 
     private IEnumerator ReleaseClosedRequestAfterGrace(RewardRequest request)
@@ -254,17 +252,11 @@ public class ADManager : Singleton<ADManager>
     void RewardedVideoOnAdRewardedEvent(LevelPlayAdInfo adInfo, LevelPlayReward reward)
     {
         Debug.Log("[LevelPlaySample] Received RewardedVideoOnAdRewardedEvent With AdInfo: " + adInfo + " and Reward: " + reward);
-        // Order matters: the displayed current request first, then a request released after the
-        // close grace. A request whose ad has not been displayed is not paid.
+        // Only the displayed current request is paid. A request whose ad has not been displayed
+        // is not paid.
         if (pendingReward != null && pendingReward.displayed)
         {
             CompleteReward(true);
-        }
-        else if (closedAwaitingReward != null)
-        {
-            RewardRequest closed = closedAwaitingReward;
-            closedAwaitingReward = null;
-            Deliver(closed, true);
         }
         else Debug.LogWarning("[ADManager] Reward event arrived with no displayed request; ignored.");
     }
