@@ -589,8 +589,11 @@ namespace Firebase.Database
             {
                 return Task.FromException(e);
             }
-            return Task.Run(() => { });
+            // The server's acknowledgement comes back after a round trip, never within the caller's own frame.
+            return Task.Delay(WriteAcknowledgeMilliseconds);
         }
+
+        private const int WriteAcknowledgeMilliseconds = 20;
     }
 
     public sealed class OnDisconnect
