@@ -90,11 +90,12 @@ namespace Crow.Tests
 
             Data.EquipActiveSkill(Second, 1);
             Assert.Equal(new[] { First, Second, -1, -1, -1, -1 }, Skills.Preset[1]);
-            // The battle casts it as its HUD button does: MP is spent, the enemies are hit, then the cooldown runs.
+            // The battle casts it as its HUD button does, once it is ready and an enemy is in its range: MP is spent,
+            // the enemies are hit, then the cooldown runs.
             BattleManager battle = Singleton<BattleManager>.Instance;
             battle.UpdatePlayerCharacterSkill();
             CharacterSkill skill = battle.GetPlayerSkill(Second);
-            Game.RunUntil(() => skill.state == CharacterSkill.State.Ready, 30);
+            Game.RunUntil(() => skill.state == CharacterSkill.State.Ready && battle.GetPlayerCharacter().TryGetNearestAttackTarget(skill.maxRange, out _), 30);
             Func<double> enemyHp = () => UnityEngine.Object.FindObjectsByType<CharacterEnemy>(FindObjectsSortMode.None).Sum(x => x.GetHp().currentHP);
             double mp = battle.GetPlayerCharacter().GetMP(), hp = enemyHp();
             battle.Skill(Second);
