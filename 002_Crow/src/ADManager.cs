@@ -19,7 +19,6 @@ public class ADManager : Singleton<ADManager>
     private bool isWaitShowReward = false;
     private bool isLoadedReward = false;
     private RewardRequest pendingReward;
-    private RewardRequest closedAwaitingReward;
     private Coroutine closeWithoutRewardRoutine;
     private const float RewardAfterCloseGraceSeconds = 2f;
 
@@ -77,7 +76,6 @@ public class ADManager : Singleton<ADManager>
     {
         // The released request is discarded without invoking its callback.
         ReleasePending();
-        closedAwaitingReward = null;
     }
 
     private IEnumerator ReleaseClosedRequestAfterGrace(RewardRequest request)
@@ -88,9 +86,8 @@ public class ADManager : Singleton<ADManager>
         closeWithoutRewardRoutine = null;
         // Nothing to do if the request was completed or replaced during the grace period.
         if (pendingReward != request) yield break;
-        // The request is parked so a late reward event can still pay out. Only the latest closed
-        // request is kept.
-        closedAwaitingReward = ReleasePending();
+        // No reward arrived within the grace period, so the caller receives false.
+        Deliver(ReleasePending(), false);
     }
 
     protected override void OnDestroy()
@@ -255,19 +252,13 @@ public class ADManager : Singleton<ADManager>
     void RewardedVideoOnAdRewardedEvent(LevelPlayAdInfo adInfo, LevelPlayReward reward)
     {
         Debug.Log("[LevelPlaySample] Received RewardedVideoOnAdRewardedEvent With AdInfo: " + adInfo + " and Reward: " + reward);
-        // Order matters: the displayed current request first, then a request released after the
-        // close grace, then the pending request as is.
+        // Only the displayed current request is paid. A request whose ad has not been displayed
+        // is not paid.
         if (pendingReward != null && pendingReward.displayed)
         {
             CompleteReward(true);
         }
-        else if (closedAwaitingReward != null)
-        {
-            RewardRequest closed = closedAwaitingReward;
-            closedAwaitingReward = null;
-            Deliver(closed, true);
-        }
-        else CompleteReward(true);
+        else Debug.LogWarning("[ADManager] Reward event arrived with no displayed request; ignored.");
     }
 
     void RewardedVideoOnAdClickedEvent(LevelPlayAdInfo adInfo)
@@ -279,7 +270,7 @@ public class ADManager : Singleton<ADManager>
     {
         Debug.Log("[LevelPlaySample] Received RewardedVideoOnAdClosedEvent With AdInfo: " + adInfo);
         // Closing does not complete the request. Example: a reward 1 s after close pays through
-        // the current request; one at 3 s pays through closedAwaitingReward.
+        // the current request; after the grace period the request completes with false.
         if (pendingReward != null && closeWithoutRewardRoutine == null)
             closeWithoutRewardRoutine = StartCoroutine(ReleaseClosedRequestAfterGrace(pendingReward));
     }

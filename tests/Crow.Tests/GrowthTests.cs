@@ -152,6 +152,32 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Growth_UpgradeListSkipsAChartRowTheSavedUpgradesHaveNoLevelFor()
+        {
+            Game.StartToMain();
+            var upgrades = DM.GetTable<User.GrowthUpgradeData>("GrowthLevelData");
+            int rows = DM.GetChart<Chart.GrowthUpgradeTable>("LevelStatGrow").rows.Length;
+            // Saved before the chart gained its last row.
+            upgrades.Id = upgrades.Id.Take(rows - 1).ToArray();
+            upgrades.Level = upgrades.Level.Take(rows - 1).ToArray();
+
+            Assert.Equal(rows - 1, DM.GetGrowthUpgradeDatas().Count);
+        }
+
+        [Fact]
+        public void Growth_ExpUpToTheLastLevelRowReachesTheLastLevel()
+        {
+            Game.StartToMain();
+            var player = DM.GetTable<User.PlayerData>("PlayerData");
+            var levels = DM.GetChart<Chart.LevelTable>("Level").rows.OrderBy(x => x.LevelTable_Id).ToArray();
+            // The first row's exp is never needed: the last level takes the exp of every other row.
+            double total = levels.Skip(1).Sum(x => x.Exp);
+
+            DM.ChargeCost(new CostItem.Data { type = CostItem.Type.COST, costType = Chart.CostType.Exp, amount = total - player.Exp });
+            Assert.Equal(levels.Last().LevelTable_Id, player.Level);
+        }
+
+        [Fact]
         public void Growth_OptionRollNeedsAnOpenSlotAndMaterialAndKeepsALockedSlot()
         {
             Game.StartToMain();

@@ -137,6 +137,22 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Mission_StripSkipsALeadingAllClearForTheNextBestDaily()
+        {
+            Game.StartToMain();
+            // One daily claimed puts the all-clear at 1 of 2; the kill daily at 10 of 50 comes next.
+            Data.UpdateMissionCount(Chart.MissionType.Menu_Touch, 1, 7);
+            MissionListItem row = Row<MissionListItem>();
+            row.SetData(Data.GetMissionListDatas().First(x => x.info.Category == Chart.MissionCategory.Daily
+                && x.info.Mission_Type == Chart.MissionType.Menu_Touch && x.current >= x.info.Mission_Value));
+            row.ClickReward();
+            Data.UpdateMissionCount(Chart.MissionType.Enemy_Kill_Count, 10);
+
+            Singleton<MissionManager>.Instance.UpdateCurrentMission();
+            Assert.Equal(1001, Singleton<MissionManager>.Instance.GetCurrentMission().id);
+        }
+
+        [Fact]
         public void Mission_AttendanceFreeRewardIsClaimedOnceAndTheDayAdvancesOnlyAfterAClaim()
         {
             Game.StartToMain();
@@ -221,6 +237,26 @@ namespace Crow.Tests
             Assert.Equal(coins + info.Reward_Value[0] - product.Price_Value, Data.GetCurrentCost(coin));
             Assert.Equal(gems + product.Product_Value, Gems);
             Assert.Equal(1, table.GetBuyCount(product));
+        }
+
+        [Fact]
+        public void Mission_DiceRollEndingOnARewardTilePaysThatTileOnce()
+        {
+            Game.StartToMain();
+            // The board's own forced faces: 1 and 2 walk past the gem tile and the move tile onto the gold tile.
+            var cheat = (CheatManager)typeof(PopupManager).GetField("cheatManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Singleton<PopupManager>.Instance);
+            ((UnityEngine.UI.InputField)typeof(CheatManager).GetField("dice1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cheat)).text = "1";
+            ((UnityEngine.UI.InputField)typeof(CheatManager).GetField("dice2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cheat)).text = "2";
+            PopupEvent popup = Open<PopupEvent>();
+            var dice = (EventMinigameDice)typeof(PopupEvent).GetField("minigame", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            Chart.EventMinigameInfo[] board = Data.GetChart<Chart.EventMinigameTable>("EventMinigame").rows.Where(x => x.Event_Id == 1).ToArray();
+            dice.SetData(1);
+            Data.ChargeCost(Chart.CostType.Dice, 1);
+            double gold = Data.GetCurrentCost(Chart.CostType.Gold);
+
+            dice.RollDice();
+            Assert.Equal(3, Data.GetTable<User.EventData>(Data.GetEventTableName(1)).DicePosition);
+            Assert.Equal(gold + board[3].Reward_Value, Data.GetCurrentCost(Chart.CostType.Gold));
         }
 
         [Fact]
