@@ -71,11 +71,11 @@ public class SkillPotentialList : CustomList<SkillPotentialList.Data>
 			// beforehand.
 			double currentCost = Singleton<DataManager>.Instance.GetCurrentCost(cost.costType);
 			double value = data.value;
-			int num = RollGrade();
+			int grade = RollGrade();
 			PossesionListInfo possesionInfo = Singleton<DataManager>.Instance.GetPossesionInfo(info.Potential_Passive_Skill_Type);
 			// These checks come before UseCost, so a failed roll or a missing stat row never
 			// spends currency.
-			if (num <= 0 || possesionInfo == null)
+			if (grade <= 0 || possesionInfo == null)
 			{
 				return false;
 			}
@@ -85,9 +85,9 @@ public class SkillPotentialList : CustomList<SkillPotentialList.Data>
 			}
 			// Read before Apply overwrites grade. Only a first roll is saved here; rerolls depend
 			// on a later Complete call.
-			bool num2 = data.grade == 0;
-			Apply(num, possesionInfo, currentCost, value, cost.costType, cost.amount);
-			if (num2)
+			bool isFirstRoll = data.grade == 0;
+			Apply(grade, possesionInfo, currentCost, value, cost.costType, cost.amount);
+			if (isFirstRoll)
 			{
 				Complete();
 			}
@@ -99,15 +99,15 @@ public class SkillPotentialList : CustomList<SkillPotentialList.Data>
 			// Rates are percents at 1000 units each across 0..99999. E.g. rates {60, 30, 10}:
 			// below 60000 gives grade 1, below 90000 grade 2, the rest grade 3. Rates totalling
 			// under 100 can return 0, which Set treats as failure.
-			int num = UnityEngine.Random.Range(0, 100000);
+			int roll = UnityEngine.Random.Range(0, 100000);
 			for (int i = 0; i < info.Potential_Passive_Skill_Rate.Length; i++)
 			{
-				int num2 = Mathf.FloorToInt(info.Potential_Passive_Skill_Rate[i] * 1000f);
-				if (num < num2)
+				int weight = Mathf.FloorToInt(info.Potential_Passive_Skill_Rate[i] * 1000f);
+				if (roll < weight)
 				{
 					return i + 1;
 				}
-				num -= num2;
+				roll -= weight;
 			}
 			return 0;
 		}
@@ -118,11 +118,11 @@ public class SkillPotentialList : CustomList<SkillPotentialList.Data>
 			// evenly per grade. E.g. min 1, max 4, round 1, three rates: 10..40, width 10, so
 			// grade 2 covers 20..29. A width of 0 collapses to the minimum.
 			pow = Mathf.Pow(10f, dataRound);
-			int num = (int)(info.Potential_Passive_Skill_Max_Value * pow);
-			int num2 = (int)(info.Potential_Passive_Skill_Min_Value * pow);
-			int num3 = (num - num2) / info.Potential_Passive_Skill_Rate.Length;
-			minUnits = num2 + num3 * (grade - 1);
-			maxUnitsInclusive = ((num3 > 0) ? (minUnits + num3 - 1) : minUnits);
+			int maxScaled = (int)(info.Potential_Passive_Skill_Max_Value * pow);
+			int minScaled = (int)(info.Potential_Passive_Skill_Min_Value * pow);
+			int gradeWidth = (maxScaled - minScaled) / info.Potential_Passive_Skill_Rate.Length;
+			minUnits = minScaled + gradeWidth * (grade - 1);
+			maxUnitsInclusive = ((gradeWidth > 0) ? (minUnits + gradeWidth - 1) : minUnits);
 		}
 
 		private void Apply(int grade, PossesionListInfo possesionInfo, double beforeCost, double beforeVal, CostType costType, double costAmount)
