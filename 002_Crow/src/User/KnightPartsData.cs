@@ -40,9 +40,9 @@ namespace User
     public override UserData Create(string name)
     {
       this.tableName = name;
-      Debug.Log((object) ("KnightPartsData.Create   " + name + " | " + (object) Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts")));
+      Debug.Log("KnightPartsData.Create   " + name + " | " + Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts"));
       List<int> intList1 = new List<int>();
-      foreach (int partsId in Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Select<KnightPartsInfo, int>((Func<KnightPartsInfo, int>) (x => x.KnightPartsTable_Id)).Distinct<int>())
+      foreach (int partsId in Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Select(x => x.KnightPartsTable_Id).Distinct())
         intList1.Add(partsId);
       int[] array = intList1.ToArray();
       this.Ids = ExtensionMethods.CreateInitializedIntArray(array.Length, 0);
@@ -59,7 +59,7 @@ namespace User
       this.PresetNumber = 1;
       for (int index = 0; index < this.Preset.Length; ++index)
         this.Preset[index] = ExtensionMethods.CreateInitializedIntArray(3, 0);
-      return (UserData) this;
+      return this;
     }
 
     public KnightPartsData()
@@ -85,9 +85,9 @@ namespace User
       JsonData jsonData1 = Util.JField(json, "HasCountHelmet");
       JsonData jsonData2 = Util.JField(json, "HasCountArmor");
       JsonData jsonData3 = Util.JField(json, "HasCountGuntlet");
-      this.HasCountHelmet = jsonData1 != null ? int.Parse(Util.JN(jsonData1), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
-      this.HasCountArmor = jsonData2 != null ? int.Parse(Util.JN(jsonData2), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
-      this.HasCountGuntlet = jsonData3 != null ? int.Parse(Util.JN(jsonData3), (IFormatProvider) CultureInfo.InvariantCulture) : 0;
+      this.HasCountHelmet = jsonData1 != null ? int.Parse(Util.JN(jsonData1), CultureInfo.InvariantCulture) : 0;
+      this.HasCountArmor = jsonData2 != null ? int.Parse(Util.JN(jsonData2), CultureInfo.InvariantCulture) : 0;
+      this.HasCountGuntlet = jsonData3 != null ? int.Parse(Util.JN(jsonData3), CultureInfo.InvariantCulture) : 0;
       List<int> intList1 = Util.AddJsonData(this.HasIds, json, "HasIds");
       if (intList1 == null)
         intList1 = new List<int>();
@@ -128,7 +128,7 @@ namespace User
           this.Preset[index1] = ExtensionMethods.CreateInitializedIntArray(jsonData6.Count, 0);
           for (int index2 = 0; index2 < this.Preset[index1].Length; ++index2)
           {
-            ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, int.Parse(Util.JN(jsonData6[index2]), (IFormatProvider) CultureInfo.InvariantCulture));
+            ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, int.Parse(Util.JN(jsonData6[index2]), CultureInfo.InvariantCulture));
             // A preset slot that points at a part no longer in HasIds is reset to empty, so
             // presets never load with a dangling id.
             if (this.Preset[index1][index2] > 0 && !this.HasIds.Contains(this.Preset[index1][index2]))
@@ -143,7 +143,7 @@ namespace User
           this.Preset[index] = ExtensionMethods.CreateInitializedIntArray(3, 0);
       }
       JsonData jsonData7 = Util.JField(json, "PresetNumber");
-      this.PresetNumber = jsonData7 != null ? int.Parse(Util.JN(jsonData7), (IFormatProvider) CultureInfo.InvariantCulture) : 1;
+      this.PresetNumber = jsonData7 != null ? int.Parse(Util.JN(jsonData7), CultureInfo.InvariantCulture) : 1;
       // The loaded values are recorded as the baseline that GetParam compares against.
       this.RegistData();
     }
@@ -153,19 +153,19 @@ namespace User
     /// </summary>
     public override void RegistData()
     {
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues((int[]) this.Count));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountHelmet", (object) this.HasCountHelmet);
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountArmor", (object) this.HasCountArmor);
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountGuntlet", (object) this.HasCountGuntlet);
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues((Dictionary<int, OptionData[]>) this.HasPotential));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset));
-      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "PresetNumber", (object) this.PresetNumber);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues(this.Ids));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues(this.Count));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountHelmet", this.HasCountHelmet);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountArmor", this.HasCountArmor);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasCountGuntlet", this.HasCountGuntlet);
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues(this.HasIds));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues(this.HasSourceIds));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues(this.HasLevels));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues(this.HasBonusSkillValue));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues(this.HasLocks));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues(this.HasPotential));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues(this.Preset));
+      Singleton<DataManager>.Instance.RegistUserData(this.tableName, "PresetNumber", this.PresetNumber);
     }
 
     /// <summary>
@@ -175,41 +175,41 @@ namespace User
     public override Param GetParam()
     {
       Param param = new Param();
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids)))
-        param.Add("Ids", ExtensionMethods.ToPlainValues((int[]) this.Ids));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues((int[]) this.Count)))
-        param.Add("Count", ExtensionMethods.ToPlainValues((int[]) this.Count));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountHelmet", (object) this.HasCountHelmet))
-        param.Add("HasCountHelmet", (object) this.HasCountHelmet);
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountArmor", (object) this.HasCountArmor))
-        param.Add("HasCountArmor", (object) this.HasCountArmor);
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountGuntlet", (object) this.HasCountGuntlet))
-        param.Add("HasCountGuntlet", (object) this.HasCountGuntlet);
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds)))
-        param.Add("HasIds", ExtensionMethods.ToPlainValues((List<int>) this.HasIds));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds)))
-        param.Add("HasSourceIds", ExtensionMethods.ToPlainValues((List<int>) this.HasSourceIds));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels)))
-        param.Add("HasLevels", ExtensionMethods.ToPlainValues((List<int>) this.HasLevels));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks)))
-        param.Add("HasLocks", ExtensionMethods.ToPlainValues((List<bool>) this.HasLocks));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue)))
-        param.Add("HasBonusSkillValue", ExtensionMethods.ToPlainValues((List<double>) this.HasBonusSkillValue));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset)))
-        param.Add("Preset", ExtensionMethods.ToPlainValues((int[][]) this.Preset));
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "PresetNumber", (object) this.PresetNumber))
-        param.Add("PresetNumber", (object) this.PresetNumber);
-      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues((Dictionary<int, OptionData[]>) this.HasPotential)))
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Ids", ExtensionMethods.ToPlainValues(this.Ids)))
+        param.Add("Ids", ExtensionMethods.ToPlainValues(this.Ids));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Count", ExtensionMethods.ToPlainValues(this.Count)))
+        param.Add("Count", ExtensionMethods.ToPlainValues(this.Count));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountHelmet", this.HasCountHelmet))
+        param.Add("HasCountHelmet", this.HasCountHelmet);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountArmor", this.HasCountArmor))
+        param.Add("HasCountArmor", this.HasCountArmor);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasCountGuntlet", this.HasCountGuntlet))
+        param.Add("HasCountGuntlet", this.HasCountGuntlet);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasIds", ExtensionMethods.ToPlainValues(this.HasIds)))
+        param.Add("HasIds", ExtensionMethods.ToPlainValues(this.HasIds));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasSourceIds", ExtensionMethods.ToPlainValues(this.HasSourceIds)))
+        param.Add("HasSourceIds", ExtensionMethods.ToPlainValues(this.HasSourceIds));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLevels", ExtensionMethods.ToPlainValues(this.HasLevels)))
+        param.Add("HasLevels", ExtensionMethods.ToPlainValues(this.HasLevels));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasLocks", ExtensionMethods.ToPlainValues(this.HasLocks)))
+        param.Add("HasLocks", ExtensionMethods.ToPlainValues(this.HasLocks));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasBonusSkillValue", ExtensionMethods.ToPlainValues(this.HasBonusSkillValue)))
+        param.Add("HasBonusSkillValue", ExtensionMethods.ToPlainValues(this.HasBonusSkillValue));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "Preset", ExtensionMethods.ToPlainValues(this.Preset)))
+        param.Add("Preset", ExtensionMethods.ToPlainValues(this.Preset));
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "PresetNumber", this.PresetNumber))
+        param.Add("PresetNumber", this.PresetNumber);
+      if (Singleton<DataManager>.Instance.IsChangeUserData(this.tableName, "HasPotential", ExtensionMethods.ToPlainValues(this.HasPotential)))
       {
         // HasPotential is not sent as one field but split into one group per part type, built from
         // datas. So datas must already be built by GetDatas before any save that finds a potential
         // change.
-        KnightPartsList.Data[] array1 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Helmet)).ToArray<KnightPartsList.Data>();
-        param = ExtensionMethods.AddParam(param, "Helmet", array1.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array1.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
-        KnightPartsList.Data[] array2 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Armor)).ToArray<KnightPartsList.Data>();
-        param = ExtensionMethods.AddParam(param, "Armor", array2.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array2.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
-        KnightPartsList.Data[] array3 = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == KnightPartsType.Guntlet)).ToArray<KnightPartsList.Data>();
-        param = ExtensionMethods.AddParam(param, "Guntlet", array3.Select<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToArray<int>(), array3.Select<KnightPartsList.Data, KnightPartsPotenList.Data[]>((Func<KnightPartsList.Data, KnightPartsPotenList.Data[]>) (x => x.potenDatas)).ToArray<KnightPartsPotenList.Data[]>());
+        KnightPartsList.Data[] array1 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Helmet).ToArray();
+        param = ExtensionMethods.AddParam(param, "Helmet", array1.Select(x => x.id).ToArray(), array1.Select(x => x.potenDatas).ToArray());
+        KnightPartsList.Data[] array2 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Armor).ToArray();
+        param = ExtensionMethods.AddParam(param, "Armor", array2.Select(x => x.id).ToArray(), array2.Select(x => x.potenDatas).ToArray());
+        KnightPartsList.Data[] array3 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Guntlet).ToArray();
+        param = ExtensionMethods.AddParam(param, "Guntlet", array3.Select(x => x.id).ToArray(), array3.Select(x => x.potenDatas).ToArray());
       }
       return param;
     }
@@ -227,11 +227,11 @@ namespace User
 
     private int GetUniqueId(KnightPartsType type)
     {
-      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
       int num1 = 0;
       for (int index = 0; index < array.Length; ++index)
-        num1 += this.Count[Array.IndexOf<int>(this.Ids, array[index].KnightPartsTable_Id)];
-      int num2 = int.Parse(array.First<KnightPartsInfo>().KnightPartsTable_Id.ToString().First<char>().ToString());
+        num1 += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
+      int num2 = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
       // The part id is the first digit of the first matching table id, times 10,000,000, plus the
       // number of parts of this type ever opened, plus one. For example, table id 3101 with 4
       // already opened gives 30000005. Break does not decrease Count, so a new id never reuses the
@@ -241,7 +241,7 @@ namespace User
 
     public int GetBoxUniqueId(KnightPartsType type)
     {
-      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
       int num1 = 0;
       switch (type)
       {
@@ -256,8 +256,8 @@ namespace User
           break;
       }
       for (int index = 0; index < array.Length; ++index)
-        num1 += this.Count[Array.IndexOf<int>(this.Ids, array[index].KnightPartsTable_Id)];
-      int num2 = int.Parse(array.First<KnightPartsInfo>().KnightPartsTable_Id.ToString().First<char>().ToString());
+        num1 += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
+      int num2 = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
       // Unlike GetUniqueId there is no +1, and unopened boxes are counted too. For example, prefix
       // 3 with 2 boxes held and 5 opened gives 30000007.
       return num2 * 10000000 + num1;
@@ -273,21 +273,21 @@ namespace User
       {
         case KnightPartsType.Helmet:
           if (this.HasCountHelmet < 1)
-            return (KnightPartsList.Data) null;
+            return null;
           --this.HasCountHelmet;
           break;
         case KnightPartsType.Armor:
           if (this.HasCountArmor < 1)
-            return (KnightPartsList.Data) null;
+            return null;
           --this.HasCountArmor;
           break;
         case KnightPartsType.Guntlet:
           if (this.HasCountGuntlet < 1)
-            return (KnightPartsList.Data) null;
+            return null;
           --this.HasCountGuntlet;
           break;
       }
-      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.Parts_Type == type)).ToArray<KnightPartsInfo>();
+      KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
       int num1 = 0;
       KnightPartsList.Data data = new KnightPartsList.Data();
       int num2 = UnityEngine.Random.Range(0, 100000);
@@ -344,7 +344,7 @@ namespace User
       this.HasLevels.Add(data.level);
       this.HasBonusSkillValue.Add(data.bonusValue);
       this.HasLocks.Add(false);
-      int index = Array.IndexOf<int>(this.Ids, data.info.KnightPartsTable_Id);
+      int index = Array.IndexOf(this.Ids, data.info.KnightPartsTable_Id);
       this.Count[index] = this.Count[index] + 1;
       this.datas.Add(data);
       // The log lists the bonus stat first and then each potential, with types and values
@@ -367,13 +367,13 @@ namespace User
 
     public bool TryRollPotential(KnightPartsList.Data data, out KnightPartsPotenList.Data[] rolled)
     {
-      rolled = (KnightPartsPotenList.Data[]) null;
+      rolled = null;
       if (data == null || data.info == null || data.potenDatas == null)
         return false;
       KnightPartsPotenTable chart = Singleton<DataManager>.Instance.GetChart<KnightPartsPotenTable>("KnightPartsPoten");
       if (chart == null || chart.rows == null)
         return false;
-      KnightPartsPotenInfo[] array = chart.rows.Where<KnightPartsPotenInfo>((Func<KnightPartsPotenInfo, bool>) (x => x.Parts_Type == data.info.Parts_Type)).ToArray<KnightPartsPotenInfo>();
+      KnightPartsPotenInfo[] array = chart.rows.Where(x => x.Parts_Type == data.info.Parts_Type).ToArray();
       if (array.Length == 0)
         return false;
       // The roll works on a copy, so the part keeps its current potentials until ApplyPotential is
@@ -443,7 +443,7 @@ namespace User
     {
       data.potenDatas = rolled;
       if (!this.HasPotential.ContainsKey(data.id))
-        this.HasPotential.Add(data.id, (OptionData[]) null);
+        this.HasPotential.Add(data.id, null);
       this.HasPotential[data.id] = new OptionData[data.potenDatas.Length];
       for (int index = 0; index < this.HasPotential[data.id].Length; ++index)
         this.HasPotential[data.id][index] = new OptionData(data.potenDatas[index]);
@@ -475,8 +475,8 @@ namespace User
         data.presetEquip[this.PresetNumber - 1] = true;
         // The part it replaces loses its equip flag for this preset only. It stays equipped in any
         // other preset.
-        if (id > 0 && this.datas.Exists((Predicate<KnightPartsList.Data>) (x => x.id == id)))
-          this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.id == id)).presetEquip[this.PresetNumber - 1] = false;
+        if (id > 0 && this.datas.Exists(x => x.id == id))
+          this.datas.SingleOrDefault(x => x.id == id).presetEquip[this.PresetNumber - 1] = false;
         Singleton<DataManager>.Instance.GetTable<PlayerData>("PlayerData").EquipKnightParts(data.info.KnightPartsTable_Id, data.level, data.info.Parts_Type);
       }
       this.SaveData(false, true);
@@ -484,7 +484,7 @@ namespace User
 
     public bool IsEquip(KnightPartsList.Data data)
     {
-      return ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(data.id);
+      return this.Preset[this.PresetNumber - 1].Contains(data.id);
     }
 
     public int SetEffect(KnightPartsList.Data data)
@@ -496,9 +496,9 @@ namespace User
         {
           // Preset slots whose part no longer exists are cleared as a side effect. The count
           // includes the given part when it is itself equipped.
-          if (!this.datas.Exists((Predicate<KnightPartsList.Data>) (x => x.id == this.Preset[this.PresetNumber - 1][index])))
+          if (!this.datas.Exists(x => x.id == this.Preset[this.PresetNumber - 1][index]))
             this.Preset[this.PresetNumber - 1][index] = 0;
-          else if (this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.id == this.Preset[this.PresetNumber - 1][index])).info.Set_Group_Id == data.info.Set_Group_Id)
+          else if (this.datas.SingleOrDefault(x => x.id == this.Preset[this.PresetNumber - 1][index]).info.Set_Group_Id == data.info.Set_Group_Id)
             ++num;
         }
       }
@@ -520,7 +520,7 @@ namespace User
         KnightPartsList.Data data = new KnightPartsList.Data();
         data.id = this.HasIds[index1];
         data.level = this.HasLevels[index1];
-        data.info = chart.rows.SingleOrDefault<KnightPartsInfo>((Func<KnightPartsInfo, bool>) (x => x.KnightPartsTable_Id == this.HasSourceIds[index1]));
+        data.info = chart.rows.SingleOrDefault(x => x.KnightPartsTable_Id == this.HasSourceIds[index1]);
         data.isLock = this.HasLocks[index1];
         data.bonusValue = this.HasBonusSkillValue[index1];
         // Every id in HasIds must have an entry in HasPotential, because the dictionary indexer
@@ -530,7 +530,7 @@ namespace User
           data.potenDatas[index2] = new KnightPartsPotenList.Data(this.HasPotential[data.id][index2], data.info.Parts_Type);
         data.presetEquip = new bool[this.Preset.Length];
         for (int index2 = 0; index2 < data.presetEquip.Length; ++index2)
-          data.presetEquip[index2] = ((IEnumerable<int>) this.Preset[index2]).Contains<int>(data.id);
+          data.presetEquip[index2] = this.Preset[index2].Contains(data.id);
         this.datas.Add(data);
       }
       return this.datas;
@@ -540,8 +540,8 @@ namespace User
     {
       // Locked parts, and parts equipped in any preset, are not dismantled, and null is returned.
       // This method does not call SaveData itself.
-      if (data.isLock || ((IEnumerable<bool>) data.presetEquip).Contains<bool>(true))
-        return (CostItem.Data) null;
+      if (data.isLock || data.presetEquip.Contains(true))
+        return null;
       // The same index is removed from every parallel list so they stay aligned.
       int index = this.HasIds.IndexOf(data.id);
       this.HasIds.RemoveAt(index);
@@ -558,7 +558,7 @@ namespace User
     {
       // The matching parts are copied to an array first, because Break removes items from datas
       // while this loop runs.
-      KnightPartsList.Data[] array = this.datas.Where<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == type)).ToArray<KnightPartsList.Data>();
+      KnightPartsList.Data[] array = this.datas.Where(x => x.info.Parts_Type == type).ToArray();
       List<CostItem.Data> dataList = new List<CostItem.Data>();
       for (int index = 0; index < array.Length; ++index)
       {
@@ -567,7 +567,7 @@ namespace User
           dataList.Add(data);
       }
       if (dataList.Count <= 0)
-        return (List<CostItem.Data>) null;
+        return null;
       return ExtensionMethods.Summary(dataList);
     }
 
@@ -616,10 +616,10 @@ namespace User
     {
       // LINQ ordering is stable, so the last key applied wins. The result is grade descending,
       // then level descending, then table id, then part id.
-      this.datas = this.datas.OrderBy<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.id)).ToList<KnightPartsList.Data>();
-      this.datas = this.datas.OrderBy<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.info.KnightPartsTable_Id)).ToList<KnightPartsList.Data>();
-      this.datas = this.datas.OrderByDescending<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.level)).ToList<KnightPartsList.Data>();
-      this.datas = this.datas.OrderByDescending<KnightPartsList.Data, int>((Func<KnightPartsList.Data, int>) (x => x.info.Parts_Grade)).ToList<KnightPartsList.Data>();
+      this.datas = this.datas.OrderBy(x => x.id).ToList();
+      this.datas = this.datas.OrderBy(x => x.info.KnightPartsTable_Id).ToList();
+      this.datas = this.datas.OrderByDescending(x => x.level).ToList();
+      this.datas = this.datas.OrderByDescending(x => x.info.Parts_Grade).ToList();
       // The parallel lists are rebuilt in the new order of datas. HasPotential needs no change
       // because it is keyed by id.
       this.HasIds.Clear();
@@ -755,12 +755,12 @@ namespace User
         this.GetDatas();
       // At most one part of a type can match, because the preset holds one slot per type. Returns
       // null when that slot is empty.
-      return this.datas.Exists((Predicate<KnightPartsList.Data>) (x =>
+      return this.datas.Exists(x =>
       {
         if (x.info.Parts_Type == type)
-          return ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(x.id);
+          return this.Preset[this.PresetNumber - 1].Contains(x.id);
         return false;
-      })) ? this.datas.SingleOrDefault<KnightPartsList.Data>((Func<KnightPartsList.Data, bool>) (x => x.info.Parts_Type == type && ((IEnumerable<int>) this.Preset[this.PresetNumber - 1]).Contains<int>(x.id))) : (KnightPartsList.Data) null;
+      }) ? this.datas.SingleOrDefault(x => x.info.Parts_Type == type && this.Preset[this.PresetNumber - 1].Contains(x.id)) : null;
     }
   }
 }
