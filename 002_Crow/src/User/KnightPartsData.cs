@@ -74,40 +74,19 @@ namespace User
     public KnightPartsData(JsonData json, string tableName)
     {
       this.tableName = tableName;
-      int[] numArray1 = Util.AddJsonData(this.Ids, json, "Ids");
-      if (numArray1 == null)
-        numArray1 = ExtensionMethods.CreateInitializedIntArray(0, 0);
-      this.Ids = numArray1;
-      int[] numArray2 = Util.AddJsonData(this.Count, json, "Count");
-      if (numArray2 == null)
-        numArray2 = ExtensionMethods.CreateInitializedIntArray(0, 0);
-      this.Count = numArray2;
+      this.Ids = Util.AddJsonData(this.Ids, json, "Ids") ?? ExtensionMethods.CreateInitializedIntArray(0, 0);
+      this.Count = Util.AddJsonData(this.Count, json, "Count") ?? ExtensionMethods.CreateInitializedIntArray(0, 0);
       JsonData jsonData1 = Util.JField(json, "HasCountHelmet");
       JsonData jsonData2 = Util.JField(json, "HasCountArmor");
       JsonData jsonData3 = Util.JField(json, "HasCountGuntlet");
       this.HasCountHelmet = jsonData1 != null ? int.Parse(Util.JN(jsonData1), CultureInfo.InvariantCulture) : 0;
       this.HasCountArmor = jsonData2 != null ? int.Parse(Util.JN(jsonData2), CultureInfo.InvariantCulture) : 0;
       this.HasCountGuntlet = jsonData3 != null ? int.Parse(Util.JN(jsonData3), CultureInfo.InvariantCulture) : 0;
-      List<int> intList1 = Util.AddJsonData(this.HasIds, json, "HasIds");
-      if (intList1 == null)
-        intList1 = new List<int>();
-      this.HasIds = intList1;
-      List<int> intList2 = Util.AddJsonData(this.HasSourceIds, json, "HasSourceIds");
-      if (intList2 == null)
-        intList2 = new List<int>();
-      this.HasSourceIds = intList2;
-      List<int> intList3 = Util.AddJsonData(this.HasLevels, json, "HasLevels");
-      if (intList3 == null)
-        intList3 = new List<int>();
-      this.HasLevels = intList3;
-      List<double> doubleList = Util.AddJsonData(this.HasBonusSkillValue, json, "HasBonusSkillValue");
-      if (doubleList == null)
-        doubleList = new List<double>();
-      this.HasBonusSkillValue = doubleList;
-      List<bool> boolList = Util.AddJsonData(this.HasLocks, json, "HasLocks");
-      if (boolList == null)
-        boolList = new List<bool>();
-      this.HasLocks = boolList;
+      this.HasIds = Util.AddJsonData(this.HasIds, json, "HasIds") ?? new List<int>();
+      this.HasSourceIds = Util.AddJsonData(this.HasSourceIds, json, "HasSourceIds") ?? new List<int>();
+      this.HasLevels = Util.AddJsonData(this.HasLevels, json, "HasLevels") ?? new List<int>();
+      this.HasBonusSkillValue = Util.AddJsonData(this.HasBonusSkillValue, json, "HasBonusSkillValue") ?? new List<double>();
+      this.HasLocks = Util.AddJsonData(this.HasLocks, json, "HasLocks") ?? new List<bool>();
       this.HasPotential = new Dictionary<int, OptionData[]>();
       // Potentials are read only when the per-type keys exist. Without them HasPotential stays
       // empty, and GetDatas would then fail on the first owned id.
@@ -405,16 +384,13 @@ namespace User
                 num1 += UnityEngine.Mathf.FloorToInt(possesionValuePercent[index3] * 1000f);
                 if (num1 > num2)
                 {
-                  KnightPartsPotenList.Data[] dataArray1 = potenDatas;
-                  int index4 = index1;
                   KnightPartsPotenList.Data data1 = new KnightPartsPotenList.Data();
                   data1.potenId = array[index2].KnightPartsPotenTable_Id;
                   data1.stat = array[index2].PossesionList;
                   data1.value = Math.Round((double) UnityEngine.Random.Range((float) possesionValue[index3], (float) possesionValue[index3 + 1]), array[index2].Data_Round);
                   // Grade is the value band that was hit, counted from 1.
                   data1.grade = index3 + 1;
-                  KnightPartsPotenList.Data data2 = data1;
-                  dataArray1[index4] = data2;
+                  potenDatas[index1] = data1;
                   break;
                 }
               }
