@@ -41,10 +41,10 @@ namespace User
     {
       this.tableName = name;
       Debug.Log("KnightPartsData.Create   " + name + " | " + Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts"));
-      List<int> intList1 = new List<int>();
+      List<int> tableIds = new List<int>();
       foreach (int partsId in Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Select(x => x.KnightPartsTable_Id).Distinct())
-        intList1.Add(partsId);
-      int[] array = intList1.ToArray();
+        tableIds.Add(partsId);
+      int[] array = tableIds.ToArray();
       this.Ids = ExtensionMethods.CreateInitializedIntArray(array.Length, 0);
       for (int index = 0; index < array.Length; ++index)
         ExtensionMethods.SetIntArrayValue(this.Ids, index, array[index]);
@@ -76,12 +76,12 @@ namespace User
       this.tableName = tableName;
       this.Ids = Util.AddJsonData(this.Ids, json, "Ids") ?? ExtensionMethods.CreateInitializedIntArray(0, 0);
       this.Count = Util.AddJsonData(this.Count, json, "Count") ?? ExtensionMethods.CreateInitializedIntArray(0, 0);
-      JsonData jsonData1 = Util.JField(json, "HasCountHelmet");
-      JsonData jsonData2 = Util.JField(json, "HasCountArmor");
-      JsonData jsonData3 = Util.JField(json, "HasCountGuntlet");
-      this.HasCountHelmet = jsonData1 != null ? int.Parse(Util.JN(jsonData1), CultureInfo.InvariantCulture) : 0;
-      this.HasCountArmor = jsonData2 != null ? int.Parse(Util.JN(jsonData2), CultureInfo.InvariantCulture) : 0;
-      this.HasCountGuntlet = jsonData3 != null ? int.Parse(Util.JN(jsonData3), CultureInfo.InvariantCulture) : 0;
+      JsonData helmetCountJson = Util.JField(json, "HasCountHelmet");
+      JsonData armorCountJson = Util.JField(json, "HasCountArmor");
+      JsonData guntletCountJson = Util.JField(json, "HasCountGuntlet");
+      this.HasCountHelmet = helmetCountJson != null ? int.Parse(Util.JN(helmetCountJson), CultureInfo.InvariantCulture) : 0;
+      this.HasCountArmor = armorCountJson != null ? int.Parse(Util.JN(armorCountJson), CultureInfo.InvariantCulture) : 0;
+      this.HasCountGuntlet = guntletCountJson != null ? int.Parse(Util.JN(guntletCountJson), CultureInfo.InvariantCulture) : 0;
       this.HasIds = Util.AddJsonData(this.HasIds, json, "HasIds") ?? new List<int>();
       this.HasSourceIds = Util.AddJsonData(this.HasSourceIds, json, "HasSourceIds") ?? new List<int>();
       this.HasLevels = Util.AddJsonData(this.HasLevels, json, "HasLevels") ?? new List<int>();
@@ -96,22 +96,22 @@ namespace User
         this.HasPotential = ExtensionMethods.AddJsonData(this.HasPotential, "Armor", json);
         this.HasPotential = ExtensionMethods.AddJsonData(this.HasPotential, "Guntlet", json);
       }
-      JsonData jsonData4 = Util.JField(json, "Preset");
-      if (jsonData4 != null)
+      JsonData presetJson = Util.JField(json, "Preset");
+      if (presetJson != null)
       {
-        JsonData jsonData5 = Util.JList(jsonData4);
-        this.Preset = new int[jsonData5.Count][];
-        for (int index1 = 0; index1 < this.Preset.Length; ++index1)
+        JsonData presets = Util.JList(presetJson);
+        this.Preset = new int[presets.Count][];
+        for (int presetIndex = 0; presetIndex < this.Preset.Length; ++presetIndex)
         {
-          JsonData jsonData6 = Util.JList(jsonData5[index1]);
-          this.Preset[index1] = ExtensionMethods.CreateInitializedIntArray(jsonData6.Count, 0);
-          for (int index2 = 0; index2 < this.Preset[index1].Length; ++index2)
+          JsonData slots = Util.JList(presets[presetIndex]);
+          this.Preset[presetIndex] = ExtensionMethods.CreateInitializedIntArray(slots.Count, 0);
+          for (int slotIndex = 0; slotIndex < this.Preset[presetIndex].Length; ++slotIndex)
           {
-            ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, int.Parse(Util.JN(jsonData6[index2]), CultureInfo.InvariantCulture));
+            ExtensionMethods.SetIntArrayValue(this.Preset[presetIndex], slotIndex, int.Parse(Util.JN(slots[slotIndex]), CultureInfo.InvariantCulture));
             // A preset slot that points at a part no longer in HasIds is reset to empty, so
             // presets never load with a dangling id.
-            if (this.Preset[index1][index2] > 0 && !this.HasIds.Contains(this.Preset[index1][index2]))
-              ExtensionMethods.SetIntArrayValue(this.Preset[index1], index2, 0);
+            if (this.Preset[presetIndex][slotIndex] > 0 && !this.HasIds.Contains(this.Preset[presetIndex][slotIndex]))
+              ExtensionMethods.SetIntArrayValue(this.Preset[presetIndex], slotIndex, 0);
           }
         }
       }
@@ -121,8 +121,8 @@ namespace User
         for (int index = 0; index < this.Preset.Length; ++index)
           this.Preset[index] = ExtensionMethods.CreateInitializedIntArray(3, 0);
       }
-      JsonData jsonData7 = Util.JField(json, "PresetNumber");
-      this.PresetNumber = jsonData7 != null ? int.Parse(Util.JN(jsonData7), CultureInfo.InvariantCulture) : 1;
+      JsonData presetNumberJson = Util.JField(json, "PresetNumber");
+      this.PresetNumber = presetNumberJson != null ? int.Parse(Util.JN(presetNumberJson), CultureInfo.InvariantCulture) : 1;
       // The loaded values are recorded as the baseline that GetParam compares against.
       this.RegistData();
     }
@@ -183,12 +183,12 @@ namespace User
         // HasPotential is not sent as one field but split into one group per part type, built from
         // datas. So datas must already be built by GetDatas before any save that finds a potential
         // change.
-        KnightPartsList.Data[] array1 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Helmet).ToArray();
-        param = ExtensionMethods.AddParam(param, "Helmet", array1.Select(x => x.id).ToArray(), array1.Select(x => x.potenDatas).ToArray());
-        KnightPartsList.Data[] array2 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Armor).ToArray();
-        param = ExtensionMethods.AddParam(param, "Armor", array2.Select(x => x.id).ToArray(), array2.Select(x => x.potenDatas).ToArray());
-        KnightPartsList.Data[] array3 = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Guntlet).ToArray();
-        param = ExtensionMethods.AddParam(param, "Guntlet", array3.Select(x => x.id).ToArray(), array3.Select(x => x.potenDatas).ToArray());
+        KnightPartsList.Data[] helmetParts = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Helmet).ToArray();
+        param = ExtensionMethods.AddParam(param, "Helmet", helmetParts.Select(x => x.id).ToArray(), helmetParts.Select(x => x.potenDatas).ToArray());
+        KnightPartsList.Data[] armorParts = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Armor).ToArray();
+        param = ExtensionMethods.AddParam(param, "Armor", armorParts.Select(x => x.id).ToArray(), armorParts.Select(x => x.potenDatas).ToArray());
+        KnightPartsList.Data[] guntletParts = this.datas.Where(x => x.info.Parts_Type == KnightPartsType.Guntlet).ToArray();
+        param = ExtensionMethods.AddParam(param, "Guntlet", guntletParts.Select(x => x.id).ToArray(), guntletParts.Select(x => x.potenDatas).ToArray());
       }
       return param;
     }
@@ -207,39 +207,39 @@ namespace User
     private int GetUniqueId(KnightPartsType type)
     {
       KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
-      int num1 = 0;
+      int openedCount = 0;
       for (int index = 0; index < array.Length; ++index)
-        num1 += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
-      int num2 = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
+        openedCount += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
+      int idPrefix = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
       // The part id is the first digit of the first matching table id, times 10,000,000, plus the
       // number of parts of this type ever opened, plus one. For example, table id 3101 with 4
       // already opened gives 30000005. Break does not decrease Count, so a new id never reuses the
       // number of a dismantled part.
-      return num2 * 10000000 + num1 + 1;
+      return idPrefix * 10000000 + openedCount + 1;
     }
 
     public int GetBoxUniqueId(KnightPartsType type)
     {
       KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
-      int num1 = 0;
+      int boxCount = 0;
       switch (type)
       {
         case KnightPartsType.Helmet:
-          num1 = this.HasCountHelmet;
+          boxCount = this.HasCountHelmet;
           break;
         case KnightPartsType.Armor:
-          num1 = this.HasCountArmor;
+          boxCount = this.HasCountArmor;
           break;
         case KnightPartsType.Guntlet:
-          num1 = this.HasCountGuntlet;
+          boxCount = this.HasCountGuntlet;
           break;
       }
       for (int index = 0; index < array.Length; ++index)
-        num1 += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
-      int num2 = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
+        boxCount += this.Count[Array.IndexOf(this.Ids, array[index].KnightPartsTable_Id)];
+      int idPrefix = int.Parse(array.First().KnightPartsTable_Id.ToString().First().ToString());
       // Unlike GetUniqueId there is no +1, and unopened boxes are counted too. For example, prefix
       // 3 with 2 boxes held and 5 opened gives 30000007.
-      return num2 * 10000000 + num1;
+      return idPrefix * 10000000 + boxCount;
     }
 
     /// <summary>
@@ -267,48 +267,48 @@ namespace User
           break;
       }
       KnightPartsInfo[] array = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts").rows.Where(x => x.Parts_Type == type).ToArray();
-      int num1 = 0;
+      int cumulativeWeight = 0;
       KnightPartsList.Data data = new KnightPartsList.Data();
-      int num2 = UnityEngine.Random.Range(0, 100000);
-      for (int index1 = 0; index1 < array.Length; ++index1)
+      int roll = UnityEngine.Random.Range(0, 100000);
+      for (int rowIndex = 0; rowIndex < array.Length; ++rowIndex)
       {
         // A weight is the percent times 1000, floored, so a full 100% equals the 100000 range of
         // the roll. For example, percents 60, 30 and 10 give running totals 60000, 90000 and
         // 100000, and a roll of 75000 picks the second row.
-        num1 += UnityEngine.Mathf.FloorToInt(array[index1].Parts_Percent * 1000f);
-        if (num1 > num2)
+        cumulativeWeight += UnityEngine.Mathf.FloorToInt(array[rowIndex].Parts_Percent * 1000f);
+        if (cumulativeWeight > roll)
         {
           data.id = this.GetUniqueId(type);
           data.level = 1;
-          data.info = array[index1];
+          data.info = array[rowIndex];
           data.presetEquip = new bool[this.Preset.Length];
-          int num3 = 0;
-          int num4 = UnityEngine.Random.Range(0, 100000);
-          for (int index2 = 0; index2 < array[index1].Bonus_Skill_Percent.Length; ++index2)
+          int bonusCumulativeWeight = 0;
+          int bonusRoll = UnityEngine.Random.Range(0, 100000);
+          for (int bandIndex = 0; bandIndex < array[rowIndex].Bonus_Skill_Percent.Length; ++bandIndex)
           {
-            num3 += UnityEngine.Mathf.FloorToInt(array[index1].Bonus_Skill_Percent[index2] * 1000f);
-            if (num3 > num4)
+            bonusCumulativeWeight += UnityEngine.Mathf.FloorToInt(array[rowIndex].Bonus_Skill_Percent[bandIndex] * 1000f);
+            if (bonusCumulativeWeight > bonusRoll)
             {
               PossesionListInfo possesionInfo = Singleton<DataManager>.Instance.GetPossesionInfo(data.info.Bonus_Skill);
               if (possesionInfo != null)
-                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[index1].Bonus_Skill_Value[index2], array[index1].Bonus_Skill_Value[index2 + 1]), possesionInfo.Data_Round);
+                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[rowIndex].Bonus_Skill_Value[bandIndex], array[rowIndex].Bonus_Skill_Value[bandIndex + 1]), possesionInfo.Data_Round);
               else
-                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[index1].Bonus_Skill_Value[index2], array[index1].Bonus_Skill_Value[index2 + 1]), 2);
+                data.bonusValue = Math.Round((double) UnityEngine.Random.Range(array[rowIndex].Bonus_Skill_Value[bandIndex], array[rowIndex].Bonus_Skill_Value[bandIndex + 1]), 2);
               break;
             }
           }
-          int num5 = 0;
-          int num6 = UnityEngine.Random.Range(0, 100000);
-          for (int index2 = 0; index2 < array[index1].KnightPartsPoten_Slot_Percent.Length; ++index2)
+          int slotCumulativeWeight = 0;
+          int slotRoll = UnityEngine.Random.Range(0, 100000);
+          for (int bandIndex = 0; bandIndex < array[rowIndex].KnightPartsPoten_Slot_Percent.Length; ++bandIndex)
           {
-            num5 += UnityEngine.Mathf.FloorToInt(array[index1].KnightPartsPoten_Slot_Percent[index2] * 1000f);
-            if (num5 > num6)
+            slotCumulativeWeight += UnityEngine.Mathf.FloorToInt(array[rowIndex].KnightPartsPoten_Slot_Percent[bandIndex] * 1000f);
+            if (slotCumulativeWeight > slotRoll)
             {
               // Band index i gives i+1 potential slots, each created empty and then filled by
               // SetPotential.
-              data.potenDatas = new KnightPartsPotenList.Data[index2 + 1];
-              for (int index3 = 0; index3 < data.potenDatas.Length; ++index3)
-                data.potenDatas[index3] = new KnightPartsPotenList.Data();
+              data.potenDatas = new KnightPartsPotenList.Data[bandIndex + 1];
+              for (int slotIndex = 0; slotIndex < data.potenDatas.Length; ++slotIndex)
+                data.potenDatas[slotIndex] = new KnightPartsPotenList.Data();
               break;
             }
           }
@@ -328,18 +328,18 @@ namespace User
       this.datas.Add(data);
       // The log lists the bonus stat first and then each potential, with types and values
       // comma-separated in matching order.
-      StringBuilder builder1 = new StringBuilder();
-      StringBuilder builder2 = new StringBuilder();
-      builder1.Append(data.bonusStat.type.ToString());
-      builder2.Append(data.bonusStat.value.ToString());
-      for (int index1 = 0; index1 < data.potenDatas.Length; ++index1)
+      StringBuilder statTypes = new StringBuilder();
+      StringBuilder statValues = new StringBuilder();
+      statTypes.Append(data.bonusStat.type.ToString());
+      statValues.Append(data.bonusStat.value.ToString());
+      for (int potenIndex = 0; potenIndex < data.potenDatas.Length; ++potenIndex)
       {
-        builder1.Append(", ");
-        builder1.Append(data.potenDatas[index1].stat.ToString());
-        builder2.Append(", ");
-        builder2.Append(data.potenDatas[index1].value.ToString());
+        statTypes.Append(", ");
+        statTypes.Append(data.potenDatas[potenIndex].stat.ToString());
+        statValues.Append(", ");
+        statValues.Append(data.potenDatas[potenIndex].value.ToString());
       }
-      Singleton<FirebaseManager>.Instance.Log("log_parts_open", new FirebaseManager.LogParam[5]{ new FirebaseManager.LogParam("idx", data.id.ToString()), new FirebaseManager.LogParam("grade", data.info.Parts_Grade.ToString()), new FirebaseManager.LogParam("slot", data.potenDatas.Length.ToString()), new FirebaseManager.LogParam("after_abil_idx", builder1.ToString()), new FirebaseManager.LogParam("after_abil_val", builder2.ToString()) });
+      Singleton<FirebaseManager>.Instance.Log("log_parts_open", new FirebaseManager.LogParam[5]{ new FirebaseManager.LogParam("idx", data.id.ToString()), new FirebaseManager.LogParam("grade", data.info.Parts_Grade.ToString()), new FirebaseManager.LogParam("slot", data.potenDatas.Length.ToString()), new FirebaseManager.LogParam("after_abil_idx", statTypes.ToString()), new FirebaseManager.LogParam("after_abil_val", statValues.ToString()) });
       this.SaveData(false, true);
       return data;
     }
@@ -359,38 +359,38 @@ namespace User
       // called. The copy is shallow, but rolled slots are replaced with new objects rather than
       // changed in place.
       KnightPartsPotenList.Data[] potenDatas = (KnightPartsPotenList.Data[]) data.potenDatas.Clone();
-      for (int index1 = 0; index1 < potenDatas.Length; ++index1)
+      for (int slotIndex = 0; slotIndex < potenDatas.Length; ++slotIndex)
       {
         // Locked and null slots are left as they are. Only unlocked slots are rerolled.
-        if (potenDatas[index1] != null && !potenDatas[index1].isLock)
+        if (potenDatas[slotIndex] != null && !potenDatas[slotIndex].isLock)
         {
-          int num1 = 0;
-          int num2 = UnityEngine.Random.Range(0, 100000);
-          for (int index2 = 0; index2 < array.Length; ++index2)
+          int cumulativeWeight = 0;
+          int roll = UnityEngine.Random.Range(0, 100000);
+          for (int rowIndex = 0; rowIndex < array.Length; ++rowIndex)
           {
-            num1 += UnityEngine.Mathf.FloorToInt(array[index2].Possesion_Percent * 1000f);
-            if (num1 > num2)
+            cumulativeWeight += UnityEngine.Mathf.FloorToInt(array[rowIndex].Possesion_Percent * 1000f);
+            if (cumulativeWeight > roll)
             {
-              float[] possesionValuePercent = array[index2].Possesion_Value_Percent;
-              double[] possesionValue = array[index2].Possesion_Value;
+              float[] possesionValuePercent = array[rowIndex].Possesion_Value_Percent;
+              double[] possesionValue = array[rowIndex].Possesion_Value;
               // Value bands need one more edge than percents. If the row is malformed, the whole
               // roll is dropped and false is returned, with nothing applied.
               if (possesionValuePercent == null || possesionValue == null || possesionValue.Length < possesionValuePercent.Length + 1)
                 return false;
-              num1 = 0;
-              num2 = UnityEngine.Random.Range(0, 100000);
-              for (int index3 = 0; index3 < possesionValuePercent.Length; ++index3)
+              cumulativeWeight = 0;
+              roll = UnityEngine.Random.Range(0, 100000);
+              for (int bandIndex = 0; bandIndex < possesionValuePercent.Length; ++bandIndex)
               {
-                num1 += UnityEngine.Mathf.FloorToInt(possesionValuePercent[index3] * 1000f);
-                if (num1 > num2)
+                cumulativeWeight += UnityEngine.Mathf.FloorToInt(possesionValuePercent[bandIndex] * 1000f);
+                if (cumulativeWeight > roll)
                 {
-                  KnightPartsPotenList.Data data1 = new KnightPartsPotenList.Data();
-                  data1.potenId = array[index2].KnightPartsPotenTable_Id;
-                  data1.stat = array[index2].PossesionList;
-                  data1.value = Math.Round((double) UnityEngine.Random.Range((float) possesionValue[index3], (float) possesionValue[index3 + 1]), array[index2].Data_Round);
+                  KnightPartsPotenList.Data rolledSlot = new KnightPartsPotenList.Data();
+                  rolledSlot.potenId = array[rowIndex].KnightPartsPotenTable_Id;
+                  rolledSlot.stat = array[rowIndex].PossesionList;
+                  rolledSlot.value = Math.Round((double) UnityEngine.Random.Range((float) possesionValue[bandIndex], (float) possesionValue[bandIndex + 1]), array[rowIndex].Data_Round);
                   // Grade is the value band that was hit, counted from 1.
-                  data1.grade = index3 + 1;
-                  potenDatas[index1] = data1;
+                  rolledSlot.grade = bandIndex + 1;
+                  potenDatas[slotIndex] = rolledSlot;
                   break;
                 }
               }
@@ -465,7 +465,7 @@ namespace User
 
     public int SetEffect(KnightPartsList.Data data)
     {
-      int num = 0;
+      int sameSetCount = 0;
       for (int index = 0; index < this.Preset[this.PresetNumber - 1].Length; ++index)
       {
         if (this.Preset[this.PresetNumber - 1][index] > 0)
@@ -475,10 +475,10 @@ namespace User
           if (!this.datas.Exists(x => x.id == this.Preset[this.PresetNumber - 1][index]))
             this.Preset[this.PresetNumber - 1][index] = 0;
           else if (this.datas.SingleOrDefault(x => x.id == this.Preset[this.PresetNumber - 1][index]).info.Set_Group_Id == data.info.Set_Group_Id)
-            ++num;
+            ++sameSetCount;
         }
       }
-      return num;
+      return sameSetCount;
     }
 
     /// <summary>
@@ -491,22 +491,22 @@ namespace User
         return this.datas;
       this.datas = new List<KnightPartsList.Data>();
       KnightPartsTable chart = Singleton<DataManager>.Instance.GetChart<KnightPartsTable>("KnightParts");
-      for (int index1 = 0; index1 < this.HasIds.Count; ++index1)
+      for (int index = 0; index < this.HasIds.Count; ++index)
       {
         KnightPartsList.Data data = new KnightPartsList.Data();
-        data.id = this.HasIds[index1];
-        data.level = this.HasLevels[index1];
-        data.info = chart.rows.SingleOrDefault(x => x.KnightPartsTable_Id == this.HasSourceIds[index1]);
-        data.isLock = this.HasLocks[index1];
-        data.bonusValue = this.HasBonusSkillValue[index1];
+        data.id = this.HasIds[index];
+        data.level = this.HasLevels[index];
+        data.info = chart.rows.SingleOrDefault(x => x.KnightPartsTable_Id == this.HasSourceIds[index]);
+        data.isLock = this.HasLocks[index];
+        data.bonusValue = this.HasBonusSkillValue[index];
         // Every id in HasIds must have an entry in HasPotential, because the dictionary indexer
         // throws when a key is missing.
         data.potenDatas = new KnightPartsPotenList.Data[this.HasPotential[data.id].Length];
-        for (int index2 = 0; index2 < data.potenDatas.Length; ++index2)
-          data.potenDatas[index2] = new KnightPartsPotenList.Data(this.HasPotential[data.id][index2], data.info.Parts_Type);
+        for (int potenIndex = 0; potenIndex < data.potenDatas.Length; ++potenIndex)
+          data.potenDatas[potenIndex] = new KnightPartsPotenList.Data(this.HasPotential[data.id][potenIndex], data.info.Parts_Type);
         data.presetEquip = new bool[this.Preset.Length];
-        for (int index2 = 0; index2 < data.presetEquip.Length; ++index2)
-          data.presetEquip[index2] = this.Preset[index2].Contains(data.id);
+        for (int presetIndex = 0; presetIndex < data.presetEquip.Length; ++presetIndex)
+          data.presetEquip[presetIndex] = this.Preset[presetIndex].Contains(data.id);
         this.datas.Add(data);
       }
       return this.datas;
@@ -535,16 +535,16 @@ namespace User
       // The matching parts are copied to an array first, because Break removes items from datas
       // while this loop runs.
       KnightPartsList.Data[] array = this.datas.Where(x => x.info.Parts_Type == type).ToArray();
-      List<CostItem.Data> dataList = new List<CostItem.Data>();
+      List<CostItem.Data> rewards = new List<CostItem.Data>();
       for (int index = 0; index < array.Length; ++index)
       {
-        CostItem.Data data = this.Break(array[index]);
-        if (data != null)
-          dataList.Add(data);
+        CostItem.Data reward = this.Break(array[index]);
+        if (reward != null)
+          rewards.Add(reward);
       }
-      if (dataList.Count <= 0)
+      if (rewards.Count <= 0)
         return null;
-      return ExtensionMethods.Summary(dataList);
+      return ExtensionMethods.Summary(rewards);
     }
 
     public void Charge(KnightPartsType type, int amount)
@@ -619,20 +619,20 @@ namespace User
       if (this.datas == null)
         this.GetDatas();
       int[] preset = this.Preset[this.PresetNumber - 1];
-      bool flag = false;
+      bool anySlotFilled = false;
       for (int index = 0; index < preset.Length; ++index)
       {
         if (preset[index] > 0)
         {
-          flag = true;
+          anySlotFilled = true;
           break;
         }
       }
       // When no slot in the current preset is filled, every stat is 0 and the loops below are
       // skipped.
-      if (!flag)
+      if (!anySlotFilled)
         return 0.0;
-      double num1 = 0.0;
+      double total = 0.0;
       for (int index = 0; index < this.datas.Count; ++index)
       {
         KnightPartsList.Data data = this.datas[index];
@@ -640,65 +640,65 @@ namespace User
         {
           KnightPartsInfo info = data.info;
           if (info.Equip_Skill == stat)
-            num1 += info.Equip_Skill_Value * UnityEngine.Mathf.Pow(info.Equip_Skill_Rate_Value, (float) data.level);
+            total += info.Equip_Skill_Value * UnityEngine.Mathf.Pow(info.Equip_Skill_Rate_Value, (float) data.level);
         }
       }
       for (int index = 0; index < this.datas.Count; ++index)
       {
         KnightPartsList.Data data = this.datas[index];
         if (KnightPartsData.ContainsKnightPart(preset, data.id) && data.info.Bonus_Skill == stat)
-          num1 += data.bonusValue;
+          total += data.bonusValue;
       }
       for (int index = 0; index < this.datas.Count; ++index)
       {
         KnightPartsList.Data data = this.datas[index];
         if (KnightPartsData.ContainsKnightPart(preset, data.id) && data.info.Special_Skill == stat)
-          num1 += data.info.Special_Skill_Value;
+          total += data.info.Special_Skill_Value;
       }
-      for (int index1 = 0; index1 < this.datas.Count; ++index1)
+      for (int index = 0; index < this.datas.Count; ++index)
       {
-        KnightPartsList.Data data = this.datas[index1];
+        KnightPartsList.Data data = this.datas[index];
         if (KnightPartsData.ContainsKnightPart(preset, data.id))
         {
           KnightPartsInfo info = data.info;
           int setGroupId = info.Set_Group_Id;
           // A set group's bonus is added once, by the first equipped member in datas order, even
           // when several of its members are equipped.
-          if (setGroupId > 0 && !KnightPartsData.HasEarlierEquippedSetGroup(this.datas, preset, index1, setGroupId))
+          if (setGroupId > 0 && !KnightPartsData.HasEarlierEquippedSetGroup(this.datas, preset, index, setGroupId))
           {
-            int num2 = 0;
-            for (int index2 = 0; index2 < this.datas.Count; ++index2)
+            int equippedMembers = 0;
+            for (int memberIndex = 0; memberIndex < this.datas.Count; ++memberIndex)
             {
-              if (this.datas[index2].info.Set_Group_Id == setGroupId && KnightPartsData.ContainsKnightPart(preset, this.datas[index2].id))
-                ++num2;
+              if (this.datas[memberIndex].info.Set_Group_Id == setGroupId && KnightPartsData.ContainsKnightPart(preset, this.datas[memberIndex].id))
+                ++equippedMembers;
             }
             // With n members of a group equipped, only the first n set entries are unlocked. Only
             // the first unlocked entry that matches the stat is added.
-            int num3 = Math.Min(num2, info.Set_Skill.Length);
-            for (int index2 = 0; index2 < num3; ++index2)
+            int unlockedCount = Math.Min(equippedMembers, info.Set_Skill.Length);
+            for (int setIndex = 0; setIndex < unlockedCount; ++setIndex)
             {
-              if (info.Set_Skill[index2] == stat)
+              if (info.Set_Skill[setIndex] == stat)
               {
-                num1 += info.Set_Skill_Value[index2];
+                total += info.Set_Skill_Value[setIndex];
                 break;
               }
             }
           }
         }
       }
-      for (int index1 = 0; index1 < this.datas.Count; ++index1)
+      for (int index = 0; index < this.datas.Count; ++index)
       {
-        KnightPartsList.Data data = this.datas[index1];
+        KnightPartsList.Data data = this.datas[index];
         if (KnightPartsData.ContainsKnightPart(preset, data.id))
         {
-          for (int index2 = 0; index2 < data.potenDatas.Length; ++index2)
+          for (int potenIndex = 0; potenIndex < data.potenDatas.Length; ++potenIndex)
           {
-            if (data.potenDatas[index2].stat == stat)
-              num1 += data.potenDatas[index2].value;
+            if (data.potenDatas[potenIndex].stat == stat)
+              total += data.potenDatas[potenIndex].value;
           }
         }
       }
-      return num1;
+      return total;
     }
 
     private static bool ContainsKnightPart(int[] preset, int partId)
