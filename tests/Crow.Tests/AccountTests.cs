@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 22: nickname, account link, log out and delete account.</summary>
+    /// <summary>Nickname, account link, log out and delete account.</summary>
     public class AccountTests
     {
         static T Field<T>(object target, string name)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 13: rewarded ads (none is ever available here) and the ad consent (ADManager).</summary>
+    /// <summary>Rewarded ads (none is ever available here) and the ad consent (ADManager).</summary>
     public class AdsTests
     {
         static DataManager Data => Singleton<DataManager>.Instance;

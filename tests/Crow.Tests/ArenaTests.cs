@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 18: the arena's entry policy, the duel computed on the device, local history and economy.</summary>
+    /// <summary>The arena's entry policy, the duel computed on the device, local history and economy.</summary>
     public class ArenaTests
     {
         const string Seed = "00112233445566778899aabbccddeeff00112233445566778899aabbccddeeff";

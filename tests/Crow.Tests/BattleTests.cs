@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 6: the idle stage battle fights by itself (kill rewards, level-up, boss clear, stage missions, auto stage move).</summary>
+    /// <summary>The idle stage battle fights by itself (kill rewards, level-up, boss clear, stage missions, auto stage move).</summary>
     public class BattleTests
     {
         static DataManager DM => Singleton<DataManager>.Instance;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 1: the boot and the code and bundle updates (001_part HotUpdateBoot).</summary>
+    /// <summary>The boot and the code and bundle updates (001_part HotUpdateBoot).</summary>
     public class BootTests
     {
         static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 2: the chart pack resolved, verified, installed and committed; the per-table binary codec.</summary>
+    /// <summary>The chart pack resolved, verified, installed and committed; the per-table binary codec.</summary>
     public class ChartTests
     {
         const string Project = "your-firebase-project-id";

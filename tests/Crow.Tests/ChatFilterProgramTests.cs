@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 23: the ChatFilter console program (002_Crow/src/ChatFilter/Program.cs) as a process.</summary>
+    /// <summary>The ChatFilter console program (002_Crow/src/ChatFilter/Program.cs) as a process.</summary>
     public class ChatFilterProgramTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 20: world chat, report, block, and the forbidden-word filter.</summary>
+    /// <summary>World chat, report, block, and the forbidden-word filter.</summary>
     public class ChatTests
     {
         static Chart.ForbiddenWordTable Words(params string[] words)

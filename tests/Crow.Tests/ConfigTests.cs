@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 3: the app config, the minimum-version gate and the maintenance gate before login.</summary>
+    /// <summary>The app config, the minimum-version gate and the maintenance gate before login.</summary>
     public class ConfigTests
     {
         static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 19: dungeons (enter, clear, sweep) and the idle-rank damage record.</summary>
+    /// <summary>Dungeons (enter, clear, sweep) and the idle-rank damage record.</summary>
     public class DungeonTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 namespace Crow.Tests
 {
     /// <summary>
-    /// Job 9: equipment (weapon, core, ring), costumes, knight parts, artifacts and pets: equip, level, limit up and
+    /// Equipment (weapon, core, ring), costumes, knight parts, artifacts and pets: equip, level, limit up and
     /// compose, through the screens' handlers and the DataManager methods they call.
     /// </summary>
     public class EquipmentTests

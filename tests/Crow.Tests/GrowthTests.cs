@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 8: growth (stat growth, upgrades and runes, options, avatars, reward buff).</summary>
+    /// <summary>Growth (stat growth, upgrades and runes, options, avatars, reward buff).</summary>
     public class GrowthTests
     {
         static DataManager DM => Singleton<DataManager>.Instance;

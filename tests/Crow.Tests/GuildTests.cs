@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 17: the guild (GuildManager and its popups); the game's server is a stand-in that keeps guilds in the database stand-in's tree.</summary>
+    /// <summary>The guild (GuildManager and its popups); the game's server is a stand-in that keeps guilds in the database stand-in's tree.</summary>
     public class GuildTests
     {
         static T Field<T>(object target, string name)

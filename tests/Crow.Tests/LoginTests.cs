@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 4: guest login, the session and the ban check after login; Google and Apple sign-in refused.</summary>
+    /// <summary>Guest login, the session and the ban check after login; Google and Apple sign-in refused.</summary>
     public class LoginTests
     {
         static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;

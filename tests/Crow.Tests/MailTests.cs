@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 14: mail (FirebaseMailManager through BackendManager and PopupMailbox), shop mail, coupons and notices.</summary>
+    /// <summary>Mail (FirebaseMailManager through BackendManager and PopupMailbox), shop mail, coupons and notices.</summary>
     public class MailTests
     {
         static DataManager Data => Singleton<DataManager>.Instance;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 15: missions, guide missions, attendance, the pass, season events and hot time.</summary>
+    /// <summary>Missions, guide missions, attendance, the pass, season events and hot time.</summary>
     public class MissionTests
     {
         static DataManager Data => Singleton<DataManager>.Instance;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 7: the offline reward (show, claim, level up).</summary>
+    /// <summary>The offline reward (show, claim, level up).</summary>
     public class OfflineRewardTests
     {
         static DataManager DM => Singleton<DataManager>.Instance;

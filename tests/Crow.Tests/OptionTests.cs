@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 21: options, language, graphics tier and local notifications.</summary>
+    /// <summary>Options, language, graphics tier and local notifications.</summary>
     public class OptionTests
     {
         /// <summary>What the iOS notification centre holds now.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 16: score submission and the ranking boards (FirebaseRankingManager, BackendManager, PopupRank).</summary>
+    /// <summary>Score submission and the ranking boards (FirebaseRankingManager, BackendManager, PopupRank).</summary>
     public class RankingTests
     {
         static DataManager Data => Singleton<DataManager>.Instance;

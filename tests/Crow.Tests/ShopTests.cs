@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 12: the shop, bought with in-game currency (PopupShopCheckNum) and with cash (PopupShopCheck, IAPManager).</summary>
+    /// <summary>The shop, bought with in-game currency (PopupShopCheckNum) and with cash (PopupShopCheck, IAPManager).</summary>
     public class ShopTests
     {
         const int GoldForGems = 1001;   // shipped row: 1000 gold for 10 gems, 5 a day

@@ -9,7 +9,7 @@ using Xunit;
 namespace Crow.Tests
 {
     /// <summary>
-    /// Job 10: skills: level, limit, break, equip, presets, potential, produce and bonus, through the skill screens'
+    /// Skills: level, limit, break, equip, presets, potential, produce and bonus, through the skill screens'
     /// handlers and the DataManager methods they call.
     /// </summary>
     public class SkillTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Crow.Tests
 {
     /// <summary>
-    /// Job 11: the summon rolled on the device (BackendManager.Summon, which the summon screen's buttons call:
+    /// The summon rolled on the device (BackendManager.Summon, which the summon screen's buttons call:
     /// DataManager.PrepareLocalSummon, then SummonResult) and its rates from the GachaRate chart (LocalGachaPolicy).
     /// </summary>
     public class SummonTests

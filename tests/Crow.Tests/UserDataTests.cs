@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>Job 5: user data saved to and loaded from users/&lt;uid&gt;/data, the save journal and the corruption repair.</summary>
+    /// <summary>User data saved to and loaded from users/&lt;uid&gt;/data, the save journal and the corruption repair.</summary>
     public class UserDataTests
     {
         static string Uid => FirebaseAuth.DefaultInstance.CurrentUser.UserId;
