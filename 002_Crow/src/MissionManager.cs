@@ -610,7 +610,7 @@ public class MissionManager : Singleton<MissionManager>
       bool isEnd = currentMission.info.Sort_Index >= Singleton<DataManager>.Instance.GetMaxGuideSortIndex();
 
       // The two stat buffs go to sort index 97, or to the last guide when there are fewer than 97.
-      if (currentMission.info.Sort_Index == Math.Min(97, Singleton<DataManager>.Instance.GetMaxGuideSortIndex()))
+      if (currentMission.info.Sort_Index == Math.Min(DataManager.LegacyGuideEndSortIndex, Singleton<DataManager>.Instance.GetMaxGuideSortIndex()))
       {
          CostItem.Data bonus1 = new CostItem.Data();
          bonus1.type = CostItem.Type.STAT;

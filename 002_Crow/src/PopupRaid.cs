@@ -288,7 +288,7 @@ public class PopupRaid : Popup
                 // two must change together.
                 int count = userData.GetDatas().Where((b) => { return b.info.Parts_Type == (Chart.KnightPartsType)currentEquipmentTab; }).ToArray().Length;
 
-                if(count >= 30)
+                if(count >= GameManager.KnightPartsMaxCount)
                 {
                     PopupManager.Instance.SimpleMessage(TextManager.Get("Popup/KnightParts/WarningMaxCount"));
                     return;
@@ -902,7 +902,7 @@ public class PopupRaid : Popup
 
         // The box entry at index 0 is not a part. With 29 parts and some boxes, the list holds 30
         // entries and the text reads 29/30. The 30 must match the open cap in the list event.
-        partsCountText.text = new StringBuilder().Append(havePartsCount).Append("/").Append(30).ToString();
+        partsCountText.text = new StringBuilder().Append(havePartsCount).Append("/").Append(GameManager.KnightPartsMaxCount).ToString();
 
         if (list.Count > 0)
         {

@@ -407,8 +407,8 @@ namespace User
             }
             else
             {
-                // Six matches skillCount, so an unknown preset reads as six empty (-1) slots.
-                for (int i = 0; i < 6; i++)
+                // An unknown preset reads as skillCount empty (-1) slots.
+                for (int i = 0; i < skillCount; i++)
                     result.Add(-1);
             }
 
