@@ -638,8 +638,7 @@ public class BattleManager : Singleton<BattleManager>
     public CharacterAttack.Data GetPlayerSkillData(int id)
     {
         // SingleOrDefault throws when two attacks share the id and returns null when none matches.
-        CharacterAttack.Data skillData = playerCharacter.GetSkillList().SingleOrDefault(x => x.id == id);
-        return skillData;
+        return playerCharacter.GetSkillList().SingleOrDefault(x => x.id == id);
     }
 
     public CharacterSkill GetPlayerSkill(int id)

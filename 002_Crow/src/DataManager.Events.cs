@@ -25,18 +25,15 @@ public partial class DataManager : Singleton<DataManager>
                 case Chart.CostumeParts.Weapon:
                 {
                     // SingleOrDefault throws if the owned list holds the same id twice.
-                    var res = costumeDatasWeapon.SingleOrDefault(x => x.id == id);
-                    return res;
+                    return costumeDatasWeapon.SingleOrDefault(x => x.id == id);
                 }
                 case Chart.CostumeParts.Head:
                 {
-                    var res = costumeDatasHead.SingleOrDefault(x => x.id == id);
-                    return res;
+                    return costumeDatasHead.SingleOrDefault(x => x.id == id);
                 }
                 case Chart.CostumeParts.Body:
                 {
-                    var res = costumeDatasBody.SingleOrDefault(x => x.id == id);
-                    return res;
+                    return costumeDatasBody.SingleOrDefault(x => x.id == id);
                 }
             }
         }

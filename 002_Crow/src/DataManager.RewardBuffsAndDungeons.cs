@@ -312,13 +312,11 @@ public partial class DataManager : Singleton<DataManager>
             var costInfo = FindRewardBuffInfo(buffInfo.level);
             if (maxLevel <= buffInfo.level)
             {
-                var popupManager = Singleton<PopupManager>.Instance;
-                popupManager.SimpleMessage(TextManager.Get("Popup/Notice/Growth/Treasure/Max_Level_Achieve"));
+                Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Popup/Notice/Growth/Treasure/Max_Level_Achieve"));
                 return false;
             }
             buffInfo.level++;
-            var popupManager1 = Singleton<PopupManager>.Instance;
-            popupManager1.SimpleMessage(TextManager.Get("Bag/Avatar/Levelup/Btn/Max_Level"));
+            Singleton<PopupManager>.Instance.SimpleMessage(TextManager.Get("Bag/Avatar/Levelup/Btn/Max_Level"));
             buffInfo.exp -= costInfo.RewardBuff_Exp;
             Singleton<StatusManager>.Instance.UpdateBattleScore();
 

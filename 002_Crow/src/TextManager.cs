@@ -478,8 +478,7 @@ public class TextManager : Singleton<TextManager>
 
     public string FilterSlangText(string text)
     {
-        var teat = slangFilter.Filter(text);
-        return teat;
+        return slangFilter.Filter(text);
     }
 
     /// <summary>
