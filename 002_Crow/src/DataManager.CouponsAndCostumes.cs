@@ -198,29 +198,29 @@ public partial class DataManager : Singleton<DataManager>
     {
         // Growth
         var growthList = GetGrowthLevelupDatas();
-        var user = GetTable<User.GrowthLevelData>("GrwothData");
+        var growthUser = GetTable<User.GrowthLevelData>("GrwothData");
         for (int i = 0; i < growthList.Count; i++)
-            user.SetLevel(growthList[i].id, growthList[i].info.Max_Stat_Level_Count);
+            growthUser.SetLevel(growthList[i].id, growthList[i].info.Max_Stat_Level_Count);
 
-        var growthList2 = GetGrowthUpgradeDatas();
-        var user2 = GetTable<User.GrowthUpgradeData>("GrowthLevelData");
-        for (int i = 0; i < growthList2.Count; i++)
-            user2.SetLevel(growthList2[i].id, growthList2[i].info.Max_Stat_Level_Step.Last());
+        var upgradeList = GetGrowthUpgradeDatas();
+        var upgradeUser = GetTable<User.GrowthUpgradeData>("GrowthLevelData");
+        for (int i = 0; i < upgradeList.Count; i++)
+            upgradeUser.SetLevel(upgradeList[i].id, upgradeList[i].info.Max_Stat_Level_Step.Last());
 
-        var growthList3 = GetGrowthRuneDatas();
-        var user3 = GetTable<User.GrowthRuneData>("TreasureData");
-        for (int i = 0; i < growthList3.Count; i++)
-            user3.SetLevel(growthList3[i].id, growthList3[i].info.Treasure_Max_Level);
+        var runeList = GetGrowthRuneDatas();
+        var runeUser = GetTable<User.GrowthRuneData>("TreasureData");
+        for (int i = 0; i < runeList.Count; i++)
+            runeUser.SetLevel(runeList[i].id, runeList[i].info.Treasure_Max_Level);
 
         // Equipment
-        var list = GetEquipmentListDatas(EquipmentList.Type.Weapon);
-        var user4 = GetTable<User.EquipmentData>("WeaponData");
-        var table = GetChart<Chart.WeaponTable>("Weapon");
+        var weaponDatas = GetEquipmentListDatas(EquipmentList.Type.Weapon);
+        var weaponUser = GetTable<User.EquipmentData>("WeaponData");
+        var weaponTable = GetChart<Chart.WeaponTable>("Weapon");
 
-        for (int i = 0; i < list.Count; i++)
+        for (int i = 0; i < weaponDatas.Count; i++)
         {
-            var infos = table.rows
-                .Where(x => x.WeaponTable_Id == list[i].id)
+            var infos = weaponTable.rows
+                .Where(x => x.WeaponTable_Id == weaponDatas[i].id)
                 .ToArray();
 
             int maxLevel = infos.Max(x => x.Max_Level);
@@ -228,20 +228,20 @@ public partial class DataManager : Singleton<DataManager>
 
             // The limit is set before the level, so the level is applied with the top limit
             // already in place.
-            user4.SetLimit(list[i].id, maxLimit);
-            user4.SetLevel(list[i].id, maxLevel);
+            weaponUser.SetLimit(weaponDatas[i].id, maxLimit);
+            weaponUser.SetLevel(weaponDatas[i].id, maxLevel);
         }
         // The caches are cleared and then rebuilt so that lists show the maxed values.
         weaponList.Clear();
 
-        var list2 = GetEquipmentListDatas(EquipmentList.Type.Core);
-        var user5 = GetTable<User.EquipmentData>("CoreData");
-        var table5 = GetChart<Chart.CoreTable>("Core");
+        var coreDatas = GetEquipmentListDatas(EquipmentList.Type.Core);
+        var coreUser = GetTable<User.EquipmentData>("CoreData");
+        var coreTable = GetChart<Chart.CoreTable>("Core");
 
-        for (int i = 0; i < list2.Count; i++)
+        for (int i = 0; i < coreDatas.Count; i++)
         {
-            var infos = table5.rows
-                .Where(x => x.CoreTable_Id == list2[i].id)
+            var infos = coreTable.rows
+                .Where(x => x.CoreTable_Id == coreDatas[i].id)
                 .ToArray();
 
             // Core ids with no chart rows are skipped.
@@ -251,26 +251,26 @@ public partial class DataManager : Singleton<DataManager>
             int maxLevel = infos.Max(x => x.Max_Level);
             int maxLimit = infos.Max(x => x.Limit);
 
-            user5.SetLimit(list2[i].id, maxLimit);
-            user5.SetLevel(list2[i].id, maxLevel);
+            coreUser.SetLimit(coreDatas[i].id, maxLimit);
+            coreUser.SetLevel(coreDatas[i].id, maxLevel);
         }
         coreList.Clear();
 
-        var list3 = GetEquipmentListDatas(EquipmentList.Type.Ring);
-        var user6 = GetTable<User.EquipmentData>("RingData");
-        var table6 = GetChart<Chart.RingTable>("Ring");
+        var ringDatas = GetEquipmentListDatas(EquipmentList.Type.Ring);
+        var ringUser = GetTable<User.EquipmentData>("RingData");
+        var ringTable = GetChart<Chart.RingTable>("Ring");
 
-        for (int i = 0; i < list3.Count; i++)
+        for (int i = 0; i < ringDatas.Count; i++)
         {
-            var infos = table6.rows
-                .Where(x => x.RingTable_Id == list3[i].id)
+            var infos = ringTable.rows
+                .Where(x => x.RingTable_Id == ringDatas[i].id)
                 .ToArray();
 
             int maxLevel = infos.Max(x => x.Max_Level);
             int maxLimit = infos.Max(x => x.Limit);
 
-            user6.SetLimit(list3[i].id, maxLimit);
-            user6.SetLevel(list3[i].id, maxLevel);
+            ringUser.SetLimit(ringDatas[i].id, maxLimit);
+            ringUser.SetLevel(ringDatas[i].id, maxLevel);
         }
         ringList.Clear();
 

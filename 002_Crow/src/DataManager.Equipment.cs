@@ -143,7 +143,7 @@ public partial class DataManager : Singleton<DataManager>
                 Chart.EquipmentInfo coreLimitInfo = null;
                 // The required count is read from a constant whose key is built from the grade and
                 // the next limit. For example, grade 3 at limit 2 formats the key with 3 and 3.
-                int coreLimitCount = (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1)));
+                int needLimitCount = (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1)));
                 // First throws if no core shares this Set_Group_Id.
                 int coreId = GetChart<Chart.CoreTable>("Core").rows.First(x => x.Set_Group_Id == limitInfo.Set_Group_Id).CoreTable_Id;
                 int coreLev = coreUser.GetLevel(coreId);
@@ -171,7 +171,7 @@ public partial class DataManager : Singleton<DataManager>
                         count: weaponUser.GetCount(id),
                         level: weaponUser.GetLevel(id),
                         limit: weaponUser.GetLimit(id),
-                        needLimitCount: coreLimitCount,
+                        needLimitCount: needLimitCount,
                         isEquip: (weaponUser.EquipmentId == id),
                         setInfo: coreLimitInfo
                         );
@@ -186,7 +186,7 @@ public partial class DataManager : Singleton<DataManager>
                         count: weaponUser.GetCount(id),
                         level: weaponUser.GetLevel(id),
                         limit: weaponUser.GetLimit(id),
-                        needLimitCount: coreLimitCount,
+                        needLimitCount: needLimitCount,
                         isEquip: (weaponUser.EquipmentId == id),
                         setInfo: coreLimitInfo
                         );
@@ -267,7 +267,7 @@ public partial class DataManager : Singleton<DataManager>
                 ringUser.Limit[Array.IndexOf(ringUser.Id, id)] = limit;
             }
             EquipmentInfo limitInfo = current.SingleOrDefault(x => x.Limit == ringUser.GetLimit(id));
-            int coreCount = (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1)));
+            int needLimitCount = (int)GetConstValue(string.Format(EquipmentLimitCountFormat, limitInfo.Grade, (limitInfo.Limit + 1)));
             if (ringList.Exists(x => x.id == id))
             {
                 EquipmentList.Data ringData2 = ringList.SingleOrDefault(x => x.id == id);
@@ -279,7 +279,7 @@ public partial class DataManager : Singleton<DataManager>
                     count: ringUser.GetCount(id),
                     level: ringUser.GetLevel(id),
                     limit: ringUser.GetLimit(id),
-                    needLimitCount: coreCount,
+                    needLimitCount: needLimitCount,
                     isEquip: (ringUser.EquipmentId == id), setInfo: null
                     );
                 return ringList[idx];
@@ -293,7 +293,7 @@ public partial class DataManager : Singleton<DataManager>
                 count: ringUser.GetCount(id),
                 level: ringUser.GetLevel(id),
                 limit: ringUser.GetLimit(id),
-                needLimitCount: coreCount,
+                needLimitCount: needLimitCount,
                 isEquip: (ringUser.EquipmentId == id), setInfo: null
                 );
                 ringList.Add(ring);
