@@ -164,7 +164,7 @@ public class CheatManager : MonoBehaviour
     /// </summary>
     public string GetRankerIndate()
     {
-        return rankData == null ? (string)null : rankData.gamerIndate.S;
+        return rankData == null ? null : rankData.gamerIndate.S;
     }
 
     /// <summary>

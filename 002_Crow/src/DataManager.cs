@@ -371,8 +371,8 @@ public partial class DataManager : Singleton<DataManager>
                 // Max throws when the table has no row of that pass type.
                 // TryPrepareChartGeneration checks for both types before computing the same
                 // values.
-                passMaxCountAccess = rows.Where<Chart.PassInfo>(x => x.Pass_Type == Chart.PassType.Access).Max<Chart.PassInfo>(x => x.Mission_Value);
-                passMaxCountMonser = rows.Where<Chart.PassInfo>(x => x.Pass_Type == Chart.PassType.Monster).Max<Chart.PassInfo>(x => x.Mission_Value);
+                passMaxCountAccess = rows.Where(x => x.Pass_Type == Chart.PassType.Access).Max(x => x.Mission_Value);
+                passMaxCountMonser = rows.Where(x => x.Pass_Type == Chart.PassType.Monster).Max(x => x.Mission_Value);
             }
         }
     }

@@ -1295,14 +1295,14 @@ public class GameData
             // 7.
             case UpgradeAbility.cri:
             case UpgradeAbility.super_cri:
-                num = (val1 + (float)(level * val2));
+                num = (val1 + level * val2);
                 break;
             // This is the same linear form, rounded to a whole number. Mathf.RoundToInt rounds
             // halves to the even neighbour. With val1=150 and val2=0.5, level 1 gives 150.5, which
             // rounds to 150, and level 3 gives 151.5, which rounds to 152.
             case UpgradeAbility.cri_dmg:
             case UpgradeAbility.super_cri_dmg:
-                num = Mathf.RoundToInt((float)(val1 + (float)level * val2));
+                num = Mathf.RoundToInt(val1 + level * val2);
                 break;
         }
 
@@ -1322,10 +1322,10 @@ public class GameData
         {
             case UpgradeAbility.atk:
             // This is a flat value per level. For example, val1=5 at level 12 gives 60. The
-            // product is computed in float before the cast to double.
+            // product is computed in float and then widened to double.
             case UpgradeAbility.hp:
                 //value1 * level;
-                num = (double)(level * val1);
+                num = level * val1;
                 break;
             case UpgradeAbility.atk_per:
             case UpgradeAbility.hp_per:
@@ -1336,7 +1336,7 @@ public class GameData
             // Linear growth from a base. For example, val1=1, val2=0.5 and level 4 give 3.
             case UpgradeAbility.character_upgrade_stone_gain:
                 //value1 + level * value2
-                num = (double)(val1 + level * val2);
+                num = val1 + level * val2;
                 break;
         }
 

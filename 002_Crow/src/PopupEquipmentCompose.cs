@@ -51,7 +51,7 @@ public class PopupEquipmentCompose : Popup
         // The left/right browsing list holds only owned items that have a merge target.
         composeEquipmentDatas = (from x in totalList where x.level > 0 && Singleton<DataManager>.Instance.GetComposeEquipmentId(equipmentData.type, x.limitInfo.Grade, x.limitInfo.Tier) > 0 select x).ToArray();
 
-        int listIndex = System.Array.IndexOf<EquipmentList.Data>(composeEquipmentDatas, equipmentData);
+        int listIndex = System.Array.IndexOf(composeEquipmentDatas, equipmentData);
 
         // The arrows show only when a neighbour exists, which keeps ClickLeft and ClickRight in
         // range.
@@ -144,7 +144,7 @@ public class PopupEquipmentCompose : Popup
     {
         if (equipmentData != null)
         {
-            var index = System.Array.IndexOf<EquipmentList.Data>(composeEquipmentDatas, equipmentData);
+            var index = System.Array.IndexOf(composeEquipmentDatas, equipmentData);
 
             SetData(composeEquipmentDatas[index - 1]);
         }
@@ -154,7 +154,7 @@ public class PopupEquipmentCompose : Popup
     {
         if (equipmentData != null)
         {
-            var index = System.Array.IndexOf<EquipmentList.Data>(composeEquipmentDatas, equipmentData);
+            var index = System.Array.IndexOf(composeEquipmentDatas, equipmentData);
 
             SetData(composeEquipmentDatas[index + 1]);
         }
