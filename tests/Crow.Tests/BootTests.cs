@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>The boot and the code and bundle updates (001_part HotUpdateBoot).</summary>
+    /// <summary>The boot and the code and bundle updates (Assembly-CSharp HotUpdateBoot).</summary>
     public class BootTests
     {
         static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

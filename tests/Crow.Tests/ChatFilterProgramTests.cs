@@ -6,14 +6,14 @@ using Xunit;
 
 namespace Crow.Tests
 {
-    /// <summary>The ChatFilter console program (002_Crow/src/ChatFilter/Program.cs) as a process.</summary>
+    /// <summary>The ChatFilter console program (Crow/src/ChatFilter/Program.cs) as a process.</summary>
     public class ChatFilterProgramTests
     {
         [Fact]
         public void ChatFilterProgram_MasksTheTwoWordsOnEachInputLine()
         {
             string config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            string dll = Path.Combine(Game.RepoRoot, "002_Crow", "bin", "ChatFilter", config, "net10.0", "ChatFilter.dll");
+            string dll = Path.Combine(Game.RepoRoot, "Crow", "bin", "ChatFilter", config, "net10.0", "ChatFilter.dll");
             Assert.True(File.Exists(dll), dll);
             var start = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
             {
