@@ -168,8 +168,6 @@ public class SummonList : CustomList<SummonList.Data>
                 }
 
                 currentNeedExp = maxOpenedExp;
-                // Returning here skips the mission-count update at the end.
-                return;
             }
             else
             {

@@ -53,6 +53,30 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Summon_ExpEnoughForTheMaxLevelReportsThatLevelToTheMissions()
+        {
+            Game.StartToMain();
+            // A mission on the weapon summon level (group 1), as the Mission chart may hold one.
+            var chart = Data.GetChart<Chart.MissionTable>("Mission");
+            Chart.MissionInfo mission = chart.rows.First(x => x.Category == Chart.MissionCategory.Weekly);
+            mission.Mission_Type = Chart.MissionType.Gacha_Step_Equipment;
+            mission.Mission_Id = 1;
+            chart.rows = chart.rows.ToArray();
+            SummonList.Data gacha = Gacha(Chart.GachaType.Weapon);
+            Data.ChargeCost(Chart.CostType.Gem, gacha.price * gacha.count[2] * 4);
+
+            // Four largest pulls give the exp of every level up to the max at once.
+            for (int i = 0; i < 4; i++)
+                Assert.NotNull(Summon(gacha, gacha.count[2]));
+            gacha = Gacha(Chart.GachaType.Weapon);
+
+            int max = (int)Data.GetConstValue("Weapon_Gacha_Max_Level");
+            Assert.Equal(max, gacha.currentLevel);
+            var missions = Data.GetTable<User.MissionData>("MissionData");
+            Assert.Equal(max, missions.Count[Array.IndexOf(missions.Id, mission.MissionTable_Id)]);
+        }
+
+        [Fact]
         public void Summon_CostumeBannerPreviewsItsLevelRewardBox()
         {
             Game.StartToMain();
