@@ -37,19 +37,19 @@ public class KnightPartsPotenListItem : ListItem<KnightPartsPotenList.Data>
         valueText.text = data.value.ToStatString(data.stat);
         if (rangeText != null)
         {
-            // Shows this grade's bound and the next bound, so Possesion_Value needs at least grade
-            // + 1 entries. E.g. grade 2 with [1, 3, 6] shows "(3~6)".
+            // Shows this grade's bound and the next bound. E.g. grade 2 with [1, 3, 6] shows "(3~6)".
+            // The top grade has no next bound and shows its own bound on both ends.
             var potenInfo = Singleton<DataManager>.Instance.GetChart<KnightPartsPotenTable>("KnightPartsPoten").rows.Where(x => x.KnightPartsPotenTable_Id == data.potenId).SingleOrDefault();
             var possesion = Singleton<DataManager>.Instance.GetChart<PossesionListTable>("PossesionList").rows.Where(x => x.PossesionList == data.stat).SingleOrDefault();
             // Percent stats get a % sign on both bounds. A stat with no PossesionList row uses the
             // plain format.
             if (possesion != null && possesion.Mark_Percent == true)
             {
-                rangeText.text = new StringBuilder().AppendFormat(rangeFormatPercent, potenInfo.Possesion_Value[data.grade - 1], potenInfo.Possesion_Value[data.grade]).ToString();
+                rangeText.text = new StringBuilder().AppendFormat(rangeFormatPercent, potenInfo.Possesion_Value[data.grade - 1], potenInfo.Possesion_Value[data.grade < potenInfo.Possesion_Value.Length ? data.grade : data.grade - 1]).ToString();
             }
             else
             {
-                rangeText.text = new StringBuilder().AppendFormat(rangeFormat, potenInfo.Possesion_Value[data.grade - 1], potenInfo.Possesion_Value[data.grade]).ToString();
+                rangeText.text = new StringBuilder().AppendFormat(rangeFormat, potenInfo.Possesion_Value[data.grade - 1], potenInfo.Possesion_Value[data.grade < potenInfo.Possesion_Value.Length ? data.grade : data.grade - 1]).ToString();
             }
         }
 
