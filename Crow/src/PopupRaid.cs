@@ -221,9 +221,9 @@ public class PopupRaid : Popup
                             }
                         }
 
-                        UpdatePopup();
+                        BackendMatchManager.Instance.LeaveMatchRoom();
 
-                        BackendMatchManager.Instance.LeaveMatchRoom();                        
+                        UpdatePopup();
                     }
                     else
                     {
