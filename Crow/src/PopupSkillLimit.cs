@@ -125,6 +125,7 @@ public class PopupSkillLimit : Popup
         {
             costText.text = data.count.ToString() + " / " + data.needLimitCount.ToString();
             costText.color = data.count < data.needLimitCount ? Color.red : Color.white;
+            limitButton.SetText(TextManager.Get("Skill/Limit/Btn/Limit"));
 
             if (data.count >= data.needLimitCount)
             {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Firebase.Database;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Crow.Tests
@@ -205,6 +207,27 @@ namespace Crow.Tests
             limit.ClickLevelup();
             Assert.Equal(0, Skills.Limit[index]);
             Assert.Equal(1, Skills.Count[index]);
+        }
+
+        [Fact]
+        public void Skill_LimitPopupPagedBackFromAMaxedSkillShowsTheLimitCaption()
+        {
+            Game.StartToMain();
+            GiveSkill(First, 2);
+            GiveSkill(Second, 1);
+            Skills.SetLimitLevel(First, 0, 100);
+            Skills.SetLimitLevel(Second, 0, 100);
+            Data.UpdateSkillData(First);
+            Data.UpdateSkillData(Second);
+            OpenSkillScreen();
+
+            // First can break its limit; Second has no limit row left and shows MAX.
+            PopupSkillLimit limit = Open<PopupSkillLimit>(x => x.SetData(Data.GetSkillData(First)));
+            limit.ClickRight();
+            limit.ClickRight();
+            ButtonUtil button = (ButtonUtil)typeof(PopupSkillLimit).GetField("limitButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(limit);
+            Text caption = (Text)typeof(ButtonUtil).GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
+            Assert.Equal(TextManager.Get("Skill/Limit/Btn/Limit"), caption.text);
         }
 
         [Fact]
