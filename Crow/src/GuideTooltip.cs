@@ -73,10 +73,11 @@ public class GuideTooltip : AlertObject
     }
 
     /// <summary>
-    /// Places the tooltip once at a world point and leaves the tracked target untouched.
+    /// Places the tooltip at a world point and stops following any earlier target.
     /// </summary>
     public void SetData(Vector2 point, RectTransform rectTr, Direction direction, string message, int depth)
     {
+        cachedTargetRt = null;
         currentDepth = depth;
         currentDirection = direction;
         rt.anchorMin = rectTr.anchorMin;
