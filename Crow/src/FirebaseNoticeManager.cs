@@ -670,8 +670,8 @@ public class FirebaseNoticeManager : Singleton<FirebaseNoticeManager>
     {
         "yyyy-MM-dd HH:mm:sszzz",
         "yyyy-MM-ddTHH:mm:sszzz",
-        "yyyy-MM-dd HH:mm:ssK",
-        "yyyy-MM-ddTHH:mm:ssK"
+        "yyyy-MM-dd HH:mm:ssZ",
+        "yyyy-MM-ddTHH:mm:ssZ"
     };
 
     private static readonly string[] NOTICE_DATE_FORMATS_NO_OFFSET =

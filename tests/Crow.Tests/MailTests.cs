@@ -210,5 +210,22 @@ namespace Crow.Tests
             Wait(0.5);
             Assert.Equal(before + 30, Gems);
         }
+
+        [Fact]
+        public void Mail_NoticeDateWithoutZoneIsKoreanTime()
+        {
+            Game.StartToMain();
+            PopupMailbox mailbox = OpenMailbox();
+            // Started an hour ago in Korean time: on a device behind Korea that hour is still ahead.
+            string start = DateTime.UtcNow.AddHours(9 - 1).ToString("yyyy-MM-dd HH:mm:ss");
+            Root.Child("notices").Child("n-kst").SetValueAsync(new Dictionary<string, object>
+            {
+                { "title", "Now" }, { "content", "Open" }, { "startDate", start }, { "endDate", "2099-12-31 00:00:00" },
+            }).Wait();
+
+            FieldInfo listField = typeof(PopupMailbox).GetField("currentFirebaseNoticeList", Private);
+            Game.RunUntil(() => ((List<FirebaseNoticeManager.NoticeItem>)listField.GetValue(mailbox))?.Count > 0, 10);
+            Assert.Equal(new[] { "n-kst" }, ((List<FirebaseNoticeManager.NoticeItem>)listField.GetValue(mailbox)).Select(x => x.noticeId));
+        }
     }
 }
