@@ -514,7 +514,7 @@ public static class Util
 
         for (int i = 1; i < input.Length; i++)
         {
-            result += input[i].ToString();
+            result += " " + input[i].ToString();
         }
 
         return result;
@@ -522,11 +522,12 @@ public static class Util
 
     public static byte[] StringToByteArray(string input)
     {
-        byte[] result = new byte[input.Length];
+        string[] temp = input.Split(' ');
+        byte[] result = new byte[temp.Length];
 
-        for (int i = 0; i < input.Length; i++)
+        for (int i = 0; i < temp.Length; i++)
         {
-            result[i] = byte.Parse(input[i].ToString());
+            result[i] = byte.Parse(temp[i]);
         }
 
         return result;
