@@ -508,6 +508,13 @@ public class LegacyUserDataConverter : JsonConverter
             return;
         }
 
+        // Enum keys are written as their names, which the read side parses with Util.EnumParse.
+        if (value is Dictionary<Chart.Stat, User.RewardBuff> || value is Dictionary<Chart.SkillAttribute, User.SkillBonus>)
+        {
+            writer.WriteValue(JsonConvert.SerializeObject(value));
+            return;
+        }
+
         var rewardHistoryInfo = value as List<User.RewardHistoryInfo>;
         if (rewardHistoryInfo != null)
         {
