@@ -152,6 +152,38 @@ namespace Crow.Tests
             Assert.True(duel["events"].Count(e => (string)e["type"] == "cast" && (int)e["skillId"] == 3000 && (string)e["actorId"] == "attacker") > 1);
         }
 
+        /// <summary>
+        /// The player's own side as the device compiles it for a duel: the saved tables of the first full save
+        /// (edited as input), against the charts the game captures for the arena.
+        /// </summary>
+        static JObject CompileOwnSide(Action<JObject> input)
+        {
+            string uid = Singleton<FirebaseAuthManager>.Instance.UserId;
+            DatabaseReference data = FirebaseDatabase.DefaultInstance.RootReference.Child("users").Child(uid).Child("data");
+            Game.RunUntil(() => data.Child("WeaponData").GetValueAsync().Result.Exists, 20);
+            JObject saved = JObject.Parse(data.GetValueAsync().Result.GetRawJsonValue());
+            input(saved);
+            JObject charts = ArenaClientChartCapture.Capture(uid, Singleton<FirebaseUserDataManager>.Instance.AccountDataGeneration);
+            return (JObject)ArenaClientActorCompiler.Compile(saved, charts, uid, "Me", "attacker", 0, new string[0])["stats"];
+        }
+
+        [Fact]
+        public void Arena_FighterRecoversMpFromTheMpRegenerationItOwns()
+        {
+            Game.StartToMain();
+            // A growth option of 5 Mp_Recover_Per_Second (the options count once the job stage 1 is cleared).
+            JObject stats = CompileOwnSide(saved =>
+            {
+                saved["StageData"]["DungeonStage"] = new JObject { ["21"] = 1, ["12"] = 1, ["23"] = 2 };
+                JObject preset = JObject.Parse((string)saved["JobData"]["Preset"]);
+                preset["1"] = new JArray(new JObject { ["isLock"] = false, ["value"] = 5, ["id"] = (int)Chart.Stat.Mp_Recover_Per_Second, ["grade"] = 1 });
+                saved["JobData"]["Preset"] = preset;
+            });
+            // Char_Hp_Recover_Per_Second and Char_Mp_Recover_Per_Second are 1 each.
+            Assert.Equal(1, (double)stats["hpRecovery"]);
+            Assert.Equal(6, (double)stats["mpRecovery"]);
+        }
+
         [Fact]
         public void Arena_LocalEconomyRatesAttemptsTicketsAndTheStandingQueue()
         {
