@@ -185,6 +185,22 @@ namespace Crow.Tests
         }
 
         [Fact]
+        public void Arena_FighterHpHasTheAvatarBonusFromItsMinimumLevel()
+        {
+            Game.StartToMain();
+            // Avatar 1 to level 15 past its first limit: its second skill, Hp_Up_Per 1 + 0.5 a level, starts at level 10.
+            DataManager manager = Singleton<DataManager>.Instance;
+            for (int i = 1; i < 10; i++) manager.LevelupAvatar(1);
+            manager.LimitupAvatar(1);
+            for (int i = 0; i < 5; i++) manager.LevelupAvatar(1);
+            manager.GetTable<User.AvatarData>("AvatarData").SaveData();
+            Game.SavedTable("AvatarData");
+            JObject stats = CompileOwnSide(saved => { });
+            // The duel's HP is the game's own, times 100 and the arena's HP multiplier.
+            Assert.Equal(Singleton<StatusManager>.Instance.Hp * 100 * ArenaClientActorCompiler.DefaultHpMultiplier, (double)stats["maxHp"]);
+        }
+
+        [Fact]
         public void Arena_LocalEconomyRatesAttemptsTicketsAndTheStandingQueue()
         {
             Assert.Equal(-8, ArenaLocalEconomy.RatingDelta("equal", "loss"));
