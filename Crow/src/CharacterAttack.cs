@@ -186,9 +186,6 @@ public class CharacterAttack : MonoBehaviour {
         if(Singleton<BattleManager>.HasInstance && !Singleton<BattleManager>.Instance.IsGuildCombatOpen) {
             return;
         }
-        // The generation is captured before the cooldown and target checks, so even a rejected
-        // call updates it, and Hit later compares against it.
-        guildAttackGeneration = BattleManager.CurrentGuildCombatGeneration;
 
         if(currentCool.Value > 0) {
             return;
@@ -198,6 +195,9 @@ public class CharacterAttack : MonoBehaviour {
             return;
         }
 
+        // The generation is captured only once the attack starts, so a rejected call keeps the
+        // one of the pending hit, and Hit later compares against it.
+        guildAttackGeneration = BattleManager.CurrentGuildCombatGeneration;
         isAttack = true;
 
         float attackSpeed = (float)Singleton<StatusManager>.Instance.ActualAttackSpeed;

@@ -281,9 +281,6 @@ public class CharacterEnemy : Character {
         if(Singleton<BattleManager>.HasInstance && !Singleton<BattleManager>.Instance.IsGuildCombatOpen) {
             return;
         }
-        // The generation is captured before the crowd-control, cooldown and range checks, so a
-        // rejected call still updates it.
-        guildAttackGeneration = BattleManager.CurrentGuildCombatGeneration;
         if(isCC) {
             return;
         }
@@ -296,6 +293,9 @@ public class CharacterEnemy : Character {
             return;
         }
 
+        // The generation is captured only once the attack starts, so a rejected call keeps the
+        // one of the pending hit.
+        guildAttackGeneration = BattleManager.CurrentGuildCombatGeneration;
         Attack(attackAniKey, attackRange, attackSpeed);
         
         if(attackDelayHit > 0) {
