@@ -113,8 +113,8 @@ public class CharacterRaidPlayer : CharacterPlayer
     {
         SetRecoverHP(Singleton<StatusManager>.Instance.Hp_Recover_Per_Second,
             Singleton<StatusManager>.Instance.Hp_Recover_Per_Monster_Kill);
-        SetRecoverMP(Singleton<StatusManager>.Instance.Hp_Recover_Per_Second,
-            Singleton<StatusManager>.Instance.Hp_Recover_Per_Monster_Kill);
+        SetRecoverMP(Singleton<StatusManager>.Instance.Mp_Recover_Per_Second,
+            Singleton<StatusManager>.Instance.Mp_Recover_Per_Monster_Kill);
 
         UpdateMoveSpeed();
 
@@ -200,8 +200,8 @@ public class CharacterRaidPlayer : CharacterPlayer
         var randomVal = UnityEngine.Random.Range(0.8f, 1f);
         SetRecoverHP(Singleton<StatusManager>.Instance.Hp_Recover_Per_Second * randomVal,
             Singleton<StatusManager>.Instance.Hp_Recover_Per_Monster_Kill * randomVal);
-        SetRecoverMP(Singleton<StatusManager>.Instance.Hp_Recover_Per_Second * randomVal,
-            Singleton<StatusManager>.Instance.Hp_Recover_Per_Monster_Kill * randomVal);
+        SetRecoverMP(Singleton<StatusManager>.Instance.Mp_Recover_Per_Second * randomVal,
+            Singleton<StatusManager>.Instance.Mp_Recover_Per_Monster_Kill * randomVal);
 
         UpdateMoveSpeed();
 
