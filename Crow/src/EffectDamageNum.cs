@@ -143,9 +143,10 @@ public class EffectDamageNum : Effect
     {
         transform.SetParent(parent);
         transform.localPosition = position;
-        transform.localScale = scale;
 
         SetDamage(cri, damage);
+        // The critical scale that SetDamage sets is applied on top of the caller's scale.
+        transform.localScale = new Vector3(scale.x * criScale[(int)cri], scale.y * criScale[(int)cri], scale.z);
         Play();
     }
 
